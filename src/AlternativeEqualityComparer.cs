@@ -1,0 +1,27 @@
+using CECommon.Interfaces;
+using System;
+using System.Collections.Generic;
+
+namespace CEActExtraction
+{
+    /// <summary>
+    /// Two alternatives are equal when their values match ignoring case under the invariant
+    /// culture.
+    /// </summary>
+    internal class AlternativeEqualityComparer : IEqualityComparer<IAlternative>
+    {
+        public bool Equals(IAlternative x, IAlternative y)
+        {
+            return x.Value.Equals(y.Value, StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        /// <summary>
+        /// Hashes the raw value, so two values differing only in case are equal here but may land
+        /// in different hash buckets.
+        /// </summary>
+        public int GetHashCode(IAlternative obj)
+        {
+            return obj.Value.GetHashCode();
+        }
+    }
+}

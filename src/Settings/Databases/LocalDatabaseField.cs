@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CECommon.Interfaces;
+using CECommon;
+using System.Xml;
+
+namespace CEActExtraction.Settings.Databases
+{
+    /// <summary>
+    /// A lookup field with matching options and text substitutions, persisted as one
+    /// LocalDatabaseField XML element.
+    /// </summary>
+    [Serializable]
+    public class LocalDatabaseField : ILocalDatabaseField, IValidate
+    {
+        /// <summary>
+        /// Starts as empty rather than null, so it is safe to use before any load.
+        /// </summary>
+        public string IgnoreChars { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Default constructor
+        /// </summary>
+        public LocalDatabaseField()
+        {
+            // Created once and never replaced; loading clears and refills this same list.
+            Substitutions = new List<KeyValuePair<string, string>>();
+        }
+
+        public string Name { get; set; }
+
+        public bool IsFuzzySearch { get; set; }
+
+        public bool IsIgnoreSpaces { get; set; }
+
+        public bool IsIgnoreCase { get; set; }
+
+        public List<KeyValuePair<string, string>> Substitutions { get; }
+
+        #region persist methods
+
+        public virtual XmlElement SaveToXml(XmlDocument xml)
+        {
+            XmlElement xn = xml.CreateElement("LocalDatabaseField");
+            XmlElement xnName = xml.CreateElement("Name");
+            xnName.InnerText = Name;
+            xn.AppendChild(xnName);
+            xnName = xml.CreateElement("IsFuzzySearch");
+            xnName.InnerText = IsFuzzySearch.ToString();
+            xn.AppendChild(xnName);
+            xnName = xml.CreateElement("IsIgnoreCase");
+            xnName.InnerText = IsIgnoreCase.ToString();
+            xn.AppendChild(xnName);
+            xnName = xml.CreateElement("IsIgnoreSpaces");
+            xnName.InnerText = IsIgnoreSpaces.ToString();
+            xn.AppendChild(xnName);
+
+            xnName = xml.CreateElement("IgnoreChars");
+            xnName.InnerText = IgnoreChars;
+            xn.AppendChild(xnName);
+
+            // Each pair is stored as key|value, and pairs are joined by ||. For example,
+            // {("O","0"), ("l","1")} is saved as "O|0||l|1". Keys and values must not contain '|',
+            // because loading splits on it.
+            xnName = xml.CreateElement("Substitutions");
+            xnName.InnerText = string.Join("||",
+                Substitutions.Select(p => p.Key + "|" + p.Value));
+            xn.AppendChild(xnName);
+
+
+            return xn;
+        }
+
+        public virtual ILocalDatabaseField LoadFromXml(XmlNode xnMain, bool optional)
+        {
+            Name = SettingsLoader.LoadString(xnMain, "Name", optional);
+            IsFuzzySearch = SettingsLoader.LoadBoolean(xnMain, "IsFuzzySearch", optional);
+            IsIgnoreCase = SettingsLoader.LoadBoolean(xnMain, "IsIgnoreCase", optional);
+            IsIgnoreSpaces = SettingsLoader.LoadBoolean(xnMain, "IsIgnoreSpaces", optional);
+            IgnoreChars = SettingsLoader.LoadString(xnMain, "IgnoreChars", optional);
+
+            Substitutions.Clear();
+            // Empty segments are dropped, so an empty saved string loads as no substitutions.
+            foreach (string item in SettingsLoader.LoadString(xnMain, "Substitutions", optional)
+                .Split(new[] { "||" }, StringSplitOptions.RemoveEmptyEntries))
+                Substitutions.Add(new KeyValuePair<string, string>(item.Split('|')[0], item.Split('|')[1]));
+
+            return this;
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Only empty search keys are reported. Empty replacement values are allowed.
+        /// </summary>
+        public List<ValidateResult> Validate(List<Guid> ParentIds)
+        {
+            var returnList = new List<ValidateResult>();
+
+            foreach (var item in Substitutions)
+                if (string.IsNullOrEmpty(item.Key))
+                    returnList.Add(new ValidateResult(
+                        "Field '" + Name + "' has an invalid empty substitution search key"));
+
+            return returnList;
+        }
+    }
+}
