@@ -1,7 +1,6 @@
 using CEActExtraction.Settings.ExtractionTypes;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Setup;
 using CECommon.Settings;
 using CECommon.Structures;
 using System.Data;
@@ -298,7 +297,7 @@ namespace CEActExtraction
 
                     // A pattern that is empty apart from '§' characters means a bare word list.
                     // Each entry's KeySearch is looked up as a literal in the normalised text.
-                    if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.WordList
+                    if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Fixed
                         && string.IsNullOrEmpty(pattern.SearchPattern.Replace("§", "")))
                     {
                         if (pattern.IgnoreCase)
@@ -382,7 +381,7 @@ namespace CEActExtraction
                         // In this branch "§§" in the pattern is a placeholder for each list entry.
                         // Only entries that occur literally in the text are tried, and only when
                         // "§§" is not used inside a lookaround.
-                        if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.WordList &&
+                        if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Fixed &&
                             !string.IsNullOrEmpty(pattern.SearchPattern.Replace("§", ""))
                             && !patternStr.Contains("(?<=§§)")
                             && !patternStr.Contains("(?<!§§)")

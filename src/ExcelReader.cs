@@ -11,7 +11,7 @@ namespace CEActExtraction
     {
         public ExcelReader() { }
 
-        public override (List<IAlternative> Alternatives, OcrResult Ocr) SearchRegex(string fileName, List<IExtractionPattern> patterns, Region region, bool ignoreEmptyAlternatives, bool stopOnFirst)
+        public override (List<IAlternative>, OcrResult) SearchRegex(string fileName, List<IExtractionPattern> patterns, Region region, bool ignoreEmptyAlternatives, bool stopOnFirst)
         {
             var alternatives = new List<IAlternative>();
             OcrResult result = new OcrResult();

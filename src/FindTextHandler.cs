@@ -1,7 +1,6 @@
 using Aspose.Words;
 using Aspose.Words.Replacing;
 using CEActExtraction.Settings;
-using CEActExtraction.Settings.TextAnalysis;
 using CEScripting;
 using System.Collections.Concurrent;
 

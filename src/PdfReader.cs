@@ -65,56 +65,6 @@ namespace CEActExtraction
 
 
         /// <summary>
-        /// Search for barcode in the file. Do not call this method for OCR processed documents.
-        /// </summary>
-        /// <param name="fileName">The filename.</param>
-        /// <param name="patterns">The patterns.</param>
-        /// <param name="region">The region.</param>
-        /// <returns></returns>
-        public List<IAlternative> SearchBarcode(string fileName, List<IExtractionPattern> patterns, Region region)
-        {
-            List<IAlternative> alternatives = new List<IAlternative>();
-            if (string.IsNullOrEmpty(fileName) || !(Path.GetExtension(fileName.ToLower()).Equals(".pdf")))
-            {
-                return null;
-            }
-
-            Aspose.Pdf.Facades.PdfExtractor pdfExtractor = new Aspose.Pdf.Facades.PdfExtractor();
-            pdfExtractor.BindPdf(fileName);
-
-            pdfExtractor.StartPage = 1;
-
-            Console.WriteLine("Extracting images.....");
-            // Images are taken from every page, starting with the first, and each is read as Code
-            // 39 Standard.
-            pdfExtractor.ExtractImage();
-
-            while (pdfExtractor.HasNextImage())
-            {
-                Console.WriteLine("Getting next image....");
-                MemoryStream ms = new MemoryStream();
-                pdfExtractor.GetNextImage(ms);
-                ms.Position = 0;
-
-                Console.WriteLine("Recognizing barcode....");
-                // initialize BarcodeReader
-                using (Aspose.BarCode.BarCodeRecognition.BarCodeReader reader = new Aspose.BarCode.BarCodeRecognition.BarCodeReader(ms, Aspose.BarCode.BarCodeRecognition.DecodeType.Code39Standard))
-                {
-                    // read Code 39 barcodes
-                    foreach (Aspose.BarCode.BarCodeRecognition.BarCodeResult result in reader.ReadBarCodes())
-                    {
-                        // display Code Text and Code Type ont he console
-                        Console.WriteLine("Codetext found: " + result.CodeText + ", Symbology: " + result.CodeTypeName);
-                    }
-                }
-            }
-
-            // Found codes are only written to the console, so the returned list is always empty
-            // for a PDF.
-            return alternatives;
-        }
-
-        /// <summary>
         /// Has to be implemented due to the abstract keyword. Will throw an Exception if its used.
         /// </summary>
         /// <param name="fileName">Filename with full path.</param>

@@ -1,7 +1,6 @@
 using Aspose.Slides;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Manager;
 using CECommon.Structures;
 
 namespace CEActExtraction;

@@ -2,7 +2,6 @@ using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using CEScriptObjects;
-using Python.Runtime;
 using System;
 using System.Linq;
 using System.Reflection;

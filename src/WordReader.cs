@@ -1,6 +1,5 @@
 using Aspose.Words;
 using CECommon.Interfaces;
-using CECommon.Manager;
 using CECommon.Structures;
 using Region = CECommon.Structures.Region;
 

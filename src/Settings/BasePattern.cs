@@ -13,7 +13,6 @@ using CEActExtraction.Settings.ExtractionTypes;
 using CECommon.Settings;
 using CEActRouting.Settings;
 using CEActRecognition.Settings;
-using CEActExtraction.Settings.ExtractionPreProcess;
 using System.Linq.Expressions;
 using CEActExtraction.Settings.Patterns.PatternTypes;
 

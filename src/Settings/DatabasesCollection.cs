@@ -4,7 +4,6 @@ using System.Xml;
 using System.Reflection;
 using CECommon.Structures;
 using CECommon.Interfaces;
-using CECommon.Plugins;
 using CECommon.Settings;
 using CECommon;
 using System.Threading;

@@ -1,6 +1,5 @@
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Interfaces.Locators;
 using CEActExtraction.Settings.ExtractionTypes;
 using Newtonsoft.Json;
 using System;

@@ -6,7 +6,6 @@ using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using CECommon.Settings;
-using CEActExtraction.Settings.ExtractionPreProcess;
 using CEActRecognition.Settings;
 
 namespace CEActExtraction.Settings

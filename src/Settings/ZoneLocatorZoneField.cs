@@ -4,7 +4,6 @@ using CECommon;
 using CECommon.Structures;
 using CECommon.Settings;
 using CECommon.Interfaces;
-using CEActExtraction.Settings.ExtractionPreProcess;
 using CEActRecognition;
 using CEActRecognition.Settings;
 

@@ -1,14 +1,8 @@
-using CEActExtraction.Processing;
-using CEActExtraction.Settings.LocatorTypes;
 using CEActRecognition;
 using CEActRecognition.Settings;
 using CECommon;
-using CECommon.Collections;
-using CECommon.Extensions;
 using CECommon.Interfaces;
 using CECommon.Structures;
-using Mosaik.Core;
-using Python.Runtime;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -180,7 +174,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     };
                     pipeline.ProcessSingle(doc);
 
-                    foreach (var item in doc.Entities.Where(p => p.Category.Equals("PERSON", StringComparison.OrdinalIgnoreCase)))
+                    foreach (var item in doc.Entities.Where(p => p.Label.Equals("PERSON", StringComparison.OrdinalIgnoreCase)))
                     {
                         result.Add(new CECommon.Structures.Alternative() { Value = item.Text });
                     }
@@ -252,7 +246,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                         {
                                             pipeline.ProcessSingle(spacyDoc);
 
-                                            foreach (var entity in spacyDoc.Entities.Where(p => p.Category.Equals("PERSON", StringComparison.OrdinalIgnoreCase)))
+                                            foreach (var entity in spacyDoc.Entities.Where(p => p.Label.Equals("PERSON", StringComparison.OrdinalIgnoreCase)))
                                             {
                                                 AddAlternativesFromSpacyResult(entity, spacyDoc.Page, result);
                                             }

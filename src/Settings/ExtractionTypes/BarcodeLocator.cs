@@ -54,11 +54,6 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         public override string RecogProfileName => BarcodeSettings.Name;
 
-        private List<IAlternative> PerformSearch(PdfReader reader, string sFileName)
-        {
-            return reader.SearchBarcode(sFileName, this.Patterns, this.Region);
-        }
-
         public override bool IsRecognitionAbbyy => (BarcodeSettings as BaseRecognitionSettings).RecogEngineSettings is BarcodeEngineAbbyySettings;
 
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> files, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)

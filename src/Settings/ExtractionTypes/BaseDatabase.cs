@@ -1,7 +1,6 @@
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
-using CEScriptObjects.Interfaces;
 
 using System.Collections.Generic;
 using System.Data;

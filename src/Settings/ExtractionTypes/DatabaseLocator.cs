@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using CECommon.Logging;
 using System.Security.AccessControl;
 using System.Xml;
 

@@ -2,11 +2,9 @@ using CEActRouting;
 using CEActRouting.Settings;
 
 using CECommon;
-using CECommon.Extensions;
 using CECommon.Interfaces;
 using CECommon.Structures;
 
-using CEScriptObjects.Interfaces;
 
 using Newtonsoft.Json;
 

@@ -8,12 +8,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.IO;
-using Python.Runtime;
 using System.Text.RegularExpressions;
 using CECommon.Settings;
 using System.Xml;
 using Path = System.IO.Path;
-using CECommon.Logging;
 
 namespace CEActExtraction.Settings.ExtractionTypes
 {

@@ -140,7 +140,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         private List<CECommon.Interfaces.IAlternative> PerformSearch(BaseTextReader reader, string sFileName, int alreadyFound)
         {
-            return reader.SearchRegex(sFileName, Patterns, Region, IgnoreEmptyAlternatives).alternatives;
+            return reader.SearchRegex(sFileName, Patterns, Region, IgnoreEmptyAlternatives, false).alternatives;
         }
 
         /// <summary>

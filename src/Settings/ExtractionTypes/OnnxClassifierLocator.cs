@@ -4,6 +4,7 @@ using System.Xml;
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
+using CEActRouting.Settings;
 using CEClassifierBuilder;
 using CEClassifierModel;
 using CESelectionListBuilder;

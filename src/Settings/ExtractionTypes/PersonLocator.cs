@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Xml;
 using CECommon.Interfaces;
-using CECommon.Utilities;
 
 namespace CEActExtraction.Settings.ExtractionTypes
 {

@@ -4,16 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Pdf;
 using Aspose.Pdf;
 using System.Xml;
 using Aspose.Cells;
-using CECommon.BarCode;
 using CECommon.Structures;
 using CEScriptObjects;
 using CEScripting;
-using CEScripting.CodeAnalysis;
-using Python.Runtime;
 using System.Diagnostics;
 using System.Linq.Expressions;
 

@@ -4,7 +4,6 @@ using CECommon.Structures;
 using CEActExtraction.Settings.ExtractionTypes.SelectionList;
 using CEScriptObjects;
 using CEScripting;
-using CEScripting.CodeAnalysis;
 using Microsoft.CodeAnalysis;
 using System;
 using System.Collections.Generic;

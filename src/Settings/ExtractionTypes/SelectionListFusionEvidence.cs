@@ -1,4 +1,3 @@
-using CECommon.Services;
 using CEClassifierModel;
 using CESelectionListModel;
 using System.Collections.Concurrent;

@@ -383,7 +383,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 (f as ZoneLocatorItem).UpdateFromStored(logic);
             }
 
-            // Keep and New register the stored profile globally and repoint this locator to its
+            // Keep and Create register the stored profile globally and repoint this locator to its
             // id. The bool passed to AddProfileGlobal separates the two cases. Replace leaves the
             // id as it is, so the existing reference now points at the replaced profile.
             switch (logic)
@@ -392,7 +392,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     AddProfileGlobal.Invoke(StoredProfile, false);
                     ImageCleanupAdvancedSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.New:
+                case RulePasteLogic.Create:
                     AddProfileGlobal.Invoke(StoredProfile, true);
                     ImageCleanupAdvancedSettingsId = StoredProfile.Id;
                     break;

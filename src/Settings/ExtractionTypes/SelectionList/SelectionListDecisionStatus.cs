@@ -20,7 +20,8 @@ namespace CEActExtraction.Settings.ExtractionTypes.SelectionList
         NotConfigured,
         InsufficientEvidence,
         Ambiguous,
-        Resolved
+        Resolved,
+        NoPositiveSubprocessApplicability
     }
 
     public enum SelectionListValuationStatus : int

@@ -21,7 +21,7 @@ public static class SelectionListDiagnostics
 	{
 		// Off returns before creating the directory, so no empty folder is left behind when
 		// diagnostics are disabled.
-		if (mode == SelectionListDiagnosticOutputMode.Off)
+		if (mode == SelectionListDiagnosticOutputMode.Disabled)
 		{
 			return;
 		}
@@ -39,7 +39,7 @@ public static class SelectionListDiagnostics
 			WriteAtomic(Path.Combine(directory, baseName + ".csv"), BuildCsv(catalog, results));
 		}
 
-		if (mode is SelectionListDiagnosticOutputMode.Jsonl or SelectionListDiagnosticOutputMode.Both)
+		if (mode is SelectionListDiagnosticOutputMode.JsonLines or SelectionListDiagnosticOutputMode.Both)
 		{
 			WriteAtomic(Path.Combine(directory, baseName + ".jsonl"), BuildJsonLines(catalog, locatorId, results));
 		}
@@ -266,7 +266,7 @@ public static class SelectionListDiagnostics
 	{
 		// Returns null rather than a directory when diagnostics are off, so callers must handle a
 		// null run path.
-		if (mode == SelectionListDiagnosticOutputMode.Off)
+		if (mode == SelectionListDiagnosticOutputMode.Disabled)
 		{
 			return null;
 		}
@@ -282,7 +282,7 @@ public static class SelectionListDiagnostics
 			WriteAtomic(Path.Combine(runDirectory, "results.csv"), BuildCsv(catalog, results));
 		}
 
-		if (mode is SelectionListDiagnosticOutputMode.Jsonl or SelectionListDiagnosticOutputMode.Both)
+		if (mode is SelectionListDiagnosticOutputMode.JsonLines or SelectionListDiagnosticOutputMode.Both)
 		{
 			WriteAtomic(Path.Combine(runDirectory, "results.jsonl"), BuildJsonLines(catalog, locatorId, results));
 		}

@@ -395,13 +395,13 @@ public sealed class SelectionListMatcher
         // conflict always forces review, whatever the score. Otherwise review needs the total
         // Score to reach ReviewThreshold.
         var decision = calibrationAccepted || autoMatchReasons.Count == 0
-            ? SelectionListDecisionStatus.AutoMatched
+            ? SelectionListDecisionStatus.AutoMatch
             : calibrationConflict || best.Score >= _catalog.Scoring.ReviewThreshold
-                ? SelectionListDecisionStatus.ReviewRequired
+                ? SelectionListDecisionStatus.Review
                 : SelectionListDecisionStatus.Unmatched;
         // On auto-match, the gate failures are replaced by the single reason that allowed the
         // match.
-        if (decision == SelectionListDecisionStatus.AutoMatched)
+        if (decision == SelectionListDecisionStatus.AutoMatch)
             autoMatchReasons = [calibrationAccepted ? "AutoMatchCalibration" : "AutoMatchRules"];
         else
         {
@@ -417,16 +417,16 @@ public sealed class SelectionListMatcher
         }
         // Valuation is resolved only for an auto-matched best candidate. Review and unmatched
         // results report InsufficientEvidence with no rule.
-        var valuation = decision != SelectionListDecisionStatus.AutoMatched
+        var valuation = decision != SelectionListDecisionStatus.AutoMatch
             ? (Status: SelectionListValuationStatus.InsufficientEvidence, Rule: (SelectionListValuationRule?)null)
             : ResolveValuation(best, channels);
         var subprocessResolution = new SelectionListSubprocessResolution { Status = resolveSubprocesses ? SelectionListSubprocessStatus.NoPositiveSubprocessApplicability : SelectionListSubprocessStatus.Disabled };
         var valuationRuleId = valuation.Rule?.RuleId;
         IReadOnlyList<string> valuationRuleIds = valuation.Rule is not null ? [valuation.Rule.RuleId] : Array.Empty<string>();
-        if (resolveSubprocesses && decision == SelectionListDecisionStatus.AutoMatched)
+        if (resolveSubprocesses && decision == SelectionListDecisionStatus.AutoMatch)
         {
             subprocessResolution = new SelectionListSubprocessResolver(NormalizeForMatch).Resolve(
-                best, channels.ToDictionary(item => item.Key, item => item.Value.Text, StringComparer.OrdinalIgnoreCase), diagnosticMode: false);
+                best, channels.ToDictionary(item => item.Key, item => item.Value.Text, StringComparer.OrdinalIgnoreCase), retainAmbiguousMatches: false);
             // Subprocess resolution replaces the process-level valuation whenever subprocesses are
             // configured for the best process, including when it resolves nothing.
             if (subprocessResolution.Status != SelectionListSubprocessStatus.NotConfigured)
@@ -1279,7 +1279,7 @@ public sealed class SelectionListMatcher
             var subprocessStatus = SelectionListSubprocessStatus.Disabled;
             if (resolver is not null)
             {
-                var subprocess = resolver.Resolve(candidate, textChannels!, diagnosticMode: false);
+                var subprocess = resolver.Resolve(candidate, textChannels!, retainAmbiguousMatches: false);
                 subprocessStatus = subprocess.Status;
                 // Configured subprocesses override the process valuation for this candidate as
                 // well.

@@ -57,6 +57,9 @@ public sealed class SelectionListActor
 
 public sealed class SelectionListNormalization
 {
+    /// <summary>A normalisation without stop words or synonyms.</summary>
+    public static SelectionListNormalization None => new();
+
     public List<string> StopWords { get; set; } = new();
     public List<SelectionListSynonym> Synonyms { get; set; } = new();
 }

@@ -1,0 +1,69 @@
+using System.Xml;
+using CECommon.Interfaces;
+using CECommon.Settings;
+using CECommon.Structures;
+
+namespace CEActRecognition.Settings
+{
+    public enum RecognitionTypes { ocrZone, icr }
+
+    /// <summary>Base of OCR and barcode profiles.</summary>
+    [Serializable]
+    public class BaseRecognitionSettings : SettingsProfile
+    {
+        public Region Region { get; set; } = new Region();
+        public object RecogEngineSettings { get; set; }
+
+        /// <summary>Loads referenced profiles into the object before it is serialised for the child process.</summary>
+        public virtual void LoadProfilesToObject() { }
+    }
+
+    [Serializable]
+    public class OcrSettings : BaseRecognitionSettings
+    {
+        public static event Action<BaseDataset, bool> AddDatabaseGlobal;
+        public static event Action<BaseDataset> ReplaceDatabaseGlobal;
+
+        public OcrEngineSettingsBase OcrEngineSettings { get; set; }
+        public SettingsProfile ImageCleanupSettings { get; set; }
+        public SettingsProfile ImageCleanupAdvancedSettings { get; set; }
+    }
+
+    [Serializable]
+    public class BarcodeSettings : BaseRecognitionSettings { }
+
+    [Serializable]
+    public class OcrEngineSettingsBase
+    {
+        public virtual XmlElement SaveToXml(XmlDocument xml) => xml.CreateElement(GetType().Name);
+    }
+
+    [Serializable]
+    public class OcrEngineAbbyySettings : OcrEngineSettingsBase
+    {
+        public static event Func<Guid, BaseDataset> GetDictionarySettings;
+    }
+
+    [Serializable]
+    public class BarcodeEngineAbbyySettings
+    {
+        public static event Func<Guid, ILocator> GetBarcodeLocator;
+        public static event Action<ILocator, bool> AddLocatorGlobal;
+        public static event Action<ILocator> ReplaceLocatorGlobal;
+    }
+
+    public class RecognitionSettings
+    {
+        public static event Func<Guid, ILocator> GetZoneLocator;
+        public static event Func<Guid, ILocator> GetClassLocator;
+        public static event Action<ILocator, bool> AddLocatorGlobal;
+        public static event Action<ILocator> ReplaceLocatorGlobal;
+    }
+
+    public class OcrZoneSettings
+    {
+        public static event Action<BaseDataset, bool> AddDatabaseGlobal;
+        public static event Action<BaseDataset> ReplaceDatabaseGlobal;
+        public static event Func<Guid, BaseDataset> GetDictionarySettings;
+    }
+}

@@ -1,0 +1,22 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace CEActExtraction.Settings.ExtractionTypes.SelectionList;
+
+public static class SelectionListCatalogLoader
+{
+    /// <summary>Reads a catalog JSON file together with its path, content hash, write time and length.</summary>
+    public static SelectionListCatalogSnapshot Load(string path)
+    {
+        var file = new FileInfo(path);
+        var bytes = File.ReadAllBytes(file.FullName);
+        return new SelectionListCatalogSnapshot
+        {
+            Catalog = JsonSerializer.Deserialize<SelectionListCatalog>(bytes, new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip }),
+            Path = file.FullName,
+            Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)),
+            LastWriteTimeUtc = file.LastWriteTimeUtc,
+            Length = bytes.LongLength,
+        };
+    }
+}
