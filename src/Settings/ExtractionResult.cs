@@ -21,19 +21,8 @@ namespace CEActExtraction.Settings
         {
             get
             {
-                // Not-required fields always return true; a required field returns true only when
-                // the joined value is not blank.
-                if (ExtractionField.IsRequired)
-                {
-                    if (!string.IsNullOrWhiteSpace(Value))
-                    {
-                        return true;
-                    }
-                    else return false;
-                } else
-                {
-                    return true;
-                }
+                // Only a required field whose joined value is blank is an error.
+                return ExtractionField.IsRequired && string.IsNullOrWhiteSpace(Value);
             }
         }
 

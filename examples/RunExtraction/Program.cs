@@ -1,0 +1,45 @@
+using CECommon.Interfaces;
+using CECommon.Structures;
+using RunExtraction;
+
+// Loads a project's settings, makes a batch of the files given, runs the extraction activity and
+// prints what it found. Progress goes to stderr.
+if (args.Length < 2)
+{
+    Console.Error.WriteLine("usage: RunExtraction <settings.xml> [--ignore-error-documents] <file>...");
+    return 1;
+}
+
+var profile = ExtractionHost.LoadProject(args[0]);
+var problems = ExtractionHost.Validate(profile);
+foreach (var problem in problems)
+    Console.Error.WriteLine(problem);
+if (problems.Any(p => p.Weight == ValidateResult.Weights.Error))
+    return 2;
+
+var batch = new BatchProcess(args.Skip(1).Where(a => !a.StartsWith("--")), args.Contains("--ignore-error-documents"));
+try
+{
+    ExtractionHost.Run(profile, batch, new ProgressMessage.ConsoleProgress<ProgressMessage>(m => Console.Error.WriteLine(m)));
+}
+catch (Exception ex)
+{
+    Console.Error.WriteLine("Extraction failed: " + ex.Message);
+    return 3;
+}
+
+void Print(IExtractionResult result)
+{
+    Console.WriteLine($"  {result.ExtractionField.Name} = {result.Value}");
+    foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value)))
+        Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})");
+}
+
+Console.WriteLine("Batch");
+batch.ExtractionResults.Results.ForEach(Print);
+foreach (var doc in batch.AllExportDocuments)
+{
+    Console.WriteLine(doc.OriginalFileName + (doc.DocumentState.State == DocumentState.DocumentStates.error ? " [error: " + doc.DocumentState.Note + "]" : ""));
+    doc.ExtractionResults.Results.ForEach(Print);
+}
+return 0;
