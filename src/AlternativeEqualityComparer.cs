@@ -16,12 +16,11 @@ namespace CEActExtraction
         }
 
         /// <summary>
-        /// Hashes the raw value, so two values differing only in case are equal here but may land
-        /// in different hash buckets.
+        /// Hashes the value ignoring case, as Equals compares it.
         /// </summary>
         public int GetHashCode(IAlternative obj)
         {
-            return obj.Value.GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(obj.Value);
         }
     }
 }

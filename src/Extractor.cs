@@ -1438,9 +1438,7 @@ namespace CEActExtraction
                 script.ProcessField_AfterExtract(null, res);
               }
 
-              // The Required check reads the last entry of the results list, which is res only
-              // when res was added last.
-              if(results.Last().IsExtractionError)
+              if(res.IsExtractionError)
               {
                 throw new Exception("Field '" + res.ExtractionField.Name + "' is set as Required, but does not contain a value"); 
               }

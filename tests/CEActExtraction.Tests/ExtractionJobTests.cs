@@ -72,6 +72,14 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void DistinctValuesDropsValuesThatDifferOnlyInCase()
+        {
+            var doc = Run(false, TestPdf.Write(new[] { "Invoice INV-1001 ORD-1", "Copy of inv-1001" })).AllExportDocuments[0];
+
+            Assert.Single(Result(doc, "InvoiceNumber").Alternatives);
+        }
+
+        [Fact]
         public void BatchFieldIsFilledOnceFromAllDocuments()
         {
             var batch = Run(true, Invoice1, Invoice2);
@@ -95,6 +103,16 @@ namespace CEActExtraction.Tests
         public void RequiredFieldWithoutValueStopsTheBatchOtherwise()
         {
             var ex = Assert.Throws<Exception>(() => Run(false, Invoice1, Invoice2));
+
+            Assert.Contains("'OrderNumber' is set as Required", ex.Message);
+        }
+
+        [Fact]
+        public void RequiredBatchFieldWithoutValueStopsTheBatch()
+        {
+            Field("OrderNumber").FieldType = FieldTypes.BatchField;
+
+            var ex = Assert.Throws<Exception>(() => Run(true, Invoice2, Invoice2));
 
             Assert.Contains("'OrderNumber' is set as Required", ex.Message);
         }
