@@ -582,6 +582,7 @@ namespace CEActExtraction
                     if (pattern.IgnoreCase)
                     {
                         text = text.ToLower();
+                        patternStr = patternStr.ToLower();
                     }
 
                     foreach (var substitution in pattern.Substitutions)

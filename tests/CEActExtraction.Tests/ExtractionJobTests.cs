@@ -50,6 +50,18 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void FixedTextPatternIgnoringCaseFindsTheTextInAnyCase()
+        {
+            var pattern = LocatorsCollection.FormatLocators.Single(l => l.Name == "InvoiceNumbers").Patterns[0];
+            pattern.IsFixedText = true;
+            pattern.SearchPattern = "INV-2001";
+
+            var doc = Run(false, TestPdf.Write(new[] { "Invoice inv-2001 ORD-1" })).AllExportDocuments[0];
+
+            Assert.Equal("inv-2001", Result(doc, "InvoiceNumber").Value);
+        }
+
+        [Fact]
         public void AlternativeIndexAndMaxAlternativesSelectARangeOfAllMatches()
         {
             Field("InvoiceNumber").DistinctValues = false;
