@@ -582,7 +582,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     SearchPattern = @"Van:|From:|Aan:|To:",
                     AnchorDistanceX = 100,
                     AnchorDistanceY = 0,
-                    AnchorPositions = new List<CECommon.Interfaces.AnchorPositions>() { AnchorPositions.Right }
+                    AnchorPositions = new List<CECommon.Interfaces.AnchorPositions>() { AnchorPositions.W }
                 });
                 nameLocator.Anchors.Add(new LocatorAnchor()
                 {

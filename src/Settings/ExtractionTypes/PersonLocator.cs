@@ -759,7 +759,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 locator.Patterns[0].SearchPattern = ".*";
                 // The first search takes text to the right of a sender or recipient label, within
                 // the area bounded by the subject label below.
-                locator.Anchors.Add(new LocatorAnchor() { Enabled = true, SearchPattern = "Van:|From:|Aan:|To:", AnchorDistanceX = 100, AnchorDistanceY = 0, AnchorPositions = new List<AnchorPositions> { AnchorPositions.Right } });
+                locator.Anchors.Add(new LocatorAnchor() { Enabled = true, SearchPattern = "Van:|From:|Aan:|To:", AnchorDistanceX = 100, AnchorDistanceY = 0, AnchorPositions = new List<AnchorPositions> { AnchorPositions.W } });
                 locator.Anchors.Add(new LocatorAnchor() { Enabled = true, AnchorDistanceLogic = AnchorDistanceLogic.PixelWin, SearchPattern = "Onderwerp:|Subject:", AnchorDistanceX = 100, AnchorDistanceY = 10, AnchorPositions = new List<AnchorPositions> { AnchorPositions.Bottom } });
                 values.AddRange(locator.Execute(null, docs, processId, progress, ct, true, ".*", docProcess).Select(p => p.Value));
 
