@@ -10,7 +10,16 @@ if (args.Length < 2)
     return 1;
 }
 
-var profile = ExtractionHost.LoadProject(args[0]);
+CEActExtraction.Settings.ExtractionSettings profile;
+try
+{
+    profile = ExtractionHost.LoadProject(args[0]);
+}
+catch (Exception ex)
+{
+    Console.Error.WriteLine("Settings could not be loaded: " + ex.Message);
+    return 2;
+}
 var problems = ExtractionHost.Validate(profile);
 foreach (var problem in problems)
     Console.Error.WriteLine(problem);

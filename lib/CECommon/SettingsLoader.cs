@@ -17,29 +17,30 @@ namespace CECommon
             throw new Exception($"Setting '{name}' is missing in '{node.Name}'");
         }
 
-        public static bool LoadBoolean(this XmlNode node, string name, bool optional)
-        {
-            var text = LoadString(node, name, optional);
-            return text.Length > 0 && bool.Parse(text);
-        }
+        public static bool LoadBoolean(this XmlNode node, string name, bool optional) => Load(node, name, optional, bool.Parse);
 
-        public static int LoadInteger(this XmlNode node, string name, bool optional)
-        {
-            var text = LoadString(node, name, optional);
-            return text.Length > 0 ? int.Parse(text, CultureInfo.InvariantCulture) : 0;
-        }
+        public static int LoadInteger(this XmlNode node, string name, bool optional) =>
+            Load(node, name, optional, text => int.Parse(text, CultureInfo.InvariantCulture));
 
         /// <summary>Writers use double.ToString() of the current culture, so it is read back the same way.</summary>
-        public static double LoadDouble(this XmlNode node, string name, bool optional)
-        {
-            var text = LoadString(node, name, optional);
-            return text.Length > 0 ? double.Parse(text, CultureInfo.CurrentCulture) : 0;
-        }
+        public static double LoadDouble(this XmlNode node, string name, bool optional) =>
+            Load(node, name, optional, text => double.Parse(text, CultureInfo.CurrentCulture));
 
-        public static Guid LoadGuid(this XmlNode node, string name, bool optional)
+        public static Guid LoadGuid(this XmlNode node, string name, bool optional) => Load(node, name, optional, Guid.Parse);
+
+        // An empty or missing element gives the type's default.
+        private static T Load<T>(XmlNode node, string name, bool optional, Func<string, T> parse)
         {
             var text = LoadString(node, name, optional);
-            return text.Length > 0 ? Guid.Parse(text) : Guid.Empty;
+            if (text.Length == 0) return default;
+            try
+            {
+                return parse(text);
+            }
+            catch (FormatException)
+            {
+                throw new Exception($"Setting '{name}' in '{node.Name}' has an invalid value '{text}'");
+            }
         }
     }
 }

@@ -19,6 +19,7 @@ namespace CEActExtraction.Tests
             Assert.Equal(("A", true, 3), (node.LoadString("Name", false), node.LoadBoolean("On", false), node.LoadInteger("Count", false)));
             Assert.Equal(("", false, 0, Guid.Empty), (node.LoadString("Missing", true), node.LoadBoolean("Missing", true), node.LoadInteger("Missing", true), node.LoadGuid("Missing", true)));
             Assert.Throws<Exception>(() => node.LoadString("Missing", false));
+            Assert.Equal("Setting 'Name' in 'Field' has an invalid value 'A'", Assert.Throws<Exception>(() => node.LoadBoolean("Name", true)).Message);
         }
 
         [Theory]
