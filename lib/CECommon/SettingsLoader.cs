@@ -42,5 +42,13 @@ namespace CECommon
                 throw new Exception($"Setting '{name}' in '{node.Name}' has an invalid value '{text}'");
             }
         }
+
+        /// <summary>Appends a child element holding the value's text, as the loaders read it back.</summary>
+        internal static void AppendSetting(this XmlElement parent, string name, object value)
+        {
+            var element = parent.OwnerDocument.CreateElement(name);
+            element.InnerText = value?.ToString() ?? "";
+            parent.AppendChild(element);
+        }
     }
 }

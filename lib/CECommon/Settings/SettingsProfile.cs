@@ -36,12 +36,9 @@ namespace CECommon.Settings
 
         protected XmlElement SaveBaseToXml(XmlDocument xml, XmlElement element)
         {
-            foreach (var (name, value) in new[] { ("Id", Id.ToString()), ("Name", Name), ("IsDefault", IsDefault.ToString()) })
-            {
-                var el = xml.CreateElement(name);
-                el.InnerText = value ?? "";
-                element.AppendChild(el);
-            }
+            element.AppendSetting("Id", Id);
+            element.AppendSetting("Name", Name);
+            element.AppendSetting("IsDefault", IsDefault);
             return element;
         }
 

@@ -26,18 +26,12 @@ namespace CECommon.Structures
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
             var root = xml.CreateElement(GetType().FullName);
-            void Add(string name, object value)
-            {
-                var el = xml.CreateElement(name);
-                el.InnerText = value?.ToString() ?? "";
-                root.AppendChild(el);
-            }
-            Add("Id", Id);
-            Add("Name", Name);
-            Add("ConnectionString", ConnectionString);
-            Add("IsIgnoreCase", IsIgnoreCase);
-            Add("IsIgnoreSpaces", IsIgnoreSpaces);
-            Add("IgnoreChars", IgnoreChars);
+            root.AppendSetting("Id", Id);
+            root.AppendSetting("Name", Name);
+            root.AppendSetting("ConnectionString", ConnectionString);
+            root.AppendSetting("IsIgnoreCase", IsIgnoreCase);
+            root.AppendSetting("IsIgnoreSpaces", IsIgnoreSpaces);
+            root.AppendSetting("IgnoreChars", IgnoreChars);
             return root;
         }
 

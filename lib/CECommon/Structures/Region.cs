@@ -18,19 +18,13 @@ namespace CECommon.Structures
         public XmlElement SaveToXml(XmlDocument xml)
         {
             var root = xml.CreateElement("Region");
-            void Add(string name, object value)
-            {
-                var el = xml.CreateElement(name);
-                el.InnerText = value?.ToString() ?? "";
-                root.AppendChild(el);
-            }
-            Add("LocX", LocX);
-            Add("LocY", LocY);
-            Add("Width", Width);
-            Add("Height", Height);
-            Add("SearchablePages", SearchablePages);
-            Add("Step", Step);
-            Add("XlsMaxRowCount", XlsMaxRowCount);
+            root.AppendSetting("LocX", LocX);
+            root.AppendSetting("LocY", LocY);
+            root.AppendSetting("Width", Width);
+            root.AppendSetting("Height", Height);
+            root.AppendSetting("SearchablePages", SearchablePages);
+            root.AppendSetting("Step", Step);
+            root.AppendSetting("XlsMaxRowCount", XlsMaxRowCount);
             return root;
         }
 
@@ -71,12 +65,10 @@ namespace CECommon.Structures
         public XmlElement SaveToXml(XmlDocument xml)
         {
             var root = xml.CreateElement("RegionF");
-            foreach (var (name, value) in new[] { ("LocX", LocX), ("LocY", LocY), ("Width", Width), ("Height", Height) })
-            {
-                var el = xml.CreateElement(name);
-                el.InnerText = value.ToString();
-                root.AppendChild(el);
-            }
+            root.AppendSetting("LocX", LocX);
+            root.AppendSetting("LocY", LocY);
+            root.AppendSetting("Width", Width);
+            root.AppendSetting("Height", Height);
             return root;
         }
 
