@@ -8,13 +8,15 @@ namespace CEActRecognition
     {
         /// <summary>
         /// Appends one page per PDF page, with PageIndex = pageIndexOffset + its 1-based position,
-        /// and words and lines whose boxes are fractions of the page with the origin top-left.
+        /// and words and lines whose boxes are fractions of the page with the origin top-left:
+        /// of the visible (crop) box when adjustZones is set, else of the whole media box.
         /// </summary>
         public void GetTextFromPdfDoc(Aspose.Pdf.Document doc, OcrResult result, int pageIndexOffset, bool adjustZones)
         {
             for (int position = 1; position <= doc.Pages.Count; position++)
             {
                 var content = doc.Pages[position].Content;
+                var page = adjustZones ? content.CropBox.Bounds : content.MediaBox.Bounds;
                 var ocrPage = new OcrPage { PageIndex = pageIndexOffset + position };
                 foreach (var word in content.GetWords().OrderBy(w => -w.BoundingBox.Top).ThenBy(w => w.BoundingBox.Left))
                 {
@@ -22,10 +24,10 @@ namespace CEActRecognition
                     {
                         Text = word.Text,
                         Confidence = 100,
-                        Left = word.BoundingBox.Left / content.Width,
-                        Top = (content.Height - word.BoundingBox.Top) / content.Height,
-                        Width = word.BoundingBox.Width / content.Width,
-                        Height = word.BoundingBox.Height / content.Height,
+                        Left = (word.BoundingBox.Left - page.Left) / page.Width,
+                        Top = (page.Top - word.BoundingBox.Top) / page.Height,
+                        Width = word.BoundingBox.Width / page.Width,
+                        Height = word.BoundingBox.Height / page.Height,
                         PageIndex = ocrPage.PageIndex,
                     };
                     ocrPage.Words.Add(ocrWord);
