@@ -4,7 +4,7 @@ namespace CECommon.Structures
 {
     /// <summary>One document of the batch.</summary>
     [Serializable]
-    public class WorkflowDocument : IImportInfo
+    public class WorkflowDocument
     {
         public WorkflowDocument() : this("", "") { }
 
@@ -23,11 +23,6 @@ namespace CECommon.Structures
         public List<ImportField> ImportFields { get; set; }
         public DocumentState DocumentState { get; set; } = new DocumentState();
         public List<ILocator> ExecutedLocators { get; set; } = new List<ILocator>();
-
-        public List<WorkflowDocument> Children { get; set; } = new List<WorkflowDocument>();
-        public string Body { get; set; } = "";
-        public string BodyHtml { get; set; } = "";
-        public string Subject { get; set; } = "";
     }
 
     /// <summary>A page image or file of a document with its recognition results.</summary>
