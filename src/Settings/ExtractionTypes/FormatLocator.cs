@@ -213,6 +213,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     foreach (var ocrPage in ocrres.Pages)
                                     {
                                         var resAlts = ocrReader.SearchRegex(ocrPage.PlainText, Patterns, IgnoreEmptyAlternatives, stopOnFirst);
+                                        // The page is the sheet the text came from, as in a fresh read.
+                                        resAlts?.ForEach(a => a.PageIndex = ocrPage.PageIndex);
                                         if (resAlts != null)
                                             alternatives.AddRange(resAlts);
 
