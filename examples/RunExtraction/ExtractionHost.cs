@@ -37,9 +37,9 @@ namespace RunExtraction
             return profile;
         }
 
-        /// <summary>What the locators and the profile report about their own settings.</summary>
+        /// <summary>What the locators, the databases and the profile report about their own settings.</summary>
         public static List<ValidateResult> Validate(ExtractionSettings profile) =>
-            LocatorsCollection.ValidateAllItems().Concat(profile.Validate()).ToList();
+            LocatorsCollection.ValidateAllItems().Concat(DatabasesCollection.ValidateAllItems(CancellationToken.None)).Concat(profile.Validate()).ToList();
 
         public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress) =>
             new Extractor(progress, batch.ProcessId, CancellationToken.None) { IgnoreScripts = true }.Execute(batch, profile, null);

@@ -6,7 +6,7 @@ using RunExtraction;
 // prints what it found. Progress goes to stderr.
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: RunExtraction <settings.xml> [--ignore-error-documents] <file>...");
+    Console.Error.WriteLine("usage: RunExtraction <settings.xml> [--ignore-error-documents] [--import Name=Value]... <file>...");
     return 1;
 }
 
@@ -26,7 +26,9 @@ foreach (var problem in problems)
 if (problems.Any(p => p.Weight == ValidateResult.Weights.Error))
     return 2;
 
-var batch = new BatchProcess(args.Skip(1).Where(a => !a.StartsWith("--")), args.Contains("--ignore-error-documents"));
+var batch = new BatchProcess(args.Skip(1).Where((a, i) => !a.StartsWith("--") && args[i] != "--import"), args.Contains("--ignore-error-documents"));
+// Each --import Name=Value is a batch import field.
+batch.ImportBatchFields.AddRange(args.Skip(1).Where((a, i) => args[i] == "--import").Select(a => new ImportField { Name = a.Split('=')[0], Value = a.Substring(a.IndexOf('=') + 1) }));
 try
 {
     ExtractionHost.Run(profile, batch, new ProgressMessage.ConsoleProgress<ProgressMessage>(m => Console.Error.WriteLine(m)));

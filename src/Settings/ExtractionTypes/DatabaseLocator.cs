@@ -699,6 +699,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 try
                 {
+                    // Reading the preview reports a database that cannot be read.
+                    Database.LoadDatabasePreview();
                     foreach (var field in Fields)
                     {
                         // Quote characters are removed from the field name before it is compared

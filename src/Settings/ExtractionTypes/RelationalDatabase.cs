@@ -545,8 +545,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         /// <summary>
         /// Runs the base checks, then the connection string checks, then a live preview, and then
-        /// checks each selected column against the preview captions without regard to case.
-        /// Failures are returned as results and never thrown.
+        /// checks each selected column against the preview captions without regard to case; without
+        /// a table there is no preview, so every selected column is reported missing. Failures are
+        /// returned as results and never thrown.
         /// </summary>
         public override List<ValidateResult> Validate(CancellationToken ct)
         {
@@ -557,7 +558,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 this.LoadDatabasePreview(ct);
                 foreach (var col in this.SelectedColumns)
                 {
-                    if (!this.DataListPreviewCaptions.Any(p => p.Equals(col, StringComparison.InvariantCultureIgnoreCase)))
+                    if (this.DataListPreviewCaptions?.Any(p => p.Equals(col, StringComparison.InvariantCultureIgnoreCase)) != true)
                     {
                         validate.Add(new ValidateResult("Selected column '" + col + "' does not exist in the database"));
                     }
