@@ -40,8 +40,9 @@ catch (Exception ex)
 void Print(IExtractionResult result)
 {
     Console.WriteLine($"  {result.ExtractionField.Name} = {result.Value}");
-    foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value)))
-        Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})");
+    foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value) || a.Line != null))
+        Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})"
+            + (string.IsNullOrEmpty(alt.Value) ? $" box left {alt.Line.Left:0.###} top {alt.Line.Top:0.###} width {alt.Line.Width:0.###} height {alt.Line.Height:0.###}" : ""));
 }
 
 Console.WriteLine("Batch");

@@ -114,6 +114,7 @@ public class SignatureLocator : BaseLocator
         List<IAlternative> lstReturn = new List<IAlternative>();
 
         Action<string> logInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Info));
+        HttpPoller<string>[] pollers = null;
 
         try
         {
@@ -143,7 +144,7 @@ public class SignatureLocator : BaseLocator
             // Each document must signal exactly once before Wait returns. With zero documents, the
             // count starts at zero and Wait returns at once.
             CountdownEvent countdown = new CountdownEvent(docs.Count);
-            HttpPoller<string>[] pollers = new HttpPoller<string>[docs.Count];
+            pollers = new HttpPoller<string>[docs.Count];
             List<Document> results = new List<Document>();
 
             foreach (var document in docs)
@@ -171,7 +172,7 @@ public class SignatureLocator : BaseLocator
                         if (Guid.TryParse(taskId.Value, out Guid fileUploadGuid))
                         {
                             var poller = CreatePoller(taskId, countdown, client, results, logInfo);
-                            pollers.Append(poller);
+                            pollers[docs.IndexOf(document)] = poller;
                             logInfo.Invoke($"Starting http poller to brateria-signature-ai");
                             poller.Start();
                         }
@@ -198,7 +199,8 @@ public class SignatureLocator : BaseLocator
                 }
             }
 
-            countdown.Wait();
+            // Cancellation ends the wait; TimeToLive ends it through the pollers' last signal.
+            countdown.Wait(ct);
 
             // Flattens Document → Page → Prediction, keeping the page index with each prediction.
             var list = results.SelectMany(
@@ -247,6 +249,12 @@ public class SignatureLocator : BaseLocator
 
             return lstReturn;
         }
+        finally
+        {
+            // Pollers still running when the call ends (an early return, TimeToLive or cancellation) stop.
+            foreach (var poller in pollers?.Where(p => p != null) ?? [])
+                poller.HasCompleted = true;
+        }
     }
 
     /// <summary>
@@ -277,10 +285,11 @@ public class SignatureLocator : BaseLocator
     private void HandleResponse(string content, TaskId taskId, HttpPoller<string> poller, CountdownEvent countdown,
         RestClient client, List<Document> results, Action<string> logInfo)
     {
-        // Returns without signalling, so this task still counts as outstanding for the countdown.
+        // Signals only once TimeToLive has passed; before that the task stays outstanding.
         if (string.IsNullOrEmpty(content))
         {
             logInfo.Invoke("Response from host was null or empty");
+            if (poller.HasCompleted) countdown.Signal();
             return;
         }
 
@@ -317,7 +326,7 @@ public class SignatureLocator : BaseLocator
             case "PENDING":
                 if (poller.ElapsedTime >= TimeToLive && poller.HasCompleted)
                 {
-                    logInfo.Invoke($"Task exceeded runtime of {TimeToLive} seconds");
+                    logInfo.Invoke($"Task exceeded runtime of {TimeToLive} milliseconds");
                     countdown.Signal();
                 }
 
@@ -325,7 +334,7 @@ public class SignatureLocator : BaseLocator
             case "STARTED" or "RETRY":
                 if (poller.ElapsedTime >= TimeToLive && poller.HasCompleted)
                 {
-                    logInfo.Invoke($"Task exceeded runtime of {TimeToLive} seconds");
+                    logInfo.Invoke($"Task exceeded runtime of {TimeToLive} milliseconds");
                     countdown.Signal();
                 }
 
