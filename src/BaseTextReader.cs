@@ -454,10 +454,7 @@ namespace CEActExtraction
                                             {
                                                 if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Regex)
                                                 {
-                                                    var kk = Regex.Match(text, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
-                                                    // The position of the entry is taken from a match
-                                                    // over the whole text, yet it is applied to
-                                                    // alt.Text.
+                                                    var kk = Regex.Match(txt, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
                                                     alt.Text = (kk.Index > 0 ? alt.Text.Substring(0, kk.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : kk.Value) + alt.Text.Substring(kk.Index + kk.Length);
                                                 }
                                                 else
@@ -548,7 +545,7 @@ namespace CEActExtraction
                                             {
                                                 if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Regex)
                                                 {
-                                                    var kk = Regex.Match(text, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
+                                                    var kk = Regex.Match(txt, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
                                                     alt.Text = (kk.Index > 0 ? alt.Text.Substring(0, kk.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : kk.Value) + alt.Text.Substring(kk.Index + kk.Length);
                                                 }
                                                 else

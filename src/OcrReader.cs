@@ -220,8 +220,9 @@ namespace CEActExtraction
                         double heightSpillover = 0.003;
                         bool locationFits = false;
                         // Each anchor adds its weight at most once per candidate, however many of
-                        // its positions match, because dictionaryAnchors is checked first.
-                        foreach (AnchorPositions location in anchor.Anchor.AnchorPositions)
+                        // its positions match, because dictionaryAnchors is checked first. Both, the
+                        // position of a new anchor, is a label left of the candidate or above it.
+                        foreach (AnchorPositions location in anchor.Anchor.AnchorPositions.SelectMany(p => p == AnchorPositions.Both ? new[] { AnchorPositions.W, AnchorPositions.N } : new[] { p }))
                         {
                             switch (location)
                             {
@@ -232,8 +233,13 @@ namespace CEActExtraction
                                         // higher than 0.005 above the anchor bottom.
                                         if (alt.Line.Left < anchor.Line.Right && alt.Line.Right > anchor.Line.Left)
                                         {
+                                            // Soft, the logic of a new anchor, and Or (PixelWin) keep
+                                            // the candidate within the distance, as GreaterThan and the
+                                            // positions without a logic do.
                                             switch (logic)
                                             {
+                                                case AnchorDistanceLogic.Soft:
+                                                case AnchorDistanceLogic.Or:
                                                 case AnchorDistanceLogic.GreaterThan:
                                                     locationFits = (alt.Line.Top - distanceInchY) < anchor.Line.Bottom;
                                                     break;
@@ -325,6 +331,8 @@ namespace CEActExtraction
                                         {
                                             switch (logic)
                                             {
+                                                case AnchorDistanceLogic.Soft:
+                                                case AnchorDistanceLogic.Or:
                                                 case AnchorDistanceLogic.GreaterThan:
                                                     locationFits = (alt.Line.Left - distanceInchX) < anchor.Line.Right;
                                                     break;
@@ -375,6 +383,8 @@ namespace CEActExtraction
                                         {
                                             switch (logic)
                                             {
+                                                case AnchorDistanceLogic.Soft:
+                                                case AnchorDistanceLogic.Or:
                                                 case AnchorDistanceLogic.GreaterThan:
                                                     locationFits = (alt.Line.Left - distanceInchX) < anchor.Line.Right;
                                                     locationFits &= (alt.Line.Top - distanceInchY) < anchor.Line.Bottom;

@@ -3,7 +3,7 @@ using CECommon.Structures;
 
 namespace RunExtraction
 {
-    /// <summary>The host's batch: one document per file, one medium each, no mail, import fields or document types.</summary>
+    /// <summary>The host's batch: one document per file, one medium each, the mail text and batch import fields given, no document types.</summary>
     public class BatchProcess : IDocumentProcess, ISelectedWorkflow
     {
         public BatchProcess(IEnumerable<string> files, bool ignoreErrorDocuments)
@@ -17,6 +17,29 @@ namespace RunExtraction
             }
         }
 
+        /// <summary>
+        /// The batch of the command line after the settings file: its files, and what a mail import gives the
+        /// batch (--subject TEXT, --body FILE, --body-html FILE, --import Name=Value, repeatable).
+        /// </summary>
+        public static BatchProcess FromArgs(IList<string> args)
+        {
+            var files = new List<string>();
+            var info = new ImportInfo();
+            var imports = new List<ImportField>();
+            for (int i = 0; i < args.Count; i++)
+                switch (args[i])
+                {
+                    case "--subject": info.Subject = args[++i]; break;
+                    case "--body": info.Body = File.ReadAllText(args[++i]); break;
+                    case "--body-html": info.BodyHtml = File.ReadAllText(args[++i]); break;
+                    case "--import": var pair = args[++i].Split('=', 2); imports.Add(new ImportField { Name = pair[0], Value = pair.ElementAtOrDefault(1) }); break;
+                    default: if (!args[i].StartsWith("--")) files.Add(args[i]); break;
+                }
+            var batch = new BatchProcess(files, args.Contains("--ignore-error-documents")) { Info = info };
+            batch.ImportBatchFields.AddRange(imports);
+            return batch;
+        }
+
         public bool IgnoreErrorDocuments { get; }
         public List<WorkflowDocument> AllExportDocuments { get; } = new List<WorkflowDocument>();
         public List<WorkflowDocument> CurrentExportDocuments => AllExportDocuments;
@@ -28,7 +51,8 @@ namespace RunExtraction
         public List<IAssignableDocumentType> CurrentAssignedDocumentTypes { get; } = new List<IAssignableDocumentType>();
         public List<IAssignableDocumentType> AssignableDocumentTypes { get; } = new List<IAssignableDocumentType>();
         public List<ImportField> ImportBatchFields { get; } = new List<ImportField>();
-        public IImportInfo Info { get; } = new ImportInfo();
+        public ImportInfo Info { get; private set; } = new ImportInfo();
+        IImportInfo IDocumentProcess.Info => Info;
         public List<WorkflowDocument> OriginalImportedFiles => AllExportDocuments;
         public ExtractionResults ExtractionResults { get; set; } = new ExtractionResults();
         public IAccount Account => null;

@@ -37,11 +37,22 @@ namespace RunExtraction
             return profile;
         }
 
-        /// <summary>What the locators and the profile report about their own settings.</summary>
+        /// <summary>What the databases, the locators and the profile report about their own settings.</summary>
         public static List<ValidateResult> Validate(ExtractionSettings profile) =>
-            LocatorsCollection.ValidateAllItems().Concat(profile.Validate()).ToList();
+            DatabasesCollection.ValidateAllItems(CancellationToken.None).Concat(LocatorsCollection.ValidateAllItems()).Concat(profile.Validate()).ToList();
 
-        public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress) =>
-            new Extractor(progress, batch.ProcessId, CancellationToken.None) { IgnoreScripts = true }.Execute(batch, profile, null);
+        /// <summary>
+        /// Runs the extraction on the batch; perDocument runs it document by document through the per-document
+        /// entry, as a classification step does, which fills document fields only.
+        /// </summary>
+        public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress, bool perDocument = false)
+        {
+            var extractor = new Extractor(progress, batch.ProcessId, CancellationToken.None) { IgnoreScripts = true };
+            if (!perDocument)
+                extractor.Execute(batch, profile, null);
+            else
+                for (int i = 0; i < batch.CurrentExportDocuments.Count; i++)
+                    extractor.ExecuteClassExtraction(batch.CurrentExportDocuments[i], batch, profile, null, i + 1);
+        }
     }
 }

@@ -6,7 +6,7 @@ using RunExtraction;
 // prints what it found. Progress goes to stderr.
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: RunExtraction <settings.xml> [--ignore-error-documents] <file>...");
+    Console.Error.WriteLine("usage: RunExtraction <settings.xml> [--ignore-error-documents] [--per-document] [--subject TEXT] [--body FILE] [--body-html FILE] [--import Name=Value]... <file>...");
     return 1;
 }
 
@@ -26,10 +26,10 @@ foreach (var problem in problems)
 if (problems.Any(p => p.Weight == ValidateResult.Weights.Error))
     return 2;
 
-var batch = new BatchProcess(args.Skip(1).Where(a => !a.StartsWith("--")), args.Contains("--ignore-error-documents"));
+var batch = BatchProcess.FromArgs(args.Skip(1).ToList());
 try
 {
-    ExtractionHost.Run(profile, batch, new ProgressMessage.ConsoleProgress<ProgressMessage>(m => Console.Error.WriteLine(m)));
+    ExtractionHost.Run(profile, batch, new ProgressMessage.ConsoleProgress<ProgressMessage>(m => Console.Error.WriteLine(m)), args.Contains("--per-document"));
 }
 catch (Exception ex)
 {

@@ -38,15 +38,15 @@ namespace CEActExtraction.Settings
         public string FixedValue { get; set; }
         public string DefaultValue { get; set; }
         /// <summary>
-        /// The stored targetType is only honoured while the current locator is a table locator.
-        /// Each read of the getter overwrites it with Value otherwise, so a value set before a
-        /// table locator is assigned is lost on the first read.
+        /// A table locator runs only on the documents, so while the current locator is a table
+        /// locator (or there is none) each read of the getter overwrites the stored targetType with
+        /// Value; a value set before a table locator is assigned is lost on the first read.
         /// </summary>
         public TargetTypes TargetType
         {
             get
             {
-                if (this.Locator == null || this.Locator.LocatorType != LocatorTypes.Table) { this.targetType = TargetTypes.Value; }
+                if (this.Locator == null || this.Locator.LocatorType == LocatorTypes.Table) { this.targetType = TargetTypes.Value; }
                 return this.targetType;
             }
             set { this.targetType = value; }
@@ -219,8 +219,8 @@ namespace CEActExtraction.Settings
         /// <summary>
         /// Enums are written as their integer values, so renumbering an enum changes the meaning of
         /// saved files. Booleans are written as True or False, and null strings produce empty
-        /// elements. TargetType is written through its getter, so a non-table field is always saved
-        /// as Value.
+        /// elements. TargetType is written through its getter, so a table field is always saved as
+        /// Value.
         /// </summary>
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {

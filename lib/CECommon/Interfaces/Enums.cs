@@ -43,8 +43,8 @@ namespace CECommon.Interfaces
     public enum FieldTypes { DocField = 0, BatchField = 1, Batch = BatchField }
 
     /// <summary>
-    /// Stored as int. <c>Value</c> is what every field whose locator is not a table locator gets;
-    /// such a locator runs on the documents, so it shares the value of <c>Media</c>.
+    /// Stored as int. <c>Value</c> is what every field with a table locator or none gets; a table
+    /// locator runs on the documents, so it shares the value of <c>Media</c>.
     /// </summary>
     public enum TargetTypes
     {
