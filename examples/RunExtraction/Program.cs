@@ -6,7 +6,7 @@ using RunExtraction;
 // prints what it found. Progress goes to stderr.
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: RunExtraction <settings.xml> [--ignore-error-documents] [--import Name=Value]... <file>...");
+    Console.Error.WriteLine("usage: RunExtraction <settings.xml> [--ignore-error-documents] [--per-document] [--subject TEXT] [--body FILE] [--body-html FILE] [--import Name=Value]... <file>...");
     return 1;
 }
 
@@ -26,12 +26,10 @@ foreach (var problem in problems)
 if (problems.Any(p => p.Weight == ValidateResult.Weights.Error))
     return 2;
 
-var batch = new BatchProcess(args.Skip(1).Where((a, i) => !a.StartsWith("--") && args[i] != "--import"), args.Contains("--ignore-error-documents"));
-// Each --import Name=Value is a batch import field.
-batch.ImportBatchFields.AddRange(args.Skip(1).Where((a, i) => args[i] == "--import").Select(a => new ImportField { Name = a.Split('=')[0], Value = a.Substring(a.IndexOf('=') + 1) }));
+var batch = BatchProcess.FromArgs(args.Skip(1).ToList());
 try
 {
-    ExtractionHost.Run(profile, batch, new ProgressMessage.ConsoleProgress<ProgressMessage>(m => Console.Error.WriteLine(m)));
+    ExtractionHost.Run(profile, batch, new ProgressMessage.ConsoleProgress<ProgressMessage>(m => Console.Error.WriteLine(m)), args.Contains("--per-document"));
 }
 catch (Exception ex)
 {
@@ -42,9 +40,8 @@ catch (Exception ex)
 void Print(IExtractionResult result)
 {
     Console.WriteLine($"  {result.ExtractionField.Name} = {result.Value}");
-    foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value) || a.Line != null))
-        Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})"
-            + (string.IsNullOrEmpty(alt.Value) ? $" box left {alt.Line.Left:0.###} top {alt.Line.Top:0.###} width {alt.Line.Width:0.###} height {alt.Line.Height:0.###}" : ""));
+    foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value)))
+        Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})");
 }
 
 Console.WriteLine("Batch");
