@@ -16,9 +16,14 @@ namespace RunExtraction
         /// <summary>The OCR profile of a locator that names none; as the built-in default it is rejected where a locator needs OCR.</summary>
         private static readonly OcrSettings defaultOcrProfile = new OcrSettings { Id = new Guid("0C0C0C0C-0000-0000-0000-000000000001"), Name = "Default", IsDefault = true };
 
+        /// <summary>The OCR and barcode profiles of the loaded settings file, by id.</summary>
+        private static readonly Dictionary<Guid, OcrSettings> ocrProfiles = new Dictionary<Guid, OcrSettings>();
+        private static readonly Dictionary<Guid, BarcodeSettings> barcodeProfiles = new Dictionary<Guid, BarcodeSettings>();
+
         static ExtractionHost()
         {
-            FormatLocator.GetExtractionOcrSettings += id => defaultOcrProfile;
+            FormatLocator.GetExtractionOcrSettings += id => id == Guid.Empty || id == defaultOcrProfile.Id ? defaultOcrProfile : ocrProfiles.GetValueOrDefault(id);
+            BarcodeLocator.GetExtractionBarcodeSettings += id => barcodeProfiles.GetValueOrDefault(id);
         }
 
         /// <summary>Loads the databases, locators and the extraction profile of a project settings file.</summary>
@@ -30,11 +35,24 @@ namespace RunExtraction
             var projectId = root.LoadGuid("ProjectId", true);
             ProjectsCollection.ProjectFolders[projectId] = Path.GetDirectoryName(Path.GetFullPath(settingsFile));
 
+            LoadProfiles(root, ocrProfiles);
+            LoadProfiles(root, barcodeProfiles);
             DatabasesCollection.LoadFromXml(root, false, projectId, true);
             LocatorsCollection.LoadFromXml(root, false, projectId, true);
             var profile = (ExtractionSettings)new ExtractionSettings().LoadFromXml(root.SelectSingleNode("Profiles/" + typeof(ExtractionSettings).FullName), true);
             profile.ProjectId = projectId;
             return profile;
+        }
+
+        /// <summary>Replaces the profiles held with the settings file's profiles of that type.</summary>
+        private static void LoadProfiles<T>(XmlElement root, Dictionary<Guid, T> profiles) where T : BaseRecognitionSettings, new()
+        {
+            profiles.Clear();
+            foreach (XmlNode node in root.SelectNodes("Profiles/" + typeof(T).FullName))
+            {
+                var profile = (T)new T().LoadFromXml(node, true);
+                profiles[profile.Id] = profile;
+            }
         }
 
         /// <summary>What the locators and the profile report about their own settings.</summary>

@@ -1,4 +1,5 @@
 using System.Xml;
+using CECommon;
 using CECommon.Interfaces;
 using CECommon.Settings;
 using CECommon.Structures;
@@ -16,6 +17,20 @@ namespace CEActRecognition.Settings
 
         /// <summary>Loads referenced profiles into the object before it is serialised for the child process.</summary>
         public virtual void LoadProfilesToObject() { }
+
+        public override XmlElement SaveToXml(XmlDocument xml)
+        {
+            var element = base.SaveToXml(xml);
+            element.AppendChild(Region.SaveToXml(xml));
+            return element;
+        }
+
+        public override ISettingsObject LoadFromXml(XmlNode node, bool optional)
+        {
+            base.LoadFromXml(node, optional);
+            Region.LoadFromXml(node, optional);
+            return this;
+        }
     }
 
     [Serializable]
@@ -27,6 +42,23 @@ namespace CEActRecognition.Settings
         public OcrEngineSettingsBase OcrEngineSettings { get; set; }
         public SettingsProfile ImageCleanupSettings { get; set; }
         public SettingsProfile ImageCleanupAdvancedSettings { get; set; }
+        /// <summary>Tesseract's code of the language to recognise, such as "eng" or "deu+eng".</summary>
+        public string Language { get; set; } = "eng";
+
+        public override XmlElement SaveToXml(XmlDocument xml)
+        {
+            var element = base.SaveToXml(xml);
+            element.AppendChild(xml.CreateElement("Language")).InnerText = Language;
+            return element;
+        }
+
+        public override ISettingsObject LoadFromXml(XmlNode node, bool optional)
+        {
+            base.LoadFromXml(node, optional);
+            Language = node.LoadString("Language", true);
+            if (Language.Length == 0) Language = "eng";
+            return this;
+        }
     }
 
     [Serializable]
