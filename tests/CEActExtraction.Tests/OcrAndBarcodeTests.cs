@@ -77,6 +77,20 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void BarcodeBatchFieldTakesTheCodesOfEachDocumentOnce()
+        {
+            var field = (ExtractionField)profile.ExtractionFields.Single(f => f.Name == "ShipmentCodes");
+            profile.ExtractionFields.RemoveAll(f => f != field);
+            field.FieldType = FieldTypes.BatchField;
+            field.DistinctValues = false;
+
+            var batch = Run(TestImage.Png(TestImage.Page(new string[0], (BarcodeFormat.CODE_128, "SHIP-1001", 100, 100))),
+                TestImage.Png(TestImage.Page(new string[0], (BarcodeFormat.QR_CODE, "SHIP-2002", 100, 100))));
+
+            Assert.Equal(new[] { "SHIP-1001", "SHIP-2002" }, batch.ExtractionResults.Results.Single().Alternatives.Select(a => a.Value));
+        }
+
+        [Fact]
         public void RecognitionChildProgramReturnsTheTextAndTheCodes()
         {
             var text = TestImage.Png(TestImage.Page(InvoiceLines));

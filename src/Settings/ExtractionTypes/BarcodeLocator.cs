@@ -150,14 +150,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             }
 
                             // increase confidence of pattern by 100
-                            newAlternativesFile.Clear();
-                            // Adds 100 to everything collected so far, and the list is never
-                            // cleared between files. With several files, earlier results get
-                            // another 100 and are filtered and added to result again on each later
-                            // file.
-                            newAlternativesLocator.ForEach(p => p.Confidence += 100);
+                            newAlternativesFile.ForEach(p => p.Confidence += 100);
 
-                            result.AddRange(FilterAlternatives(newAlternativesLocator, progress, processId, ct, docProcess));
+                            result.AddRange(FilterAlternatives(newAlternativesFile, progress, processId, ct, docProcess));
                         }
                     }
                 }
