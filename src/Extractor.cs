@@ -810,19 +810,19 @@ namespace CEActExtraction
         }
 
         /// <summary>
-        /// Only the first invoice result is used. First throws when the locator produced none.
+        /// Only the first invoice result is used; without one the field gets an empty alternative.
         /// </summary>
         void GenerateInvoiceFieldAlternatives(IExtractionField field, ExtractionResult res)
         {
             var locator = field.Locator as InvoiceLocator;
 
             //only use the first row
-            var invoiceResult = locator.Results.First();
+            var invoiceResult = locator.Results.FirstOrDefault();
             res.Alternatives.Clear();
 
             // The locator field name must equal a property name of the invoice result. GetProperty
             // returns null for an unknown name, and GetValue then throws.
-            var alt = invoiceResult.GetType().GetProperty(field.LocatorField.Name).GetValue(invoiceResult, null) as IAlternative;
+            var alt = invoiceResult?.GetType().GetProperty(field.LocatorField.Name).GetValue(invoiceResult, null) as IAlternative;
 
             if(alt != null) {
 
@@ -882,7 +882,7 @@ namespace CEActExtraction
 
              // The prevent marker is turned into an empty value and training is switched off, as
              // in GenerateFieldAlternatives.
-             if(alt.Value.Equals(ExtractionResult.PreventExtractionString)) {
+             if(alt.Value != null && alt.Value.Equals(ExtractionResult.PreventExtractionString)) {
                alt.Value = "";
                res.TrainingState = TrainingStates.None;
              }

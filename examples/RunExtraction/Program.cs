@@ -39,7 +39,8 @@ catch (Exception ex)
 
 void Print(IExtractionResult result)
 {
-    Console.WriteLine($"  {result.ExtractionField.Name} = {result.Value}");
+    var training = (result as CEActExtraction.Settings.ExtractionResult)?.TrainingState == TrainingStates.Validation ? " [to train: validation]" : "";
+    Console.WriteLine($"  {result.ExtractionField.Name} = {result.Value}{training}");
     foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value)))
         Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})");
 }
