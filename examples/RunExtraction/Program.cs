@@ -41,8 +41,9 @@ void Print(IExtractionResult result)
 {
     var training = (result as CEActExtraction.Settings.ExtractionResult)?.TrainingState == TrainingStates.Validation ? " [to train: validation]" : "";
     Console.WriteLine($"  {result.ExtractionField.Name} = {result.Value}{training}");
-    foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value)))
-        Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})");
+    foreach (var alt in result.Alternatives.Where(a => !string.IsNullOrEmpty(a.Value) || a.Line != null))
+        Console.WriteLine($"    - {alt.Value} (confidence {alt.Confidence}, page {alt.PageIndex + 1})"
+            + (string.IsNullOrEmpty(alt.Value) ? $" box left {alt.Line.Left:0.###} top {alt.Line.Top:0.###} width {alt.Line.Width:0.###} height {alt.Line.Height:0.###}" : ""));
 }
 
 Console.WriteLine("Batch");
