@@ -7,6 +7,7 @@ using CEActRouting.Settings;
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
+using CEScripting;
 
 namespace RunExtraction
 {
@@ -19,9 +20,15 @@ namespace RunExtraction
         static ExtractionHost()
         {
             FormatLocator.GetExtractionOcrSettings += id => defaultOcrProfile;
+            // The workflow service: scripts run from the project's compiled scripting assembly.
+            Global.ExecutingAssembly = ExecutingAssembly.Service;
+            Global.IsDesignerModeAdvanced = false;
         }
 
-        /// <summary>Loads the databases, locators and the extraction profile of a project settings file.</summary>
+        /// <summary>
+        /// Loads the databases, locators and the extraction profile of a project settings file, and
+        /// opens its scripts: the folder named like the settings file without its extension.
+        /// </summary>
         public static ExtractionSettings LoadProject(string settingsFile)
         {
             var xml = new XmlDocument();
@@ -29,6 +36,7 @@ namespace RunExtraction
             var root = xml.DocumentElement;
             var projectId = root.LoadGuid("ProjectId", true);
             ProjectsCollection.ProjectFolders[projectId] = Path.GetDirectoryName(Path.GetFullPath(settingsFile));
+            Scripting.Open(Path.ChangeExtension(Path.GetFullPath(settingsFile), null), projectId);
 
             DatabasesCollection.LoadFromXml(root, false, projectId, true);
             LocatorsCollection.LoadFromXml(root, false, projectId, true);
@@ -42,6 +50,6 @@ namespace RunExtraction
             LocatorsCollection.ValidateAllItems().Concat(profile.Validate()).ToList();
 
         public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress) =>
-            new Extractor(progress, batch.ProcessId, CancellationToken.None) { IgnoreScripts = true }.Execute(batch, profile, null);
+            new Extractor(progress, batch.ProcessId, CancellationToken.None).Execute(batch, profile, null);
     }
 }

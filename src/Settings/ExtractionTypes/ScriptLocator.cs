@@ -130,10 +130,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
         StackTrace st = new StackTrace(ex, true);
         var frames = st.GetFrames();
         int lineNbr = 0;
-        // The reported line comes from the first stack frame in a file under the scripting folder;
-        // 0 when no frame carries file information there.
+        // The reported line comes from the first stack frame of the script class or in a file
+        // under the scripting folder, whatever the path separator; 0 when no frame carries file
+        // information there.
         foreach (var frame in frames)
-          if (frame.GetFileName()?.ToLower().Contains(@"scripting\octoboxscripting\") == true)
+          if (frame.GetMethod()?.DeclaringType == type || frame.GetFileName()?.Replace('\\', '/').ToLower().Contains("scripting/octoboxscripting/") == true)
           {
             lineNbr = frame.GetFileLineNumber();
             break;
