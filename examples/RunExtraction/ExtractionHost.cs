@@ -7,6 +7,7 @@ using CEActRouting.Settings;
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
+using CEScripting;
 
 namespace RunExtraction
 {
@@ -24,9 +25,15 @@ namespace RunExtraction
         {
             FormatLocator.GetExtractionOcrSettings += id => id == Guid.Empty || id == defaultOcrProfile.Id ? defaultOcrProfile : ocrProfiles.GetValueOrDefault(id);
             BarcodeLocator.GetExtractionBarcodeSettings += id => barcodeProfiles.GetValueOrDefault(id);
+            // The workflow service: scripts run from the project's compiled scripting assembly.
+            Global.ExecutingAssembly = ExecutingAssembly.Service;
+            Global.IsDesignerModeAdvanced = false;
         }
 
-        /// <summary>Loads the databases, locators and the extraction profile of a project settings file.</summary>
+        /// <summary>
+        /// Loads the databases, locators and the extraction profile of a project settings file, and
+        /// opens its scripts: the folder named like the settings file without its extension.
+        /// </summary>
         public static ExtractionSettings LoadProject(string settingsFile)
         {
             var xml = new XmlDocument();
@@ -34,6 +41,7 @@ namespace RunExtraction
             var root = xml.DocumentElement;
             var projectId = root.LoadGuid("ProjectId", true);
             ProjectsCollection.ProjectFolders[projectId] = Path.GetDirectoryName(Path.GetFullPath(settingsFile));
+            Scripting.Open(Path.ChangeExtension(Path.GetFullPath(settingsFile), null), projectId);
 
             LoadProfiles(root, ocrProfiles);
             LoadProfiles(root, barcodeProfiles);
@@ -65,7 +73,7 @@ namespace RunExtraction
         /// </summary>
         public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress, bool perDocument = false)
         {
-            var extractor = new Extractor(progress, batch.ProcessId, CancellationToken.None) { IgnoreScripts = true };
+            var extractor = new Extractor(progress, batch.ProcessId, CancellationToken.None);
             if (!perDocument)
                 extractor.Execute(batch, profile, null);
             else
