@@ -41,7 +41,25 @@ namespace RunExtraction
         public static List<ValidateResult> Validate(ExtractionSettings profile) =>
             LocatorsCollection.ValidateAllItems().Concat(DatabasesCollection.ValidateAllItems(CancellationToken.None)).Concat(profile.Validate()).ToList();
 
-        public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress) =>
+        public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress)
+        {
+            AddMailHeaderTexts(batch);
             new Extractor(progress, batch.ProcessId, CancellationToken.None) { IgnoreScripts = true }.Execute(batch, profile, null);
+        }
+
+        /// <summary>
+        /// A mail-header locator reads the text result that the workflow's recognition step left on a medium for
+        /// the locator's OCR profile; here that result is the text layer of a PDF.
+        /// </summary>
+        private static void AddMailHeaderTexts(BatchProcess batch)
+        {
+            foreach (var profileId in LocatorsCollection.MailHeaderLocators.Cast<MailHeaderLocator>().Select(l => l.OcrSettingsId).Distinct())
+                foreach (var medium in batch.AllExportDocuments.SelectMany(d => d.Media).Where(m => !m.OcrResults.Any(r => r.ProfileId == profileId) && new PdfReader().IsPdfImageAndText(m.FileName)))
+                {
+                    var text = new PdfReader().ExtractWords(medium.FileName, true);
+                    text.ProfileId = profileId;
+                    medium.OcrResults.Add(text);
+                }
+        }
     }
 }

@@ -33,8 +33,14 @@ namespace CEActRecognition
                     ocrPage.Words.Add(ocrWord);
                     AddToLine(ocrPage, ocrWord);
                 }
+                // A text-layer word spans its line's height, not its glyphs' shapes: the words of one line share
+                // top and height, as the mail-header locator's grouping of words by their top expects.
                 foreach (var line in ocrPage.Lines)
+                {
                     line.Words.Sort((a, b) => a.Left.CompareTo(b.Left));
+                    var (top, bottom) = (line.Top, line.Bottom);
+                    line.Words.ForEach(w => (w.Top, w.Height) = (top, bottom - top));
+                }
                 ocrPage.PlainText = string.Join(Environment.NewLine, ocrPage.Lines.Select(l => l.Text));
                 ocrPage.Blocks.Add(new OcrBlock { Words = ocrPage.Lines.SelectMany(l => l.Words).ToList() });
                 result.Pages.Add(ocrPage);

@@ -252,9 +252,9 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
       }
 
       bool foundMatch = false;
-      // Files are tried in the order Directory.GetFiles returns them; when multiple matches are
-      // not allowed, the first matching rule in that order wins.
-      foreach (var file in Directory.GetFiles(RootFolder))
+      // Files are tried in the order of their names, ignoring case; when multiple matches are not
+      // allowed, the first matching rule in that order wins.
+      foreach (var file in Directory.GetFiles(RootFolder).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
       {
          if (foundMatch && !IsAllowMultipleMatches)
          {
@@ -402,10 +402,10 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
                   }
                }
 
-               Operators newOperator = Operators.NONE;
-               // A group at the very start (beginPos 0) has no left operand. Otherwise the code
+               // A group at the very start, "(y)" or "!(y)", has no left operand. Otherwise the code
                // expects "x && (y)" or "x && !(y)": the operator sits 3 characters before '('
                // without '!' and 4 characters before it with '!'.
+               Operators newOperator = beginPos == 1 && pattern[0] == '!' ? Operators.NONENOT : Operators.NONE;
                if (beginPos > 2)
                {
                   Conditions.Add(new Condition(Parent)

@@ -210,10 +210,16 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         List<OcrWord> pageWords = ocr.Pages[headerBlock.PageIndex].Words.OrderBy(p => p.Top).ThenBy(p => p.Left).ToList();
                         List<OcrWord> blockWords = new List<OcrWord>();
                         // A word belongs to the block by its bottom edge alone, so a word starting
-                        // just above Top still counts.
+                        // just above Top still counts. A word such as "<x@y.nl>" becomes the words "<",
+                        // "x@y.nl" and ">", from which the parts below take the address.
                         foreach (OcrWord word in pageWords)
                             if (word.Bottom > headerBlock.Top && word.Bottom < headerBlock.Bottom)
-                                blockWords.Add(word);
+                                foreach (string piece in Regex.Split(word.Text, "([<>])").Where(p => p != ""))
+                                {
+                                    OcrWord pieceWord = ObjectCopier.Clone(word);
+                                    pieceWord.Text = piece;
+                                    blockWords.Add(pieceWord);
+                                }
 
                         // Looks for the first word that reads as a sent or date line: "sent",
                         // "verzonden", or a time such as "9:45". Every word whose vertical span

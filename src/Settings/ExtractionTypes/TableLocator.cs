@@ -295,14 +295,14 @@ public class TableLocator : BaseLocator, ITableLocator
                         }
 
                         Region oldFieldLocatorRegion = field.Locator.Region;
-                        (field.Locator as FormatLocator).AnchorsInZone = true;
+                        (field.Locator as FormatLocator)?.AnchorsInZone = true;
                         field.Locator.Region = regionFieldLocator;
                         // No target text is passed; the field locator searches only inside the
                         // band.
                         alternativesField.AddRange(field.Locator.Execute(null, files2, processId,
                             progress, ct, false, fileCriteria, docProcess));
                         field.Locator.Region = oldFieldLocatorRegion;
-                        (field.Locator as FormatLocator).AnchorsInZone = false;
+                        (field.Locator as FormatLocator)?.AnchorsInZone = false;
                     }
 
                     // One result is added per field for each line item when MaxAlternatives is
