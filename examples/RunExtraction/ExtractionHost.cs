@@ -73,12 +73,28 @@ namespace RunExtraction
         /// </summary>
         public static void Run(ExtractionSettings profile, BatchProcess batch, IProgress<ProgressMessage> progress, bool perDocument = false)
         {
+            AddMailHeaderTexts(batch);
             var extractor = new Extractor(progress, batch.ProcessId, CancellationToken.None);
             if (!perDocument)
                 extractor.Execute(batch, profile, null);
             else
                 for (int i = 0; i < batch.CurrentExportDocuments.Count; i++)
                     extractor.ExecuteClassExtraction(batch.CurrentExportDocuments[i], batch, profile, null, i + 1);
+        }
+
+        /// <summary>
+        /// A mail-header locator reads the text result that the workflow's recognition step left on a medium for
+        /// the locator's OCR profile; here that result is the text layer of a PDF.
+        /// </summary>
+        private static void AddMailHeaderTexts(BatchProcess batch)
+        {
+            foreach (var profileId in LocatorsCollection.MailHeaderLocators.Cast<MailHeaderLocator>().Select(l => l.OcrSettingsId).Distinct())
+                foreach (var medium in batch.AllExportDocuments.SelectMany(d => d.Media).Where(m => !m.OcrResults.Any(r => r.ProfileId == profileId) && new PdfReader().IsPdfImageAndText(m.FileName)))
+                {
+                    var text = new PdfReader().ExtractWords(medium.FileName, true);
+                    text.ProfileId = profileId;
+                    medium.OcrResults.Add(text);
+                }
         }
     }
 }
