@@ -50,5 +50,7 @@ foreach (var doc in batch.AllExportDocuments)
 {
     Console.WriteLine(doc.OriginalFileName + (doc.DocumentState.State == DocumentState.DocumentStates.error ? " [error: " + doc.DocumentState.Note + "]" : ""));
     doc.ExtractionResults.Results.ForEach(Print);
+    foreach (var classified in doc.Media.SelectMany(m => m.ClassifierResults ?? new List<ClassifierResult>()))
+        Console.WriteLine($"  classified as {classified.DocumentType} (confidence {classified.Confidence:0.####})");
 }
 return 0;
