@@ -2,10 +2,12 @@ using System.Xml;
 using CEActExtraction;
 using CEActExtraction.Settings;
 using CEActExtraction.Settings.ExtractionTypes;
+using CEActImageCleanup.Settings;
 using CEActRecognition.Settings;
 using CEActRouting.Settings;
 using CECommon;
 using CECommon.Interfaces;
+using CECommon.Settings;
 using CECommon.Structures;
 
 namespace RunExtraction
@@ -20,11 +22,36 @@ namespace RunExtraction
         private static readonly Dictionary<Guid, OcrSettings> ocrProfiles = new Dictionary<Guid, OcrSettings>();
         private static readonly Dictionary<Guid, BarcodeSettings> barcodeProfiles = new Dictionary<Guid, BarcodeSettings>();
 
+        /// <summary>
+        /// The zone profiles of the loaded settings file, by id, and the built-in default of each kind, given for an
+        /// empty id and under the default ids a new text field holds; validation treats them as no profile set.
+        /// </summary>
+        private static readonly Dictionary<Guid, OcrZoneSettings> ocrZoneProfiles = new Dictionary<Guid, OcrZoneSettings>();
+        private static readonly Dictionary<Guid, IcrSettings> icrProfiles = new Dictionary<Guid, IcrSettings>();
+        private static readonly Dictionary<Guid, OmrSettings> omrProfiles = new Dictionary<Guid, OmrSettings>();
+        private static readonly Dictionary<Guid, BarcodeZoneSettings> barcodeZoneProfiles = new Dictionary<Guid, BarcodeZoneSettings>();
+        private static readonly Dictionary<Guid, CleanupAdvancedSettings> cleanupProfiles = new Dictionary<Guid, CleanupAdvancedSettings>();
+        private static readonly OcrZoneSettings defaultOcrZoneProfile = new OcrZoneSettings { Id = new Guid("B25B2770-5A14-492B-B0C4-92ACA84EC563"), Name = "Default", IsDefault = true };
+        private static readonly IcrSettings defaultIcrProfile = new IcrSettings { Id = new Guid("FE2CC44D-5D29-4D7D-8939-45C0E4C73760"), Name = "Default", IsDefault = true };
+        private static readonly OmrSettings defaultOmrProfile = new OmrSettings { Id = new Guid("0C0C0C0C-0000-0000-0000-000000000002"), Name = "Default", IsDefault = true };
+        private static readonly BarcodeZoneSettings defaultBarcodeZoneProfile = new BarcodeZoneSettings { Id = new Guid("0C0C0C0C-0000-0000-0000-000000000003"), Name = "Default", IsDefault = true };
+        private static readonly CleanupAdvancedSettings defaultCleanupProfile = new CleanupAdvancedSettings { Id = new Guid("0C0C0C0C-0000-0000-0000-000000000004"), Name = "Default", IsDefault = true };
+
         static ExtractionHost()
         {
             FormatLocator.GetExtractionOcrSettings += id => id == Guid.Empty || id == defaultOcrProfile.Id ? defaultOcrProfile : ocrProfiles.GetValueOrDefault(id);
             BarcodeLocator.GetExtractionBarcodeSettings += id => barcodeProfiles.GetValueOrDefault(id);
+            RecognitionProfileSet.GetOcrZoneSettings += id => Profile(ocrZoneProfiles, defaultOcrZoneProfile, id);
+            ZoneLocatorRegField.GetOcrZoneSettings += id => Profile(ocrZoneProfiles, defaultOcrZoneProfile, id);
+            RecognitionProfileSet.GetIcrSettings += id => Profile(icrProfiles, defaultIcrProfile, id);
+            ZoneLocatorOmrField.GetOmrSettings += id => Profile(omrProfiles, defaultOmrProfile, id);
+            ZoneLocatorBarcodeField.GetBarcodeZoneSettings += id => Profile(barcodeZoneProfiles, defaultBarcodeZoneProfile, id);
+            ZoneLocator.GetImageCleanupAdvancedSettings += id => Profile(cleanupProfiles, defaultCleanupProfile, id);
         }
+
+        /// <summary>The profile of that id; the default for an empty id or the default's id.</summary>
+        private static T Profile<T>(Dictionary<Guid, T> profiles, T defaultProfile, Guid id) where T : SettingsProfile =>
+            id == Guid.Empty || id == defaultProfile.Id ? defaultProfile : profiles.GetValueOrDefault(id);
 
         /// <summary>Loads the databases, locators and the extraction profile of a project settings file.</summary>
         public static ExtractionSettings LoadProject(string settingsFile)
@@ -37,6 +64,11 @@ namespace RunExtraction
 
             LoadProfiles(root, ocrProfiles);
             LoadProfiles(root, barcodeProfiles);
+            LoadProfiles(root, ocrZoneProfiles);
+            LoadProfiles(root, icrProfiles);
+            LoadProfiles(root, omrProfiles);
+            LoadProfiles(root, barcodeZoneProfiles);
+            LoadProfiles(root, cleanupProfiles);
             DatabasesCollection.LoadFromXml(root, false, projectId, true);
             LocatorsCollection.LoadFromXml(root, false, projectId, true);
             var profile = (ExtractionSettings)new ExtractionSettings().LoadFromXml(root.SelectSingleNode("Profiles/" + typeof(ExtractionSettings).FullName), true);
@@ -45,7 +77,7 @@ namespace RunExtraction
         }
 
         /// <summary>Replaces the profiles held with the settings file's profiles of that type.</summary>
-        private static void LoadProfiles<T>(XmlElement root, Dictionary<Guid, T> profiles) where T : BaseRecognitionSettings, new()
+        private static void LoadProfiles<T>(XmlElement root, Dictionary<Guid, T> profiles) where T : SettingsProfile, new()
         {
             profiles.Clear();
             foreach (XmlNode node in root.SelectNodes("Profiles/" + typeof(T).FullName))

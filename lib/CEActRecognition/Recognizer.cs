@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using BitMiracle.LibTiff.Classic;
 using CEActImageCleanup.Settings;
 using CEActRecognition.Settings;
@@ -20,7 +21,7 @@ namespace CEActRecognition
     /// OCR and barcode recognition of images (TIF with all its pages, JPG, PNG, BMP, GIF) and of PDF
     /// pages rendered as images. Hands on to Debian's tesseract (its TSV output) for words, ZXing.Net
     /// for barcodes, PDFtoImage (PDFium) for rendering PDF pages, LibTiff.NET and SkiaSharp for
-    /// decoding images. Zone recognition is not joined yet (see README).
+    /// decoding images; zone forms are read zone by zone.
     /// </summary>
     public class Recognizer
     {
@@ -58,8 +59,112 @@ namespace CEActRecognition
         public List<OcrResult> PerformBarcode(string file, BarcodeSettings settings, Region region, IDocumentProcess docProcess, WorkflowDocument doc) =>
             new List<OcrResult> { Recognize(file, settings, region, ReadBarcodes) };
 
-        public void PerformZoneRecog(List<WorkflowDocument> docs, List<IZoneLocatorItem> fields, List<IZoneLocatorRegField> regFields, IDocumentProcess docProcess, CleanupAdvancedSettings cleanup, Region region, ValidationExportQualities quality) =>
-            throw new NotImplementedException("Zone recognition is not joined yet");
+        /// <summary>
+        /// Reads the zones of the documents on the pages the locator's region selects, in the order of docs: every
+        /// field gets one result list and one offset per document. Zones are percent of the page, boxes in the results
+        /// page fractions and offsets pixels. Registration fields are read first: the first word of a line matching
+        /// the pattern in the field's zone is compared with the expected place (PositionX/PositionY, percent of the
+        /// page), and the mean distance shifts every zone of the document. Text zones are read by OCR with their
+        /// OCR-zone profile, else their ICR profile; an OMR zone gives ReturnValueTrue when its share of dark pixels
+        /// reaches FillTreshold (percent), else ReturnValueFalse; a barcode zone gives each code; a fixed zone its box;
+        /// a group its members' values joined by its separator. The cleanup profile and the export quality hold no
+        /// settings here.
+        /// </summary>
+        public void PerformZoneRecog(List<WorkflowDocument> docs, List<IZoneLocatorItem> fields, List<IZoneLocatorRegField> regFields, IDocumentProcess docProcess, CleanupAdvancedSettings cleanup, Region region, ValidationExportQualities quality)
+        {
+            foreach (var doc in docs)
+            {
+                string file = doc.Media.FirstOrDefault()?.FileName ?? doc.StoredFullName;
+                progress?.Report(new ProgressMessage("Reading the zones of '" + file + "'", processId));
+                var pages = ProcessPagesGenerator.GenerateProcessPages(region.SearchablePages, PageCount(file), region.Step).Select(page => (Index: page - 1, Image: LoadPage(file, page - 1))).ToList();
+                try
+                {
+                    foreach (var field in regFields.Concat(fields))
+                        field.Results.Add(new List<IAlternative>());
+                    var offsets = new List<(int X, int Y)>();
+                    foreach (var reg in regFields)
+                    {
+                        foreach (var (index, image) in pages)
+                        {
+                            ct.ThrowIfCancellationRequested();
+                            var line = ReadZone(image, index, reg, 0, 0, grey => ReadWords(grey, (reg.OcrZoneSettings as OcrSettings)?.Language)).Lines.FirstOrDefault(l => l.Text.Length > 0 && Regex.IsMatch(l.Text, reg.Pattern));
+                            if (line == null)
+                                continue;
+                            var match = Regex.Match(line.Text, reg.Pattern);
+                            int start = 0;
+                            var word = line.Words.First(w => (start += w.Text.Length + 1) > match.Index);
+                            offsets.Add(((int)Math.Round((word.Left - reg.PositionX / 100) * image.Width), (int)Math.Round((word.Top - reg.PositionY / 100) * image.Height)));
+                            reg.OffsetsX.Add(offsets[^1].X);
+                            reg.OffsetsY.Add(offsets[^1].Y);
+                            reg.Results[^1].Add(new Alternative { Value = match.Value, Confidence = word.Confidence, Line = line });
+                            break;
+                        }
+                    }
+                    int dx = offsets.Count > 0 ? (int)Math.Round(offsets.Average(o => o.X)) : 0, dy = offsets.Count > 0 ? (int)Math.Round(offsets.Average(o => o.Y)) : 0;
+                    foreach (var field in fields)
+                    {
+                        field.OffsetsX.Add(dx);
+                        field.OffsetsY.Add(dy);
+                        if (field is IZoneLocatorGroupField)
+                            continue;
+                        foreach (var (index, image) in pages)
+                        {
+                            ct.ThrowIfCancellationRequested();
+                            foreach (var line in ReadZone(image, index, field, dx, dy, ZoneReader(field)).Lines.Where(l => l.Words.Count > 0))
+                                field.Results[^1].Add(new Alternative { Value = line.Text, Confidence = line.Words.Average(w => w.Confidence), Line = line });
+                        }
+                        if (field is IZoneLocatorTextField text && !field.Results[^1].Any() && !string.IsNullOrEmpty(text.DefaultValue))
+                            field.Results[^1].Add(new Alternative { Value = text.DefaultValue });
+                    }
+                    foreach (var group in fields.OfType<IZoneLocatorGroupField>())
+                    {
+                        var members = group.FieldIds.SelectMany(id => fields.FirstOrDefault(f => f.Id == id && f != group)?.Results[^1] ?? new List<IAlternative>()).Where(a => !string.IsNullOrEmpty(a.Value)).ToList();
+                        if (members.Any())
+                            group.Results[^1].Add(new Alternative { Value = string.Join(group.ConcatSeparator, members.Select(a => a.Value)), Confidence = members.Min(a => a.Confidence),
+                                Line = new OcrLine { Words = members.SelectMany(a => a.Line?.Words ?? new List<OcrWord>()).ToList() } });
+                    }
+                }
+                finally
+                {
+                    pages.ForEach(p => p.Image.Dispose());
+                }
+            }
+        }
+
+        /// <summary>How a zone of the field's kind is read: text in the profile's language, an OMR mark, barcodes or the box alone.</summary>
+        private static Func<SKBitmap, List<List<OcrWord>>> ZoneReader(IZoneLocatorItem field)
+        {
+            switch (field)
+            {
+                case IZoneLocatorTextField text:
+                    var profile = text.OcrZoneSettings is { IsDefault: false } ? text.OcrZoneSettings : text.IcrSettings;
+                    return grey => new List<List<OcrWord>> { ReadWords(grey, (profile as OcrSettings)?.Language).SelectMany(words => words).ToList() };
+                case IZoneLocatorOmrField omr:
+                    return grey =>
+                    {
+                        var bytes = grey.Bytes;
+                        double dark = Enumerable.Range(0, grey.Height).Sum(y => Enumerable.Range(0, grey.Width).Count(x => bytes[y * grey.RowBytes + x] < 128));
+                        return ZoneBox(grey, 100 * dark / (grey.Width * grey.Height) >= omr.FillTreshold ? omr.ReturnValueTrue : omr.ReturnValueFalse);
+                    };
+                case { Type: ZoneLocatorFieldTypes.Barcode }:
+                    return ReadBarcodes;
+                default:
+                    return grey => ZoneBox(grey, null);
+            }
+        }
+
+        /// <summary>One word of the given text covering the whole zone.</summary>
+        private static List<List<OcrWord>> ZoneBox(SKBitmap grey, string text) =>
+            new List<List<OcrWord>> { new List<OcrWord> { new OcrWord { Text = text, Confidence = 100, Width = grey.Width, Height = grey.Height } } };
+
+        /// <summary>Reads the field's zone, shifted by the offset in pixels; its words carry the field's name as their type.</summary>
+        private static OcrPage ReadZone(SKBitmap image, int pageIndex, IZoneLocatorItem field, int dx, int dy, Func<SKBitmap, List<List<OcrWord>>> read)
+        {
+            var zone = new Region { LocX = field.Region.LocX + 100d * dx / image.Width, LocY = field.Region.LocY + 100d * dy / image.Height, Width = field.Region.Width, Height = field.Region.Height };
+            var page = ReadPage(image, pageIndex, zone, read);
+            page.Words.ForEach(w => w.Type = field.Name);
+            return page;
+        }
 
         /// <summary>One page per selected page (PageIndex 0-based), read from the region's zone of its image.</summary>
         private OcrResult Recognize(string file, BaseRecognitionSettings settings, Region region, Func<SKBitmap, List<List<OcrWord>>> read)
@@ -81,6 +186,7 @@ namespace CEActRecognition
         {
             var zone = SKRectI.Round(new SKRect((float)(region.LocX * image.Width / 100), (float)(region.LocY * image.Height / 100),
                 (float)((region.LocX + region.Width) * image.Width / 100), (float)((region.LocY + region.Height) * image.Height / 100)));
+            zone.Intersect(SKRectI.Create(image.Width, image.Height));
             using var zoneImage = new SKBitmap();
             image.ExtractSubset(zoneImage, zone);
             using var grey = zoneImage.Copy(SKColorType.Gray8);

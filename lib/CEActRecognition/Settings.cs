@@ -64,6 +64,18 @@ namespace CEActRecognition.Settings
     [Serializable]
     public class BarcodeSettings : BaseRecognitionSettings { }
 
+    /// <summary>Profile of a barcode zone of a zone locator.</summary>
+    [Serializable]
+    public class BarcodeZoneSettings : BarcodeSettings { }
+
+    /// <summary>Profile of an OMR zone (check box) of a zone locator.</summary>
+    [Serializable]
+    public class OmrSettings : BaseRecognitionSettings { }
+
+    /// <summary>Profile of a hand-printed (ICR) text zone of a zone locator, read in its language.</summary>
+    [Serializable]
+    public class IcrSettings : OcrSettings { }
+
     [Serializable]
     public class OcrEngineSettingsBase
     {
@@ -92,10 +104,12 @@ namespace CEActRecognition.Settings
         public static event Action<ILocator> ReplaceLocatorGlobal;
     }
 
-    public class OcrZoneSettings
+    /// <summary>Profile of a printed text zone or registration field of a zone locator, read in its language.</summary>
+    [Serializable]
+    public class OcrZoneSettings : OcrSettings
     {
-        public static event Action<BaseDataset, bool> AddDatabaseGlobal;
-        public static event Action<BaseDataset> ReplaceDatabaseGlobal;
+        public static new event Action<BaseDataset, bool> AddDatabaseGlobal;
+        public static new event Action<BaseDataset> ReplaceDatabaseGlobal;
         public static event Func<Guid, BaseDataset> GetDictionarySettings;
     }
 }

@@ -120,6 +120,9 @@ namespace CEActExtraction.Settings
             xn = xml.CreateElement("ReturnValueFalse");
             xn.InnerText = ReturnValueFalse;
             xnField.AppendChild(xn);
+            xn = xml.CreateElement("FillTreshold");
+            xn.InnerText = FillTreshold.ToString();
+            xnField.AppendChild(xn);
             return xnField;
         }
         /// <summary>
@@ -131,8 +134,8 @@ namespace CEActExtraction.Settings
             base.LoadFromXml(xnMain, optional);
             OmrSettingsId = SettingsLoader.LoadGuid(xnMain, "OmrSettingsId", optional);
             ReturnValueTrue = SettingsLoader.LoadString(xnMain, "ReturnValueTrue", optional);
-            // FillTreshold is not written or read here, so it does not survive a save and load.
             ReturnValueFalse = SettingsLoader.LoadString(xnMain, "ReturnValueFalse", optional);
+            FillTreshold = SettingsLoader.LoadInteger(xnMain, "FillTreshold", optional);
             return this;
         }
         /// <summary>
