@@ -58,12 +58,14 @@ namespace RunExtraction
         public IAccount Account => null;
         public List<ILocator> StoredLocators { get; } = new List<ILocator>();
 
-        /// <summary>Joins the alternatives' values with the first separator, on the first alternative's page.</summary>
-        public IAlternative MergeAlternatives(List<IAlternative> alternatives, List<string> separators) => new Alternative
+        /// <summary>
+        /// One alternative over the zone of the alternatives (the person locator's overlapping hits of a line): their
+        /// words once each, left to right, joined with the first separator, with their average confidence.
+        /// </summary>
+        public IAlternative MergeAlternatives(List<IAlternative> alternatives, List<string> separators)
         {
-            Value = string.Join(separators?.FirstOrDefault() ?? " ", alternatives.Select(a => a.Value)),
-            Confidence = alternatives.Average(a => a.Confidence),
-            Line = alternatives.First().Line,
-        };
+            var line = new OcrLine { Words = alternatives.SelectMany(a => a.Line.Words).Distinct().OrderBy(w => w.Left).ToList() };
+            return new Alternative { Value = string.Join(separators?.FirstOrDefault() ?? " ", line.Words.Select(w => w.Text)), Confidence = alternatives.Average(a => a.Confidence), Line = line };
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace CEActRecognition
     {
         /// <summary>
         /// Appends one page per PDF page, with PageIndex = pageIndexOffset + its 1-based position,
-        /// and words and lines whose boxes are fractions of the page with the origin top-left:
+        /// and words (in reading order, line by line) and lines whose boxes are fractions of the page with the origin top-left:
         /// of the visible (crop) box when adjustZones is set, else of the whole media box.
         /// </summary>
         public void GetTextFromPdfDoc(Aspose.Pdf.Document doc, OcrResult result, int pageIndexOffset, bool adjustZones)
@@ -30,13 +30,13 @@ namespace CEActRecognition
                         Height = word.BoundingBox.Height / page.Height,
                         PageIndex = ocrPage.PageIndex,
                     };
-                    ocrPage.Words.Add(ocrWord);
                     AddToLine(ocrPage, ocrWord);
                 }
                 foreach (var line in ocrPage.Lines)
                     line.Words.Sort((a, b) => a.Left.CompareTo(b.Left));
                 ocrPage.PlainText = string.Join(Environment.NewLine, ocrPage.Lines.Select(l => l.Text));
-                ocrPage.Blocks.Add(new OcrBlock { Words = ocrPage.Lines.SelectMany(l => l.Words).ToList() });
+                ocrPage.Words = ocrPage.Lines.SelectMany(l => l.Words).ToList();
+                ocrPage.Blocks.Add(new OcrBlock { Words = ocrPage.Words.ToList() });
                 result.Pages.Add(ocrPage);
             }
         }

@@ -174,12 +174,16 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 									}
 								}
 							}
-							foreach (INlpLocatorField field in Fields)
-							{
-								// Results are reset for each document before its pages are
-								// scanned.
-								field.Results.Clear();
-							}
+						}
+						foreach (INlpLocatorField field in Fields)
+						{
+							// Results are reset for each document before its pages are
+							// scanned.
+							field.Results.Clear();
+						}
+						// spaCy reads the PDF's own text where it was found, else the OCR text.
+						if (ocrSucceeded || LocatorOcrType != LocatorOcrTypes.ExtractExistingText)
+						{
 							// spaCy is started once per process, and the global flag keeps later
 							// runs from starting it again.
 							if (!Global.IsSpacyInitialized)
@@ -196,7 +200,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 								Spacy.Pipeline pipeline = Spacy.For(pipelineName);
 								foreach (Medium medium in doc.Media)
 								{
-									foreach (OcrPage page in medium.OcrResults.FirstOrDefault((OcrResult p) => p.ProfileId.Equals(OcrSettingsId)).Pages)
+									foreach (OcrPage page in medium.OcrResults.FirstOrDefault((OcrResult p) => p.ProfileId.Equals(ocrSucceeded ? default(Guid) : OcrSettingsId)).Pages)
 									{
 										// Words are joined with single spaces.
 										// AddAlternativesFromSpacyResult relies on this to turn

@@ -697,7 +697,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     Region = Region
                 };
                 locator.Patterns[0].IgnoreCase = false;
-                locator.Patterns[0].IsFixedText = true;
+                locator.Patterns[0].IsFixedText = false;
                 locator.Patterns[0].IgnoreSpaces = true;
                 locator.Patterns[0].WholeWord = true;
                 locator.Patterns[0].IsFuzzySearch = false;

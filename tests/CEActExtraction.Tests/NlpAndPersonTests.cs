@@ -1,0 +1,106 @@
+using CEActExtraction.Settings;
+using CEActExtraction.Settings.ExtractionTypes;
+using CECommon.Interfaces;
+using CECommon.Structures;
+using RunExtraction;
+using Xunit;
+
+namespace CEActExtraction.Tests
+{
+    /// <summary>
+    /// The NLP and person jobs of the example host on the sample project nlp.xml and its letter (spaCy in
+    /// Python with the model folder nlp-model), then the rules they rest on.
+    /// </summary>
+    public class NlpAndPersonTests
+    {
+        private readonly ExtractionSettings profile = ExtractionHost.LoadProject("nlp.xml");
+
+        private PersonLocator PersonLocator(string name) => LocatorsCollection.PersonLocators.Cast<PersonLocator>().Single(l => l.Name == name);
+
+        /// <summary>Runs the fields named (their locators only) on the files.</summary>
+        private BatchProcess Run(string[] fields, params string[] files)
+        {
+            profile.ExtractionFields.RemoveAll(f => !fields.Contains(f.Name));
+            var batch = new BatchProcess(files, false);
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+            return batch;
+        }
+
+        private static IExtractionResult Result(WorkflowDocument doc, string name) => doc.ExtractionResults.Results.Single(r => r.ExtractionField.Name == name);
+
+        private static (string, int)[] Found(WorkflowDocument doc, string name) => Result(doc, name).Alternatives.Where(a => !string.IsNullOrEmpty(a.Value)).Select(a => (a.Value, a.PageIndex)).ToArray();
+
+        private static (string, double)[] Scored(WorkflowDocument doc, string name) => Result(doc, name).Alternatives.Where(a => !string.IsNullOrEmpty(a.Value)).Select(a => (a.Value, a.Confidence)).ToArray();
+
+        [Fact]
+        public void NlpFieldsGetTheEntitiesOfTheirLabelFromTheLettersTextLayer()
+        {
+            var doc = Run(new[] { "Person", "Organisation", "Date" }, "letter.pdf").AllExportDocuments[0];
+
+            Assert.Equal(new[] { ("Jan de Vries", 0), ("Maria Jansen,", 0), ("Anna Paulowna", 0) }, Found(doc, "Person"));
+            Assert.Equal(new[] { ("Acme B.V.,", 0), ("Acme B.V.", 0), ("Globex Ltd", 0) }, Found(doc, "Organisation"));
+            Assert.Equal(new[] { ("3 March 2026", 0), ("9 March 2026.", 0), ("13 March 2026", 0) }, Found(doc, "Date"));
+            Assert.All(doc.Media[0].OcrResults, r => Assert.Equal(Guid.Empty, r.ProfileId));
+        }
+
+        [Fact]
+        public void PersonLocatorGivesTheFirstPersonOfTheLetter()
+        {
+            var doc = Run(new[] { "Sender" }, "letter.pdf").AllExportDocuments[0];
+
+            Assert.Equal("Jan de Vries", Result(doc, "Sender").Value);
+        }
+
+        [Fact]
+        public void EnhancedPersonLocatorDropsExcludedNamesAddsMailCuesAndLowersListedWords()
+        {
+            var doc = Run(new[] { "Contact" }, "letter.pdf").AllExportDocuments[0];
+
+            // "Jan de Vries" is excluded; the To: header and the e-mail address add Maria Jansen's forms,
+            // merged with the model's hit on their line; "Paulowna" is on the low-confidence list.
+            Assert.Equal(new[] { ("To: Jansen, Maria", 100.0), ("Maria Jansen,", 250 / 3.0), ("m.jansen", 100.0), ("Anna Paulowna", 40.0) }, Scored(doc, "Contact"));
+        }
+
+        [Fact]
+        public void MissingModelFolderIsReportedByThePersonLocatorsValidation()
+        {
+            PersonLocator("Persons").ModelFolder = "no-such-model";
+
+            Assert.Equal(new[] { "Error: Persons: Model path not set or cannot be found" }, ExtractionHost.Validate(profile).Select(r => r.ToString()));
+        }
+
+        [Fact]
+        public void EachPdfWithATextLayerGetsItsOwnEntities()
+        {
+            var first = TestPdf.Write(new[] { "Piet Bakker of Initech Inc called." });
+            var second = TestPdf.Write(new[] { "Nothing to report." }, new[] { "Sophie ter Horst signed on 2 May 2026." });
+
+            var batch = Run(new[] { "Person", "Date" }, first, second);
+
+            Assert.Equal(new[] { ("Piet Bakker", 0) }, Found(batch.AllExportDocuments[0], "Person"));
+            Assert.Empty(Found(batch.AllExportDocuments[0], "Date"));
+            Assert.Equal(new[] { ("Sophie ter Horst", 1) }, Found(batch.AllExportDocuments[1], "Person"));
+            Assert.Equal(new[] { ("2 May 2026.", 1) }, Found(batch.AllExportDocuments[1], "Date"));
+        }
+
+        [Fact]
+        public void NlpEntityOverALineBreakGivesOneAlternativePerLine()
+        {
+            var doc = Run(new[] { "Person" }, TestPdf.Write(new[] { "Please ask Maria", "Jansen for details." })).AllExportDocuments[0];
+
+            Assert.Equal(new[] { ("Maria", 0), ("Jansen", 0) }, Found(doc, "Person"));
+        }
+
+        [Fact]
+        public void EnhancedPersonLocatorMarksANamePrecededByInitials()
+        {
+            var model = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(model, "patterns.jsonl"), "{\"label\": \"PERSON\", \"pattern\": \"Jansen\"}\n");
+            PersonLocator("PersonsEnhanced").ModelFolder = model;
+
+            var doc = Run(new[] { "Contact" }, TestPdf.Write(new[] { "The contract was signed for the buyer by J.P. Jansen", "and the goods will be sent to the warehouse next week." })).AllExportDocuments[0];
+
+            Assert.Equal(new[] { ("Jansen", 40.0) }, Scored(doc, "Contact"));
+        }
+    }
+}
