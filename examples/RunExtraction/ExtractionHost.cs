@@ -77,8 +77,13 @@ namespace RunExtraction
             if (!perDocument)
                 extractor.Execute(batch, profile, null);
             else
+            {
+                // The service has the project's scripts loaded before a classification step runs
+                // its documents (script locators and after-classify scripts look for them loaded).
+                Scripting.GetCompilationAssembly(CancellationToken.None).GetAwaiter().GetResult();
                 for (int i = 0; i < batch.CurrentExportDocuments.Count; i++)
                     extractor.ExecuteClassExtraction(batch.CurrentExportDocuments[i], batch, profile, null, i + 1);
+            }
         }
     }
 }

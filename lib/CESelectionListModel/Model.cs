@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace CESelectionListModel
 {
     // The selection-list model runtime (linear SVM/hybrid ranking, work-process recognition, BERT
-    // fusion). The shapes CEActExtraction reads are here; the runtime itself is not joined yet
-    // (see README), so loading or running a model throws.
+    // fusion): the shapes CEActExtraction reads and the model version's files. Loading and
+    // prediction are in ModelSnapshot.cs, the fusion with the ONNX classifier in BertFusion.cs.
 
     public enum PredictionMethod { Svm, Hybrid }
 
@@ -21,34 +21,10 @@ namespace CESelectionListModel
         public static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
     }
 
-    public static class ModelCache
-    {
-        public static ModelLease Acquire(string modelFolder, Action<string> log = null) => throw NotJoined.Model();
-    }
-
     public sealed class ModelLease : IDisposable
     {
         public ModelSnapshot Snapshot { get; init; }
         public void Dispose() { }
-    }
-
-    public sealed class ModelSnapshot
-    {
-        public ModelManifest Manifest { get; init; }
-        public string ManifestHash { get; init; }
-        public string MainPredictionManifestHash { get; init; }
-        public byte[] CatalogBytes { get; init; }
-        public HybridModel Hybrid { get; init; }
-        public FeatureModel Features { get; init; }
-        public void ValidateMethod(PredictionMethod method) => throw NotJoined.Model();
-        public ModelPrediction Predict(string text, bool enableAutomaticAcceptance, string textProfile, PredictionMethod method, IReadOnlyDictionary<int, string> pages) => throw NotJoined.Model();
-        public ModelPrediction PredictWithDiagnostics(string text, bool enableAutomaticAcceptance, string textProfile, PredictionMethod method, IReadOnlyDictionary<int, string> pages) => throw NotJoined.Model();
-        public WorkProcessRecognition RecognizeWorkProcess(WorkProcessRecognitionMode mode, string processKey, IReadOnlyDictionary<int, string> pages) => throw NotJoined.Model();
-    }
-
-    internal static class NotJoined
-    {
-        public static Exception Model() => new NotImplementedException("The selection-list model runtime is not joined yet");
     }
 
     public sealed class ModelManifest
@@ -58,12 +34,18 @@ namespace CESelectionListModel
         public IReadOnlyDictionary<string, string> Files { get; init; }
     }
 
+    /// <summary>
+    /// The hybrid layer (hybrid.json): its labels, and how the SVM score and the frozen catalog's
+    /// signal score are weighted into the hybrid score.
+    /// </summary>
     public sealed class HybridModel
     {
         public bool AutomaticGroupingApplied { get; init; }
         public SignalSummary Signals { get; init; }
-        public TrainingLabelSupport[] TrainingSupport { get; init; }
+        public TrainingLabelSupport[] TrainingSupport { get; init; } = [];
         public HybridMatcher Matcher { get; init; }
+        public double SvmWeight { get; init; } = 1;
+        public double CatalogWeight { get; init; } = 1;
     }
 
     public sealed class SignalSummary
@@ -82,7 +64,34 @@ namespace CESelectionListModel
         public int Families { get; init; }
     }
 
-    public sealed class FeatureModel { public string[] Classes { get; init; } }
+    /// <summary>
+    /// The linear SVM (svm.json): the vocabulary with each term's inverse document frequency, and
+    /// per class a bias and one weight per vocabulary term.
+    /// </summary>
+    public sealed class FeatureModel
+    {
+        public string[] Classes { get; init; }
+        public string[] Vocabulary { get; init; }
+        public double[] Idf { get; init; }
+        public double[] Bias { get; init; }
+        public double[][] Weights { get; init; }
+    }
+
+    /// <summary>
+    /// When a prediction may be accepted (policy.json): the method and text profile it was
+    /// calibrated for, the datasets it was calibrated and tested on, the lowest top score and margin
+    /// of an automatic match, and the top score below which a document is unmatched.
+    /// </summary>
+    public sealed class AcceptancePolicy
+    {
+        public string Method { get; init; }
+        public string TextProfile { get; init; }
+        public double? AcceptanceThreshold { get; init; }
+        public double MinimumMargin { get; init; }
+        public double? UnmatchedBelow { get; init; }
+        public string CalibrationDatasetId { get; init; }
+        public string TestDatasetId { get; init; }
+    }
 
     public record ModelPrediction
     {
@@ -201,18 +210,6 @@ namespace CESelectionListModel
         public int MatchedProcesses { get; init; }
     }
 
-    public static class ModelCatalogMatcher
-    {
-        /// <summary>The model text: the page texts in page order, one page a line.</summary>
-        public static string Text(IReadOnlyDictionary<int, string> pages) =>
-            string.Join("\n", pages.OrderBy(p => p.Key).Select(p => p.Value));
-    }
-
-    public static class ModelConfigurationValidator
-    {
-        public static void Validate(string modelFolder, PredictionMethod method, WorkProcessRecognitionMode mode) => throw NotJoined.Model();
-    }
-
     public record WorkProcessRecognition(string Status, WorkProcessSuggestion[] Candidates)
     {
         public static WorkProcessRecognition Disabled { get; } = new WorkProcessRecognition("Disabled", Array.Empty<WorkProcessSuggestion>());
@@ -220,8 +217,8 @@ namespace CESelectionListModel
         public string Method { get; init; }
         public double? Score { get; init; }
         public double? Margin { get; init; }
-        public RankedWorkProcessCandidate[] RankedCandidates { get; init; }
-        public WorkProcessEvidence[] Evidence { get; init; }
+        public RankedWorkProcessCandidate[] RankedCandidates { get; init; } = [];
+        public WorkProcessEvidence[] Evidence { get; init; } = [];
     }
 
     public record WorkProcessSuggestion(string Key, string SourceRecordId, string Name);
@@ -244,46 +241,15 @@ namespace CESelectionListModel
         public string Reason { get; init; }
     }
 
-    public sealed class WorkProcessComparison { public WorkProcessRecognition Ranked { get; init; } }
-
-    public static class WorkProcessEvaluation
+    /// <summary>A test document's work process ranked within its expected main process, against the expected work process.</summary>
+    public sealed class WorkProcessComparison
     {
-        public static WorkProcessComparison Compare(ModelSnapshot model, string predictedMainProcessKey, string expectedMainProcess, string expectedWorkProcess, IReadOnlyDictionary<int, string> pages) => throw NotJoined.Model();
-        public static object Summary(IEnumerable<WorkProcessComparison> comparisons) => throw NotJoined.Model();
-    }
-
-    public record BertFusionRecipe(double Weight, double RankConstant);
-
-    public record BertFusionBinding(string SvmManifestSha256, string BertFilesSha256, string CatalogSha256, string SvmTextProfile, string BertTextProfile, string[] Labels, BertFusionRecipe Recipe, string ModelId)
-    {
-        public string SourceMethod { get; init; }
-        public string[] BertActiveLabels { get; init; }
-        public string PairId { get; init; }
-    }
-
-    public record BertFusionEvidence(string[] Labels, double[] SvmScores, double[] BertScores, bool BertUnknown)
-    {
-        public bool SvmAvailable { get; init; }
-        public bool BertAvailable { get; init; }
-        public string[] BertActiveLabels { get; init; }
-    }
-
-    public sealed class BertFusionAcceptance { }
-
-    public class BertFusionPolicy
-    {
-        public static BertFusionPolicy Load(string modelRoot, BertFusionBinding binding) => throw NotJoined.Model();
-        public BertFusionBinding Binding { get; init; }
-        public string VersionId { get; init; }
-        public BertFusionAcceptance Acceptance { get; init; }
-        public string CalibrationDatasetId { get; init; }
-        public string TestDatasetId { get; init; }
-        public bool ProposalsOnly { get; init; }
-    }
-
-    public static class BertFusion
-    {
-        public static void ValidateCoverage(IReadOnlyList<string> labels, IReadOnlyList<string> classifierActiveLabels) => throw NotJoined.Model();
-        public static ModelPrediction Decide(BertFusionEvidence evidence, BertFusionBinding binding, string versionId, BertFusionAcceptance acceptance, string calibrationDatasetId, string testDatasetId, bool enableAutomaticAcceptance, string svmTextProfile, string bertTextProfile) => throw NotJoined.Model();
+        public WorkProcessRecognition Ranked { get; init; }
+        public string PredictedMainProcess { get; init; }
+        public string ExpectedMainProcess { get; init; }
+        public string ExpectedWorkProcess { get; init; }
+        public bool MainProcessCorrect { get; init; }
+        public bool Correct { get; init; }
+        public bool InTopThree { get; init; }
     }
 }
