@@ -27,12 +27,15 @@ namespace CECommon
 
     public enum MigrationProperties { Value, Path, AppPath }
 
-    /// <summary>Rewrites stored paths and values when a project is migrated.</summary>
+    /// <summary>
+    /// Rewrites stored paths and values when a project is migrated: a value that equals an old value, or a path
+    /// (the default) that starts with an old root, gets the new one.
+    /// </summary>
     public class ConfigMigration
     {
         public Dictionary<string, string> Replacements { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        public string Migrate(string value, MigrationProperties property = MigrationProperties.Value)
+        public string Migrate(string value, MigrationProperties property = MigrationProperties.Path)
         {
             if (string.IsNullOrEmpty(value)) return value;
             foreach (var pair in Replacements)

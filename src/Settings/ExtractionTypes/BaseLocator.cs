@@ -540,7 +540,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 switch (logic)
                 {
                     case RulePasteLogic.New:
-                        foreach (BaseDataset ds in StoredDatabases)
+                        foreach (BaseDataset ds in StoredDatabases.Where(p => p != null))
                         {
                             var oldId = ds.Id;
                             // The Id is captured first because adding the item globally may assign
@@ -558,7 +558,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         }
                         break;
                     case RulePasteLogic.Copy:
-                        foreach (BaseDataset ds in StoredDatabases)
+                        foreach (BaseDataset ds in StoredDatabases.Where(p => p != null))
                         {
                             var oldId = ds.Id;
                             DatabasesCollection.AddItemGlobal(ds, true);
