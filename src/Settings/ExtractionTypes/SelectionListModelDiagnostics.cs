@@ -319,9 +319,9 @@ public sealed class SelectionListModelDiagnostics
                         documents = rows.Select((r, i) => new
                         {
                             documentId = ids[i],
-                            selectedTop3 = Top(r, "base"),
-                            fusedTop3 = Top(r, "bert"),
-                            originalSvmTop3 = r.Top,
+                            selectedTop3 = r.Top,
+                            fusedTop3 = r.Fusion?.Combined.TopThree ?? [],
+                            originalSvmTop3 = Top(r, "base"),
                             rankEvidence = r.Fusion?.Evidence.Labels
                                 .Zip(r.Fusion.Evidence.BertScores, (label, score) => new { label = Label(label), score }),
                             bertUnknown = r.Fusion?.Evidence.BertUnknown,
@@ -709,7 +709,7 @@ public sealed class SelectionListModelDiagnostics
     private static string Reason(string value) => value is
         "REVIEW_ONLY" or "ACCEPTANCE_METHOD_MISMATCH" or "BELOW_ACCEPTANCE_THRESHOLD" or
         "TEXT_PROFILE_MISMATCH" or "CERTIFIED_MATCH" or "NOT_CALIBRATED" or
-        "NO_USABLE_FEATURES" or "INDEPENDENT_TEST_REQUIRED" or
+        "NO_USABLE_FEATURES" or "NO_USABLE_BASE_FEATURES" or "INDEPENDENT_TEST_REQUIRED" or
         "NO_ACCEPTANCE_THRESHOLD" or "REUSED_TEST_REGRESSION_ONLY" or
         "NO_MATCHING_CANDIDATE_TYPES" or "INSUFFICIENT_STATISTICAL_EVIDENCE" or
         "CANDIDATE_TYPE_FILTER_REVIEW_ONLY" or "SCRIPT_RESULT" or

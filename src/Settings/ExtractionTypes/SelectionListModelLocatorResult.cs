@@ -99,7 +99,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 Scores = scores,
                 ScoreLabels = filteredLabels,
                 DecisionStatus = ranked.Length == 0 ? "Unmatched" : "Review",
-                Reason = ranked.Length != 0 ? "CANDIDATE_TYPE_FILTER_REVIEW_ONLY" : Prediction.Reason == "NO_USABLE_FEATURES" ? "NO_USABLE_FEATURES" : "NO_MATCHING_CANDIDATE_TYPES"
+                Reason = ranked.Length != 0 ? "CANDIDATE_TYPE_FILTER_REVIEW_ONLY" : Prediction.Reason is "NO_USABLE_FEATURES" or "NO_USABLE_BASE_FEATURES" ? Prediction.Reason : "NO_MATCHING_CANDIDATE_TYPES"
             };
             // ClassLabels is replaced so it stays aligned index by index with the filtered Scores
             // that RawScores zips together.
