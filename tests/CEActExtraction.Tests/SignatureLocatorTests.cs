@@ -3,6 +3,8 @@ using CEActExtraction.Settings.Locators;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using RunExtraction;
 using Xunit;
 
@@ -91,6 +93,13 @@ namespace CEActExtraction.Tests
         [Fact]
         public void TaskStillPendingAtTimeToLiveEndsWithoutResult()
         {
+            // A service whose task never leaves its queue, so the outcome does not hang on the machine's speed.
+            using var queue = WebApplication.CreateBuilder().Build();
+            queue.Urls.Add("http://127.0.0.1:0");
+            queue.MapPost("/predict", () => Results.Json(Guid.NewGuid().ToString(), statusCode: 201)).DisableAntiforgery();
+            queue.MapGet("/status", () => Results.Json("PENDING"));
+            queue.Start();
+            locator.HostAddress = queue.Urls.Single();
             locator.TimeToLive = 300;
 
             Assert.Empty(Execute("signed.pdf"));
