@@ -76,7 +76,7 @@ namespace CEActRecognition
             {
                 string file = doc.Media.FirstOrDefault()?.FileName ?? doc.StoredFullName;
                 progress?.Report(new ProgressMessage("Reading the zones of '" + file + "'", processId));
-                var pages = ProcessPagesGenerator.GenerateProcessPages(region.SearchablePages, PageCount(file), region.Step).Select(page => (Index: page - 1, Image: LoadPage(file, page - 1))).ToList();
+                var pages = Pages(file, region).ToList();
                 try
                 {
                     foreach (var field in regFields.Concat(fields))
@@ -171,14 +171,24 @@ namespace CEActRecognition
         {
             region ??= settings.Region;
             var result = new OcrResult { ProfileId = settings.Id, MediaFileName = file };
-            foreach (int page in ProcessPagesGenerator.GenerateProcessPages(region.SearchablePages, PageCount(file), region.Step))
+            foreach (var (index, image) in Pages(file, region))
+                using (image)
+                {
+                    progress?.Report(new ProgressMessage("Recognising page " + (index + 1) + " of '" + file + "'", processId));
+                    result.Pages.Add(ReadPage(image, index, region, read));
+                }
+            return result;
+        }
+
+        /// <summary>The images of the pages the region selects, with their 0-based index, one at a time; a PDF is read from disk once.</summary>
+        private IEnumerable<(int Index, SKBitmap Image)> Pages(string file, Region region)
+        {
+            var pdf = Path.GetExtension(file).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? File.ReadAllBytes(file) : null;
+            foreach (int page in ProcessPagesGenerator.GenerateProcessPages(region.SearchablePages, PageCount(file, pdf), region.Step))
             {
                 ct.ThrowIfCancellationRequested();
-                progress?.Report(new ProgressMessage("Recognising page " + page + " of '" + file + "'", processId));
-                using var image = LoadPage(file, page - 1);
-                result.Pages.Add(ReadPage(image, page - 1, region, read));
+                yield return (page - 1, LoadPage(file, pdf, page - 1));
             }
-            return result;
         }
 
         /// <summary>Reads the region's zone of a page image in grey; the boxes read in pixels become fractions of the page.</summary>
@@ -268,12 +278,13 @@ namespace CEActRecognition
             }).OrderBy(l => l[0].Top).ThenBy(l => l[0].Left).ToList();
         }
 
-        private static int PageCount(string file)
+        /// <summary>The number of pages of the file; pdf holds the bytes of a PDF file.</summary>
+        private static int PageCount(string file, byte[] pdf)
         {
             switch (Path.GetExtension(file).ToLowerInvariant())
             {
                 case ".pdf":
-                    return PDFtoImage.Conversion.GetPageCount(File.ReadAllBytes(file));
+                    return PDFtoImage.Conversion.GetPageCount(pdf);
                 case ".tif":
                 case ".tiff":
                     using (var tiff = OpenTiff(file))
@@ -283,13 +294,13 @@ namespace CEActRecognition
             }
         }
 
-        /// <summary>The image of a page (0-based): a PDF page rendered, a TIFF directory, or the one image of other formats.</summary>
-        private static SKBitmap LoadPage(string file, int index)
+        /// <summary>The image of a page (0-based): a PDF page rendered from the file's bytes, a TIFF directory, or the one image of other formats.</summary>
+        private static SKBitmap LoadPage(string file, byte[] pdf, int index)
         {
             switch (Path.GetExtension(file).ToLowerInvariant())
             {
                 case ".pdf":
-                    return PDFtoImage.Conversion.ToImage(File.ReadAllBytes(file), index, options: new PDFtoImage.RenderOptions(Dpi: PdfDpi));
+                    return PDFtoImage.Conversion.ToImage(pdf, index, options: new PDFtoImage.RenderOptions(Dpi: PdfDpi));
                 case ".tif":
                 case ".tiff":
                     using (var tiff = OpenTiff(file))
