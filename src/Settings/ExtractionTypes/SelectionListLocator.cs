@@ -283,7 +283,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 var ocr = medium.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(profileId));
                 if (ocr == null)
                 {
-                    var recognised = new Recognizer(progress, processId, ct).PerformOcr(document.StoredFullName, OcrSettings as OcrSettings, null, docProcess, document, true);
+                    var recognised = new Recognizer(progress, processId, ct).PerformOcr(document.StoredFullName, OcrSettings as OcrSettings, null, docProcess, document, false);
                     medium.OcrResults.AddRange(recognised);
                     ocr = recognised.FirstOrDefault(p => p.ProfileId.Equals(profileId));
                 }
