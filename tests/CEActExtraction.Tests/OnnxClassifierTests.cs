@@ -188,6 +188,26 @@ namespace CEActExtraction.Tests
                 Assert.NotEqual(votes.ModelIdentity, model.ContentIdentity);
         }
 
+        [Fact]
+        public void ExportedDocumentsLandUnderTheirLabelsWithThePredictionTheyCameWith()
+        {
+            var docs = Run(Invoice, Letter).AllExportDocuments;
+            var recipe = new BatchProcess([Recipe], false).AllExportDocuments.Single();
+            var root = ModelRoot();
+            Locator.ModelFolder = root;
+
+            var samples = new[] { (docs[0], "invoice"), (docs[1], "invoice"), (recipe, "recipe") }
+                .Select(s => Locator.ExportTraining(s.Item1, s.Item2, null, CancellationToken.None))
+                .Select(p => (Path: p, Json: System.Text.Json.JsonDocument.Parse(File.ReadAllText(p)).RootElement)).ToList();
+
+            Assert.Equal(new[] { "invoice", "invoice", "recipe" }, samples.Select(s => Path.GetFileName(Path.GetDirectoryName(s.Path))));
+            Assert.All(samples, s => Assert.Equal(Path.Combine(root, "workspace"), Path.GetDirectoryName(Path.GetDirectoryName(s.Path))));
+            Assert.StartsWith("[PAGE0001] Invoice", samples[0].Json.GetProperty("text").GetString());
+            Assert.Equal(("invoice", 0.9866), (samples[0].Json.GetProperty("predictedType").GetString(), Math.Round(samples[0].Json.GetProperty("predictedConfidence").GetDouble(), 4)));
+            Assert.Equal(("letter", 0.995), (samples[1].Json.GetProperty("predictedType").GetString(), Math.Round(samples[1].Json.GetProperty("predictedConfidence").GetDouble(), 4)));
+            Assert.Equal((System.Text.Json.JsonValueKind.Null, System.Text.Json.JsonValueKind.Null), (samples[2].Json.GetProperty("predictedType").ValueKind, samples[2].Json.GetProperty("predictedConfidence").ValueKind));
+        }
+
         /// <summary>Reports on the calling thread, so the messages are there when the call returns.</summary>
         private sealed class SyncProgress(Action<ProgressMessage> report) : IProgress<ProgressMessage>
         {
