@@ -26,9 +26,10 @@ foreach (var problem in problems)
 if (problems.Any(p => p.Weight == ValidateResult.Weights.Error))
     return 2;
 
-var batch = BatchProcess.FromArgs(args.Skip(1).ToList());
+BatchProcess batch;
 try
 {
+    batch = BatchProcess.FromArgs(args.Skip(1).ToList());
     ExtractionHost.Run(profile, batch, new ProgressMessage.ConsoleProgress<ProgressMessage>(m => Console.Error.WriteLine(m)), args.Contains("--per-document"));
 }
 catch (Exception ex)

@@ -29,7 +29,7 @@ namespace CECommon
 
     /// <summary>
     /// Rewrites stored paths and values when a project is migrated: a value that equals an old value, or a path
-    /// (the default) that starts with an old root, gets the new one.
+    /// (the default) that is an old root or lies under it, gets the new one.
     /// </summary>
     public class ConfigMigration
     {
@@ -40,7 +40,8 @@ namespace CECommon
             if (string.IsNullOrEmpty(value)) return value;
             foreach (var pair in Replacements)
             {
-                if (property == MigrationProperties.Value ? value.Equals(pair.Key, StringComparison.OrdinalIgnoreCase) : value.StartsWith(pair.Key, StringComparison.OrdinalIgnoreCase))
+                if (property == MigrationProperties.Value ? value.Equals(pair.Key, StringComparison.OrdinalIgnoreCase) : value.StartsWith(pair.Key, StringComparison.OrdinalIgnoreCase)
+                    && (value.Length == pair.Key.Length || Path.EndsInDirectorySeparator(pair.Key) || value[pair.Key.Length] is '/' or '\\'))
                     return pair.Value + value.Substring(pair.Key.Length);
             }
             return value;

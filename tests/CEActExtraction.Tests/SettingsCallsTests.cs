@@ -362,6 +362,14 @@ namespace CEActExtraction.Tests
             Assert.Equal(new[] { "selectionlist/catalog.json", "selectionlist/preselection.json", "selectionlist/goldenset.csv", "selectionlist/diagnostics", "slmodel", "selectionlist/catalog.json", "classifier", "suppliers.txt" }.Select(p => Path.Combine(newRoot, p)),
                 new[] { list.CatalogPath, list.PreselectionPath, list.GoldenSetPath, list.DiagnosticOutputDirectory, model.ModelRoot, model.CatalogPath, classifier.ModelFolder, dictionary.ConnectionString });
             Assert.Equal(reported, Messages(profile));
+
+            // To a sibling folder: the dictionary's path is migrated once, and a folder beside the old root stays.
+            var sibling = new ConfigMigration();
+            sibling.Replacements[newRoot] = newRoot + "-v2";
+            list.DiagnosticOutputDirectory = newRoot + "-archive";
+            LocatorsCollection.MigratePaths(sibling);
+            dictionary.Migrate(sibling);
+            Assert.Equal((newRoot + "-archive", Path.Combine(newRoot + "-v2", "suppliers.txt")), (list.DiagnosticOutputDirectory, dictionary.ConnectionString));
         }
 
         #endregion
