@@ -390,9 +390,9 @@ namespace CEActExtraction
                         {
                             foreach (var d in dict.DictionaryDataList.Where(s => text.Contains(s.KeySearch)).ToList())
                             {
-                                // KeySearch is inserted into the regex unescaped, so regex
-                                // metacharacters in an entry act as regex syntax.
-                                string modPattern = Regex.Replace(patternStr, "§§", d.KeySearch);
+                                // KeySearch is inserted into the regex escaped, so an entry is
+                                // matched as the literal text it is.
+                                string modPattern = patternStr.Replace("§§", Regex.Escape(d.KeySearch));
 
                                 var m = Regex.Match(text, modPattern, (pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None));
 
@@ -445,7 +445,8 @@ namespace CEActExtraction
                                             // When the entry is only a lookaround condition, or
                                             // the whole pattern is "§§", the matched text is kept
                                             // as is. Otherwise the part matching the entry is
-                                            // swapped for the entry's key or replacement value.
+                                            // swapped for the entry's key or replacement value;
+                                            // a match that does not hold the entry stays as is.
                                             if (!patternStr.Contains("(?<=§§)")
                                                 && !patternStr.Contains("(?<!§§)")
                                                 && !patternStr.Contains("(?=§§)")
@@ -463,7 +464,10 @@ namespace CEActExtraction
                                                     // give kk = 3 and alt.Text "ab-X". A prefix is kept
                                                     // only when kk > 0.
                                                     int kk = txt.IndexOf(d.KeySearch);
-                                                    alt.Text = (kk > 0 ? alt.Text.Substring(0, kk) : "") + (dict.IsReplaceValues ? d.ReplaceValue : d.Key) + alt.Text.Substring(kk + d.KeySearch.Length);
+                                                    if (kk >= 0)
+                                                    {
+                                                        alt.Text = (kk > 0 ? alt.Text.Substring(0, kk) : "") + (dict.IsReplaceValues ? d.ReplaceValue : d.Key) + alt.Text.Substring(kk + d.KeySearch.Length);
+                                                    }
                                                 }
                                             }
 
@@ -489,7 +493,7 @@ namespace CEActExtraction
                             // It covers regex-type dictionaries and lookaround placeholders.
                             foreach (var d in dict.DictionaryDataList)
                             {
-                                string modPattern = Regex.Replace(patternStr, "§§", d.KeySearch);
+                                string modPattern = patternStr.Replace("§§", dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Regex ? d.KeySearch : Regex.Escape(d.KeySearch));
 
                                 var m = Regex.Match(text, modPattern, (pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None));
 
@@ -546,7 +550,10 @@ namespace CEActExtraction
                                                 if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Regex)
                                                 {
                                                     var kk = Regex.Match(txt, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
-                                                    alt.Text = (kk.Index > 0 ? alt.Text.Substring(0, kk.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : kk.Value) + alt.Text.Substring(kk.Index + kk.Length);
+                                                    if (kk.Success)
+                                                    {
+                                                        alt.Text = (kk.Index > 0 ? alt.Text.Substring(0, kk.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : kk.Value) + alt.Text.Substring(kk.Index + kk.Length);
+                                                    }
                                                 }
                                                 else
                                                 {
@@ -669,9 +676,9 @@ namespace CEActExtraction
                     {
                         if (!ignoreEmptyAlternatives || !string.IsNullOrWhiteSpace(m.Value))
                         {
-                            // The trimmed value is passed with the untrimmed index and length.
-                            // SelectOcrWordsFromMatch only re-trims a single space at each end.
-                            var alt = SelectOcrWordsFromMatch(line, pattern, m.Value.Trim(), m.Index, m.Length, region, orgText);
+                            // The trimmed value is passed with its index and length, so they
+                            // leave out the spaces trimmed at either end.
+                            var alt = SelectOcrWordsFromMatch(line, pattern, m.Value.Trim(), m.Index + m.Value.Length - m.Value.TrimStart().Length, m.Value.Trim().Length, region, orgText);
                             if (alt.Words.Any())
                             {
                                 alt.BaseWeight = pattern.Weight;
@@ -745,7 +752,8 @@ namespace CEActExtraction
                     {
                         // The plain text is normalised here the same way as for fixed-text search,
                         // so that matchIndex points into it. Whole word then means a space or a
-                        // text boundary on both sides.
+                        // text boundary on both sides. The slice is compared ignoring case, as a
+                        // regex match keeps the case of the text.
                         var text = orgPlainText;
 
                         if (pattern.IgnoreCase)
@@ -775,7 +783,7 @@ namespace CEActExtraction
 
                         text = StringHelper.SubstituteChars(text, pattern.IsFuzzySearch);
                         var txt = text.Substring(matchIndex, matchLength);
-                        if (txt.Equals(matchValue))
+                        if (txt.Equals(matchValue, StringComparison.InvariantCultureIgnoreCase))
                         {
                             if ((matchIndex == 0 || text[matchIndex - 1] == ' ') &&
                             (matchIndex + matchLength == text.Length || text[matchIndex + matchLength] == ' '))
@@ -918,9 +926,9 @@ namespace CEActExtraction
                         res.Words.Add(word);
                     }
 
-                    // A separator is only counted when IgnoreChars is set and does not contain a
+                    // A separator is counted unless spaces are ignored or IgnoreChars contains a
                     // space. Otherwise words are summed back to back.
-                    if (!pattern.IgnoreSpaces && pattern.IgnoreChars != null && !pattern.IgnoreChars.Contains(" "))
+                    if (!pattern.IgnoreSpaces && (pattern.IgnoreChars == null || !pattern.IgnoreChars.Contains(" ")))
                     {
                         accLength++; // char " "
                     }

@@ -63,6 +63,34 @@ namespace CEActExtraction.Tests
             Assert.Equal("ref ACME Corporation", Result(doc, "Supplier").Value);
         }
 
+        [Theory]
+        [InlineData("from §§", "from ACME UK Ltd")]
+        [InlineData(@"(?<=§§)\s\d+", "4711")]
+        public void WordListEntryWithBracketsIsMatchedAsWritten(string searchPattern, string expected)
+        {
+            var dictionary = DatabasesCollection.Dictionaries.Single();
+            dictionary.ConnectionString = Path.GetTempFileName();
+            File.WriteAllText(dictionary.ConnectionString, "Acme (UK);ACME UK Ltd");
+            LocatorsCollection.FormatLocators.Single(l => l.Name == "Supplier").Patterns[0].SearchPattern = searchPattern;
+
+            var doc = Run("--subject", "Invoice from Acme (UK) 4711", TestPdf.Write(new[] { "Invoice INV-1001 ORD-1" }));
+
+            Assert.Equal(expected, Result(doc, "Supplier").Value);
+        }
+
+        [Theory]
+        [InlineData(Dictionary.DictionaryTypes.Fixed)]
+        [InlineData(Dictionary.DictionaryTypes.Regex)]
+        public void EntryOnlyFollowingTheMatchLeavesTheMatchAsItIs(Dictionary.DictionaryTypes type)
+        {
+            ((Dictionary)DatabasesCollection.Dictionaries.Single()).DictionaryType = type;
+            LocatorsCollection.FormatLocators.Single(l => l.Name == "Supplier").Patterns[0].SearchPattern = @"\d+(?= §§)";
+
+            var doc = Run("--subject", "Invoice 4711 Initech", TestPdf.Write(new[] { "Invoice INV-1001 ORD-1" }));
+
+            Assert.Equal("4711", Result(doc, "Supplier").Value);
+        }
+
         [Fact]
         public void DictionaryAnchorMarksTheValueNextToAnyOfItsEntries()
         {

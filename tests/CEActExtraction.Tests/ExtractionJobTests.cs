@@ -62,6 +62,16 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void PatternWithoutIgnoredCharsFindsAWordLateInAPdfLine()
+        {
+            LocatorsCollection.FormatLocators.Single(l => l.Name == "Currency").Patterns[0].IgnoreChars = null;
+
+            var doc = Run(false, Invoice1).AllExportDocuments[0];
+
+            Assert.Equal("USD", Result(doc, "Currency").Value);
+        }
+
+        [Fact]
         public void AlternativeIndexAndMaxAlternativesSelectARangeOfAllMatches()
         {
             Field("InvoiceNumber").DistinctValues = false;

@@ -51,6 +51,21 @@ namespace CEActExtraction.Tests
             Assert.Equal(expected.Replace('|', ' '), batch.ExtractionResults.Results.Single(r => r.ExtractionField.Name == "BatchInvoiceNumbers").Value);
         }
 
+        [Theory]
+        [InlineData(@"INV-\d{4}")]
+        [InlineData(@"\sINV-\d{4}\s")]
+        public void WholeWordPatternFindsTheSubjectsNumberAsWritten(string searchPattern)
+        {
+            Field("InvoiceNumber").TargetType = TargetTypes.Subject;
+            var pattern = LocatorsCollection.FormatLocators.Single(l => l.Name == "InvoiceNumbers").Patterns[0];
+            (pattern.SearchPattern, pattern.WholeWord) = (searchPattern, true);
+            var batch = BatchProcess.FromArgs(new[] { "--subject", "Invoice INV-3001 paid", TestPdf.Write(new[] { "Invoice ORD-1" }) });
+
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+
+            Assert.Equal("INV-3001", Value(batch.AllExportDocuments[0], "InvoiceNumber"));
+        }
+
         [Fact]
         public void ImportedFieldTakesTheDocumentsImportFieldElseTheBatchsElseItsDefault()
         {
