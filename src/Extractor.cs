@@ -310,8 +310,8 @@ namespace CEActExtraction
 
        /// <summary>
        /// Runs each zone locator once over all documents that still need it, then copies the
-       /// per-document results into each document field. Alternatives are taken by position, so the
-       /// locator's Results list must be in the same order as CurrentExportDocuments.
+       /// per-document results into each document field. Alternatives are taken by position in the
+       /// list of documents the locator ran on.
        /// </summary>
        public void ExtractZoneFieldsDocuments(IDocumentProcess docProcess, ExtractionSettings settings, IFieldPopulator fieldPop)
         {
@@ -322,14 +322,15 @@ namespace CEActExtraction
             {
                 progress.Report(new ProgressMessage("Extracting doc field: " + field.Name, processId, ProgressTypes.Normal));
 
+                // Documents that already carry OCR results for this locator's profile are not
+                // run again.
+                var zoneDocs = Docs.Where(p => p.Media.Any(q => q.OcrResults.Any(x => x.ProfileId == field.Locator.Id))).ToList();
+
+                //execute all remaining zones
+                var remainingDocs = Docs.Except(zoneDocs).Where(p => !p.ExecutedLocators.Any(q => q.Id == field.Locator.Id)).ToList();
+
                 if (!processedLocators.Contains(field.Locator))
                 {
-                    // Documents that already carry OCR results for this locator's profile are not
-                    // run again.
-                    var zoneDocs = Docs.Where(p => p.Media.Any(q => q.OcrResults.Any(x => x.ProfileId == field.Locator.Id))).ToList();
-
-                    //execute all remaining zones
-                    var remainingDocs = Docs.Except(zoneDocs).Where(p => !p.ExecutedLocators.Any(q => q.Id == field.Locator.Id)).ToList();
                     if(remainingDocs.Any()) {
                         // Zone locators work on the documents themselves, so no text lines are
                         // passed.
@@ -351,25 +352,29 @@ namespace CEActExtraction
 
                     var res = Docs[i].ExtractionResults.Results.First(p => p.ExtractionField == field) as ExtractionResult;
               
+                    // Results line up with remainingDocs when the locator ran on them above, else
+                    // with Docs, as a run that put it in ExecutedLocators left them. A document
+                    // that carries an OCR result of the profile takes its value from that.
+                    var resultIndex = remainingDocs.Any() ? remainingDocs.IndexOf(Docs[i]) : zoneDocs.Contains(Docs[i]) ? -1 : i;
+
                     //add alternatives
-                    if(((field.LocatorField as IZoneLocatorItem)).Results.Any()) {
-                        // Results[i] belongs to Docs[i]. Any reordering or filtering of Docs
-                        // breaks this match.
-                        res.Alternatives = ((field.LocatorField as IZoneLocatorItem)).Results[i];
+                    if(resultIndex >= 0 && ((field.LocatorField as IZoneLocatorItem)).Results.Count > resultIndex) {
+                        res.Alternatives = ((field.LocatorField as IZoneLocatorItem)).Results[resultIndex];
                     }
                     else
                     {
-                        // Fallback when the locator returned nothing: the value is read back from
-                        // stored OCR results of this profile. The line whose first word's Type
-                        // equals the locator field name is used.
+                        // Fallback when the locator has no result for this document: the value is
+                        // read back from stored OCR results of this profile. The line whose first
+                        // word's Type equals the locator field name is used; without one the field
+                        // stays empty.
                         var ocr = Docs[i].Media[0].OcrResults.FirstOrDefault(q => q.ProfileId == field.LocatorId);
 
                         if(ocr != null) 
                         {
-                         var line = ocr.Lines.FirstOrDefault(p => p.Words[0].Type.Equals(field.LocatorField.Name));
+                         var line = ocr.Lines.FirstOrDefault(p => field.LocatorField.Name.Equals(p.Words.FirstOrDefault()?.Type));
 
                          res.Alternatives.Clear();
-                         res.Alternatives.Add(new Alternative() { Value = line.Text, Line = line });
+                         if(line != null) res.Alternatives.Add(new Alternative() { Value = line.Text, Line = line });
                        }
                        
                     }

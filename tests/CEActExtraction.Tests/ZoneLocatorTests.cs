@@ -65,6 +65,22 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void DocumentWithAStoredZoneResultTakesItsValueFromItAndTheOthersTheirBoxes()
+        {
+            profile.ExtractionFields.RemoveAll(f => f.Locator != Locator("MembershipFormBoxes"));
+            var batch = new BatchProcess(new[] { TestForm.Draw(null, null, -1, null), TestForm.Draw(null, null, -1, null) }.Select(TestImage.Png), false);
+            var stored = new OcrLine { Words = { new OcrWord { Text = "Jane Smith", Type = "NameBox" } } };
+            batch.AllExportDocuments[0].Media[0].OcrResults.Add(new OcrResult { ProfileId = Locator("MembershipFormBoxes").Id, Pages = { new OcrPage { Lines = { stored } } } });
+
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+
+            Assert.Equal(new[] { "Jane Smith", "" }, batch.AllExportDocuments.Select(d => Result(d, "NameBox").Value));
+            Assert.Single(Result(batch.AllExportDocuments[1], "NameBox").Alternatives.Single().Line.Words);
+            // The stored result has no CodeBox line, so that field stays empty.
+            Assert.Empty(Result(batch.AllExportDocuments[0], "CodeBox").Alternatives);
+        }
+
+        [Fact]
         public void ZoneFieldsWhoseProfileIsMissingAreReported()
         {
             Assert.DoesNotContain(ExtractionHost.Validate(profile), p => p.Weight == ValidateResult.Weights.Error);
