@@ -1276,6 +1276,9 @@ namespace CEActExtraction
                    throw new Exception("Invalid extractionfield target type");
                 }
 
+                // A result kept from an earlier step is replaced, not added to. The format branch
+                // (default below) resets it itself, and only when its locator found something.
+                if(field.SearchType != SearchTypes.Locator) res.Alternatives = new List<IAlternative>();
 
                 switch(field.SearchType) {
                case SearchTypes.Table:
@@ -1288,8 +1291,7 @@ namespace CEActExtraction
                     SetDefaultValue(docProcess, fieldPop, results, field, res);
                  } else {
                     // A found result is removed by name, ignoring case through ToUpper, and added
-                    // again, which moves it to the end of the list. The Required check below reads
-                    // results.Last().
+                    // again, which moves it to the end of the list.
                     results.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                     results.Add(res);
                     progress.Report(new ProgressMessage("Result: " + res?.Value, processId, ProgressTypes.Normal));

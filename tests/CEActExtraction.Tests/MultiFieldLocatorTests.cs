@@ -37,6 +37,19 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void BatchTableFieldExtractedAgainHoldsOnlyTheNewRows()
+        {
+            var profile = ExtractionHost.LoadProject("table.xml");
+            profile.ExtractionFields.Cast<ExtractionField>().Single(f => f.Name == "Quantity").FieldType = FieldTypes.BatchField;
+            var batch = new BatchProcess(new[] { LineItems }, false);
+
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+
+            Assert.Equal(new[] { "2", "1", "4" }, batch.ExtractionResults.Results.Single(r => r.ExtractionField.Name == "Quantity").Alternatives.Select(a => a.Value));
+        }
+
+        [Fact]
         public void TableWithoutEndMarkerBelowItsStartHasNoRows()
         {
             var profile = ExtractionHost.LoadProject("table.xml");
