@@ -412,8 +412,8 @@ namespace CEActExtraction
                                             {
                                                 // Even after the logic passes, the candidate must
                                                 // stay within the given distance on both axes to
-                                                // count.
-                                                if (((alt.Line.Top - distanceInchY) < anchor.Line.Bottom) && (alt.Line.Left - distanceInchX) < anchor.Line.Right)
+                                                // count, except with LessThan, which wants it beyond.
+                                                if (logic == AnchorDistanceLogic.LessThan || (((alt.Line.Top - distanceInchY) < anchor.Line.Bottom) && (alt.Line.Left - distanceInchX) < anchor.Line.Right))
                                                 {
                                                     if (!dictionaryAnchors.Contains(anchor.Anchor))
                                                     {

@@ -96,13 +96,14 @@ namespace CEActExtraction.Tests
 
         /// <summary>
         /// A page with the anchor LBL in the middle and one candidate on each side of it; a candidate is named after
-        /// where the anchor stands from it (pW: the anchor is west of it), pFar lies far right on the anchor's row.
+        /// where the anchor stands from it (pW: the anchor is west of it), pFar lies far right on the anchor's row and
+        /// pFarNW far right and below it.
         /// </summary>
         private static readonly OcrResult Page = new OcrResult
         {
             Pages = { new OcrPage { Lines = {
                 Word("LBL", 0.40, 0.40, 0.10), Word("pW", 0.55, 0.40), Word("pE", 0.25, 0.40), Word("pN", 0.40, 0.45), Word("pS", 0.40, 0.35),
-                Word("pNW", 0.55, 0.45), Word("pNE", 0.25, 0.45), Word("pSW", 0.55, 0.35), Word("pSE", 0.25, 0.35), Word("pFar", 0.90, 0.40) } } },
+                Word("pNW", 0.55, 0.45), Word("pNE", 0.25, 0.45), Word("pSW", 0.55, 0.35), Word("pSE", 0.25, 0.35), Word("pFar", 0.90, 0.40), Word("pFarNW", 0.90, 0.60) } } },
         };
 
         private static OcrLine Word(string text, double left, double top, double width = 0.05) =>
@@ -140,9 +141,10 @@ namespace CEActExtraction.Tests
         [InlineData(AnchorDistanceLogic.PixelWin, "pW")]
         [InlineData(AnchorDistanceLogic.Equal, "pW")]
         [InlineData(AnchorDistanceLogic.LessThan, "pFar")]
-        public void DistanceLogicComparesTheGapWithTheAnchorDistance(AnchorDistanceLogic logic, string expected)
+        [InlineData(AnchorDistanceLogic.LessThan, "pFarNW", AnchorPositions.NW)]
+        public void DistanceLogicComparesTheGapWithTheAnchorDistance(AnchorDistanceLogic logic, string expected, AnchorPositions position = AnchorPositions.W)
         {
-            var anchor = new LocatorAnchor { AnchorPositions = new List<AnchorPositions> { AnchorPositions.W }, AnchorDistanceX = 15, AnchorDistanceLogic = logic };
+            var anchor = new LocatorAnchor { AnchorPositions = new List<AnchorPositions> { position }, AnchorDistanceX = 15, AnchorDistanceLogic = logic };
 
             Assert.Equal(new[] { expected }, Anchored(anchor));
         }
