@@ -36,30 +36,27 @@ public class PptReader : BaseTextReader
           {
             foreach (Aspose.Slides.IParagraph paragraph in txtFrame.Paragraphs)
             {
-              // Text is matched per portion, so a value split across differently formatted runs in
-              // one paragraph is never seen as one line.
-              foreach (var portion in ((Aspose.Slides.Paragraph)paragraph).Portions)
+              // Text is matched per paragraph, its portions joined, so a value split across
+              // differently formatted runs is seen as one line.
+              var text = string.Concat(((Aspose.Slides.Paragraph)paragraph).Portions.Select(p => p.Text));
+              if (string.IsNullOrWhiteSpace(text))
               {
-                Aspose.Slides.Portion po = (Aspose.Slides.Portion)portion;
-                if (string.IsNullOrWhiteSpace(po.Text))
+                continue;
+              }
+              // Only Environment.NewLine separates lines, and lines are trimmed with blanks
+              // dropped.
+              var textLines = text.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+              foreach (var line in textLines)
+              {
+                var tempRes = ProcessRegex(patterns, line, ignoreEmptyAlternatives, null, null, stopOnFirst);
+                if (tempRes != null && tempRes.Any())
                 {
-                  continue;
-                }
-                // Only Environment.NewLine separates lines, and lines are trimmed with blanks
-                // dropped.
-                var textLines = po.Text.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-                foreach (var line in textLines)
-                {
-                  var tempRes = ProcessRegex(patterns, line, ignoreEmptyAlternatives, null, null, stopOnFirst);
-                  if (tempRes != null && tempRes.Any())
+                  tempRes.ForEach(p => alternatives.Add(new Alternative() { FileNameFull = fileName, PageIndex = slide.SlideNumber - 1, Value = p.Text, Confidence = 100 + p.BaseWeight }));
+                  if (stopOnFirst)
                   {
-                    tempRes.ForEach(p => alternatives.Add(new Alternative() { FileNameFull = fileName, PageIndex = slide.SlideNumber - 1, Value = p.Text, Confidence = 100 + p.BaseWeight }));
-                    if (stopOnFirst)
-                    {
-                      // With stopOnFirst the first matching line ends the search, keeping every
-                      // hit that line produced.
-                      return (alternatives, null);
-                    }
+                    // With stopOnFirst the first matching line ends the search, keeping every
+                    // hit that line produced.
+                    return (alternatives, null);
                   }
                 }
               }

@@ -54,6 +54,14 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void PowerPointValueFormattedAcrossRunsIsFoundWhole()
+        {
+            var doc = Run(false, TestOffice.Pptx(new[] { "Invoice |INV-|5001" })).AllExportDocuments[0];
+
+            Assert.Equal(new[] { ("INV-5001", 0) }, Found(doc, "InvoiceNumber"));
+        }
+
+        [Fact]
         public void BatchOfPdfWordAndExcelGivesEachDocumentItsOwnValues()
         {
             var batch = Run(false,

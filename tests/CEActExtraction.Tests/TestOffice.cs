@@ -50,7 +50,7 @@ namespace CEActExtraction.Tests
             return path;
         }
 
-        /// <summary>A .pptx with one slide per array, each holding one text box with one paragraph per string.</summary>
+        /// <summary>A .pptx with one slide per array, each holding one text box with one paragraph per string; '|' starts a new run.</summary>
         public static string Pptx(params string[][] slides)
         {
             var path = TempFile(".pptx");
@@ -62,7 +62,7 @@ namespace CEActExtraction.Tests
             {
                 var slide = part.AddNewPart<SlidePart>();
                 slide.Slide = new P.Slide(new P.CommonSlideData(new P.ShapeTree(new P.Shape(
-                    new P.TextBody(paragraphs.Select(t => new A.Paragraph(new A.Run(new A.Text(t)))).Prepend<DocumentFormat.OpenXml.OpenXmlElement>(new A.BodyProperties()))))));
+                    new P.TextBody(paragraphs.Select(t => new A.Paragraph(t.Split('|').Select(r => new A.Run(new A.Text(r))))).Prepend<DocumentFormat.OpenXml.OpenXmlElement>(new A.BodyProperties()))))));
                 ids.Append(new P.SlideId { Id = id++, RelationshipId = part.GetIdOfPart(slide) });
             }
             part.Presentation = new P.Presentation(ids);
