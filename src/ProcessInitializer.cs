@@ -15,13 +15,14 @@ namespace CEActExtraction;
 public class ProcessInitializer
 {
   /// <summary>
-  /// This is shared across calls on one instance, so a run whose output has no RESULT line returns
-  /// the list left by an earlier call.
+  /// Emptied at the start of each call, so a run whose output has no RESULT line returns an empty
+  /// list, not the one left by an earlier call.
   /// </summary>
   List<string> results = new List<string>();
 
   public List<string> GetOcr(string srcFile, string outFile, int processId, OcrSettings settings, Actions action)
   {
+    results = new List<string>();
     settings.LoadProfilesToObject();
     // The settings travel to the child process as an XML file written next to the source file,
     // whose path is passed as the second argument.
@@ -56,6 +57,7 @@ public class ProcessInitializer
 
   public List<string> GetBarcode(string srcFile, int processId, BarcodeSettings settings, Actions action)
   {
+    results = new List<string>();
     settings.LoadProfilesToObject();
     ObjectXmlSerializer.SerializeObjectToFile(settings, srcFile + ".xml");
     Process processInit = new Process();

@@ -96,8 +96,12 @@ namespace CEActExtraction.Tests
             var text = TestImage.Png(TestImage.Page(InvoiceLines));
             var codes = TestImage.Png(TestImage.Page(new string[0], (BarcodeFormat.CODE_128, "SHIP-4711", 100, 100), (BarcodeFormat.QR_CODE, "ORDER-8150", 100, 500)));
 
-            Assert.Equal(new[] { "Invoice INV-5001 Amount due 120.00 USD" }, new ProcessInitializer().GetOcr(text, null, 1, new OcrSettings(), Actions.Ocr));
+            var initializer = new ProcessInitializer();
+
+            Assert.Equal(new[] { "Invoice INV-5001 Amount due 120.00 USD" }, initializer.GetOcr(text, null, 1, new OcrSettings(), Actions.Ocr));
             Assert.Equal(new[] { "SHIP-4711", "ORDER-8150" }, new ProcessInitializer().GetBarcode(codes, 1, new BarcodeSettings(), Actions.Barcode));
+            // A later call whose child fails prints no RESULT line and gets none of the earlier values.
+            Assert.Empty(initializer.GetOcr(Path.Combine(Path.GetTempPath(), "missing.png"), null, 1, new OcrSettings(), Actions.Ocr));
         }
 
         [Fact]
