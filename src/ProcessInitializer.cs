@@ -27,7 +27,7 @@ public class ProcessInitializer
     // The settings travel to the child process as an XML file written next to the source file,
     // whose path is passed as the second argument.
     ObjectXmlSerializer.SerializeObjectToFile(settings, srcFile + ".xml");
-    Process processInit = new Process();
+    using Process processInit = new Process();
     processInit.StartInfo.FileName = "CERecognitionExe.exe";
     processInit.StartInfo.ArgumentList.Add(srcFile);
     processInit.StartInfo.ArgumentList.Add(srcFile + ".xml");
@@ -51,6 +51,8 @@ public class ProcessInitializer
     // event.
     processInit.OutputDataReceived -= process_OutputDataReceived;
     processInit.ErrorDataReceived -= process_ErrorDataReceived;
+    if (processInit.ExitCode != 0)
+      throw new Exception("CERecognitionExe.exe exited with code " + processInit.ExitCode);
 
     return results;
   }
@@ -60,7 +62,7 @@ public class ProcessInitializer
     results = new List<string>();
     settings.LoadProfilesToObject();
     ObjectXmlSerializer.SerializeObjectToFile(settings, srcFile + ".xml");
-    Process processInit = new Process();
+    using Process processInit = new Process();
     processInit.StartInfo.FileName = "CERecognitionExe.exe";
     processInit.StartInfo.ArgumentList.Add(srcFile);
     processInit.StartInfo.ArgumentList.Add(srcFile + ".xml");
@@ -79,6 +81,8 @@ public class ProcessInitializer
     processInit.WaitForExit();
     processInit.OutputDataReceived -= process_OutputDataReceived;
     processInit.ErrorDataReceived -= process_ErrorDataReceived;
+    if (processInit.ExitCode != 0)
+      throw new Exception("CERecognitionExe.exe exited with code " + processInit.ExitCode);
 
     return results;
   }

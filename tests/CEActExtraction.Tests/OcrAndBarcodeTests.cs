@@ -100,8 +100,8 @@ namespace CEActExtraction.Tests
 
             Assert.Equal(new[] { "Invoice INV-5001 Amount due 120.00 USD" }, initializer.GetOcr(text, null, 1, new OcrSettings(), Actions.Ocr));
             Assert.Equal(new[] { "SHIP-4711", "ORDER-8150" }, new ProcessInitializer().GetBarcode(codes, 1, new BarcodeSettings(), Actions.Barcode));
-            // A later call whose child fails prints no RESULT line and gets none of the earlier values.
-            Assert.Empty(initializer.GetOcr(Path.Combine(Path.GetTempPath(), "missing.png"), null, 1, new OcrSettings(), Actions.Ocr));
+            // A later call whose child fails gets an error, not the earlier values.
+            Assert.Throws<Exception>(() => initializer.GetOcr(Path.Combine(Path.GetTempPath(), "missing.png"), null, 1, new OcrSettings(), Actions.Ocr));
         }
 
         [Fact]
