@@ -27,10 +27,13 @@ public class TrieSearch
     }
   }
 
-  void findPhrases(ref Node root, string textBody)
+  List<int> findPhrases(ref Node root, string textBody)
   {
     var currNode = root;
     var foundPhrases = new List<int>();
+    // The longest phrase that ended on the current path, so a shorter phrase is kept when a
+    // longer one it starts breaks off.
+    var lastPhraseId = -1;
     string[] words = textBody.Split();
 
     for (int i = 0; i < words.Length;)
@@ -39,16 +42,21 @@ public class TrieSearch
       {
         currNode = currNode.Children[words[i]];
         i++;
+        if (currNode.PhraseId != -1)
+        {
+          lastPhraseId = currNode.PhraseId;
+        }
       }
       else
       {
-        // On a mismatch, the phrase ending at the current node is recorded and matching restarts
+        // On a mismatch, the last phrase ended on the path is recorded and matching restarts
         // at the root on the same word. The word is skipped only if the root itself fails, so this
         // cannot loop forever.
-        if (currNode.PhraseId != -1)
+        if (lastPhraseId != -1)
         {
-          foundPhrases.Add(currNode.PhraseId);
+          foundPhrases.Add(lastPhraseId);
         }
+        lastPhraseId = -1;
         if (currNode == root)
         {
           i++;
@@ -56,11 +64,12 @@ public class TrieSearch
         currNode = root;
       }
     }
-    // Records a phrase that runs to the end of the text.
-    if (currNode.PhraseId != -1)
+    // Records a phrase that ended on the path when the text ran out.
+    if (lastPhraseId != -1)
     {
-      foundPhrases.Add(currNode.PhraseId);
+      foundPhrases.Add(lastPhraseId);
     }
+    return foundPhrases;
   }
 }
 
