@@ -129,7 +129,6 @@ namespace CEActExtraction
                     if (newDoc.Pages.Count > 0)
                     {
                         pdfReader.GetTextFromPdfDoc(newDoc, ocrResult, pageindex - 1, adjustZones);
-                        newDoc.Dispose();
                     }
                 }
                 else
@@ -137,6 +136,7 @@ namespace CEActExtraction
                     // Small files are read in one pass with an offset of -1.
                     pdfReader.GetTextFromPdfDoc(doc, ocrResult, -1, adjustZones);
                 }
+                newDoc.Dispose();
             }
 
             return ocrResult;
