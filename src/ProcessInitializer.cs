@@ -15,18 +15,19 @@ namespace CEActExtraction;
 public class ProcessInitializer
 {
   /// <summary>
-  /// This is shared across calls on one instance, so a run whose output has no RESULT line returns
-  /// the list left by an earlier call.
+  /// Emptied at the start of each call, so a run whose output has no RESULT line returns an empty
+  /// list, not the one left by an earlier call.
   /// </summary>
   List<string> results = new List<string>();
 
   public List<string> GetOcr(string srcFile, string outFile, int processId, OcrSettings settings, Actions action)
   {
+    results = new List<string>();
     settings.LoadProfilesToObject();
     // The settings travel to the child process as an XML file written next to the source file,
     // whose path is passed as the second argument.
     ObjectXmlSerializer.SerializeObjectToFile(settings, srcFile + ".xml");
-    Process processInit = new Process();
+    using Process processInit = new Process();
     processInit.StartInfo.FileName = "CERecognitionExe.exe";
     processInit.StartInfo.ArgumentList.Add(srcFile);
     processInit.StartInfo.ArgumentList.Add(srcFile + ".xml");
@@ -50,15 +51,18 @@ public class ProcessInitializer
     // event.
     processInit.OutputDataReceived -= process_OutputDataReceived;
     processInit.ErrorDataReceived -= process_ErrorDataReceived;
+    if (processInit.ExitCode != 0)
+      throw new Exception("CERecognitionExe.exe exited with code " + processInit.ExitCode);
 
     return results;
   }
 
   public List<string> GetBarcode(string srcFile, int processId, BarcodeSettings settings, Actions action)
   {
+    results = new List<string>();
     settings.LoadProfilesToObject();
     ObjectXmlSerializer.SerializeObjectToFile(settings, srcFile + ".xml");
-    Process processInit = new Process();
+    using Process processInit = new Process();
     processInit.StartInfo.FileName = "CERecognitionExe.exe";
     processInit.StartInfo.ArgumentList.Add(srcFile);
     processInit.StartInfo.ArgumentList.Add(srcFile + ".xml");
@@ -77,6 +81,8 @@ public class ProcessInitializer
     processInit.WaitForExit();
     processInit.OutputDataReceived -= process_OutputDataReceived;
     processInit.ErrorDataReceived -= process_ErrorDataReceived;
+    if (processInit.ExitCode != 0)
+      throw new Exception("CERecognitionExe.exe exited with code " + processInit.ExitCode);
 
     return results;
   }
