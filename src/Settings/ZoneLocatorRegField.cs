@@ -5,6 +5,7 @@ using CECommon.Settings;
 using CEActExtraction.Settings.ExtractionTypes;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using CEActRecognition.Settings;
 using System.Text.RegularExpressions;
@@ -119,13 +120,12 @@ namespace CEActExtraction.Settings
             xnField.AppendChild(xn);
 
             xn = xml.CreateElement("PositionX");
-            // Written with the current culture's number format; loading must parse it in the same
-            // format.
-            xn.InnerText = PositionX.ToString();
+            // Written with a decimal point whatever the current culture, so any system reads it back.
+            xn.InnerText = PositionX.ToString(CultureInfo.InvariantCulture);
             xnField.AppendChild(xn);
 
             xn = xml.CreateElement("PositionY");
-            xn.InnerText = PositionY.ToString();
+            xn.InnerText = PositionY.ToString(CultureInfo.InvariantCulture);
             xnField.AppendChild(xn);
 
 
@@ -142,8 +142,12 @@ namespace CEActExtraction.Settings
             OcrZoneSettingsId = SettingsLoader.LoadGuid(xnMain, "OcrZoneSettingsId", optional);
             // Re-reads the Id the base load already set.
             Id = SettingsLoader.LoadGuid(xnMain, "Id", optional);
-            PositionX = SettingsLoader.LoadDouble(xnMain, "PositionX", optional);
-            PositionY = SettingsLoader.LoadDouble(xnMain, "PositionY", optional);
+            // Read with a decimal point; the decimal comma that earlier saves wrote on some systems
+            // is read as one too. An empty value is 0.
+            string position = SettingsLoader.LoadString(xnMain, "PositionX", optional).Replace(',', '.');
+            PositionX = position.Length == 0 ? 0 : double.Parse(position, CultureInfo.InvariantCulture);
+            position = SettingsLoader.LoadString(xnMain, "PositionY", optional).Replace(',', '.');
+            PositionY = position.Length == 0 ? 0 : double.Parse(position, CultureInfo.InvariantCulture);
             return this;
         }
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using CEActExtraction.Settings;
 using CEActExtraction.Settings.ExtractionTypes;
@@ -103,6 +104,23 @@ namespace CEActExtraction.Tests
             Assert.True(lost.Count == 0, string.Join("\n", lost));
             saved.Save("SettingsCalls-saved.xml");
             Assert.Equal(saved.OuterXml, Save(ExtractionHost.LoadProject("SettingsCalls-saved.xml")).OuterXml);
+        }
+
+        [Fact]
+        public void SubstitutionsWithAnEmptyReplacementAndPositionsSavedInAnotherCultureLoadBack()
+        {
+            var substitutions = new List<KeyValuePair<string, string>> { new("O", ""), new("l", "1") };
+            ((LocalDatabase)DatabasesCollection.LocalDatabases[0]).FieldSettings[0].Substitutions.AddRange(substitutions);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Save(profile).Save("SettingsCalls-saved.xml"); }
+            finally { CultureInfo.CurrentCulture = culture; }
+
+            ExtractionHost.LoadProject("SettingsCalls-saved.xml");
+
+            Assert.Equal(substitutions, ((LocalDatabase)DatabasesCollection.LocalDatabases[0]).FieldSettings[0].Substitutions);
+            var mark = Locator<ZoneLocator>("MembershipForm").RegistrationFields[0];
+            Assert.Equal((6.77, 8.5), (mark.PositionX, mark.PositionY));
         }
 
         #endregion

@@ -81,9 +81,11 @@ namespace CEActExtraction.Settings.Databases
             IgnoreChars = SettingsLoader.LoadString(xnMain, "IgnoreChars", optional);
 
             Substitutions.Clear();
-            // Empty segments are dropped, so an empty saved string loads as no substitutions.
+            // Empty segments are dropped, so an empty saved string loads as no substitutions. An empty
+            // value before the separator gives "|||", which becomes "|§§" so the value survives the
+            // split: "O|||l|1" gives O→"" and l→1.
             foreach (string item in SettingsLoader.LoadString(xnMain, "Substitutions", optional)
-                .Split(new[] { "||" }, StringSplitOptions.RemoveEmptyEntries))
+                .Replace("|||", "|§§").Replace("||", "§§").Split(new[] { "§§" }, StringSplitOptions.RemoveEmptyEntries))
                 Substitutions.Add(new KeyValuePair<string, string>(item.Split('|')[0], item.Split('|')[1]));
 
             return this;
