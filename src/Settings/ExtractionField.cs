@@ -55,15 +55,16 @@ namespace CEActExtraction.Settings
         public SearchTypes SearchType { get; set; }
 
         /// <summary>
-        /// Does nothing when the type is unchanged. Otherwise it drops the fixed value. Switching
-        /// to Table also forces single-index settings: MaxAlternatives 0, index 1, and no merging.
+        /// Does nothing when the type is unchanged. Otherwise it drops the locator link and the
+        /// fixed value. Switching to Table also forces single-index settings: MaxAlternatives 0,
+        /// index 1, and no merging.
         /// </summary>
         public void SetSearchType(SearchTypes searchType)
         {
             if (this.SearchType != searchType)
             {
                 this.SearchType = searchType;
-                this.LocatorId = new Guid();
+                this.Locator = null;
                 if(searchType == SearchTypes.Table)
                 {
                     this.MaxAlternatives = 0;
@@ -154,7 +155,7 @@ namespace CEActExtraction.Settings
         {
             get { return this.locatorId; }
             // An empty Guid is ignored here, so this property can never clear the link. Only the
-            // Locator setter with null resets locatorId.
+            // Locator setter with null resets locatorId, as SetSearchType does.
             set { if (!value.Equals(new Guid())) { this.locatorId = value; } }
         }
         /// <summary>
@@ -198,7 +199,7 @@ namespace CEActExtraction.Settings
             // Both sides resolve LocatorField through their own locators, so the result depends on
             // the locator lookup at call time. Strings are compared case-sensitively, and two
             // nulls count as equal.
-            return (fieldToCompare.Name.Equals(Name)
+            return (string.Equals(fieldToCompare.Name, Name)
                 && fieldToCompare.AlternativeIndex == AlternativeIndex
                 && fieldToCompare.DistinctValues == DistinctValues
                 && fieldToCompare.FieldDataType == FieldDataType

@@ -28,9 +28,9 @@ namespace CEActExtraction.Settings
 
         public bool IsConfidenceValid(int conf)
         {
-            // True when there are no alternatives or when at least one alternative's confidence is
-            // below conf, so a single low alternative is enough.
-            return !Alternatives.Any() || Alternatives.Any(p => p.Confidence < conf);
+            // True when there are no alternatives or when no alternative's confidence is below
+            // conf, so a single low alternative makes it invalid.
+            return !Alternatives.Any() || !Alternatives.Any(p => p.Confidence < conf);
         }
 
         public List<IAlternative> Alternatives { get; set; }

@@ -192,6 +192,25 @@ namespace CEActExtraction.Tests
             Assert.True(expected.Length == messages.Count && expected.Zip(messages).All(p => p.Second.StartsWith(p.First)), string.Join("\n", messages));
         }
 
+        [Fact]
+        public void FieldSwitchedToAnotherSearchTypeDropsItsLocatorAndNewFieldsCompare()
+        {
+            var field = (ExtractionField)profile.ExtractionFields.Single(f => f.Name == "OrderNumber");
+
+            field.SetSearchType(SearchTypes.Database);
+
+            Assert.Equal(": Field 'OrderNumber' has no valid locator set", Assert.Single(Messages(profile).Except(Messages(ExtractionHost.LoadProject(File)))));
+            Assert.True(new ExtractionField().CompareField(new ExtractionField()));
+        }
+
+        [Fact]
+        public void ConfidenceIsValidOnlyWhenEveryAlternativeMeetsTheMinimum()
+        {
+            var result = new ExtractionResult { Alternatives = { new Alternative { Confidence = 90 }, new Alternative { Confidence = 40 } } };
+
+            Assert.Equal(new[] { true, false }, new[] { 40, 50 }.Select(result.IsConfidenceValid));
+        }
+
         #endregion
 
         #region Copy and paste: StoreItems, UpdateFromStored, UnStoreItems, AddItemGlobal, ReplaceItemGlobal
