@@ -65,7 +65,7 @@ namespace CEActExtraction.Settings
                     if (!string.IsNullOrEmpty(s))
                     {
                         // The comparator is turned into anchors around the user's regex, so Equals
-                        // on "ab" becomes \Aab\z and matches "AB" but not "abc".
+                        // on "ab" becomes \A(?:ab)\z and matches "AB" but not "abc".
                         Regex r = new Regex(HandleMatchComparatorRegex(matchObject, matchComparator), RegexOptions.IgnoreCase);
                         m = r.Match(s);
                         return m.Success;
@@ -124,8 +124,7 @@ namespace CEActExtraction.Settings
         /// <summary>
         /// Wraps a regex so that it acts like the comparator. Contains leaves it unanchored,
         /// EndsWith appends $, StartsWith prepends \A, and Equals wraps it in \A...\z. The text is
-        /// added without grouping, so an alternation such as "a|b" is anchored only on its outer
-        /// branches.
+        /// grouped first, so every branch of an alternation such as "a|b" is anchored.
         /// </summary>
         protected string HandleMatchComparatorRegex(string line, MatchComparators matchComparator)
         {
@@ -137,13 +136,13 @@ namespace CEActExtraction.Settings
                     break;
                 case MatchComparators.EndsWith:
                     // $ also matches just before a trailing newline, unlike \z.
-                    newline = line + "$";
+                    newline = "(?:" + line + ")$";
                     break;
                 case MatchComparators.Equals:
-                    newline = @"\A" + line + @"\z";
+                    newline = @"\A(?:" + line + @")\z";
                     break;
                 case MatchComparators.StartsWith:
-                    newline = @"\A" + line;
+                    newline = @"\A(?:" + line + ")";
                     break;
                 default:
                     throw new Exception("Unknown MatchComparator : " + matchComparator.ToString());

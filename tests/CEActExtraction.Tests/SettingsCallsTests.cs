@@ -457,7 +457,7 @@ namespace CEActExtraction.Tests
               <Rule Route="Dollars"><Pattern><PatternType>2</PatternType><PatternTypeObject><ExtractionFieldName>currency</ExtractionFieldName><ValidationRuleId>77777777-0000-0000-0000-000000000001</ValidationRuleId></PatternTypeObject></Pattern></Rule>
               <Rule Route="OrdersNotFromAcme"><Pattern><MatchLogic>1</MatchLogic><Patterns>
                 <Pattern><MatchObject>ord-\d</MatchObject><MatchComparator>2</MatchComparator><PatternType>1</PatternType><PatternTypeObject><LocatorId>aaaaaaaa-0000-0000-0000-000000000003</LocatorId><TargetType>0</TargetType></PatternTypeObject></Pattern>
-                <Pattern><MatchLogic>3</MatchLogic><Patterns><Pattern><PatternType>3</PatternType><PatternTypeObject><Pattern>acme-.*\.pdf</Pattern></PatternTypeObject></Pattern></Patterns></Pattern>
+                <Pattern><MatchLogic>3</MatchLogic><Patterns><Pattern><PatternType>3</PatternType><PatternTypeObject><Pattern>globex-.*\.pdf|acme-.*\.pdf</Pattern></PatternTypeObject></Pattern></Patterns></Pattern>
               </Patterns></Pattern></Rule>
               <Rule Route="SeriesThreeOrAcmeMail"><Pattern><MatchLogic>2</MatchLogic><Patterns>
                 <Pattern><MatchObjectType>2</MatchObjectType><DictionaryId>77777777-0000-0000-0000-000000000002</DictionaryId><PatternType>1</PatternType><PatternTypeObject><LocatorId>aaaaaaaa-0000-0000-0000-000000000001</LocatorId><TargetType>0</TargetType></PatternTypeObject></Pattern>
@@ -492,6 +492,7 @@ namespace CEActExtraction.Tests
             var docs = batch.AllExportDocuments;
             docs[0].OriginalFileName = "acme-0417.pdf";
             docs[1].OriginType = (OriginTypes)1;
+            docs[2].OriginalFileName = "re-acme-0417.pdf";
             ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
             var subjects = new[] { "Order from Acme", "", "" };
 
@@ -509,7 +510,7 @@ namespace CEActExtraction.Tests
             var cases = new (int Type, int Comparator, string MatchObject, bool Matches)[]
             {
                 (1, 0, "v-100", true), (1, 1, "inv-1001", true), (1, 2, "inv-2", false), (1, 3, "02", true),
-                (0, 1, "INV-10\\d", false), (0, 2, "inv", true), (0, 3, "0[12]", true),
+                (0, 1, "INV-10\\d", false), (0, 2, "inv", true), (0, 3, "0[12]", true), (0, 2, "x|v-100", false),
             };
 
             var found = cases.Select(c => LoadRules($"""

@@ -24,9 +24,9 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
             MatchComparators matchComparator, string matchObject, Dictionary dict, IProgress<ProgressMessage> progress, CancellationToken ct, Guid projectId, IDocumentProcess docProcess, bool ignorePageRestrictions = false)
         {
             WorkflowDocument wd = (info as WorkflowDocument);
-            // Pattern is wrapped in \A...\z, so it must match the full name. For example, "inv.*"
-            // matches "INV_1.pdf" but not "x_inv.pdf".
-            return Regex.IsMatch(System.IO.Path.GetFileName(wd.OriginalFileName), @"\A" + this.Pattern  + @"\z", RegexOptions.IgnoreCase);
+            // Pattern is grouped and wrapped in \A...\z, so it must match the full name, each branch
+            // of an alternation too. For example, "inv.*" matches "INV_1.pdf" but not "x_inv.pdf".
+            return Regex.IsMatch(System.IO.Path.GetFileName(wd.OriginalFileName), @"\A(?:" + this.Pattern  + @")\z", RegexOptions.IgnoreCase);
         }
 
         public string Pattern { get; set; }
