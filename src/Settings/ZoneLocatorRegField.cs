@@ -200,8 +200,8 @@ namespace CEActExtraction.Settings
         {
             //store profile
             StoredProfile = OcrZoneSettings;
-            // Throws if no profile resolves; the property also performs a second lookup.
-            OcrZoneSettings.StoreItems();
+            // Stores nothing if no profile resolves; the property also performs a second lookup.
+            OcrZoneSettings?.StoreItems();
         }
         /// <summary>
         /// Updated from items stored to collections. 
@@ -212,7 +212,9 @@ namespace CEActExtraction.Settings
         public override void UpdateFromStored(RulePasteLogic logic)
         {
             // Complete and UpdateReferences add the profile and re-point this field at it;
-            // UpdateData replaces the global profile and keeps the identifier.
+            // UpdateData replaces the global profile and keeps the identifier. Without a stored
+            // profile the field keeps its identifier.
+            if (StoredProfile == null) { return; }
             switch (logic)
             {
                 case RulePasteLogic.Complete:

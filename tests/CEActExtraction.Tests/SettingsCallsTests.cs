@@ -338,6 +338,24 @@ namespace CEActExtraction.Tests
             Assert.Equal(first.ExtractionFields.Select(f => f.LocatorId), second.ExtractionFields.Select(f => f.LocatorId));
         }
 
+        [Fact]
+        public void ZoneFieldsWhoseProfileIsGoneAreCopiedAndPasted()
+        {
+            var form = Locator<ZoneLocator>("MembershipForm");
+            var gone = Guid.NewGuid();
+            form.RegistrationFields[0].OcrZoneSettingsId = gone;
+            form.Fields.OfType<ZoneLocatorOmrField>().First().OmrSettingsId = gone;
+            form.Fields.OfType<ZoneLocatorBarcodeField>().Single().BarcodeZoneSettingsId = gone;
+            var clipboard = Copy();
+
+            LoadOtherProject();
+            Paste(clipboard, RulePasteLogic.NewNumberedName);
+
+            var pasted = Locator<ZoneLocator>("MembershipForm");
+            Assert.NotEqual(form.Id, pasted.Id);
+            Assert.Equal(new[] { gone, gone, gone }, new[] { pasted.RegistrationFields[0].OcrZoneSettingsId, pasted.Fields.OfType<ZoneLocatorOmrField>().First().OmrSettingsId, pasted.Fields.OfType<ZoneLocatorBarcodeField>().Single().BarcodeZoneSettingsId });
+        }
+
         #endregion
 
         #region ReplaceIdGlobal
