@@ -36,7 +36,7 @@ namespace CEActExtraction.Settings
 
     /// <summary>
     /// Reads and writes slot 0 directly, so it throws if RecognitionProfiles has fewer than one
-    /// entry, for example after loading XML with no profile sets.
+    /// entry.
     /// </summary>
     public Guid OcrZoneSettingsId
     {
@@ -102,8 +102,8 @@ namespace CEActExtraction.Settings
 
       XmlNodeList nl = xnMain.SelectNodes("RecognitionProfiles/RecognitionProfileSet");
       // Clearing drops the two defaults from the constructor; if the XML has no profile sets the
-      // list stays empty.
-      RecognitionProfiles.Clear();
+      // defaults stay.
+      if (nl.Count > 0) RecognitionProfiles.Clear();
       foreach(XmlNode xn in nl)
       {
         var rp = new RecognitionProfileSet();

@@ -1,3 +1,4 @@
+using System.Xml;
 using CEActExtraction.Settings;
 using CEActExtraction.Settings.ExtractionTypes;
 using CEActRecognition;
@@ -79,6 +80,20 @@ namespace CEActExtraction.Tests
             Assert.Contains("Locator field 'Member' has no OMR profile set", problems.Select(p => p.Message));
             Assert.Contains("Locator barcode field 'Code' has no barcode profile set", problems.Select(p => p.Message));
             Assert.Contains("Locator registration field 'FormMark' has no Zonal OCR profile set", problems.Select(p => p.Message));
+        }
+
+        [Fact]
+        public void TextFieldSavedWithoutProfileSetsIsReportedAsHavingNoProfile()
+        {
+            var xml = new XmlDocument();
+            xml.Load("zones.xml");
+            var profiles = xml.SelectSingleNode("//Field[Name='Name']/RecognitionProfiles");
+            profiles.ParentNode.RemoveChild(profiles);
+            xml.Save("zones-older.xml");
+
+            var problems = ExtractionHost.Validate(ExtractionHost.LoadProject("zones-older.xml"));
+
+            Assert.Equal("Locator text field 'Name' has no OCR or ICR profile set", Assert.Single(problems, p => p.Weight == ValidateResult.Weights.Error).Message);
         }
 
         [Fact]
