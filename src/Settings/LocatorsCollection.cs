@@ -316,7 +316,6 @@ namespace CEActExtraction.Settings
         internal static void RemoveItem(Guid locId)
         {
             // An onnx classifier id returns early because ids are unique across lists.
-            // Selection-list and selection-list-model locators are not removed here.
             if (OnnxClassifierLocators.RemoveAll(p => p.Id == locId) > 0)
                 return;
 
@@ -335,6 +334,8 @@ namespace CEActExtraction.Settings
             nlpLocators.RemoveAll(p => p.Id.Equals(locId));
             personLocators.RemoveAll(p => p.Id.Equals(locId));
             signatureLocators.RemoveAll(p => p.Id.Equals(locId));
+            selectionListLocators.RemoveAll(p => p.Id.Equals(locId));
+            selectionListModelLocators.RemoveAll(p => p.Id.Equals(locId));
         }
 
         public static ExtractionTypes.BaseLocator GetItem(Guid locId)
