@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using CEActExtraction.Settings;
 using CEActExtraction.Settings.ExtractionTypes;
@@ -105,6 +106,23 @@ namespace CEActExtraction.Tests
             Assert.Equal(saved.OuterXml, Save(ExtractionHost.LoadProject("SettingsCalls-saved.xml")).OuterXml);
         }
 
+        [Fact]
+        public void SubstitutionsWithAnEmptyReplacementAndPositionsSavedInAnotherCultureLoadBack()
+        {
+            var substitutions = new List<KeyValuePair<string, string>> { new("O", ""), new("l", "1") };
+            ((LocalDatabase)DatabasesCollection.LocalDatabases[0]).FieldSettings[0].Substitutions.AddRange(substitutions);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Save(profile).Save("SettingsCalls-saved.xml"); }
+            finally { CultureInfo.CurrentCulture = culture; }
+
+            ExtractionHost.LoadProject("SettingsCalls-saved.xml");
+
+            Assert.Equal(substitutions, ((LocalDatabase)DatabasesCollection.LocalDatabases[0]).FieldSettings[0].Substitutions);
+            var mark = Locator<ZoneLocator>("MembershipForm").RegistrationFields[0];
+            Assert.Equal((6.77, 8.5), (mark.PositionX, mark.PositionY));
+        }
+
         #endregion
 
         #region ValidateAllItems and Validate
@@ -172,6 +190,25 @@ namespace CEActExtraction.Tests
                 "Trained: Template field not set",
             };
             Assert.True(expected.Length == messages.Count && expected.Zip(messages).All(p => p.Second.StartsWith(p.First)), string.Join("\n", messages));
+        }
+
+        [Fact]
+        public void FieldSwitchedToAnotherSearchTypeDropsItsLocatorAndNewFieldsCompare()
+        {
+            var field = (ExtractionField)profile.ExtractionFields.Single(f => f.Name == "OrderNumber");
+
+            field.SetSearchType(SearchTypes.Database);
+
+            Assert.Equal(": Field 'OrderNumber' has no valid locator set", Assert.Single(Messages(profile).Except(Messages(ExtractionHost.LoadProject(File)))));
+            Assert.True(new ExtractionField().CompareField(new ExtractionField()));
+        }
+
+        [Fact]
+        public void ConfidenceIsValidOnlyWhenEveryAlternativeMeetsTheMinimum()
+        {
+            var result = new ExtractionResult { Alternatives = { new Alternative { Confidence = 90 }, new Alternative { Confidence = 40 } } };
+
+            Assert.Equal(new[] { true, false }, new[] { 40, 50 }.Select(result.IsConfidenceValid));
         }
 
         #endregion
@@ -301,6 +338,24 @@ namespace CEActExtraction.Tests
             Assert.Equal(first.ExtractionFields.Select(f => f.LocatorId), second.ExtractionFields.Select(f => f.LocatorId));
         }
 
+        [Fact]
+        public void ZoneFieldsWhoseProfileIsGoneAreCopiedAndPasted()
+        {
+            var form = Locator<ZoneLocator>("MembershipForm");
+            var gone = Guid.NewGuid();
+            form.RegistrationFields[0].OcrZoneSettingsId = gone;
+            form.Fields.OfType<ZoneLocatorOmrField>().First().OmrSettingsId = gone;
+            form.Fields.OfType<ZoneLocatorBarcodeField>().Single().BarcodeZoneSettingsId = gone;
+            var clipboard = Copy();
+
+            LoadOtherProject();
+            Paste(clipboard, RulePasteLogic.NewNumberedName);
+
+            var pasted = Locator<ZoneLocator>("MembershipForm");
+            Assert.NotEqual(form.Id, pasted.Id);
+            Assert.Equal(new[] { gone, gone, gone }, new[] { pasted.RegistrationFields[0].OcrZoneSettingsId, pasted.Fields.OfType<ZoneLocatorOmrField>().First().OmrSettingsId, pasted.Fields.OfType<ZoneLocatorBarcodeField>().Single().BarcodeZoneSettingsId });
+        }
+
         #endregion
 
         #region ReplaceIdGlobal
@@ -420,7 +475,7 @@ namespace CEActExtraction.Tests
               <Rule Route="Dollars"><Pattern><PatternType>2</PatternType><PatternTypeObject><ExtractionFieldName>currency</ExtractionFieldName><ValidationRuleId>77777777-0000-0000-0000-000000000001</ValidationRuleId></PatternTypeObject></Pattern></Rule>
               <Rule Route="OrdersNotFromAcme"><Pattern><MatchLogic>1</MatchLogic><Patterns>
                 <Pattern><MatchObject>ord-\d</MatchObject><MatchComparator>2</MatchComparator><PatternType>1</PatternType><PatternTypeObject><LocatorId>aaaaaaaa-0000-0000-0000-000000000003</LocatorId><TargetType>0</TargetType></PatternTypeObject></Pattern>
-                <Pattern><MatchLogic>3</MatchLogic><Patterns><Pattern><PatternType>3</PatternType><PatternTypeObject><Pattern>acme-.*\.pdf</Pattern></PatternTypeObject></Pattern></Patterns></Pattern>
+                <Pattern><MatchLogic>3</MatchLogic><Patterns><Pattern><PatternType>3</PatternType><PatternTypeObject><Pattern>globex-.*\.pdf|acme-.*\.pdf</Pattern></PatternTypeObject></Pattern></Patterns></Pattern>
               </Patterns></Pattern></Rule>
               <Rule Route="SeriesThreeOrAcmeMail"><Pattern><MatchLogic>2</MatchLogic><Patterns>
                 <Pattern><MatchObjectType>2</MatchObjectType><DictionaryId>77777777-0000-0000-0000-000000000002</DictionaryId><PatternType>1</PatternType><PatternTypeObject><LocatorId>aaaaaaaa-0000-0000-0000-000000000001</LocatorId><TargetType>0</TargetType></PatternTypeObject></Pattern>
@@ -455,6 +510,7 @@ namespace CEActExtraction.Tests
             var docs = batch.AllExportDocuments;
             docs[0].OriginalFileName = "acme-0417.pdf";
             docs[1].OriginType = (OriginTypes)1;
+            docs[2].OriginalFileName = "re-acme-0417.pdf";
             ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
             var subjects = new[] { "Order from Acme", "", "" };
 
@@ -472,7 +528,7 @@ namespace CEActExtraction.Tests
             var cases = new (int Type, int Comparator, string MatchObject, bool Matches)[]
             {
                 (1, 0, "v-100", true), (1, 1, "inv-1001", true), (1, 2, "inv-2", false), (1, 3, "02", true),
-                (0, 1, "INV-10\\d", false), (0, 2, "inv", true), (0, 3, "0[12]", true),
+                (0, 1, "INV-10\\d", false), (0, 2, "inv", true), (0, 3, "0[12]", true), (0, 2, "x|v-100", false),
             };
 
             var found = cases.Select(c => LoadRules($"""
