@@ -42,6 +42,17 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void LowestFirstPutsTheValuesInRisingConfidence()
+        {
+            invoiceNumbers.AlternativeSortType = AlternativeSortTypes.LowestFirst;
+            invoiceNumbers.Anchors.Add(new LocatorAnchor { SearchPattern = "Invoiceno" });
+
+            var doc = Run(TestPdf.Write(new[] { "Reference INV-9001", "Invoice no INV-1001 ORD-1", "Copy INV-5001" }));
+
+            Assert.Equal(new[] { "INV-9001", "INV-5001", "INV-1001" }, Result(doc, "InvoiceNumber").Alternatives.Select(a => a.Value));
+        }
+
+        [Fact]
         public void DictionaryPatternFindsTheMailsSupplierAndGivesItsReplacement()
         {
             var doc = Run("--subject", "Invoices from globex", TestPdf.Write(new[] { "Invoice INV-1001 ORD-1" }));

@@ -439,7 +439,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             // Set locator sort method - Lowest First
             if (AlternativeSortType == AlternativeSortTypes.LowestFirst)
-                alternatives.Reverse();
+                alternatives = alternatives.OrderBy(p => p.Confidence).ToList();
 
             ExtractionResult result = new ExtractionResult();
             result.Alternatives = alternatives;
