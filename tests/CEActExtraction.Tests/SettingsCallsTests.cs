@@ -301,6 +301,21 @@ namespace CEActExtraction.Tests
             Assert.Equal(first.ExtractionFields.Select(f => f.LocatorId), second.ExtractionFields.Select(f => f.LocatorId));
         }
 
+        [Fact]
+        public void PastedLocatorsKeepUnsetMailHeaderRulesAndProfilesTheProjectLacks()
+        {
+            Locator<MailHeaderLocator>("MailHeaders").LocatorTableStart = null;
+            var profileId = Locator<FormatLocator>("Currency").OcrSettingsId = Guid.NewGuid();
+            var clipboard = Copy();
+
+            LoadOtherProject();
+            Paste(clipboard, RulePasteLogic.NewName);
+
+            var mailHeaders = Locator<MailHeaderLocator>("MailHeaders");
+            Assert.Equal((Guid.Empty, Locator<FormatLocator>("HeaderEnd").Id), (mailHeaders.LocatorTableStartId, mailHeaders.LocatorTableEndId));
+            Assert.Equal(profileId, Locator<FormatLocator>("Currency").OcrSettingsId);
+        }
+
         #endregion
 
         #region ReplaceIdGlobal

@@ -403,10 +403,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
 		{
 			base.StoreItems();
 
-			// The profile is copied onto the locator so a pasted rule brings it along. OcrSettings
-			// must be non-null here.
+			// The profile is copied onto the locator so a pasted rule brings it along; a locator
+			// whose profile is not found stores none.
 			StoredProfile = OcrSettings;
-			OcrSettings.StoreItems();
+			OcrSettings?.StoreItems();
 		}
 
 		public override void UpdateFromStored(RulePasteLogic logic)

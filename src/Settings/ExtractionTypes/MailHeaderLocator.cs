@@ -863,22 +863,22 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
 
             // New and CopyNew add the stored rules to the global collection and relink to their
-            // ids. The stored rules must be non-null here, or reading Id throws. Overwrite
-            // replaces the existing entries in place and keeps the ids.
+            // ids; a rule that was unset stays unset. Overwrite replaces the existing entries in
+            // place and keeps the ids.
             switch (logic)
             {
                 case RulePasteLogic.New:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, false);
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, false);
-                    LocatorTableStartId = StoredLocatorTableStart.Id;
-                    LocatorTableEndId = StoredLocatorTableEnd.Id;
+                    LocatorTableStartId = StoredLocatorTableStart?.Id ?? default(Guid);
+                    LocatorTableEndId = StoredLocatorTableEnd?.Id ?? default(Guid);
                     break;
 
                 case RulePasteLogic.CopyNew:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, true);
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, true);
-                    LocatorTableStartId = StoredLocatorTableStart.Id;
-                    LocatorTableEndId = StoredLocatorTableEnd.Id;
+                    LocatorTableStartId = StoredLocatorTableStart?.Id ?? default(Guid);
+                    LocatorTableEndId = StoredLocatorTableEnd?.Id ?? default(Guid);
                     break;
                 case RulePasteLogic.Overwrite:
                     LocatorsCollection.ReplaceItemGlobal(StoredLocatorTableStart);
