@@ -43,6 +43,8 @@ namespace CEActExtraction.Tests
             RecognitionProfileSet.AddProfileGlobal += add;
             RecognitionProfileSet.ReplaceProfileGlobal += replace;
             PatternTypeField.GetValidationRule += id => id == Dollars.Id ? Dollars : null;
+            BaseLocator.GetFieldFormatter += id => Formatters.GetValueOrDefault(id);
+            BaseLocator.FormatterAddItemGlobal += (formatter, numbered) => Formatters[((Upper)formatter).Id = Guid.NewGuid()] = formatter;
         }
 
         private static T Locator<T>(string name) where T : BaseLocator => LocatorsCollection.AllItems.OfType<T>().Single(l => l.Name == name);
@@ -316,6 +318,22 @@ namespace CEActExtraction.Tests
             Assert.Equal(profileId, Locator<FormatLocator>("Currency").OcrSettingsId);
         }
 
+        [Fact]
+        public void PastedLocatorLinksItsFormatterUnderTheIdThatThePasteGaveIt()
+        {
+            var formatter = new Upper { Id = Guid.NewGuid() };
+            Formatters[formatter.Id] = formatter;
+            Locator<FormatLocator>("Currency").Formatter = formatter;
+            var clipboard = Copy();
+
+            LoadOtherProject();
+            Paste(clipboard, RulePasteLogic.NewName);
+
+            var formatterId = Locator<FormatLocator>("Currency").FormatterId;
+            Assert.NotEqual(formatter.Id, formatterId);
+            Assert.Contains(formatterId, Formatters.Keys);
+        }
+
         #endregion
 
         #region ReplaceIdGlobal
@@ -420,6 +438,19 @@ namespace CEActExtraction.Tests
         }
 
         private record Result(bool IsValidAll) : IValidationRuleResult;
+
+        /// <summary>The designer's formatters by id: adding one, as a paste does, gives it a new id.</summary>
+        private static readonly Dictionary<Guid, IFieldFormatter> Formatters = new();
+
+        private class Upper : IFieldFormatter
+        {
+            public Guid Id { get; set; }
+            public void Execute(WorkflowDocument doc, IExtractionResult result, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, SrcApplications src) { }
+            public string FormatValue(string value) => value.ToUpper();
+            public void StoreItems() { }
+            public void UnStoreItems() { }
+            public void UpdateFromStored(RulePasteLogic logic) { }
+        }
 
         private static readonly OneOf Dollars = new(new Guid("77777777-0000-0000-0000-000000000001"), "USD");
         private static readonly Guid InvoiceSeries = new("77777777-0000-0000-0000-000000000002");

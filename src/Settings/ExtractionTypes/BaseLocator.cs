@@ -611,8 +611,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 switch (logic)
                 {
                     case RulePasteLogic.New:
-                        // Unlike Copy, New does not reassign FormatterId after the add.
+                        // As with the validation rule, the add may give the formatter a new Id.
                         FormatterAddItemGlobal(StoredFieldFormatter, false);
+                        FormatterId = StoredFieldFormatter.Id;
                         break;
                     case RulePasteLogic.Copy:
                         FormatterAddItemGlobal(StoredFieldFormatter, true);
