@@ -64,6 +64,36 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void OcrLocatorRecognisesAMediumWithoutAResultOfItsProfileAlsoWhenTheFirstHasOne()
+        {
+            var docs = new BatchProcess(new[] { TestImage.Png(TestImage.Page(InvoiceLines)) }, false).AllExportDocuments;
+            var cover = new PdfReader().ExtractWords(TestPdf.Write(new[] { "Delivery note" }), true);
+            cover.ProfileId = OcrProfileId;
+            docs[0].Media.Insert(0, new Medium { FileName = "cover.png", OcrResults = { cover } });
+            var locator = LocatorsCollection.FormatLocators.Single(l => l.Name == "InvoiceNumbersOcr");
+
+            var found = locator.Execute(null, docs, 1, null, CancellationToken.None);
+
+            Assert.Equal(new[] { ("INV-5001", 0) }, found.Select(a => (a.Value, a.PageIndex)));
+        }
+
+        [Fact]
+        public void LocatorIgnoringPageRestrictionsPutsTheSharedPageRangesBackAlsoWhenCancelled()
+        {
+            var locator = (FormatLocator)LocatorsCollection.FormatLocators.Single(l => l.Name == "InvoiceNumbersText");
+            var ocrRegion = ((OcrSettings)locator.OcrSettings).Region;
+            locator.Region.SearchablePages = ocrRegion.SearchablePages = "1";
+            var docs = new BatchProcess(new[] { TestPdf.Write(new[] { "Cover page" }, new[] { "Invoice INV-6002" }) }, false).AllExportDocuments;
+
+            Assert.Throws<OperationCanceledException>(() => locator.Execute(null, docs, 1, null, new CancellationToken(true), true));
+            Assert.Equal(("1", "1"), (locator.Region.SearchablePages, ocrRegion.SearchablePages));
+
+            locator.OcrSettingsId = Guid.NewGuid();
+            Assert.Equal(new[] { ("INV-6002", 1) }, locator.Execute(null, docs, 1, null, CancellationToken.None, true).Select(a => (a.Value, a.PageIndex)));
+            Assert.Equal("1", locator.Region.SearchablePages);
+        }
+
+        [Fact]
         public void BarcodeFieldFindsMatchingCodesAndGivesTheDefaultOnAPageWithoutCodes()
         {
             var codes = TestImage.Png(TestImage.Page(new string[0],

@@ -45,9 +45,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
 			get
 			{
                 // An empty id is resolved once through the event handler, and the result is cached
-                // in the field. The event must have a subscriber, or this getter throws.
+                // in the field. With no subscriber the id stays empty.
                 if (ocrSettingsId == Guid.Empty)
-                    ocrSettingsId = GetExtractionOcrSettings(ocrSettingsId)?.Id ?? Guid.Empty;
+                    ocrSettingsId = GetExtractionOcrSettings?.Invoke(ocrSettingsId)?.Id ?? Guid.Empty;
 				return ocrSettingsId;
 			}
 			set
@@ -101,16 +101,18 @@ namespace CEActExtraction.Settings.ExtractionTypes
 				throw new Exception("Locator contains no enabled patterns");
 
 			// Both page ranges are saved here because ignorePageRestrictions widens them to "1-N"
-			// on shared settings objects. They are put back after the search; an exception thrown
-			// before that point leaves them widened.
+			// on shared settings objects. They are put back after the search, also when it is
+			// cancelled or fails.
 			var searchablePages = Region.SearchablePages;
 			var ocrSearchablePages = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages ?? "1-N";
+			try
+			{
 			if (ignorePageRestrictions)
 			{
-				// This line throws if OcrSettings is not BaseRecognitionSettings, or if its Region
-				// is null. The null-safe read above does not guard it.
+				// A profile that is not found, or has no region, has no page range to widen.
 				Region.SearchablePages = "1-N";
-				(OcrSettings as BaseRecognitionSettings).Region.SearchablePages = "1-N";
+				if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
+					(OcrSettings as BaseRecognitionSettings).Region.SearchablePages = "1-N";
 			}
             List<IAlternative> extractionAlternatives = new List<IAlternative>();
             if (targetText != null)
@@ -287,10 +289,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
 							//If performing all files has no specified profileId
 							if (LocatorOcrType != LocatorOcrTypes.OcrExisting && !alreadyDone)
 							{
-								// The check covers only the first media item. If that item already
-								// holds a result for this profile, every item is searched from
-								// stored results and none is recognised again.
-								if (!workflowDoc.Media[0].OcrResults.Any(p => p.ProfileId.Equals(ocrSettingsId)))
+								// Only when every media item already holds a result for this profile
+								// is each searched from stored results and none recognised again.
+								if (!workflowDoc.Media.All(m => m.OcrResults.Any(p => p.ProfileId.Equals(ocrSettingsId))))
 								{
 									//Ocr any media with specified profile and perform search on them as appropriate
 									for (int m = 0; m < workflowDoc.Media.Count; m++)
@@ -346,9 +347,13 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 }
                 alternativesToReturn.AddRange(FilterAlternatives(extractionAlternatives, progress, processId, ct, docProcess));
             }
+			}
+			finally
+			{
             Region.SearchablePages = searchablePages;
 			if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
 				(OcrSettings as BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
+			}
 
 			StoredAlternatives = alternativesToReturn;
 			return alternativesToReturn;
