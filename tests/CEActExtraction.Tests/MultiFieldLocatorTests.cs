@@ -115,6 +115,38 @@ namespace CEActExtraction.Tests
             Assert.Equal(new[] { "contract", "delivery", "Invoice", "Memo", "Order", "Receipt", "statement" }, Texts(Run(profile, pdf), "DocumentType"));
         }
 
+        [Fact]
+        public void RuleFileLocationsOfEachDocumentComeFromThatDocumentAndItsPageRangeStaysAlsoWithoutItsProfile()
+        {
+            ExtractionHost.LoadProject("functionfile.xml");
+            var locator = (FunctionFileLocator)LocatorsCollection.FunctionFileLocators.Single();
+            locator.IsExtractLocations = true;
+            locator.Region.SearchablePages = "2";
+            locator.OcrSettingsId = Guid.NewGuid();
+            var docs = new BatchProcess(new[] { TestPdf.Write(new[] { "Credit note CN-12" }), TestPdf.Write(new[] { "Purchase order ORD-78" }) }, false).AllExportDocuments;
+
+            locator.Execute(null, docs, 1, new Progress<ProgressMessage>(), CancellationToken.None, true);
+
+            Assert.Equal(new[] { "Credit note", "order" }, locator.Results.Select(r => string.Join(" ", r.MatchedWords.Select(a => a.Value))));
+            Assert.Equal("2", locator.Region.SearchablePages);
+        }
+
+        [Fact]
+        public void RuleFileLocatorReadsAMediumWithoutAResultOfItsProfileAlsoWhenTheFirstHasOne()
+        {
+            ExtractionHost.LoadProject("functionfile.xml");
+            var locator = (FunctionFileLocator)LocatorsCollection.FunctionFileLocators.Single();
+            locator.LocatorOcrType = LocatorOcrTypes.Ocr;
+            var docs = new BatchProcess(new[] { TestImage.Png(TestImage.Page(new[] { "Purchase order ORD-78" })) }, false).AllExportDocuments;
+            var cover = new PdfReader().ExtractWords(TestPdf.Write(new[] { "Credit note CN-12" }), true);
+            cover.ProfileId = locator.OcrSettingsId;
+            docs[0].Media.Insert(0, new Medium { FileName = "cover.png", OcrResults = { cover } });
+
+            locator.Execute(null, docs, 1, new Progress<ProgressMessage>(), CancellationToken.None);
+
+            Assert.Equal(new[] { "invoice", "order" }, locator.Results.Select(r => r.Type));
+        }
+
         [Theory]
         [InlineData("invoice && order", false)]
         [InlineData("order || invoice", true)]

@@ -66,14 +66,18 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
    {
       progress.Report(new ProgressMessage("Executing functionfile locator: " + Name, processId, ProgressTypes.Normal));
 
-      // The saved page ranges are not restored anywhere in this method, so with
-      // ignorePageRestrictions the "1-N" override stays on Region and on the OCR region.
+      // The saved page ranges are put back at the end, also when the run is cancelled or fails,
+      // so the "1-N" override of ignorePageRestrictions does not stay on Region and on the OCR
+      // region. A profile that is not found, or has no region, has no page range to widen.
       string oldSearchablePages = Region.SearchablePages;
-      string oldOcrSearchablePages = ((OcrSettings as BaseRecognitionSettings).Region).SearchablePages;
+      string oldOcrSearchablePages = ((OcrSettings as BaseRecognitionSettings)?.Region)?.SearchablePages;
+      try
+      {
       if (ignorePageRestrictions)
       {
          Region.SearchablePages = "1-N";
-         ((OcrSettings as BaseRecognitionSettings).Region).SearchablePages = "1-N";
+         if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
+            ((OcrSettings as BaseRecognitionSettings).Region).SearchablePages = "1-N";
       }
 
       Results.Clear();
@@ -96,6 +100,8 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
             }
 
             bool containsOcrResult = false;
+            // Results gathered before this document belong to earlier documents.
+            int documentResults = Results.Count;
 
             string fileExtension = Path.GetExtension(doc.StoredFullName).ToUpper().Replace(".", "");
             try
@@ -143,9 +149,9 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
 
             if (LocatorOcrType != LocatorOcrTypes.PdfTextOnly && !containsOcrResult)
             {
-               // If the first medium has no result for this OCR profile, each medium either reuses
+               // Unless every medium has a result for this OCR profile, each medium either reuses
                // its own result or runs OCR on the whole stored file.
-               if (!doc.Media[0].OcrResults.Any(p => p.ProfileId.Equals(OcrSettingsId)))
+               if (!doc.Media.All(m => m.OcrResults.Any(p => p.ProfileId.Equals(OcrSettingsId))))
                {
                   foreach (Medium medium in doc.Media)
                   {
@@ -180,8 +186,7 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
             }
 
             // Locations come from running a fixed-text FormatLocator once for each condition term
-            // of every result so far. Because Results builds up across documents, earlier results
-            // are searched again in the current document.
+            // of every result of this document, in this document.
             if (IsExtractLocations || Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                var locationProgress = new Progress<ProgressMessage>();
@@ -191,7 +196,7 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
                   OcrSettingsId = OcrSettingsId,
                   Region = Region
                };
-               foreach (IFunctionFileLocatorResult functionFileResult in Results)
+               foreach (IFunctionFileLocatorResult functionFileResult in Results.Skip(documentResults))
                {
                   functionFileResult.MatchedWords = new List<IAlternative>();
                   foreach (string conditionParts in (functionFileResult as FunctionFileLocatorResult).GetConditionStringParts())
@@ -216,6 +221,13 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
       else if (targetText != null)
       {
          Results.AddRange(new OcrReader().SearchFunctionFilesText(targetText, this));
+      }
+      }
+      finally
+      {
+      Region.SearchablePages = oldSearchablePages;
+      if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
+         ((OcrSettings as BaseRecognitionSettings).Region).SearchablePages = oldOcrSearchablePages;
       }
 
       // Matches are returned through Results; the return value is always null.
