@@ -62,6 +62,29 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void PageRangesWidenedToAllPagesComeBackWhenTheRunIsCancelled()
+        {
+            var nlp = LocatorsCollection.NlpLocators.Cast<NlpLocator>().Single();
+            var ocr = (CEActRecognition.Settings.OcrSettings)nlp.OcrSettings;
+            var docs = new BatchProcess(new[] { "letter.pdf" }, false).AllExportDocuments;
+            foreach (var locator in new FormatLocator[] { nlp, PersonLocator("Persons"), new AddressLocator { OcrSettingsId = nlp.OcrSettingsId } })
+            {
+                locator.Region.SearchablePages = ocr.Region.SearchablePages = "1";
+                Assert.Throws<OperationCanceledException>(() => locator.Execute(null, docs, 1, new Progress<ProgressMessage>(), new CancellationToken(true), true));
+                Assert.Equal(("1", "1"), (locator.Region.SearchablePages, ocr.Region.SearchablePages));
+            }
+        }
+
+        [Fact]
+        public void NlpLocatorOnTheTextLayerNeedsNoOcrProfile()
+        {
+            var nlp = LocatorsCollection.NlpLocators.Cast<NlpLocator>().Single();
+            (nlp.LocatorOcrType, nlp.OcrSettingsId) = (LocatorOcrTypes.ExtractExistingText, Guid.NewGuid());
+
+            Assert.Equal(new[] { ("Piet Bakker", 0) }, Found(Run(new[] { "Person" }, TestPdf.Write(new[] { "Piet Bakker of Initech Inc called." })).AllExportDocuments[0], "Person"));
+        }
+
+        [Fact]
         public void MissingModelFolderIsReportedByThePersonLocatorsValidation()
         {
             PersonLocator("Persons").ModelFolder = "no-such-model";

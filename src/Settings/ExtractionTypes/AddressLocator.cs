@@ -158,8 +158,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
             if (ignorePageRestrictions)
             {
                 Region.SearchablePages = "1-N";
-                (OcrSettings as BaseRecognitionSettings).Region.SearchablePages = "1-N";
+                (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages = "1-N";
             }
+            try
+            {
             if (targetText != null)
             {
                 try
@@ -263,10 +265,14 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     }
                 }
             }
+            }
+            finally
+            {
             Region.SearchablePages = prevPages;
             if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
             {
                 (OcrSettings as BaseRecognitionSettings).Region.SearchablePages = prevPagesOcr;
+            }
             }
             // The list is walked from the end so entries can be removed without skipping the next
             // one.

@@ -104,13 +104,15 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 	{
 		progress.Report(new ProgressMessage("Executing Nlp locator: " + Name, processId, ProgressTypes.Message));
 		string regionBefore = Region.SearchablePages;
-		string regionBefore2 = (OcrSettings as BaseRecognitionSettings).Region.SearchablePages;
+		string regionBefore2 = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages;
 		if (ignorePageRestrictions)
 		{
 			// "1-N" widens the search to every page for this run.
 			Region.SearchablePages = "1-N";
-			(OcrSettings as BaseRecognitionSettings).Region.SearchablePages = "1-N";
+			(OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages = "1-N";
 		}
+		try
+		{
 		if (docs != null)
 		{
 			Regex fileCriteriaRegExp = new Regex(fileCriteria, RegexOptions.IgnoreCase);
@@ -233,6 +235,13 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 					}
 				}
 			}
+		}
+		}
+		finally
+		{
+			// Puts back the page ranges widened above, also when the run is cancelled or fails.
+			Region.SearchablePages = regionBefore;
+			(OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages = regionBefore2;
 		}
 		return null;
 	}

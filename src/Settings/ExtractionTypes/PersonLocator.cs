@@ -127,8 +127,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
             if (ignorePageRestrictions)
             {
                 this.Region.SearchablePages = "1-N";
-                (this.OcrSettings as CEActRecognition.Settings.BaseRecognitionSettings).Region.SearchablePages = "1-N";
+                (this.OcrSettings as CEActRecognition.Settings.BaseRecognitionSettings)?.Region?.SearchablePages = "1-N";
             }
+            try
+            {
             if (docs != null)
             {
                 Regex fileRegex = new Regex(fileCriteria, RegexOptions.IgnoreCase);
@@ -339,12 +341,16 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     }
                 }
             }
-            // Restores the page ranges changed above. Later locators that reuse this Region depend
-            // on the original range.
+            }
+            finally
+            {
+            // Restores the page ranges changed above, also when the run is cancelled or fails.
+            // Later locators that reuse this Region depend on the original range.
             this.Region.SearchablePages = pageSearchProfile;
             if ((this.OcrSettings as CEActRecognition.Settings.BaseRecognitionSettings)?.Region != null)
             {
                 (this.OcrSettings as CEActRecognition.Settings.BaseRecognitionSettings).Region.SearchablePages = pageSearchOcr;
+            }
             }
 
             if (IsEnhanceModelResult)
