@@ -52,6 +52,26 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void PersonLocatorTakesTheWholeNameAfterAShortHeaderLine()
+        {
+            var doc = Run(new[] { "Sender" }, TestPdf.Write(new[] { "Dossier", "Piet Bakker wrote to us about the delivery of the goods, which will be sent to the warehouse next week." })).AllExportDocuments[0];
+
+            Assert.Equal("Piet Bakker", Result(doc, "Sender").Value);
+        }
+
+        [Fact]
+        public void PersonLocatorReadsAStoredBlockThatStartsWithALoneComma()
+        {
+            var locator = PersonLocator("Persons");
+            var doc = new BatchProcess(new[] { "letter.pdf" }, false).AllExportDocuments[0];
+            var words = " , we spoke with Piet Bakker about the delivery of the goods, which will be sent to the warehouse next week.".Split(' ');
+            var page = new OcrPage { Blocks = { new OcrBlock { Words = words.Select(w => new OcrWord { Text = w }).ToList() } } };
+            doc.Media[0].OcrResults.Add(new OcrResult { ProfileId = locator.OcrSettingsId, Pages = { page } });
+
+            Assert.Equal(new[] { "Piet Bakker" }, locator.Execute(null, new List<WorkflowDocument> { doc }, 1, new Progress<ProgressMessage>(), CancellationToken.None).Select(a => a.Value));
+        }
+
+        [Fact]
         public void EnhancedPersonLocatorDropsExcludedNamesAddsMailCuesAndLowersListedWords()
         {
             var doc = Run(new[] { "Contact" }, "letter.pdf").AllExportDocuments[0];
@@ -59,6 +79,14 @@ namespace CEActExtraction.Tests
             // "Jan de Vries" is excluded; the To: header and the e-mail address add Maria Jansen's forms,
             // merged with the model's hit on their line; "Paulowna" is on the low-confidence list.
             Assert.Equal(new[] { ("To: Jansen, Maria", 100.0), ("Maria Jansen,", 250 / 3.0), ("m.jansen", 100.0), ("Anna Paulowna", 40.0) }, Scored(doc, "Contact"));
+        }
+
+        [Fact]
+        public void EnhancedPersonLocatorTakesANameBeforeAClosingBracket()
+        {
+            var doc = Run(new[] { "Contact" }, TestPdf.Write(new[] { "As agreed on the phone, the goods will be sent to the warehouse next week;", "please call us first (ask for Maria Jansen) when they arrive." })).AllExportDocuments[0];
+
+            Assert.Equal(new[] { ("Maria Jansen)", 0.0) }, Scored(doc, "Contact"));
         }
 
         [Fact]

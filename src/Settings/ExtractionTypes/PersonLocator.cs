@@ -230,10 +230,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                 {
                                                     // Closing punctuation that stands alone is glued to
                                                     // the previous kept word, so "Mustermann ," becomes
-                                                    // "Mustermann,". The i > 0 check alone doesn't
-                                                    // guarantee removedStrings has an entry, because
-                                                    // earlier words may all have been merged forward.
-                                                    if (cleanupStart.Contains(words[i][0]) && i > 0)
+                                                    // "Mustermann,". A sign with no kept word before it,
+                                                    // as after blanks at the start, stays a word of its
+                                                    // own.
+                                                    if (cleanupStart.Contains(words[i][0]) && removedStrings.Count > 0)
                                                     {
                                                         string lastString = removedStrings.Last();
                                                         removedStrings.RemoveAt(removedStrings.Count - 1);
@@ -282,7 +282,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                     // token, for example "j _ doe" to "j_doe". The next
                                                     // word is emptied so the loop skips it, and the two
                                                     // removed spaces are both recorded.
-                                                    if (new char[] { '@', '_', '/', '\\', '&' }.Contains<char>(words[i][0]) == true && i>0 && i<words.Length-1)
+                                                    if (new char[] { '@', '_', '/', '\\', '&' }.Contains<char>(words[i][0]) == true && removedStrings.Count > 0 && i<words.Length-1)
                                                     {
                                                         //and subtract the signs on both sidew
                                                         string lastString = removedStrings.Last();
@@ -531,7 +531,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 {
                     // Example: with removals [(0,11)], an entity at 5–20 in the cleaned text maps
                     // to 16–31 in the block text.
-                    if (entity.Start > charPosition.Item1)
+                    // The header removed at 0 lies before every entity, one starting at 0 included.
+                    if (entity.Start > charPosition.Item1 || charPosition.Item1 == 0)
                     {
                         newStart = newStart + charPosition.Item2;
                         newEnd = newEnd + charPosition.Item2;
@@ -711,7 +712,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 {
                     // Marks names preceded by one or two initials, for example "J.P.Jansen" with
                     // spaces ignored, as confidence 40.
-                    locator.Patterns[0].SearchPattern = @"[A-Z][.][A-Z]?[.]?" + alt.Value;
+                    locator.Patterns[0].SearchPattern = @"[A-Z][.][A-Z]?[.]?" + Regex.Escape(alt.Value);
                     var containsInitial = locator.Execute(null, docs, processId, progress, ct, true, ".*", docProcess);
                     if (containsInitial.Any())
                     {
