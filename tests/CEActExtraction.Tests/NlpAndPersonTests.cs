@@ -149,9 +149,12 @@ namespace CEActExtraction.Tests
             File.WriteAllText(Path.Combine(model, "patterns.jsonl"), "{\"label\": \"PERSON\", \"pattern\": \"Jansen\"}\n");
             PersonLocator("PersonsEnhanced").ModelFolder = model;
 
-            var doc = Run(new[] { "Contact" }, TestPdf.Write(new[] { "The contract was signed for the buyer by J.P. Jansen", "and the goods will be sent to the warehouse next week." })).AllExportDocuments[0];
+            var batch = Run(new[] { "Contact" }, TestPdf.Write(new[] { "The contract was signed for the buyer by J.P. Jansen", "and the goods will be sent to the warehouse next week." }));
 
-            Assert.Equal(new[] { ("Jansen", 40.0) }, Scored(doc, "Contact"));
+            Assert.Equal(new[] { ("Jansen", 40.0) }, Scored(batch.AllExportDocuments[0], "Contact"));
+            // The address locator, a copy of the person locator, marks him the same way.
+            var address = new AddressLocator { ModelFolder = model, IsEnhanceModelResult = true, LocatorOcrType = LocatorOcrTypes.OCR, OcrSettingsId = PersonLocator("PersonsEnhanced").OcrSettingsId };
+            Assert.Equal(new[] { ("Jansen", 40.0) }, address.Execute(null, batch.AllExportDocuments, 1, new Progress<ProgressMessage>(), CancellationToken.None, docProcess: batch).Select(a => (a.Value, a.Confidence)));
         }
     }
 }

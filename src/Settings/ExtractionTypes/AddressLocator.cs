@@ -531,7 +531,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 Progress<ProgressMessage> fakeProgress = new Progress<ProgressMessage>();
                 FormatLocator nameLocator = new FormatLocator() { LocatorOcrType = LocatorOcrType, OcrSettingsId = OcrSettingsId, Region = Region };
                 nameLocator.Patterns[0].IgnoreCase = false;
-                nameLocator.Patterns[0].IsFixedText = true;
+                nameLocator.Patterns[0].IsFixedText = false;
                 nameLocator.Patterns[0].IgnoreSpaces = true;
                 nameLocator.Patterns[0].WholeWord = true;
                 nameLocator.Patterns[0].IsFuzzySearch = false;
@@ -539,7 +539,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 {
                     // Searches for the hit preceded by one or two initials, such as "J.Jansen" or
                     // "J.K.Jansen". A match lowers the hit's confidence to 40.
-                    nameLocator.Patterns[0].SearchPattern = @"[A-Z][.][A-Z]?[.]?" + item.Value;
+                    nameLocator.Patterns[0].SearchPattern = @"[A-Z][.][A-Z]?[.]?" + Regex.Escape(item.Value);
                     if (nameLocator.Execute(null, docs, processId, fakeProgress, ct, true, ".*", docProcess).Any())
                     {
                         item.Confidence = 40;
