@@ -140,6 +140,20 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void ComboItemWhoseLocatorReturnsNoListAddsNothing()
+        {
+            var profile = ExtractionHost.LoadProject("table.xml");
+            // The classifier leaves its results on the locator and the media, and returns null.
+            var classifier = new OnnxClassifierLocator { Id = Guid.NewGuid(), Name = "Classifier", ModelFolder = Path.GetFullPath("classifier") };
+            LocatorsCollection.OnnxClassifierLocators.Add(classifier);
+            ((ComboLocator)LocatorsCollection.ComboLocators.Single()).ComboItems.Insert(1, new LocatorComboItem(classifier, null));
+
+            var doc = Run(profile, LineItems);
+
+            Assert.Equal(new[] { "65.50", "12.50", "8.00", "45.00" }, Texts(doc, "Amounts"));
+        }
+
+        [Fact]
         public void ComboItemWhoseLocatorWasDeletedIsReportedByValidation()
         {
             var profile = ExtractionHost.LoadProject("table.xml");

@@ -65,6 +65,21 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void ComboOfZoneFieldsTakesTheStoredLineOfEachFieldThatHasOne()
+        {
+            var boxes = Locator("MembershipFormBoxes");
+            var combo = new ComboLocator { MinConfidence = 0 };
+            combo.ComboItems.AddRange(boxes.Fields.Select(f => new LocatorComboItem(boxes, f)));
+            var doc = new BatchProcess(new[] { TestImage.Png(TestForm.Draw(null, null, -1, "FORM-0001")) }, false).AllExportDocuments[0];
+            // A result stored under the locator's id, holding a line for CodeBox only.
+            doc.Media[0].OcrResults.Add(new OcrResult { ProfileId = boxes.Id, Pages = { new OcrPage { Lines = { new OcrLine { Words = { new OcrWord { Text = "FORM-0001", Type = "CodeBox" } } } } } } });
+
+            var values = combo.Execute(null, new List<WorkflowDocument> { doc }, 1, new Progress<ProgressMessage>(), CancellationToken.None);
+
+            Assert.Equal(new[] { "FORM-0001" }, values.Select(a => a.Value));
+        }
+
+        [Fact]
         public void ZoneFieldsWhoseProfileIsMissingAreReported()
         {
             Assert.DoesNotContain(ExtractionHost.Validate(profile), p => p.Weight == ValidateResult.Weights.Error);

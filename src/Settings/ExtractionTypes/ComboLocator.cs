@@ -223,7 +223,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 						// check, and every returned alternative is labelled with the combo item's
 						// description.
 						var alts = item.Locator.Execute(targetText, files, processId, progress, ct, ignorePageRestrictions, fileCriteria, docProcess, false);
-						alts.ForEach(q => { q.SearchItemName = item.Description; });
+						alts?.ForEach(q => { q.SearchItemName = item.Description; });
 						if (alts != null)
 							alternatives.AddRange(alts);
 						break;
@@ -244,7 +244,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 		{
 			var alternatives = new List<IAlternative>();
 
-			for (int i = 0; i < docs.Count; i++)
+			for (int i = 0; i < (docs?.Count ?? 0); i++)
 			{
 				// Group fields always take their values from the stored per-document results.
 				if (locatorField is ZoneLocatorGroupField)
@@ -259,9 +259,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
 					if (profile != null)
 					{
 						// The line is matched when the Type of its first word equals the field
-						// name.
+						// name; with no such line the value is empty and dropped below.
 						var resultLine = profile.Lines.FirstOrDefault(p => p.Words[0].Type.Equals(locatorField.Name));
-						alternatives.Add(new Alternative() { Value = resultLine.Text, Line = resultLine });
+						alternatives.Add(new Alternative() { Value = resultLine?.Text, Line = resultLine });
 					}
 					else
 					{
