@@ -47,16 +47,53 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void TableRowWithoutAValueTakesNoneFromTheNextRowOrTheTotal()
+        {
+            var doc = Run(ExtractionHost.LoadProject("table.xml"),
+                TestPdf.Write(new[] { "Qty Description Amount", "2 Paper A4 box 12.50", "1 Stapler", "10 Pencil HB 4.20", "1 Delivery", "Total 16.70" }));
+
+            Assert.Equal(new[] { "2", "1", "10", "1" }, Texts(doc, "Quantity"));
+            Assert.Equal(new[] { "12.50", "", "4.20", "" }, Texts(doc, "Amount"));
+        }
+
+        [Fact]
+        public void TableColumnAskingForMoreAlternativesThanARowHasGetsEmptyValues()
+        {
+            var profile = ExtractionHost.LoadProject("table.xml");
+            var amount = ((TableLocator)LocatorsCollection.TableLocators.Single()).TableLocatorFields.Single(f => f.Name == "Amount");
+            amount.MaxAlternatives = 0;
+            amount.AlternativeIndex = 2;
+
+            Assert.Equal(new[] { "", "", "" }, Texts(Run(profile, LineItems), "Amount"));
+        }
+
+        [Fact]
+        public void TableBatchFieldReadsTheDocumentsAfterOneWithoutATable()
+        {
+            var profile = ExtractionHost.LoadProject("table.xml");
+            var field = (ExtractionField)profile.ExtractionFields.Single(f => f.Name == "Quantity");
+            profile.ExtractionFields.RemoveAll(f => f != field);
+            field.FieldType = FieldTypes.BatchField;
+            var batch = new BatchProcess(new[] { TestPdf.Write(new[] { "Invoice INV-3002" }), LineItems }, false);
+
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+
+            Assert.Equal(new[] { "2", "1", "4" }, batch.ExtractionResults.Results.Single().Alternatives.Select(a => a.Value));
+        }
+
+        [Fact]
         public void ColumnLocatorOfAnotherKindGivesItsOwnMessage()
         {
             var profile = ExtractionHost.LoadProject("table.xml");
             var script = new ScriptLocator { Id = Guid.NewGuid(), Name = "AmountScript" };
+            var region = script.Region;
             LocatorsCollection.ScriptLocators.Add(script);
             ((TableLocator)LocatorsCollection.TableLocators.Single()).TableLocatorFields.Single(f => f.Name == "Amount").Locator = script;
 
             var ex = Assert.Throws<Exception>(() => Run(profile, LineItems));
 
             Assert.Equal("Scripting assembly was not loaded", ex.Message);
+            Assert.Same(region, script.Region);
         }
 
         [Fact]

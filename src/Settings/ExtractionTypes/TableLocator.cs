@@ -208,11 +208,10 @@ public class TableLocator : BaseLocator, ITableLocator
 
                 .FirstOrDefault();
 
-            // A document with no table start ends the whole run, and the documents after it are
-            // not processed.
+            // A document with no table start adds no line items, and the next document is read.
             if (altTableStart is null)
             {
-                return null;
+                continue;
             }
 
             //Table end
@@ -225,7 +224,7 @@ public class TableLocator : BaseLocator, ITableLocator
 
             if (altTableEnd is null)
             {
-                return null;
+                continue;
             }
 
             var alternativesLineItemStart = new List<IAlternative>();
@@ -253,12 +252,17 @@ public class TableLocator : BaseLocator, ITableLocator
                 }
 
                 //Find line item start alternative                
+                try
+                {
                 alternativesLineItemStart.AddRange(LocatorLineItemStart.Execute(targetText, files2, processId,
                         progress, ct, false, fileCriteria, docProcess)
 
                     .ToList());
-
+                }
+                finally
+                {
                 LocatorLineItemStart.Region = regionOrig;
+                }
             }
 
             //Fields
@@ -266,8 +270,7 @@ public class TableLocator : BaseLocator, ITableLocator
             {
                 var altLineItemStart = alternativesLineItemStart[lineItemIndex];
                 // A line item runs to the next line-item start, and the last one runs to the table
-                // end. Because the band ends at the bottom of that next line, a field on the next
-                // start line can also fall inside the band.
+                // end. The band ends at the top of that next line, so a field on it falls outside.
                 var altLineItemEnd = lineItemIndex < alternativesLineItemStart.Count - 1
                     ? alternativesLineItemStart[lineItemIndex + 1]
                     : altTableEnd;
@@ -275,8 +278,8 @@ public class TableLocator : BaseLocator, ITableLocator
                 foreach (var field in TableLocatorFields)
                 {
                     var alternativesField = new List<IAlternative>();
-                    // The band is built the same way as the table band, but per line item and per
-                    // field.
+                    // The band is built like the table band, but per line item and per field, and
+                    // it ends at the top of the line-item end.
                     for (var pageIndex = altLineItemStart.PageIndex; pageIndex <= altLineItemEnd.PageIndex; pageIndex++)
                     {
                         Region regionFieldLocator = new Region();
@@ -290,7 +293,7 @@ public class TableLocator : BaseLocator, ITableLocator
 
                         if (pageIndex == altLineItemEnd.PageIndex)
                         {
-                            regionFieldLocator.Height = (int)(altLineItemEnd.Line.Bottom * 100) + 1 -
+                            regionFieldLocator.Height = altLineItemEnd.Line.Top * 100 -
                                                         regionFieldLocator.LocY;
                         }
 
@@ -299,10 +302,16 @@ public class TableLocator : BaseLocator, ITableLocator
                         field.Locator.Region = regionFieldLocator;
                         // No target text is passed; the field locator searches only inside the
                         // band.
+                        try
+                        {
                         alternativesField.AddRange(field.Locator.Execute(null, files2, processId,
                             progress, ct, false, fileCriteria, docProcess));
+                        }
+                        finally
+                        {
                         field.Locator.Region = oldFieldLocatorRegion;
                         (field.Locator as FormatLocator)?.AnchorsInZone = false;
+                        }
                     }
 
                     // One result is added per field for each line item when MaxAlternatives is
@@ -337,10 +346,11 @@ public class TableLocator : BaseLocator, ITableLocator
         // With 0, meaning no limit, or more than 1, the alternatives after the chosen one are
         // merged into it up to the limit. Example: index 1, max 3, values A, B, C, D give
         // A+MergeChars+B+MergeChars+C. The chosen alternative is modified in place, both its Value
-        // and its Line.Words. A negative MaxAlternatives adds nothing.
+        // and its Line.Words. A negative MaxAlternatives adds nothing, and too few alternatives
+        // give an empty Alternative.
         if (field.MaxAlternatives > 1 || field.MaxAlternatives == 0)
         {
-            if (alternatives.Any())
+            if (alternatives.Any() && alternatives.Count >= field.AlternativeIndex)
             {
                 var i = field.AlternativeIndex;
                 while (i < (field.MaxAlternatives == 0
@@ -509,23 +519,24 @@ public class TableLocator : BaseLocator, ITableLocator
 
         // Duplicate and reference pastes register the stored markers with different flags and
         // point the Ids at them. Override replaces the registered items and keeps the current Ids.
+        // A marker that was not stored is not registered, and its empty Id is ignored.
         switch (logic)
         {
             case RulePasteLogic.RulePasteIntoDuplicate:
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, false);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, false);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, false);
-                LocatorTableStartId = StoredLocatorTableStart.Id;
-                LocatorTableEndId = StoredLocatorTableEnd.Id;
-                LocatorLineItemStartId = StoredLocatorLineItemStart.Id;
+                LocatorTableStartId = StoredLocatorTableStart?.Id ?? Guid.Empty;
+                LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
+                LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
             case RulePasteLogic.RulePasteAsReference:
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, true);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, true);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, true);
-                LocatorTableStartId = StoredLocatorTableStart.Id;
-                LocatorTableEndId = StoredLocatorTableEnd.Id;
-                LocatorLineItemStartId = StoredLocatorLineItemStart.Id;
+                LocatorTableStartId = StoredLocatorTableStart?.Id ?? Guid.Empty;
+                LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
+                LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
             case RulePasteLogic.RulePasteOverride:
                 LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorTableStart);
