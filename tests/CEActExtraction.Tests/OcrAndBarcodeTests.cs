@@ -91,6 +91,18 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void BarcodeLocatorIgnoringPageRestrictionsPutsItsPagesBackWhenItStops()
+        {
+            var locator = (BarcodeLocator)LocatorsCollection.BarcodeLocators.Single();
+            var barcodeProfile = (BaseRecognitionSettings)locator.BarcodeSettings;
+            locator.Region.SearchablePages = barcodeProfile.Region.SearchablePages = "1";
+
+            Assert.Throws<Exception>(() => locator.Execute(new List<string> { "Subject SHIP-1001" }, null, 1, null, CancellationToken.None, ignorePageRestrictions: true));
+
+            Assert.Equal(new[] { "1", "1" }, new[] { locator.Region.SearchablePages, barcodeProfile.Region.SearchablePages });
+        }
+
+        [Fact]
         public void RecognitionChildProgramReturnsTheTextAndTheCodes()
         {
             var text = TestImage.Png(TestImage.Page(InvoiceLines));

@@ -68,10 +68,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
 
             string currentSearchablePages = this.Region.SearchablePages;
-            // Both page ranges are saved first so they can be put back once the run ends. An
-            // exception before the end leaves them set to "1-N".
+            // Both page ranges are saved first so they are put back however the run ends.
             string currentSearchablePagesBarcode = (BarcodeSettings as BaseRecognitionSettings).Region.SearchablePages;
 
+            try
+            {
             if (ignorePageRestrictions)
             {
                 this.Region.SearchablePages = "1-N";
@@ -157,9 +158,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     }
                 }
             }
-
+            }
+            finally
+            {
             this.Region.SearchablePages = currentSearchablePages;
             (BarcodeSettings as BaseRecognitionSettings).Region.SearchablePages = currentSearchablePagesBarcode;
+            }
 
             StoredAlternatives = result;
 
@@ -202,7 +206,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             // The profile is saved along with the rule, so pasting can add it again or replace it.
             this.StoredProfile = this.BarcodeSettings;
-            this.BarcodeSettings.StoreItems();
+            this.BarcodeSettings?.StoreItems();
         }
 
         public override void UpdateFromStored(RulePasteLogic logic)
@@ -211,13 +215,14 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             switch (logic)
             {
-                case RulePasteLogic.Add:
+                case RulePasteLogic.Add when this.StoredProfile != null:
                     // The flag is false for Add and true for AddPasteToNew. After an add, the
-                    // locator points at the stored profile's id. Replace keeps the current id.
+                    // locator points at the stored profile's id. Replace keeps the current id, as
+                    // does a paste with no stored profile.
                     AddProfileGlobal.Invoke(this.StoredProfile, false);
                     this.BarcodeSettingsId = this.StoredProfile.Id;
                     break;
-                case RulePasteLogic.AddPasteToNew:
+                case RulePasteLogic.AddPasteToNew when this.StoredProfile != null:
                     AddProfileGlobal.Invoke(this.StoredProfile, true);
                     this.BarcodeSettingsId = this.StoredProfile.Id;
                     break;
@@ -226,7 +231,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     break;
             }
 
-            this.StoredProfile.UpdateFromStored(logic);
+            this.StoredProfile?.UpdateFromStored(logic);
         }
 
         public override bool HasProfileId(Guid id)
