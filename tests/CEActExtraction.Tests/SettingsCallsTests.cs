@@ -263,6 +263,23 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void LocatorsWhoseTemplateMarkerOrProfileIsUnsetOrGoneAreCopiedAndPastedWithoutIt()
+        {
+            Locator<TrainableLocator>("Trained").LocatorTemplate = null;
+            Locator<TableLocator>("LineItems").LocatorLineItemStart = null;
+            Locator<ZoneLocator>("MembershipForm").ImageCleanupAdvancedSettingsId = Guid.NewGuid();
+            Locator<BarcodeLocator>("ShipmentCodes").BarcodeSettingsId = Guid.NewGuid();
+            var clipboard = Copy();
+            LoadOtherProject();
+
+            Paste(clipboard, RulePasteLogic.NewName);
+
+            Assert.Equal(Guid.Empty, Locator<TrainableLocator>("Trained").LocatorTemplateId);
+            Assert.Equal(Guid.Empty, Locator<TableLocator>("LineItems").LocatorLineItemStartId);
+            Assert.Equal("TableStart", ((BaseLocator)Locator<TableLocator>("LineItems").LocatorTableStart).Name);
+        }
+
+        [Fact]
         public void PastingAgainWithNewNamesGivesNumberedCopiesLinkedToEachOther()
         {
             var clipboard = Copy();

@@ -307,6 +307,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     trainableLocator.MinConfidence = field.IsFixedZone ? 0 : 20;
                                     trainableLocator.Region = locatorRegion;
 
+                                    try
+                                    {
                                     if (templateTableId > 0)
                                     {
                                         // Target text is passed as null and page restrictions are
@@ -317,14 +319,17 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                         alternatives.ForEach(p => p.TrainingInitialTemplate = templateId);
                                         GenerateFieldAlternatives(field, alternatives);
                                     }
-
-                                    //Restore original settings
+                                    }
+                                    finally
+                                    {
+                                    //Restore original settings, also when the run is cancelled or fails
                                     trainableLocator.Region = auxRegion;
                                     trainableLocator.Anchors = auxAnchors;
                                     trainableLocator.AnchorIgnoreChars = auxAnchorIgnoreChars;
                                     // auxMinConfidence came from a non-null locator, so reading
                                     // Value here holds.
                                     trainableLocator.MinConfidence = auxMinConfidence.Value;
+                                    }
                                 }
                             }
                         }
@@ -496,17 +501,17 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             // Default and DuplicateIdOnToo add the stored template and repoint this locator to its
             // Id, which the collection may have changed; Replace swaps the global item and keeps
-            // the current id. The first two cases read StoredLocatorTemplate.Id without a null
-            // check.
+            // the current id. With no stored template nothing is added and the empty id leaves
+            // LocatorTemplateId as it is.
             switch (logic)
             {
                 case RulePasteLogic.Default:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTemplate, false);
-                    LocatorTemplateId = StoredLocatorTemplate.Id;
+                    LocatorTemplateId = StoredLocatorTemplate?.Id ?? Guid.Empty;
                     break;
                 case RulePasteLogic.DuplicateIdOnToo:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTemplate, true);
-                    LocatorTemplateId = StoredLocatorTemplate.Id;
+                    LocatorTemplateId = StoredLocatorTemplate?.Id ?? Guid.Empty;
                     break;
                 case RulePasteLogic.Replace:
                     LocatorsCollection.ReplaceItemGlobal(StoredLocatorTemplate);

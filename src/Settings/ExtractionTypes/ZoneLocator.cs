@@ -59,11 +59,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
             get
             {
                 // An empty id is resolved once through the GetImageCleanupAdvancedSettings event
-                // with Guid.Empty, and the resolved id is cached in the field. This getter throws
-                // if no handler is attached, unlike ImageCleanupAdvancedSettings below, which
-                // falls back to StoredProfile.
+                // with Guid.Empty, and the resolved id is cached in the field. With no handler
+                // attached the id stays empty.
                 if (imageCleanupAdvancedSettingsId == Guid.Empty)
-                    imageCleanupAdvancedSettingsId = GetImageCleanupAdvancedSettings.Invoke(imageCleanupAdvancedSettingsId)?.Id ?? Guid.Empty;
+                    imageCleanupAdvancedSettingsId = GetImageCleanupAdvancedSettings?.Invoke(imageCleanupAdvancedSettingsId)?.Id ?? Guid.Empty;
 
                 return imageCleanupAdvancedSettingsId;
             }
@@ -352,9 +351,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
 
             // If the profile is not a CleanupAdvancedSettings, or the lookup yields null,
-            // StoredProfile is null and the StoreItems call throws.
+            // StoredProfile is null and no profile is stored.
             StoredProfile = ImageCleanupAdvancedSettings as CleanupAdvancedSettings;
-            StoredProfile.StoreItems();
+            StoredProfile?.StoreItems();
         }
 
         public override void UnStoreItems()
@@ -385,14 +384,15 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             // Keep and Create register the stored profile globally and repoint this locator to its
             // id. The bool passed to AddProfileGlobal separates the two cases. Replace leaves the
-            // id as it is, so the existing reference now points at the replaced profile.
+            // id as it is, so the existing reference now points at the replaced profile. With no
+            // stored profile the id stays as it is.
             switch (logic)
             {
-                case RulePasteLogic.Keep:
+                case RulePasteLogic.Keep when StoredProfile != null:
                     AddProfileGlobal.Invoke(StoredProfile, false);
                     ImageCleanupAdvancedSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.Create:
+                case RulePasteLogic.Create when StoredProfile != null:
                     AddProfileGlobal.Invoke(StoredProfile, true);
                     ImageCleanupAdvancedSettingsId = StoredProfile.Id;
                     break;
