@@ -107,6 +107,30 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void ResultThatFailsOrIsEmptyEndsThatDocumentAndKeepsTheOthers()
+        {
+            // Three tasks: the first result holds a signature, the second is empty, the third fails.
+            var tasks = new List<string>();
+            using var results = WebApplication.CreateBuilder().Build();
+            results.Urls.Add("http://127.0.0.1:0");
+            results.MapPost("/predict", () => { lock (tasks) tasks.Add(Guid.NewGuid().ToString()); return Results.Json(tasks[^1], statusCode: 201); }).DisableAntiforgery();
+            results.MapGet("/status", () => Results.Json("SUCCESS"));
+            results.MapGet("/result", (string task_id) => tasks.IndexOf(task_id) switch
+            {
+                0 => Results.Text("{\"Pages\":[{\"Index\":1,\"Predictions\":[{\"Coordinates\":[0.1,0.4,0.4,0.5],\"Probability\":0.9}]}]}", "application/json"),
+                1 => Results.Text(""),
+                _ => Results.Text("Internal error", statusCode: 500),
+            });
+            results.Start();
+            locator.HostAddress = results.Urls.Single();
+
+            var call = Task.Run(() => locator.Execute(null, new BatchProcess(new[] { "signed.pdf", "signed.pdf", "signed.pdf" }, false).AllExportDocuments, 1, Progress, default));
+
+            Assert.True(call.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(1, Assert.Single(call.Result).PageIndex);
+        }
+
+        [Fact]
         public void ServiceGoneWhileTaskIsPolledEndsAtTimeToLive()
         {
             locator.TimeToLive = 1500;

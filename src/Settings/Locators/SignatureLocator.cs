@@ -307,7 +307,8 @@ public class SignatureLocator : BaseLocator
         switch (state)
         {
             // The result is added before the countdown is signalled, so it is in the list by the
-            // time Execute's Wait returns.
+            // time Execute's Wait returns. A result that cannot be read adds nothing and still
+            // signals; pollers of several documents add under a lock.
             case "SUCCESS":
 
                 // create request
@@ -318,7 +319,16 @@ public class SignatureLocator : BaseLocator
 
                 // execute the task result request passing along the task id as a query string parameter
                 var result = client.Execute(resultRequest);
-                results.Add(JsonConvert.DeserializeObject<Document>(result.Content));
+                try
+                {
+                    var document = JsonConvert.DeserializeObject<Document>(result.Content);
+                    if (document == null) logInfo.Invoke("Response from host was null or empty");
+                    else lock (results) results.Add(document);
+                }
+                catch (Exception)
+                {
+                    logInfo.Invoke("JSON deserialization exception.");
+                }
                 poller.HasCompleted = true;
                 countdown.Signal();
 
