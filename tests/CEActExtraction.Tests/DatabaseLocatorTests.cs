@@ -76,6 +76,17 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void CancelledRunIgnoringPageRestrictionsPutsTheLocatorsPagesBack()
+        {
+            var locator = (DatabaseLocator)LocatorsCollection.DatabaseLocators.Single();
+            locator.Region.SearchablePages = "1";
+            var documents = new BatchProcess(new[] { TestPdf.Write(new[] { "VAT DE812345678" }) }, false).AllExportDocuments;
+
+            Assert.Throws<OperationCanceledException>(() => locator.Execute(null, documents, 0, new Progress<ProgressMessage>(), new CancellationToken(true), ignorePageRestrictions: true));
+            Assert.Equal("1", locator.Region.SearchablePages);
+        }
+
+        [Fact]
         public void GroupNeedsAllItsValuesCloseTogether()
         {
             var farApart = new[] { "VAT DE812345678" }.Concat(Enumerable.Repeat("-", 12)).Append("IBAN DE89370400440532013000").ToArray();

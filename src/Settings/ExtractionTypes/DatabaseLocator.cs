@@ -143,8 +143,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             List<IAlternative> alt = new List<IAlternative>();
 
-            // Page restrictions are saved here so they can be put back at the end. An exception
-            // thrown before that point leaves the "1-N" override in place.
+            // Page restrictions are saved here so they can be put back at the end, in the finally
+            // block, also when the run is cancelled or throws.
             var searchablePages = this.Region.SearchablePages;
             var ocrSearchablePages = (this.OcrSettings as BaseRecognitionSettings).Region.SearchablePages;
             if (ignorePageRestrictions)
@@ -153,6 +153,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 (this.OcrSettings as BaseRecognitionSettings).Region.SearchablePages = "1-N";
             }
 
+            try
+            {
             if (documents != null)
             {
                 var fileCriteriaReg = new Regex(fileCriteria, RegexOptions.IgnoreCase);
@@ -178,8 +180,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         if (field == null)
                         {
                             // If the field is not a document field, the batch (docProcess) results
-                            // are tried next. This needs docProcess to be set.
-                            field = docProcess.ExtractionResults.Results.FirstOrDefault(p => p.ExtractionField.Name.Equals(DynamicDatabaseFieldName, StringComparison.InvariantCultureIgnoreCase));
+                            // are tried next, when there is a docProcess.
+                            field = docProcess?.ExtractionResults.Results.FirstOrDefault(p => p.ExtractionField.Name.Equals(DynamicDatabaseFieldName, StringComparison.InvariantCultureIgnoreCase));
                             if (field == null)
                                 throw new Exception($"Dynamic database field '{DynamicDatabaseFieldName}' of database locator '{Name}' does not exist as a document or batch field");
                         }
@@ -547,9 +549,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 this.Results = this.Results.Take(this.MaxResults).ToList(); // if number of search results is returned, limit it to MaxResults
             }
-
-            this.Region.SearchablePages = searchablePages;
-            (this.OcrSettings as BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
+            }
+            finally
+            {
+                this.Region.SearchablePages = searchablePages;
+                (this.OcrSettings as BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
+            }
             // The matches are returned through the Results property; the return value is always
             // null.
             return null;
@@ -723,7 +728,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     var fields = new List<IDatabaseLocatorField>();
                     foreach (var item in Database.SelectedColumns)
                     {
-                        var existing = Fields.FirstOrDefault(p => p.Name.Equals(item, StringComparison.InvariantCultureIgnoreCase));
+                        var existing = Fields.FirstOrDefault(p => p.Name.Replace("\"", "").Equals(item, StringComparison.InvariantCultureIgnoreCase));
                         if (existing != null)
                             fields.Add(existing);
                     }
