@@ -64,6 +64,22 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void ReplacementLineWithoutValueGivesItsKeyAndAFailedLoadIsReadAgain()
+        {
+            var dictionary = (Dictionary)DatabasesCollection.Dictionaries.Single();
+            dictionary.ConnectionString = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            var pdf = TestPdf.Write(new[] { "Invoice INV-1001 ORD-1" });
+            Assert.Throws<FileNotFoundException>(() => Run("--subject", "Invoices from globex", pdf));
+
+            // The file appears later with an older time, as a restored copy would.
+            File.WriteAllLines(dictionary.ConnectionString, new[] { "Initech", "Globex;Globex Ltd" });
+            File.SetLastWriteTime(dictionary.ConnectionString, DateTime.Now.AddHours(-1));
+
+            Assert.Equal("Globex Ltd", Result(Run("--subject", "Invoices from globex", pdf), "Supplier").Value);
+            Assert.Equal("Initech", Result(Run("--subject", "Invoices from initech", pdf), "Supplier").Value);
+        }
+
+        [Fact]
         public void DictionaryAnchorMarksTheValueNextToAnyOfItsEntries()
         {
             SingleBestInvoiceNumber();

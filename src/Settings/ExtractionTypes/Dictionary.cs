@@ -51,10 +51,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     if (file.LastWriteTime < LastLoadedDateTime && ConnectionString.Equals(LastLoadedConnectionString))
                         return;
 
-            // The load time and connection string are recorded before reading, so a read that
-            // throws still leaves them set.
+            // The load time is recorded before reading, the connection string only once the file
+            // is read, so a load that throws is tried again on the next call.
             LastLoadedDateTime = DateTime.Now;
-            LastLoadedConnectionString = ConnectionString;
+            LastLoadedConnectionString = null;
 
             DictionaryDataList = new List<DictionaryData>();
 
@@ -108,9 +108,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 foreach (string s in alldata.Where(p => !string.IsNullOrWhiteSpace(p)))
                 {
                     // Each line is "key;value". Empty parts are dropped, so "a;;b" gives key "a"
-                    // and value "b"; a line with no second part throws IndexOutOfRangeException.
+                    // and value "b"; a line with no second part gives its key as its value.
                     string[] strSplitted = s.Split(new string[] { splitter }, StringSplitOptions.RemoveEmptyEntries);
-                    DictionaryData data = new DictionaryData(strSplitted[0], strSplitted[1]);
+                    DictionaryData data = new DictionaryData(strSplitted[0], strSplitted.Length > 1 ? strSplitted[1] : strSplitted[0]);
                     DictionaryDataList.Add(data);
                     // Normalization runs after the item is added; it changes the same object, so
                     // the list holds the normalized key.
@@ -126,6 +126,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     GenerateSearchValue(data);
                 }
             }
+            LastLoadedConnectionString = ConnectionString;
         }
 
         public override void UnloadDatabase()
@@ -150,10 +151,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
             // ignore chars
             if (IgnoreChars != null)
             {
-                // Unlike the database version, ignored chars are not lowered here. With
-                // IsIgnoreCase an upper-case entry has no effect on the already lowered key.
+                // As in the database version, ignored chars are lowered with IsIgnoreCase, so an
+                // upper-case entry is still removed from the already lowered key.
                 foreach (char c in IgnoreChars)
-                    data.KeySearch = data.KeySearch.Replace(c.ToString(), "");
+                    data.KeySearch = data.KeySearch.Replace(IsIgnoreCase ? c.ToString().ToLower() : c.ToString(), "");
             }
 
             // check for fuzzy search
