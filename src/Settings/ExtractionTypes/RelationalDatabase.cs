@@ -39,14 +39,14 @@ namespace CEActExtraction.Settings.ExtractionTypes
         public override DataTable LoadDatabasePreview(CancellationToken? ct = null)
         {
             // With no connection string or table there is nothing to query, so callers get null
-            // instead of a table.
+            // instead of a table, and there are no captions.
             if (string.IsNullOrWhiteSpace(this.ConnectionString) || string.IsNullOrWhiteSpace(this.Table))
             {
+                this.DataListPreviewCaptions = null;
                 return null;
             }
 
-            // The captions are rebuilt on every call, so after an early return they still hold the
-            // previous preview's names.
+            // The captions are rebuilt on every call.
             this.DataListPreviewCaptions = new List<string>();
 
             switch (this.DbType)
@@ -179,11 +179,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                 }
                                                 else
                                                 {
-                                                    // GetString only works on string columns, so on SQL
-                                                    // Server a numeric or date column throws here. The
-                                                    // Oracle branch below turns any value into text
-                                                    // instead.
-                                                    string value = dataReader.GetString(ordinal);
+                                                    // GetValue with ToString accepts any column type, as
+                                                    // in the Oracle branch below.
+                                                    string value = dataReader.GetValue(ordinal).ToString();
                                                     data.Fields.Add(new LocalDbField(value));
                                                 }
                                             }
@@ -328,8 +326,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 // the .NET side, while Oracle turns the trimmed column into NULL, so they never
                 // compare equal.
                 query += $" LTRIM({fieldName}, '0') = :searchValue";
-                // A null alt.Value throws here, because only the other branch guards against null.
-                searchValue = alt.Value.TrimStart('0');
+                searchValue = (alt.Value ?? "").TrimStart('0');
             }
             else
             {
@@ -382,7 +379,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 // there is always one, so '000' gives an empty string rather than 0. Example:
                 // '00123' gives position 3, and the SUBSTRING returns '123'.
                 query += $" SUBSTRING({fieldName}, PATINDEX('%[^0]%', {fieldName}+'.'), LEN({fieldName})) = @searchValue";
-                searchValue = alt.Value.TrimStart('0');
+                searchValue = (alt.Value ?? "").TrimStart('0');
             }
             else
             {
