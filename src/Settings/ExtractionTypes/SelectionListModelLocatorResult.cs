@@ -56,13 +56,17 @@ namespace CEActExtraction.Settings.ExtractionTypes
         /// </summary>
         public WorkProcessSuggestion? ResolvedWorkProcess => OutputWorkProcess.Status == "Resolved" ? OutputWorkProcess.Candidates.Single() : null;
         private WorkProcessSuggestion? OriginalResolvedWorkProcess => WorkProcess.Status == "Resolved" ? WorkProcess.Candidates.Single() : null;
+        [JsonProperty]
         public bool CandidateTypeFilterApplied { get; private set; }
+        [JsonProperty]
         public int CandidateTypeValueCount { get; private set; }
         /// <summary>
         /// Counts the catalog keys that matched the requested types, after filtering.
         /// </summary>
         public int CandidateTypeCatalogMatchCount => CandidateTypeAllowedProcessKeys.Length;
+        [JsonProperty]
         public int CandidateTypeModelMatchCount { get; private set; }
+        [JsonProperty]
         public string[] CandidateTypeAllowedProcessKeys { get; private set; } = Array.Empty<string>();
 
         public void RestrictCandidateTypes(IReadOnlyCollection<string> values, IReadOnlyCollection<string> catalogProcessKeys)

@@ -201,7 +201,7 @@ public static class SelectionListDiagnostics
 				ElapsedMilliseconds = result.ElapsedMilliseconds,
 				Timings = result.Timings,
 				DecisionReasons = result.DecisionReasons,
-				TopCandidateProcessKeys = result.TopThreeProcessKeys,
+				TopCandidateProcessKeys = result.TopCandidateProcessKeys,
 				ProcessDiagnostics = result.ProcessDiagnostics,
 				DiagnosticProbes = result.DiagnosticProbes,
 				FeatureNormalization = result.DiagnosticFeatures == null ? null : new { result.DiagnosticFeatures.TextNormalizationSource, result.DiagnosticFeatures.TextNormalizationSha256 },

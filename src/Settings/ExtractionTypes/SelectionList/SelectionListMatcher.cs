@@ -778,8 +778,10 @@ public sealed class SelectionListMatcher
                 : Math.Min(4, signal.Tokens.Min(token => channel.TokenCounts[token]));
 
         // Padding with spaces makes the phrase match only on whole-token boundaries, since
-        // normalized text has single spaces only. The search resumes after the match, so
-        // occurrences do not overlap.
+        // normalized text has single spaces only. The search resumes at the match's closing
+        // space, so occurrences do not overlap and a repeat right after it still counts. A phrase
+        // that normalizes to nothing never matches.
+        if (string.IsNullOrEmpty(signal.NormalizedValue)) return 0;
         var needle = " " + signal.NormalizedValue + " ";
         var haystack = " " + channel.Text + " ";
         var count = 0;
@@ -787,7 +789,7 @@ public sealed class SelectionListMatcher
         while (count < 4 && (start = haystack.IndexOf(needle, start, StringComparison.Ordinal)) >= 0)
         {
             count++;
-            start += needle.Length;
+            start += needle.Length - 1;
         }
         return count;
     }
@@ -856,7 +858,7 @@ public sealed class SelectionListMatcher
                 while (count < maximumCounted && (start = haystack.IndexOf(needle, start, StringComparison.Ordinal)) >= 0)
                 {
                     count++;
-                    start += needle.Length;
+                    start += needle.Length - 1;
                 }
             }
         }
@@ -1217,7 +1219,7 @@ public sealed class SelectionListMatcher
             var from = Normalize(synonym.From);
             var to = Normalize(synonym.To);
             if (string.IsNullOrWhiteSpace(from) || string.IsNullOrWhiteSpace(to)) continue;
-            normalized = (" " + normalized + " ").Replace(" " + from + " ", " " + to + " ", StringComparison.Ordinal).Trim();
+            normalized = Regex.Replace(" " + normalized + " ", "(?<= )" + Regex.Escape(from) + "(?= )", to).Trim();
         }
         if (stopWords.Count == 0 || string.IsNullOrWhiteSpace(normalized)) return normalized;
         return string.Join(" ", normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(token => !stopWords.Contains(token)));

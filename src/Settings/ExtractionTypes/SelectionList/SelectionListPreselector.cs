@@ -345,8 +345,9 @@ namespace CEActExtraction.Settings.ExtractionTypes.SelectionList
                 return signal.Tokens.Length > 0 && signal.Tokens.All(tokens.Contains);
             }
             // Padding both sides with spaces makes the phrase match only on whole space-separated
-            // words. This relies on normalize having reduced the text to single spaces.
-            return $" {source} ".Contains($" {signal.NormalizedValue} ", StringComparison.Ordinal);
+            // words. This relies on normalize having reduced the text to single spaces. A phrase
+            // that normalizes to nothing never matches.
+            return signal.NormalizedValue.Length > 0 && $" {source} ".Contains($" {signal.NormalizedValue} ", StringComparison.Ordinal);
         }
 
         private sealed record Occurrence(string Id, int Start, int End);

@@ -263,15 +263,17 @@ public sealed class SelectionListSubprocessResolver
             }
             // Plain phrase search: an ordinal hit counts only when bounded by a single space or
             // the text edge, so channel text is expected to be normalized the same way as the
-            // phrase. Restarting at the end gives non-overlapping hits; "a a" in "a a a" is found
-            // once, at 0.
+            // phrase. Restarting at the end of a counted hit gives non-overlapping hits; "a a" in
+            // "a a a" is found once, at 0. After an unbounded hit the search goes on at the next
+            // character, so a bounded hit overlapping it is still found.
             for (var start = 0;
                  start < text.Length && (start = text.IndexOf(phrase, start, StringComparison.Ordinal)) >= 0;)
             {
                 var end = start + phrase.Length;
-                if ((start == 0 || text[start - 1] == ' ') && (end == text.Length || text[end] == ' '))
+                var bounded = (start == 0 || text[start - 1] == ' ') && (end == text.Length || text[end] == ' ');
+                if (bounded)
                     yield return new Occurrence(signal, channel, start, end);
-                start = end;
+                start = bounded ? end : start + 1;
             }
         }
     }
