@@ -36,6 +36,17 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void SupplierIsFoundInTheMailSubject()
+        {
+            profile.ExtractionFields.Cast<ExtractionField>().Single(f => f.Name == "SupplierId").TargetType = TargetTypes.Subject;
+            var batch = BatchProcess.FromArgs(new[] { "--subject", "VAT DE812345678 IBAN DE89370400440532013000", TestPdf.Write(new[] { "Invoice" }) });
+
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+
+            Assert.Equal("S-1001", Supplier(batch.AllExportDocuments[0])[0]);
+        }
+
+        [Fact]
         public void DocumentMatchingNoRecordGetsTheFieldDefaults()
         {
             var doc = Run(TestPdf.Write(new[] { "VAT DE000000000", "IBAN DE00 0000 0000 0000 0000 00" }));

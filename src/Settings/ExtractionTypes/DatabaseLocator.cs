@@ -288,6 +288,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
             else if (targetText != null)
             {
+                // Text lines (mail body, subject, file names) are searched in the configured database.
+                DatabaseActive = Database;
+                DatabaseActive.LoadDataListLocator();
                 new OcrReader().SearchRecordsText(targetText, this);
             }
             foreach (var item in Results)
