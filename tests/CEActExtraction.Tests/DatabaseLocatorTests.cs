@@ -36,6 +36,17 @@ namespace CEActExtraction.Tests
         }
 
         [Fact]
+        public void SupplierIsFoundInTheMailSubject()
+        {
+            profile.ExtractionFields.Cast<ExtractionField>().Single(f => f.Name == "SupplierId").TargetType = TargetTypes.Subject;
+            var batch = BatchProcess.FromArgs(new[] { "--subject", "VAT DE812345678 IBAN DE89370400440532013000", TestPdf.Write(new[] { "Invoice" }) });
+
+            ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());
+
+            Assert.Equal("S-1001", Supplier(batch.AllExportDocuments[0])[0]);
+        }
+
+        [Fact]
         public void DocumentMatchingNoRecordGetsTheFieldDefaults()
         {
             var doc = Run(TestPdf.Write(new[] { "VAT DE000000000", "IBAN DE00 0000 0000 0000 0000 00" }));
@@ -73,6 +84,17 @@ namespace CEActExtraction.Tests
             DatabasesCollection.LocalDatabases.Add(new LocalDatabase { Name = "Customers", SelectedColumns = new List<string> { "Id", "Name" } });
             ex = Assert.Throws<Exception>(() => Run(pdf, new ImportField { Name = "SupplierDatabase", Value = "Customers" }));
             Assert.StartsWith("Invalid fieldmapping between database locator 'Supplier' and its dynamically defined database 'Customers'", ex.Message);
+        }
+
+        [Fact]
+        public void CancelledRunIgnoringPageRestrictionsPutsTheLocatorsPagesBack()
+        {
+            var locator = (DatabaseLocator)LocatorsCollection.DatabaseLocators.Single();
+            locator.Region.SearchablePages = "1";
+            var documents = new BatchProcess(new[] { TestPdf.Write(new[] { "VAT DE812345678" }) }, false).AllExportDocuments;
+
+            Assert.Throws<OperationCanceledException>(() => locator.Execute(null, documents, 0, new Progress<ProgressMessage>(), new CancellationToken(true), ignorePageRestrictions: true));
+            Assert.Equal("1", locator.Region.SearchablePages);
         }
 
         [Fact]
