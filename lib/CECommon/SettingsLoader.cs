@@ -22,9 +22,10 @@ namespace CECommon
         public static int LoadInteger(this XmlNode node, string name, bool optional) =>
             Load(node, name, optional, text => int.Parse(text, CultureInfo.InvariantCulture));
 
-        /// <summary>Writers use double.ToString() of the current culture, so it is read back the same way.</summary>
+        /// <summary>Writers use a decimal point whatever the culture; the decimal comma of a file saved
+        /// in a culture that writes one is read as a point too.</summary>
         public static double LoadDouble(this XmlNode node, string name, bool optional) =>
-            Load(node, name, optional, text => double.Parse(text, CultureInfo.CurrentCulture));
+            Load(node, name, optional, text => double.Parse(text.Replace(',', '.'), CultureInfo.InvariantCulture));
 
         public static Guid LoadGuid(this XmlNode node, string name, bool optional) => Load(node, name, optional, Guid.Parse);
 
@@ -47,7 +48,7 @@ namespace CECommon
         internal static void AppendSetting(this XmlElement parent, string name, object value)
         {
             var element = parent.OwnerDocument.CreateElement(name);
-            element.InnerText = value?.ToString() ?? "";
+            element.InnerText = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
             parent.AppendChild(element);
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
@@ -123,7 +124,7 @@ namespace CEActExtraction.Settings
             xn.AppendChild(xnNode);
 
             xnNode = xml.CreateElement("Weight");
-            xnNode.InnerText = Weight.ToString();
+            xnNode.InnerText = Weight.ToString(CultureInfo.InvariantCulture);
             xn.AppendChild(xnNode);
 
             xnNode = xml.CreateElement("ValidationRuleId");

@@ -142,12 +142,8 @@ namespace CEActExtraction.Settings
             OcrZoneSettingsId = SettingsLoader.LoadGuid(xnMain, "OcrZoneSettingsId", optional);
             // Re-reads the Id the base load already set.
             Id = SettingsLoader.LoadGuid(xnMain, "Id", optional);
-            // Read with a decimal point; the decimal comma that earlier saves wrote on some systems
-            // is read as one too. An empty value is 0.
-            string position = SettingsLoader.LoadString(xnMain, "PositionX", optional).Replace(',', '.');
-            PositionX = position.Length == 0 ? 0 : double.Parse(position, CultureInfo.InvariantCulture);
-            position = SettingsLoader.LoadString(xnMain, "PositionY", optional).Replace(',', '.');
-            PositionY = position.Length == 0 ? 0 : double.Parse(position, CultureInfo.InvariantCulture);
+            PositionX = SettingsLoader.LoadDouble(xnMain, "PositionX", optional);
+            PositionY = SettingsLoader.LoadDouble(xnMain, "PositionY", optional);
             return this;
         }
         /// <summary>

@@ -113,10 +113,12 @@ namespace CEActExtraction.Tests
         {
             var substitutions = new List<KeyValuePair<string, string>> { new("O", ""), new("l", "1") };
             ((LocalDatabase)DatabasesCollection.LocalDatabases[0]).FieldSettings[0].Substitutions.AddRange(substitutions);
+            var saved = Save(profile).OuterXml;
             var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             try { Save(profile).Save("SettingsCalls-saved.xml"); }
             finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(saved, Save(ExtractionHost.LoadProject("SettingsCalls-saved.xml")).OuterXml);
 
             ExtractionHost.LoadProject("SettingsCalls-saved.xml");
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using CECommon.Interfaces;
@@ -97,11 +98,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
             returnElement.AppendChild(subElement);
 
             subElement = xml.CreateElement("AnchorDistanceX");
-            subElement.InnerText = AnchorDistanceX.ToString();
+            subElement.InnerText = AnchorDistanceX.ToString(CultureInfo.InvariantCulture);
             returnElement.AppendChild(subElement);
 
             subElement = xml.CreateElement("AnchorDistanceY");
-            subElement.InnerText = AnchorDistanceY.ToString();
+            subElement.InnerText = AnchorDistanceY.ToString(CultureInfo.InvariantCulture);
             returnElement.AppendChild(subElement);
 
             subElement = xml.CreateElement("AnchorDistanceLogic");

@@ -71,7 +71,7 @@ public class SignatureLocator : BaseLocator
         xnMain.AppendChild(xn);
 
         xn = xml.CreateElement("ConfidenceLevel");
-        xn.InnerText = ConfidenceLevel.ToString();
+        xn.InnerText = ConfidenceLevel.ToString(CultureInfo.InvariantCulture);
         xnMain.AppendChild(xn);
 
         return xnMain;
