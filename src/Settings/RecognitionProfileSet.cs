@@ -79,7 +79,8 @@ namespace CEActExtraction.Settings
     public void StoreItems()
     {
       StoredProfile = RecognitionSettings;
-      RecognitionSettings.StoreItems();
+      // Stores nothing if no profile resolves.
+      RecognitionSettings?.StoreItems();
     }
 
     public void UnStoreItems()
@@ -89,10 +90,11 @@ namespace CEActExtraction.Settings
     }
 
     /// <summary>
-    /// StoreItems must run first; StoredProfile is dereferenced without a null check.
+    /// StoreItems must run first. Without a stored profile the set keeps its id.
     /// </summary>
     public void UpdateFromStored(RulePasteLogic logic)
     {
+      if (StoredProfile == null) { return; }
       switch (logic)
       {
         case RulePasteLogic.Add:

@@ -367,6 +367,7 @@ namespace CEActExtraction.Tests
             form.RegistrationFields[0].OcrZoneSettingsId = gone;
             form.Fields.OfType<ZoneLocatorOmrField>().First().OmrSettingsId = gone;
             form.Fields.OfType<ZoneLocatorBarcodeField>().Single().BarcodeZoneSettingsId = gone;
+            form.Fields.OfType<ZoneLocatorTextField>().First().RecognitionProfiles[1].SettingsId = gone;
             var clipboard = Copy();
 
             LoadOtherProject();
@@ -375,6 +376,7 @@ namespace CEActExtraction.Tests
             var pasted = Locator<ZoneLocator>("MembershipForm");
             Assert.NotEqual(form.Id, pasted.Id);
             Assert.Equal(new[] { gone, gone, gone }, new[] { pasted.RegistrationFields[0].OcrZoneSettingsId, pasted.Fields.OfType<ZoneLocatorOmrField>().First().OmrSettingsId, pasted.Fields.OfType<ZoneLocatorBarcodeField>().Single().BarcodeZoneSettingsId });
+            Assert.Equal(gone, pasted.Fields.OfType<ZoneLocatorTextField>().First().RecognitionProfiles[1].SettingsId);
         }
 
         [Fact]
