@@ -383,7 +383,7 @@ namespace CEActExtraction.Tests
         public void PastedLocatorsKeepUnsetMailHeaderRulesAndProfilesTheProjectLacks()
         {
             Locator<MailHeaderLocator>("MailHeaders").LocatorTableStart = null;
-            var profileId = Locator<FormatLocator>("Currency").OcrSettingsId = Guid.NewGuid();
+            var profileId = Locator<FormatLocator>("Currency").OcrSettingsId = Locator<DatabaseLocator>("Supplier").OcrSettingsId = Guid.NewGuid();
             var clipboard = Copy();
 
             LoadOtherProject();
@@ -392,6 +392,7 @@ namespace CEActExtraction.Tests
             var mailHeaders = Locator<MailHeaderLocator>("MailHeaders");
             Assert.Equal((Guid.Empty, Locator<FormatLocator>("HeaderEnd").Id), (mailHeaders.LocatorTableStartId, mailHeaders.LocatorTableEndId));
             Assert.Equal(profileId, Locator<FormatLocator>("Currency").OcrSettingsId);
+            Assert.Equal(profileId, Locator<DatabaseLocator>("Supplier").OcrSettingsId);
         }
 
         [Fact]

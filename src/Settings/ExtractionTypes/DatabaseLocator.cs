@@ -778,14 +778,15 @@ namespace CEActExtraction.Settings.ExtractionTypes
             switch (logic)
             {
                 case RulePasteLogic.None:
-                    this.OcrSettingsId = StoredProfile.Id;
+                    // Without a stored profile the locator keeps its profile id.
+                    if (StoredProfile != null) this.OcrSettingsId = StoredProfile.Id;
                     // The flag passed to AddItemGlobal tells whether references are copied.
                     // ReplaceDatabase keeps the current DatabaseId.
                     DatabasesCollection.AddItemGlobal(StoredDatabase, false);
                     this.DatabaseId = StoredDatabase.Id;
                     break;
                 case RulePasteLogic.CopyIncludingReferences:
-                    this.OcrSettingsId = StoredProfile.Id;
+                    if (StoredProfile != null) this.OcrSettingsId = StoredProfile.Id;
                     DatabasesCollection.AddItemGlobal(StoredDatabase, true);
                     this.DatabaseId = StoredDatabase.Id;
                     break;
@@ -794,7 +795,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     break;
             }
 
-            StoredProfile.UpdateFromStored(logic);
+            StoredProfile?.UpdateFromStored(logic);
         }
 
         public override bool HasDatabaseId(Guid id)
