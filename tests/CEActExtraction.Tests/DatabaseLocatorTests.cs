@@ -147,6 +147,14 @@ namespace CEActExtraction.Tests
             File.SetLastWriteTime(file, DateTime.Now);
             db.LoadDataListLocator();
             Assert.Equal("B~B", db.DataListLocator.Single()[2]);
+
+            // A load that fails is tried again, even on a restored file with an older time.
+            File.WriteAllLines(file, new[] { "Other", "C" });
+            Assert.ThrowsAny<Exception>(db.LoadDataListLocator);
+            File.WriteAllLines(file, new[] { "Code", "C" });
+            File.SetLastWriteTime(file, DateTime.Now.AddHours(-1));
+            db.LoadDataListLocator();
+            Assert.Equal("C~C", db.DataListLocator.Single()[2]);
         }
 
         [Fact]

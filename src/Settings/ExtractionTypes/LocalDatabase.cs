@@ -49,8 +49,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 && file.LastWriteTime < LastLoadedDateTime && ConnectionString.Equals(LastLoadedConnectionString))
                 return;
 
+            // The connection string is recorded only once the file is read, so a load that throws is
+            // tried again on the next call.
             LastLoadedDateTime = DateTime.Now;
-            LastLoadedConnectionString = ConnectionString;
+            LastLoadedConnectionString = null;
 
             string[] lines = ReadLines(path);
             int[] columns = ColumnIndexes(lines[0]);
@@ -71,6 +73,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 rows.Add(row.ToArray());
             }
             DataListLocator = rows;
+            LastLoadedConnectionString = ConnectionString;
         }
 
         /// <summary>The column names and the first records of the file (20 for ActRoute, else 1).</summary>
