@@ -20,7 +20,7 @@ namespace CEActExtraction
                 return (null, null);
             }
 
-            Workbook workbook = new Workbook(fileName);
+            using Workbook workbook = new Workbook(fileName);
 
             var pageIndex = 0;
             foreach (Worksheet worksheet in workbook.Worksheets)

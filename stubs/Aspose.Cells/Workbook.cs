@@ -9,11 +9,12 @@ namespace Aspose.Cells
     public enum CellValueFormatStrategy { CellStyle }
 
     /// <summary>A workbook, read whole when opened; the file is closed again at once.</summary>
-    public class Workbook
+    public class Workbook : IDisposable
     {
+        private readonly IWorkbook workbook;
+
         public Workbook(string f)
         {
-            IWorkbook workbook;
             using (var stream = File.OpenRead(f))
                 workbook = WorkbookFactory.Create(stream);
             var formatter = new DataFormatter { UseCachedValuesForFormulaCells = true };
@@ -24,6 +25,8 @@ namespace Aspose.Cells
 
         /// <summary>The sheets in workbook order.</summary>
         public List<Worksheet> Worksheets { get; } = new List<Worksheet>();
+
+        public void Dispose() => workbook.Close();
     }
 
     public class Worksheet
