@@ -91,6 +91,15 @@ namespace CEActExtraction.Tests
             locator.OcrSettingsId = Guid.NewGuid();
             Assert.Equal(new[] { ("INV-6002", 1) }, locator.Execute(null, docs, 1, null, CancellationToken.None, true).Select(a => (a.Value, a.PageIndex)));
             Assert.Equal("1", locator.Region.SearchablePages);
+
+            // A locator that takes the profile of a document's OCR result leaves that profile's range as it was.
+            var other = (OcrSettings)new FormatLocator().OcrSettings;
+            var otherPages = other.Region.SearchablePages;
+            locator.OcrSettingsId = OcrProfileId;
+            locator.UseFirstAvailableOcrResult = true;
+            docs[0].Media[0].OcrResults.Add(new OcrResult { ProfileId = other.Id, ResultType = RecogResultTypes.Success });
+            locator.Execute(null, docs, 1, null, CancellationToken.None, true);
+            Assert.Equal((otherPages, "1"), (other.Region.SearchablePages, ocrRegion.SearchablePages));
         }
 
         [Fact]

@@ -102,9 +102,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
 			// Both page ranges are saved here because ignorePageRestrictions widens them to "1-N"
 			// on shared settings objects. They are put back after the search, also when it is
-			// cancelled or fails.
+			// cancelled or fails, on the profile they were read from.
 			var searchablePages = Region.SearchablePages;
-			var ocrSearchablePages = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages ?? "1-N";
+			var ocrProfile = OcrSettings as BaseRecognitionSettings;
+			var ocrSearchablePages = ocrProfile?.Region?.SearchablePages ?? "1-N";
 			try
 			{
 			if (ignorePageRestrictions)
@@ -351,8 +352,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
 			finally
 			{
             Region.SearchablePages = searchablePages;
-			if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
-				(OcrSettings as BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
+			if (ocrProfile?.Region != null)
+				ocrProfile.Region.SearchablePages = ocrSearchablePages;
 			}
 
 			StoredAlternatives = alternativesToReturn;
