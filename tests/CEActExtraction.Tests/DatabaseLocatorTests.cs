@@ -39,6 +39,8 @@ namespace CEActExtraction.Tests
         public void SupplierIsFoundInTheMailSubject()
         {
             profile.ExtractionFields.Cast<ExtractionField>().Single(f => f.Name == "SupplierId").TargetType = TargetTypes.Subject;
+            // Text needs no OCR, so a profile that is not found does not matter.
+            ((DatabaseLocator)LocatorsCollection.DatabaseLocators.Single()).OcrSettingsId = Guid.NewGuid();
             var batch = BatchProcess.FromArgs(new[] { "--subject", "VAT DE812345678 IBAN DE89370400440532013000", TestPdf.Write(new[] { "Invoice" }) });
 
             ExtractionHost.Run(profile, batch, new Progress<ProgressMessage>());

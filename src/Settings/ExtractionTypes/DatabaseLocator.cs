@@ -146,11 +146,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
             // Page restrictions are saved here so they can be put back at the end, in the finally
             // block, also when the run is cancelled or throws.
             var searchablePages = this.Region.SearchablePages;
-            var ocrSearchablePages = (this.OcrSettings as BaseRecognitionSettings).Region.SearchablePages;
+            var ocrSearchablePages = (this.OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages;
             if (ignorePageRestrictions)
             {
                 this.Region.SearchablePages = "1-N";
-                (this.OcrSettings as BaseRecognitionSettings).Region.SearchablePages = "1-N";
+                (this.OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages = "1-N";
             }
 
             try
@@ -556,7 +556,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             finally
             {
                 this.Region.SearchablePages = searchablePages;
-                (this.OcrSettings as BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
+                (this.OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages = ocrSearchablePages;
             }
             // The matches are returned through the Results property; the return value is always
             // null.
