@@ -419,7 +419,7 @@ namespace CEActExtraction
                 switch(field.SearchType)
                 {
 
-              case SearchTypes.Literal:
+              case SearchTypes.FixedValue:
 
                 // For literal fields the fixed value wins over the default. Both are used only
                 // when the result is still empty, so a value set earlier, for example by a script,
@@ -1136,7 +1136,7 @@ namespace CEActExtraction
                 switch(field.SearchType)
                 {
 
-              case SearchTypes.Literal:
+              case SearchTypes.FixedValue:
 
                 string fieldName = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
                 string defValue = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;

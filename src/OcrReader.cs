@@ -233,7 +233,7 @@ namespace CEActExtraction
                                         // higher than 0.005 above the anchor bottom.
                                         if (alt.Line.Left < anchor.Line.Right && alt.Line.Right > anchor.Line.Left)
                                         {
-                                            // Soft, the logic of a new anchor, and Or (PixelWin) keep
+                                            // Soft, the logic of a new anchor, and Or keep
                                             // the candidate within the distance, as GreaterThan and the
                                             // positions without a logic do.
                                             switch (logic)

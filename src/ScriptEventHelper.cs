@@ -63,7 +63,7 @@ public class ScriptEventHelper
     {
       // A missing class is logged, not thrown, and leaves the script unset so every event method
       // does nothing.
-      progress.Report(new ProgressMessage($"Extraction activity script {Name} has no corresponding class in scripting solution", processId, progressType: ProgressTypes.Log));
+      progress.Report(new ProgressMessage($"Extraction activity script {Name} has no corresponding class in scripting solution", processId, progressType: ProgressTypes.Debug));
       return;
     }
 
@@ -75,7 +75,7 @@ public class ScriptEventHelper
 
     // Messages and log entries share the process id and differ only in progress type.
     var msgLogger = new Action<string>(s => progress.Report(new ProgressMessage(s, processId)));
-    var infoLogger = new Action<string>(s => progress.Report(new ProgressMessage(s, processId, progressType: ProgressTypes.Log)));
+    var infoLogger = new Action<string>(s => progress.Report(new ProgressMessage(s, processId, progressType: ProgressTypes.Debug)));
     script.LogInfo = infoLogger;
     script.LogMsg = msgLogger;
     script.Batch = new SCProcess();

@@ -49,22 +49,13 @@ namespace CECommon
     }
 
     /// <summary>
-    /// Paste mode handed down the copy/paste chain. Each class names the three actions its own
-    /// way: the first group adds and reuses a same-named item, the second adds under a new
-    /// (numbered) name, the third replaces the existing item.
+    /// Paste mode handed down the copy/paste chain: NewName adds and reuses a same-named item,
+    /// NewNumberedName adds under a new (numbered) name, Overwrite replaces the existing item.
     /// </summary>
     public enum RulePasteLogic
     {
-        NewName = 0, PasteAsNew = 0, Add = 0, Ignore = 0, Complete = 0, NewItemIdAdd = 0, ReusePattern = 0, New = 0,
-        UseExistingOrCreateNew = 0, None = 0, RulePasteIntoDuplicate = 0, Default = 0, Keep = 0, KeepBothIds = 0,
-        OverwriteWithNew = 0, OverwriteOrAddID = 0, AddDuplicate = 0,
-
-        NewNumberedName = 1, MergeMissingItems = 1, Create = 1, AddNew = 1, UpdateReferences = 1, NewItemIdAddUnique = 1,
-        AppendNewPatterns = 1, Copy = 1, AlwaysCreateNew = 1, CopyIncludingReferences = 1, RulePasteAsReference = 1,
-        DuplicateIdOnToo = 1, RenameNewIds = 1, KeepExisting = 1, NewId = 1, AssignNewName = 1, AddPasteToNew = 1,
-        CopyNew = 1, CreateNew = 1,
-
-        Overwrite = 2, MergeReplaceItems = 2, Replace = 2, SameItemIdReplace = 2, OverwritePatterns = 2, OverwriteExisting = 2,
-        ReplaceDatabase = 2, RulePasteOverride = 2, UpdateData = 2, OnlyWhenNone = 2, ReplaceOriginalIds = 2, OverwriteSource = 2,
+        NewName = 0,
+        NewNumberedName = 1,
+        Overwrite = 2,
     }
 }

@@ -419,16 +419,16 @@ namespace CEActExtraction.Settings
       {
         switch (logic)
         {
-          case RulePasteLogic.Add:
+          case RulePasteLogic.NewName:
             DatabasesCollection.AddItemGlobal(StoredDictionary, false);
             // Add and Create repoint to the stored dictionary's id; Replace keeps the current one.
             DictionaryId = StoredDictionary.Id;
             break;
-          case RulePasteLogic.Create:
+          case RulePasteLogic.NewNumberedName:
             DatabasesCollection.AddItemGlobal(StoredDictionary, true);
             DictionaryId = StoredDictionary.Id;
             break;
-          case RulePasteLogic.Replace:
+          case RulePasteLogic.Overwrite:
             DatabasesCollection.ReplaceItemGlobal(StoredDictionary);
             break;
           default:

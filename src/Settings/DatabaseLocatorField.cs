@@ -231,15 +231,15 @@ namespace CEActExtraction.Settings
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.Ignore:
+                    case RulePasteLogic.NewName:
                         ValidationRuleAddItemGlobal(StoredValidationRule, false);
                         ValidationRuleId = StoredValidationRule.Id;
                         break;
-                    case RulePasteLogic.AddNew:
+                    case RulePasteLogic.NewNumberedName:
                         ValidationRuleAddItemGlobal(StoredValidationRule, true);
                         ValidationRuleId = StoredValidationRule.Id;
                         break;
-                    case RulePasteLogic.Replace:
+                    case RulePasteLogic.Overwrite:
                         ValidationRuleReplaceItemGlobal(StoredValidationRule);
                         break;
                 }
@@ -250,15 +250,15 @@ namespace CEActExtraction.Settings
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.Ignore:
+                    case RulePasteLogic.NewName:
                         FormatterAddItemGlobal(StoredFieldFormatter, false);
                         FormatterId = StoredFieldFormatter.Id;
                         break;
-                    case RulePasteLogic.AddNew:
+                    case RulePasteLogic.NewNumberedName:
                         FormatterAddItemGlobal(StoredFieldFormatter, true);
                         FormatterId = StoredFieldFormatter.Id;
                         break;
-                    case RulePasteLogic.Replace:
+                    case RulePasteLogic.Overwrite:
                         FormatterReplaceItemGlobal(StoredFieldFormatter);
                         break;
                 }

@@ -40,13 +40,13 @@ namespace CEActExtraction.Settings
         /// <summary>
         /// A table locator runs only on the documents, so while the current locator is a table
         /// locator (or there is none) each read of the getter overwrites the stored targetType with
-        /// Value; a value set before a table locator is assigned is lost on the first read.
+        /// Media; a value set before a table locator is assigned is lost on the first read.
         /// </summary>
         public TargetTypes TargetType
         {
             get
             {
-                if (this.Locator == null || this.Locator.LocatorType == LocatorTypes.Table) { this.targetType = TargetTypes.Value; }
+                if (this.Locator == null || this.Locator.LocatorType == LocatorTypes.Table) { this.targetType = TargetTypes.Media; }
                 return this.targetType;
             }
             set { this.targetType = value; }
@@ -353,7 +353,7 @@ namespace CEActExtraction.Settings
         }
         /// <summary>
         /// Registers the stored locator before its own stored children are processed, so they can
-        /// be resolved against it. PasteAsNew and MergeMissingItems differ only in the flag passed
+        /// be resolved against it. NewName and NewNumberedName differ only in the flag passed
         /// to AddItemGlobal. Both repoint this field at the stored locator's id.
         /// </summary>
         public void UpdateFromStored(RulePasteLogic logic) 
@@ -362,17 +362,17 @@ namespace CEActExtraction.Settings
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.PasteAsNew:
+                    case RulePasteLogic.NewName:
                         LocatorsCollection.AddItemGlobal(this.StoredLocator, false);
                         this.LocatorId = this.StoredLocator.Id;
                         break;
-                    case RulePasteLogic.MergeMissingItems:
+                    case RulePasteLogic.NewNumberedName:
                         LocatorsCollection.AddItemGlobal(this.StoredLocator, true);
                         this.LocatorId = this.StoredLocator.Id;
                         break;
                     // A replace keeps the existing LocatorId, so the replacing locator is expected
                     // to carry the same id.
-                    case RulePasteLogic.MergeReplaceItems:
+                    case RulePasteLogic.Overwrite:
                         LocatorsCollection.ReplaceItemGlobal(this.StoredLocator);
                         break;
                 }
@@ -387,22 +387,22 @@ namespace CEActExtraction.Settings
             // Only search types whose enum value is negative are exempt from needing a locator.
             // Locator is null both when no id is set and when the id no longer resolves.
             if ((int)this.SearchType > -1 && this.Locator == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has no valid locator set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
-            if (this.SearchType == SearchTypes.ImportField && string.IsNullOrWhiteSpace(this.FixedValue)) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has no import field name set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
+            if (this.SearchType == SearchTypes.ImportedField && string.IsNullOrWhiteSpace(this.FixedValue)) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has no import field name set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             if (this.SearchType == SearchTypes.Table && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a table locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             if (this.SearchType == SearchTypes.Zone && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a zone locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             // A zone locator only supports a single 1-1 alternative with no merging and no batch
             // field type. Any of these settings makes the field invalid even when a locator field
             // is set.
-            if (this.SearchType == SearchTypes.Zone && this.Locator != null) { if(this.MaxAlternatives != 1 || this.AlternativeIndex != 1 || this.MergeAlternatives != false || this.FieldType == FieldTypes.Batch) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a zone locator selected and cannot be combined with a FromIndex - ToIndex range other then 1-1, merging or field type batch", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); } }
+            if (this.SearchType == SearchTypes.Zone && this.Locator != null) { if(this.MaxAlternatives != 1 || this.AlternativeIndex != 1 || this.MergeAlternatives != false || this.FieldType == FieldTypes.BatchField) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a zone locator selected and cannot be combined with a FromIndex - ToIndex range other then 1-1, merging or field type batch", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); } }
             if (this.SearchType == SearchTypes.Database && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a database locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             if (this.SearchType == SearchTypes.FunctionFile && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a functionfile locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
-            if (this.SearchType == SearchTypes.Classifier || this.SearchType == SearchTypes.OnnxClassifier) { if (this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a classification locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); } }
+            if (this.SearchType == SearchTypes.Classification || this.SearchType == SearchTypes.OnnxClassifier) { if (this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a classification locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); } }
             if (this.SearchType == SearchTypes.SelectionList || this.SearchType == SearchTypes.SelectionListModel) { if (this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a selection list locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); } }
             if (this.SearchType == SearchTypes.Nlp && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a NLP locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             if (this.SearchType == SearchTypes.Invoice && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has an invoice locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             if (this.SearchType == SearchTypes.Trainable && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a trainable locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             if (this.SearchType == SearchTypes.MailHeader && this.Locator != null && this.LocatorField == null) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has a mailheader locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
-            if (this.SearchType == SearchTypes.ImportField && string.IsNullOrWhiteSpace(this.FixedValue)) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has searchtype ImportField but no importfield specified", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
+            if (this.SearchType == SearchTypes.ImportedField && string.IsNullOrWhiteSpace(this.FixedValue)) { listResults.Add(new ValidateResult("Field '" + this.Name + "' has searchtype ImportField but no importfield specified", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds)); }
             return listResults;
         }
     }

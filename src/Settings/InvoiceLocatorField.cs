@@ -143,15 +143,15 @@ namespace CEActExtraction.Settings
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.Ignore:
+                    case RulePasteLogic.NewName:
                         LocatorsCollection.AddItemGlobal(StoredLocator, false);
                         LocatorId = StoredLocator.Id;
                         break;
-                    case RulePasteLogic.AddNew:
+                    case RulePasteLogic.NewNumberedName:
                         LocatorsCollection.AddItemGlobal(StoredLocator, true);
                         LocatorId = StoredLocator.Id;
                         break;
-                    case RulePasteLogic.Replace:
+                    case RulePasteLogic.Overwrite:
                         LocatorsCollection.ReplaceItemGlobal(StoredLocator);         
                         break;
                 }               

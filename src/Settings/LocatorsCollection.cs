@@ -422,58 +422,58 @@ namespace CEActExtraction.Settings
 
             switch (item.LocatorType)
             {
-                case CECommon.Interfaces.LocatorTypes.barcode:
+                case CECommon.Interfaces.LocatorTypes.Barcode:
                     itemCollection = BarcodeLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.format:
+                case CECommon.Interfaces.LocatorTypes.Format:
                     itemCollection = FormatLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.table:
+                case CECommon.Interfaces.LocatorTypes.Table:
                     itemCollection = TableLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.mailHeader:
+                case CECommon.Interfaces.LocatorTypes.MailHeader:
                     itemCollection = MailHeaderLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.zone:
+                case CECommon.Interfaces.LocatorTypes.Zone:
                     itemCollection = ZoneLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.database:
+                case CECommon.Interfaces.LocatorTypes.Database:
                     itemCollection = DatabaseLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.script:
+                case CECommon.Interfaces.LocatorTypes.Script:
                     itemCollection = ScriptLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.combo:
+                case CECommon.Interfaces.LocatorTypes.Combo:
                     itemCollection = ComboLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.trainable:
+                case CECommon.Interfaces.LocatorTypes.Trainable:
                     itemCollection = TrainableLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.invoice:
+                case CECommon.Interfaces.LocatorTypes.Invoice:
                     itemCollection = InvoiceLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.functionFile:
+                case CECommon.Interfaces.LocatorTypes.FunctionFile:
                     itemCollection = FunctionFileLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.classLocator:
+                case CECommon.Interfaces.LocatorTypes.Classification:
                     itemCollection = ClassLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.nlpString:
+                case CECommon.Interfaces.LocatorTypes.Nlp:
                     itemCollection = NlpLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.personLocator:
+                case CECommon.Interfaces.LocatorTypes.Person:
                     itemCollection = PersonLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.signature:
+                case CECommon.Interfaces.LocatorTypes.Signature:
                     itemCollection = SignatureLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.selectionList:
+                case CECommon.Interfaces.LocatorTypes.SelectionList:
                     itemCollection = SelectionListLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.selectionListModel:
+                case CECommon.Interfaces.LocatorTypes.SelectionListModel:
                     itemCollection = SelectionListModelLocators;
                     break;
-                case LocatorTypes.onnxClassifier:
+                case LocatorTypes.OnnxClassifier:
                     itemCollection = OnnxClassifierLocators;
                     break;
                 default:
@@ -538,58 +538,58 @@ namespace CEActExtraction.Settings
 
             switch (item.LocatorType)
             {
-                case CECommon.Interfaces.LocatorTypes.barcode:
+                case CECommon.Interfaces.LocatorTypes.Barcode:
                     itemCollection = BarcodeLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.format:
+                case CECommon.Interfaces.LocatorTypes.Format:
                     itemCollection = FormatLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.table:
+                case CECommon.Interfaces.LocatorTypes.Table:
                     itemCollection = TableLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.mailHeader:
+                case CECommon.Interfaces.LocatorTypes.MailHeader:
                     itemCollection = MailHeaderLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.zone:
+                case CECommon.Interfaces.LocatorTypes.Zone:
                     itemCollection = ZoneLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.database:
+                case CECommon.Interfaces.LocatorTypes.Database:
                     itemCollection = DatabaseLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.script:
+                case CECommon.Interfaces.LocatorTypes.Script:
                     itemCollection = ScriptLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.combo:
+                case CECommon.Interfaces.LocatorTypes.Combo:
                     itemCollection = ComboLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.trainable:
+                case CECommon.Interfaces.LocatorTypes.Trainable:
                     itemCollection = TrainableLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.invoice:
+                case CECommon.Interfaces.LocatorTypes.Invoice:
                     itemCollection = InvoiceLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.functionFile:
+                case CECommon.Interfaces.LocatorTypes.FunctionFile:
                     itemCollection = FunctionFileLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.classLocator:
+                case CECommon.Interfaces.LocatorTypes.Classification:
                     itemCollection = ClassLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.nlpString:
+                case CECommon.Interfaces.LocatorTypes.Nlp:
                     itemCollection = NlpLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.personLocator:
+                case CECommon.Interfaces.LocatorTypes.Person:
                     itemCollection = PersonLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.signature:
+                case CECommon.Interfaces.LocatorTypes.Signature:
                     itemCollection = SignatureLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.selectionList:
+                case CECommon.Interfaces.LocatorTypes.SelectionList:
                     itemCollection = SelectionListLocators;
                     break;
-                case CECommon.Interfaces.LocatorTypes.selectionListModel:
+                case CECommon.Interfaces.LocatorTypes.SelectionListModel:
                     itemCollection = SelectionListModelLocators;
                     break;
-                case LocatorTypes.onnxClassifier:
+                case LocatorTypes.OnnxClassifier:
                     itemCollection = OnnxClassifierLocators;
                     break;
                 default:

@@ -97,17 +97,17 @@ namespace CEActExtraction.Settings
       if (StoredProfile == null) { return; }
       switch (logic)
       {
-        case RulePasteLogic.Add:
+        case RulePasteLogic.NewName:
           AddProfileGlobal(StoredProfile, false);
           // Add and Create repoint this set at the stored profile's id; Replace keeps the current
           // id.
           SettingsId = StoredProfile.Id;
           break;
-        case RulePasteLogic.Create:
+        case RulePasteLogic.NewNumberedName:
           AddProfileGlobal(StoredProfile, true);
           SettingsId = StoredProfile.Id;
           break;
-        case RulePasteLogic.Replace:
+        case RulePasteLogic.Overwrite:
           ReplaceProfileGlobal(StoredProfile);
           break;
         default:

@@ -253,15 +253,15 @@ namespace CEActExtraction.Settings
                 // identifier.
                 switch (logic)
                 {
-                    case RulePasteLogic.Complete:
+                    case RulePasteLogic.NewName:
                         LocatorsCollection.AddItemGlobal(StoredLocator, false);
                         LocatorId = StoredLocator.Id;
                         break;
-                    case RulePasteLogic.UpdateReferences:
+                    case RulePasteLogic.NewNumberedName:
                         LocatorsCollection.AddItemGlobal(StoredLocator, true);
                         LocatorId = StoredLocator.Id;
                         break;
-                    case RulePasteLogic.UpdateData:
+                    case RulePasteLogic.Overwrite:
                         LocatorsCollection.ReplaceItemGlobal(StoredLocator);
                         break;
                 }

@@ -172,16 +172,16 @@ namespace CEActExtraction.Settings
             if (StoredProfile == null) { return; }
             switch (logic)
             {
-                case RulePasteLogic.Complete:
+                case RulePasteLogic.NewName:
                     // Throws if no handler is subscribed to AddProfileGlobal.
                     AddProfileGlobal(StoredProfile, false);
                     BarcodeZoneSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.UpdateReferences:
+                case RulePasteLogic.NewNumberedName:
                     AddProfileGlobal(StoredProfile, true);
                     BarcodeZoneSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.UpdateData:
+                case RulePasteLogic.Overwrite:
                     ReplaceProfileGlobal(StoredProfile);
                     break;
             }

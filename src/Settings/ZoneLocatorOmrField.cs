@@ -193,15 +193,15 @@ namespace CEActExtraction.Settings
             if (StoredProfile == null) { return; }
             switch (logic)
             {
-                case RulePasteLogic.Complete:
+                case RulePasteLogic.NewName:
                     AddProfileGlobal(StoredProfile, false);
                     OmrSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.UpdateReferences:
+                case RulePasteLogic.NewNumberedName:
                     AddProfileGlobal(StoredProfile, true);
                     OmrSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.UpdateData:
+                case RulePasteLogic.Overwrite:
                     ReplaceProfileGlobal(StoredProfile);
                     break;
             }

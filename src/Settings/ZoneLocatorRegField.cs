@@ -213,15 +213,15 @@ namespace CEActExtraction.Settings
             if (StoredProfile == null) { return; }
             switch (logic)
             {
-                case RulePasteLogic.Complete:
+                case RulePasteLogic.NewName:
                     AddProfileGlobal(StoredProfile, false);
                     OcrZoneSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.UpdateReferences:
+                case RulePasteLogic.NewNumberedName:
                     AddProfileGlobal(StoredProfile, true);
                     OcrZoneSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.UpdateData:
+                case RulePasteLogic.Overwrite:
                     ReplaceProfileGlobal(StoredProfile);
                     break;
             }

@@ -193,7 +193,7 @@ namespace CEActExtraction.Tests
 
         [Theory]
         [InlineData(AnchorDistanceLogic.Soft, "pW")]
-        [InlineData(AnchorDistanceLogic.PixelWin, "pW")]
+        [InlineData(AnchorDistanceLogic.Or, "pW")]
         [InlineData(AnchorDistanceLogic.Equal, "pW")]
         [InlineData(AnchorDistanceLogic.LessThan, "pFar")]
         [InlineData(AnchorDistanceLogic.LessThan, "pFarNW", AnchorPositions.NW)]

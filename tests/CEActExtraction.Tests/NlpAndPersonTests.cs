@@ -107,7 +107,7 @@ namespace CEActExtraction.Tests
         public void NlpLocatorOnTheTextLayerNeedsNoOcrProfile()
         {
             var nlp = LocatorsCollection.NlpLocators.Cast<NlpLocator>().Single();
-            (nlp.LocatorOcrType, nlp.OcrSettingsId) = (LocatorOcrTypes.ExtractExistingText, Guid.NewGuid());
+            (nlp.LocatorOcrType, nlp.OcrSettingsId) = (LocatorOcrTypes.OcrExisting, Guid.NewGuid());
 
             Assert.Equal(new[] { ("Piet Bakker", 0) }, Found(Run(new[] { "Person" }, TestPdf.Write(new[] { "Piet Bakker of Initech Inc called." })).AllExportDocuments[0], "Person"));
         }
@@ -153,7 +153,7 @@ namespace CEActExtraction.Tests
 
             Assert.Equal(new[] { ("Jansen", 40.0) }, Scored(batch.AllExportDocuments[0], "Contact"));
             // The address locator, a copy of the person locator, marks him the same way.
-            var address = new AddressLocator { ModelFolder = model, IsEnhanceModelResult = true, LocatorOcrType = LocatorOcrTypes.OCR, OcrSettingsId = PersonLocator("PersonsEnhanced").OcrSettingsId };
+            var address = new AddressLocator { ModelFolder = model, IsEnhanceModelResult = true, LocatorOcrType = LocatorOcrTypes.OcrAll, OcrSettingsId = PersonLocator("PersonsEnhanced").OcrSettingsId };
             Assert.Equal(new[] { ("Jansen", 40.0) }, address.Execute(null, batch.AllExportDocuments, 1, new Progress<ProgressMessage>(), CancellationToken.None, docProcess: batch).Select(a => (a.Value, a.Confidence)));
         }
     }

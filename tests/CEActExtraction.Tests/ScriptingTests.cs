@@ -148,7 +148,7 @@ namespace CEActExtraction.Tests
             var pattern = new PatternTypeScript { ScriptClass = "SubjectRule" };
             pattern.StoreItems();
 
-            pattern.UpdateFromStored(RulePasteLogic.AppendNewPatterns);
+            pattern.UpdateFromStored(RulePasteLogic.NewNumberedName);
 
             Assert.Equal("SubjectRule1", pattern.ScriptClass);
             Assert.Equal("public class SubjectRule1 { }", File.ReadAllText(Path.Combine(folder, PatternTypeScript.FolderName, "SubjectRule1.cs")));

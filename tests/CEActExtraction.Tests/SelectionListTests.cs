@@ -109,7 +109,7 @@ namespace CEActExtraction.Tests
             var locator = Locator;
             var catalog = SelectionListCatalogLoader.Load(locator.ResolvePath(locator.CatalogPath)).Catalog;
             var reader = SelectionListGoldenSplit.DocumentReader(Pdfs, null, file => string.Join("\n",
-                new SelectionListLocator { LocatorOcrType = LocatorOcrTypes.OnlyText }
+                new SelectionListLocator { LocatorOcrType = LocatorOcrTypes.OcrExisting }
                     .ReadModelPages(new BatchProcess(new[] { file }, false).AllExportDocuments[0], null, 0, null, CancellationToken.None, null, false).Values));
             var folder = NewFolder();
 
@@ -127,7 +127,7 @@ namespace CEActExtraction.Tests
         public void ReadModelPagesOfAFreshInstanceKeepsTheSearchablePagesUnlessTheyAreIgnored()
         {
             var doc = new BatchProcess(new[] { TestPdf.Write(new[] { "Eerste" }, new[] { "Tweede" }, new[] { "Derde" }) }, false).AllExportDocuments[0];
-            var reader = new SelectionListLocator { LocatorOcrType = LocatorOcrTypes.OnlyText, Region = new Region { SearchablePages = "2-N" } };
+            var reader = new SelectionListLocator { LocatorOcrType = LocatorOcrTypes.OcrExisting, Region = new Region { SearchablePages = "2-N" } };
 
             var restricted = reader.ReadModelPages(doc, null, 0, null, CancellationToken.None, null, false);
             var all = reader.ReadModelPages(doc, null, 0, null, CancellationToken.None, null, true);

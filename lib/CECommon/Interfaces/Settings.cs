@@ -39,9 +39,9 @@ namespace CECommon.Interfaces
 
     public class ValidateResult
     {
-        public enum Weights { Information, Low, Medium, Warning, Error, ERROR = Error }
+        public enum Weights { Information, Low, Medium, Warning, Error }
 
-        public enum ObjectTypes { Field, Pattern, RULE = Pattern, Locator, Database }
+        public enum ObjectTypes { Field, Pattern, Locator, Database }
 
         public ValidateResult(string message, Weights weight = Weights.Error, ObjectTypes objectType = ObjectTypes.Field, List<Guid> parentIds = null)
         {

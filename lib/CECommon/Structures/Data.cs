@@ -3,7 +3,7 @@ using CECommon.Interfaces;
 
 namespace CECommon.Structures
 {
-    public enum DatabaseTypes { Dictionary, Local, Relational, RelationalDatabase = Relational }
+    public enum DatabaseTypes { Dictionary, Local, Relational }
     public enum RelationalDbTypes { SqlServer, Oracle }
     public enum OracleConnectionTypes { }
     public enum ValidationExportQualities { }

@@ -1,11 +1,11 @@
 namespace CECommon.Structures
 {
-    /// <summary>Progress message kinds; the spellings of one kind share a value.</summary>
+    /// <summary>Progress message kinds.</summary>
     public enum ProgressTypes
     {
         Normal,
-        Info, Information = Info, Message = Info, Activity = Info, Locator = Info, ExtractionRule = Info, Document = Info, Result = Info, DEFINITION = Info,
-        Debug, DEBUG = Debug, DebugInfo = Debug, Log = Debug,
+        Info,
+        Debug,
         Warning,
         Error,
     }

@@ -132,7 +132,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
         }
 
-        public override CECommon.Interfaces.LocatorTypes LocatorType { get { return CECommon.Interfaces.LocatorTypes.AddressLocator; } }
+        public override CECommon.Interfaces.LocatorTypes LocatorType { get { return CECommon.Interfaces.LocatorTypes.Address; } }
 
         /// <summary>
         /// Static, so one handler serves every instance. When it is set, it replaces
@@ -148,7 +148,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, 
             CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage("Executing Persons locator: " + Name, processId, ProgressTypes.Activity));
+            progress.Report(new ProgressMessage("Executing Persons locator: " + Name, processId, ProgressTypes.Info));
 
             List<IAlternative> result = new List<IAlternative>();
             // The page ranges are saved here and written back after both passes, because
@@ -203,7 +203,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                 continue;
                             }
                             bool alreadyHtml = false;
-                            if (LocatorOcrType != LocatorOcrTypes.NoOcr && !alreadyHtml)
+                            if (LocatorOcrType != LocatorOcrTypes.OcrExisting && !alreadyHtml)
                             {
                                 // OCR is started only when the first medium has no result for this
                                 // profile. Inside, each medium is filled separately, so media that
@@ -597,12 +597,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     SearchPattern = @"Onderwerp:|Subject:",
                     AnchorDistanceX = 100,
                     AnchorDistanceY = 10,
-                    AnchorPositions = new List<CECommon.Interfaces.AnchorPositions>() { AnchorPositions.Below }
+                    AnchorPositions = new List<CECommon.Interfaces.AnchorPositions>() { AnchorPositions.S }
                 });
                 emailLines.AddRange(nameLocator.Execute(null, docs, processId, fakeProgress, ct, true, ".*", docProcess).Select(p => p.Value));
 
                 nameLocator.Patterns[0].SearchPattern = @"(?<=Van:|From:|Aan:|To:).*";
-                nameLocator.Anchors[1].AnchorPositions.Add(AnchorPositions.Inline);
+                nameLocator.Anchors[1].AnchorPositions.Add(AnchorPositions.NE);
                 emailLines.AddRange(nameLocator.Execute(null, docs, processId, fakeProgress, ct, true, ".*", docProcess).Select(p => p.Value));
 
                 List<string> names = new List<string>();
@@ -770,8 +770,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 result.Add(new ValidateResult("Model path not set or cannot be found"));
             }
-            // Validation requires LocatorOcrType to be OnlyOcr. Any other value is reported.
-            if (LocatorOcrType != LocatorOcrTypes.OnlyOcr)
+            // Validation requires LocatorOcrType to be OcrAll. Any other value is reported.
+            if (LocatorOcrType != LocatorOcrTypes.OcrAll)
             {
                 result.Add(new ValidateResult("No ocr profile selected"));
             }
@@ -797,7 +797,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         {
             switch (logic)
             {
-                case RulePasteLogic.OverwriteWithNew:
+                case RulePasteLogic.NewName:
                     if (StoredDatabases.Any())
                     {
                         if (StoredDatabases[0] != null)
@@ -815,7 +815,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         }
                     }
                     break;
-                case RulePasteLogic.KeepExisting:
+                case RulePasteLogic.NewNumberedName:
                     if (StoredDatabases.Any())
                     {
                         if (StoredDatabases[0] != null)
@@ -830,7 +830,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         }
                     }
                     break;
-                case RulePasteLogic.OnlyWhenNone:
+                case RulePasteLogic.Overwrite:
                     // In this mode the stored dictionaries replace global entries, and the linked
                     // ids are not changed.
                     foreach (var db in StoredDatabases)

@@ -21,7 +21,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
     [Serializable]
     public class BarcodeLocator : BaseLocator
     {
-        public override LocatorTypes LocatorType => LocatorTypes.BarcodeLocator;
+        public override LocatorTypes LocatorType => LocatorTypes.Barcode;
 
         public static event Func<Guid, BaseRecognitionSettings> GetExtractionBarcodeSettings;
         public static event Action<SettingsProfile, bool> AddProfileGlobal;
@@ -215,18 +215,18 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             switch (logic)
             {
-                case RulePasteLogic.Add when this.StoredProfile != null:
+                case RulePasteLogic.NewName when this.StoredProfile != null:
                     // The flag is false for Add and true for AddPasteToNew. After an add, the
                     // locator points at the stored profile's id. Replace keeps the current id, as
                     // does a paste with no stored profile.
                     AddProfileGlobal.Invoke(this.StoredProfile, false);
                     this.BarcodeSettingsId = this.StoredProfile.Id;
                     break;
-                case RulePasteLogic.AddPasteToNew when this.StoredProfile != null:
+                case RulePasteLogic.NewNumberedName when this.StoredProfile != null:
                     AddProfileGlobal.Invoke(this.StoredProfile, true);
                     this.BarcodeSettingsId = this.StoredProfile.Id;
                     break;
-                case RulePasteLogic.Replace:
+                case RulePasteLogic.Overwrite:
                     ReplaceProfileGlobal.Invoke(this.StoredProfile);
                     break;
             }

@@ -539,7 +539,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.New:
+                    case RulePasteLogic.NewName:
                         foreach (BaseDataset ds in StoredDatabases.Where(p => p != null))
                         {
                             var oldId = ds.Id;
@@ -557,7 +557,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     match.DictionaryId = ds.Id;
                         }
                         break;
-                    case RulePasteLogic.Copy:
+                    case RulePasteLogic.NewNumberedName:
                         foreach (BaseDataset ds in StoredDatabases.Where(p => p != null))
                         {
                             var oldId = ds.Id;
@@ -573,7 +573,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     match.DictionaryId = ds.Id;
                         }
                         break;
-                    case RulePasteLogic.Replace:
+                    case RulePasteLogic.Overwrite:
                         foreach (BaseDataset ds in StoredDatabases)
                         {
                             DatabasesCollection.ReplaceItemGlobal(ds);
@@ -586,17 +586,17 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.New:
+                    case RulePasteLogic.NewName:
                         ValidationRuleAddItemGlobal(StoredValidationRule, false);
                         // The Id is set after adding because the add may give the rule a new Id;
                         // in Replace it stays unchanged.
                         ValidationRuleId = StoredValidationRule.Id;
                         break;
-                    case RulePasteLogic.Copy:
+                    case RulePasteLogic.NewNumberedName:
                         ValidationRuleAddItemGlobal(StoredValidationRule, true);
                         ValidationRuleId = StoredValidationRule.Id;
                         break;
-                    case RulePasteLogic.Replace:
+                    case RulePasteLogic.Overwrite:
                         ValidationRuleReplaceItemGlobal(StoredValidationRule);
                         break;
                 }
@@ -610,16 +610,16 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.New:
+                    case RulePasteLogic.NewName:
                         // As with the validation rule, the add may give the formatter a new Id.
                         FormatterAddItemGlobal(StoredFieldFormatter, false);
                         FormatterId = StoredFieldFormatter.Id;
                         break;
-                    case RulePasteLogic.Copy:
+                    case RulePasteLogic.NewNumberedName:
                         FormatterAddItemGlobal(StoredFieldFormatter, true);
                         FormatterId = StoredFieldFormatter.Id;
                         break;
-                    case RulePasteLogic.Replace:
+                    case RulePasteLogic.Overwrite:
                         FormatterReplaceItemGlobal(StoredFieldFormatter);
                         break;
                 }

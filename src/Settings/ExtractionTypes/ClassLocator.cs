@@ -12,7 +12,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
     [Serializable]
     public class ClassLocator : FormatLocator, IClassLocator
     {
-        public override LocatorTypes LocatorType => LocatorTypes.Classify;
+        public override LocatorTypes LocatorType => LocatorTypes.Classification;
 
         /// <summary>
         /// Constructor

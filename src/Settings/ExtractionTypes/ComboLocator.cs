@@ -28,7 +28,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 			IProgress<ProgressMessage> progress, CancellationToken ct,
 			bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
 		{
-			progress.Report(new ProgressMessage("Executing combo locator: " + Name, processId, ProgressTypes.Message));
+			progress.Report(new ProgressMessage("Executing combo locator: " + Name, processId, ProgressTypes.Info));
 
 			var alternatives = new List<IAlternative>();
 

@@ -132,7 +132,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         /// </summary>
         public override List<IAlternative> Execute(List<String> targetText, List<WorkflowDocument> documents, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage("Executing database locator: " + Name, processId, ProgressTypes.ExtractionRule));
+            progress.Report(new ProgressMessage("Executing database locator: " + Name, processId, ProgressTypes.Info));
 
             #region Retrieve Results
             Results = new List<LocalDbData>();
@@ -226,7 +226,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         // PDF text is only pulled from the file when this OCR profile has no
                         // result yet. The result stored with an empty profile id is reused or
                         // created first.
-                        if (ext.Equals("PDF") && LocatorOcrType != LocatorOcrTypes.RecognitionOnly && !document.Media[0].OcrResults.Any(p => p.ProfileId.Equals(this.OcrSettingsId)))
+                        if (ext.Equals("PDF") && LocatorOcrType != LocatorOcrTypes.OcrAll && !document.Media[0].OcrResults.Any(p => p.ProfileId.Equals(this.OcrSettingsId)))
                         {
                             var ocr = document.Media[0].OcrResults.FirstOrDefault(p => p.ProfileId.Equals(new Guid()));
                             if (Global.ExecutingAssembly != ExecutingAssembly.OcrServer && ocr == null && new PdfReader().IsPdfImageAndText(document.StoredFullName))
@@ -246,13 +246,13 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     {
                         // In extraction-only mode, a failure to read embedded text is rethrown. In
                         // the other modes it falls back to OCR.
-                        if (LocatorOcrType == LocatorOcrTypes.ExtractionOnly)
+                        if (LocatorOcrType == LocatorOcrTypes.OcrExisting)
                             throw;
                         progress.Report(new ProgressMessage("Error extracting existing text from '" + document.StoredFullName + "'. Performing Ocr instead."));
                     }
                     // OCR runs only when the PDF text path did not produce a search and the mode
                     // is not extraction only.
-                    if (LocatorOcrType != LocatorOcrTypes.ExtractionOnly && !recognized)
+                    if (LocatorOcrType != LocatorOcrTypes.OcrExisting && !recognized)
                     {
                         if (!document.Media[0].OcrResults.Any(p => p.ProfileId.Equals(this.OcrSettingsId)))
                         {
@@ -357,11 +357,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 if (this.MaxResults > 0 && this.Results.Count > this.MaxResults && !(this.Fields.Any(p => p.IsWholeWord || p.IsSingleLine) || this.Fields.Select(p => p.GroupIndex).Where(p => p > 0).Distinct().Any(p => this.Groups.Any(q => q.Index == p))))
                 {
 
-                    if (this.AlternativeSortType == AlternativeSortTypes.Confidence)
+                    if (this.AlternativeSortType == AlternativeSortTypes.HighestFirst)
                         Results = Results.OrderByDescending(p => p.Confidence).ThenBy(p => p.Index).ToList(); // order by confidence, then by page/line
                     else
                         Results = Results.OrderBy(p => p.Index).ToList(); // order by page/line
-                    if (this.AlternativeSortType == AlternativeSortTypes.Confidence_Reversed)
+                    if (this.AlternativeSortType == AlternativeSortTypes.LowestFirst)
                         this.Results.Reverse();
                     if (this.MaxResults > 0)
                     {
@@ -539,13 +539,13 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
 
             // Sorting by confidence puts the highest first, with ties broken by position. Any
-            // other sort type orders by position only. Confidence_Reversed sorts by position and
+            // other sort type orders by position only. LowestFirst sorts by position and
             // then reverses that order.
-            if (this.AlternativeSortType == AlternativeSortTypes.Confidence) // order by confidence, then by page/line
+            if (this.AlternativeSortType == AlternativeSortTypes.HighestFirst) // order by confidence, then by page/line
                 Results = Results.OrderByDescending(p => p.Confidence).ThenBy(p => p.Index).ToList();
             else
                 Results = Results.OrderBy(p => p.Index).ToList(); // order by page/line
-            if (this.AlternativeSortType == AlternativeSortTypes.Confidence_Reversed)
+            if (this.AlternativeSortType == AlternativeSortTypes.LowestFirst)
                 this.Results.Reverse();
             // A MaxResults of 0 means there is no limit.
             if (this.MaxResults > 0)
@@ -777,7 +777,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         {
             switch (logic)
             {
-                case RulePasteLogic.None:
+                case RulePasteLogic.NewName:
                     // Without a stored profile the locator keeps its profile id.
                     if (StoredProfile != null) this.OcrSettingsId = StoredProfile.Id;
                     // The flag passed to AddItemGlobal tells whether references are copied.
@@ -785,12 +785,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     DatabasesCollection.AddItemGlobal(StoredDatabase, false);
                     this.DatabaseId = StoredDatabase.Id;
                     break;
-                case RulePasteLogic.CopyIncludingReferences:
+                case RulePasteLogic.NewNumberedName:
                     if (StoredProfile != null) this.OcrSettingsId = StoredProfile.Id;
                     DatabasesCollection.AddItemGlobal(StoredDatabase, true);
                     this.DatabaseId = StoredDatabase.Id;
                     break;
-                case RulePasteLogic.ReplaceDatabase:
+                case RulePasteLogic.Overwrite:
                     DatabasesCollection.ReplaceItemGlobal(StoredDatabase);
                     break;
             }

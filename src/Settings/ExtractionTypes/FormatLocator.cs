@@ -35,7 +35,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         #region Public Properties
 
-        public override LocatorTypes LocatorType => LocatorTypes.Standard;
+        public override LocatorTypes LocatorType => LocatorTypes.Format;
 
         public LocatorOcrTypes LocatorOcrType { get; set; }
 
@@ -424,21 +424,21 @@ namespace CEActExtraction.Settings.ExtractionTypes
 				// For both "use existing" and "always new", the id is repointed to
 				// StoredProfile.Id after the handler runs. The flag passed tells the handler
 				// whether to force a new profile.
-				case RulePasteLogic.UseExistingOrCreateNew:
+				case RulePasteLogic.NewName:
 					if (StoredProfile != null)
 					{
 						AddProfileGlobal(StoredProfile, false);
 						OcrSettingsId = StoredProfile.Id;
 					}
 					break;
-				case RulePasteLogic.AlwaysCreateNew:
+				case RulePasteLogic.NewNumberedName:
 					if (StoredProfile != null)
 					{
 						AddProfileGlobal(StoredProfile, true);
 						OcrSettingsId = StoredProfile.Id;
 					}
 					break;
-				case RulePasteLogic.OverwriteExisting:
+				case RulePasteLogic.Overwrite:
 					// With overwrite, the id is kept and the global profile is replaced. Unlike
 					// the other cases, the handler is called even when StoredProfile is null.
 					ReplaceProfileGlobal(StoredProfile);

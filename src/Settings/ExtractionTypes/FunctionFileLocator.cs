@@ -108,7 +108,7 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
             {
                if (fileExtension.Equals("PDF"))
                {
-                  if (LocatorOcrType != LocatorOcrTypes.OcrOnly)
+                  if (LocatorOcrType != LocatorOcrTypes.OcrAll)
                   {
                      // Embedded PDF text is stored as an OcrResult with an empty ProfileId, which
                      // keeps it apart from real OCR profiles.
@@ -139,7 +139,7 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
             {
                // When only PDF text is allowed, an extraction failure cannot fall back to OCR, so
                // the error is passed on.
-               if (LocatorOcrType == LocatorOcrTypes.PdfTextOnly)
+               if (LocatorOcrType == LocatorOcrTypes.OcrExisting)
                {
                   throw;
                }
@@ -147,7 +147,7 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
                progress.Report(new ProgressMessage("Error extracting existing text from '" + doc.StoredFullName + "'. Performing Ocr instead."));
             }
 
-            if (LocatorOcrType != LocatorOcrTypes.PdfTextOnly && !containsOcrResult)
+            if (LocatorOcrType != LocatorOcrTypes.OcrExisting && !containsOcrResult)
             {
                // Unless every medium has a result for this OCR profile, each medium either reuses
                // its own result or runs OCR on the whole stored file.

@@ -49,7 +49,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         /// </summary>
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> files, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage($"Executing invoice locator: {Name}", processId, ProgressTypes.Information));
+            progress.Report(new ProgressMessage($"Executing invoice locator: {Name}", processId, ProgressTypes.Info));
 
             Results = new List<IInvoiceLocatorResult>();
             Fields.ForEach(p => p.Results = new List<IAlternative>());

@@ -148,22 +148,22 @@ public class LocatorComboItem
     if (StoredLocator != null)
     {
      
-      // Assigns LocatorId only for KeepBothIds and RenameNewIds, after AddItemGlobal, because
-      // RenameNewIds can hand the stored locator a new Id.
+      // Assigns LocatorId only for NewName and NewNumberedName, after AddItemGlobal, because
+      // NewNumberedName can hand the stored locator a new Id.
       switch (logic)
       {
-          case RulePasteLogic.KeepBothIds:
+          case RulePasteLogic.NewName:
             LocatorsCollection.AddItemGlobal(StoredLocator, false);
             LocatorId = StoredLocator.Id;
             break;
 
-          case RulePasteLogic.RenameNewIds:
+          case RulePasteLogic.NewNumberedName:
             LocatorsCollection.AddItemGlobal(StoredLocator, true);
             LocatorId = StoredLocator.Id;
             break;
 
           // Assigns no LocatorId here, so the reference keeps the Id it already holds.
-          case RulePasteLogic.ReplaceOriginalIds:
+          case RulePasteLogic.Overwrite:
             LocatorsCollection.ReplaceItemGlobal(StoredLocator);
             break;
       }

@@ -149,7 +149,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         /// </summary>
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> files, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage("Executing MailHeader locator: " + Name, processId, ProgressTypes.DebugInfo));
+            progress.Report(new ProgressMessage("Executing MailHeader locator: " + Name, processId, ProgressTypes.Debug));
             Results = new List<IMailHeaderLocatorResult>();
             foreach (WorkflowDocument file in files)
             {
@@ -867,14 +867,14 @@ namespace CEActExtraction.Settings.ExtractionTypes
             // place and keeps the ids.
             switch (logic)
             {
-                case RulePasteLogic.New:
+                case RulePasteLogic.NewName:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, false);
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, false);
                     LocatorTableStartId = StoredLocatorTableStart?.Id ?? default(Guid);
                     LocatorTableEndId = StoredLocatorTableEnd?.Id ?? default(Guid);
                     break;
 
-                case RulePasteLogic.CopyNew:
+                case RulePasteLogic.NewNumberedName:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, true);
                     LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, true);
                     LocatorTableStartId = StoredLocatorTableStart?.Id ?? default(Guid);

@@ -24,7 +24,7 @@ namespace CEActExtraction.Settings.ExtractionTypes;
 [Serializable]
 public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified, IMigrate, ISettingsObject, IItemsFindReplace, IItemsCopyPaste
 {
-	public override LocatorTypes LocatorType => LocatorTypes.NlpLocator;
+	public override LocatorTypes LocatorType => LocatorTypes.Nlp;
 
 	public NlpLocator()
 	{
@@ -102,7 +102,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 
 	public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
 	{
-		progress.Report(new ProgressMessage("Executing Nlp locator: " + Name, processId, ProgressTypes.Message));
+		progress.Report(new ProgressMessage("Executing Nlp locator: " + Name, processId, ProgressTypes.Info));
 		string regionBefore = Region.SearchablePages;
 		string regionBefore2 = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages;
 		if (ignorePageRestrictions)
@@ -129,7 +129,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 						string fileExtension = Path.GetExtension(doc.StoredFullName).ToUpper().Replace(".", "");
 						try
 						{
-							if (fileExtension.Equals("PDF") && LocatorOcrType != LocatorOcrTypes.ForceOcr)
+							if (fileExtension.Equals("PDF") && LocatorOcrType != LocatorOcrTypes.OcrAll)
 							{
 								// A result with an empty profile id marks text taken from the PDF
 								// itself, not from OCR.
@@ -152,13 +152,13 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 						{
 							// In extract-only mode a failure propagates, because there is no OCR
 							// to fall back on.
-							if (LocatorOcrType == LocatorOcrTypes.ExtractExistingText)
+							if (LocatorOcrType == LocatorOcrTypes.OcrExisting)
 							{
 								throw;
 							}
 							progress.Report(new ProgressMessage("Error extracting existing text from '" + doc.StoredFullName + "'. Performing Ocr instead."));
 						}
-						if (LocatorOcrType != LocatorOcrTypes.ExtractExistingText && !ocrSucceeded)
+						if (LocatorOcrType != LocatorOcrTypes.OcrExisting && !ocrSucceeded)
 						{
 							// OCR runs only when no result exists yet for this OCR profile, so
 							// earlier results are reused.
@@ -184,7 +184,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 							field.Results.Clear();
 						}
 						// spaCy reads the PDF's own text where it was found, else the OCR text.
-						if (ocrSucceeded || LocatorOcrType != LocatorOcrTypes.ExtractExistingText)
+						if (ocrSucceeded || LocatorOcrType != LocatorOcrTypes.OcrExisting)
 						{
 							// spaCy is started once per process, and the global flag keeps later
 							// runs from starting it again.

@@ -16,7 +16,7 @@ namespace CEActExtraction.Settings.ExtractionTypes;
 public class OnnxClassifierLocator : FormatLocator, IClassificationLocator
 {
     [NonSerialized] private object? executionLock = null;
-    public override LocatorTypes LocatorType => LocatorTypes.OnnxClassifierLocator;
+    public override LocatorTypes LocatorType => LocatorTypes.OnnxClassifier;
     public string ModelFolder { get; set; }
     public string ActiveModel { get; set; } = "active";
     public Guid LocatorPageIgnoreId { get; set; } = Guid.Empty;
@@ -54,7 +54,7 @@ public class OnnxClassifierLocator : FormatLocator, IClassificationLocator
         // By default only the first two pages of the compacted numbering are classified, using
         // text OCR only.
         Region = new Region { SearchablePages = "1-2" };
-        LocatorOcrType = LocatorOcrTypes.OnlyText;
+        LocatorOcrType = LocatorOcrTypes.OcrExisting;
         UseFirstAvailableOcrResult = true;
     }
 
@@ -175,7 +175,7 @@ public class OnnxClassifierLocator : FormatLocator, IClassificationLocator
                 if (Path.GetExtension(document.StoredFullName).Equals(".none", StringComparison.OrdinalIgnoreCase)) continue;
                 var text = ReadText(document, progress!, ct, processId, docProcess, targetText, ignorePageRestrictions);
                 if (string.IsNullOrWhiteSpace(text))
-                    progress?.Report(new ProgressMessage($"Classifier '{Name}': no text for '{Path.GetFileName(document.StoredFullName)}'.", processId, ProgressTypes.Result));
+                    progress?.Report(new ProgressMessage($"Classifier '{Name}': no text for '{Path.GetFileName(document.StoredFullName)}'.", processId, ProgressTypes.Info));
                 else batch.Add((document, text));
             }
             if (batch.Count == 0) continue;
@@ -309,10 +309,10 @@ public class OnnxClassifierLocator : FormatLocator, IClassificationLocator
         base.UpdateFromStored(logic);
         if (StoredPageIgnore is not BaseLocator pageIgnore)
             return;
-        if (logic == RulePasteLogic.Replace)
+        if (logic == RulePasteLogic.Overwrite)
             LocatorsCollection.ReplaceItemGlobal(pageIgnore);
         else
-            LocatorsCollection.AddItemGlobal(pageIgnore, logic == RulePasteLogic.CreateNew);
+            LocatorsCollection.AddItemGlobal(pageIgnore, logic == RulePasteLogic.NewNumberedName);
         // After pasting, the exclusion id is pointed at the pasted locator, whose id may have
         // changed under CreateNew.
         LocatorPageIgnoreId = pageIgnore.Id;

@@ -20,7 +20,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         public override LocatorTypes LocatorType
         {
-            get { return LocatorTypes.PERSON; }
+            get { return LocatorTypes.Person; }
         }
 
         public PersonLocator() : base()
@@ -117,7 +117,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null,
             bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage($"Executing Persons locator: {this.Name}", processId, ProgressTypes.DEFINITION));
+            progress.Report(new ProgressMessage($"Executing Persons locator: {this.Name}", processId, ProgressTypes.Info));
 
             List<IAlternative> alternatives = new List<IAlternative>();
             string pageSearchProfile = this.Region.SearchablePages;
@@ -146,7 +146,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     {
                         bool handled = false;
 
-                        if (this.LocatorOcrType != LocatorOcrTypes.NONE && handled == false )
+                        if (this.LocatorOcrType != LocatorOcrTypes.OcrExisting && handled == false )
                         {
                             // OCR runs only if the first medium has no result for this profile,
                             // and then only for media that still lack one, so repeated runs reuse
@@ -767,14 +767,14 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 // The first search takes text to the right of a sender or recipient label, within
                 // the area bounded by the subject label below.
                 locator.Anchors.Add(new LocatorAnchor() { Enabled = true, SearchPattern = "Van:|From:|Aan:|To:", AnchorDistanceX = 100, AnchorDistanceY = 0, AnchorPositions = new List<AnchorPositions> { AnchorPositions.W } });
-                locator.Anchors.Add(new LocatorAnchor() { Enabled = true, AnchorDistanceLogic = AnchorDistanceLogic.PixelWin, SearchPattern = "Onderwerp:|Subject:", AnchorDistanceX = 100, AnchorDistanceY = 10, AnchorPositions = new List<AnchorPositions> { AnchorPositions.Bottom } });
+                locator.Anchors.Add(new LocatorAnchor() { Enabled = true, AnchorDistanceLogic = AnchorDistanceLogic.Or, SearchPattern = "Onderwerp:|Subject:", AnchorDistanceX = 100, AnchorDistanceY = 10, AnchorPositions = new List<AnchorPositions> { AnchorPositions.S } });
                 values.AddRange(locator.Execute(null, docs, processId, progress, ct, true, ".*", docProcess).Select(p => p.Value));
 
                 // find only the head
                 locator.Patterns[0].SearchPattern = "(?<=Van:|From:|Aan:|To:).*";
                 // The second search returns only the text after the label itself; Top is added to
                 // the existing Bottom position.
-                locator.Anchors[1].AnchorPositions.Add(AnchorPositions.Top);
+                locator.Anchors[1].AnchorPositions.Add(AnchorPositions.N);
                 values.AddRange(locator.Execute(null, docs, processId, progress, ct, true, ".*", docProcess).Select(p => p.Value));
 
                 List<string> personList = new List<string>();
@@ -955,7 +955,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 validateResults.Add(new ValidateResult("Model path not set or cannot be found"));
             }
-            if (this.LocatorOcrType != LocatorOcrTypes.OCR)
+            if (this.LocatorOcrType != LocatorOcrTypes.OcrAll)
             {
                 validateResults.Add(new ValidateResult("No ocr profile selected"));
             }
@@ -984,7 +984,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             base.UpdateFromStored(logic);
             switch (logic)
             {
-                case RulePasteLogic.OverwriteOrAddID:
+                case RulePasteLogic.NewName:
                     if (StoredDatabases.Any())
                     {
                         if (StoredDatabases[0] != null)
@@ -1001,7 +1001,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     break;
                 // Passing true to AddItemGlobal, unlike the case above; the ID is read back
                 // afterwards so it reflects what the collection stored.
-                case RulePasteLogic.NewId:
+                case RulePasteLogic.NewNumberedName:
                     if (StoredDatabases.Any())
                     {
                         if (StoredDatabases[0] != null)

@@ -21,7 +21,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
     [Serializable]
     public class RelationalDatabase : BaseDatabase, IDatabaseLocal, IGuidIdentified, ISettingsObject, IRelationalDataBaseSettings
     {
-        public override DatabaseTypes DatabaseType => DatabaseTypes.RelationalDatabase;
+        public override DatabaseTypes DatabaseType => DatabaseTypes.Relational;
 
         public RelationalDatabase()
         {

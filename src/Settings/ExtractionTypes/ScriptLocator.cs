@@ -111,7 +111,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         throw new Exception($"Script locator {Name} has no corresponding class in scripting solution");
 
       var script = (LocatorScriptBase)Activator.CreateInstance(type);
-      script.LogMsg = (string s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Message));
+      script.LogMsg = (string s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Info));
       script.LogInfo = (string s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Debug));
       script.SourceApplication = SourceApplications.CEManager;
       script.CancellationToken = ct;
@@ -191,10 +191,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
       {
         // Each paste mode recreates the script from StoredScript; the boolean arguments differ
         // between adding a duplicate and assigning a new name.
-        case RulePasteLogic.AddDuplicate:
+        case RulePasteLogic.NewName:
           CEScripting.Scripting.AddDocument(FolderName, Name, StoredScript, false, true);
           break;
-        case RulePasteLogic.AssignNewName:
+        case RulePasteLogic.NewNumberedName:
           Scripting.AddDocument(FolderName, Name, StoredScript, true, true);
           break;
         case RulePasteLogic.Overwrite:

@@ -183,7 +183,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         public string TextProfile(bool ignorePageRestrictions = false)
         {
             string ocrProfile = "unused";
-            if (LocatorOcrType != LocatorOcrTypes.NoOcr)
+            if (LocatorOcrType != LocatorOcrTypes.OcrExisting)
             {
                 ocrProfile = "none";
                 if (OcrSettings is OcrSettings settings && !settings.IsDefault)
@@ -276,7 +276,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 // instead.
                 if (docs == null || docs.Count == 0) return null;
                 using var lease = CESelectionListModel.ModelCache.Acquire(ModelFolder, message =>
-                    progress?.Report(new ProgressMessage(message, processId, ProgressTypes.Document)));
+                    progress?.Report(new ProgressMessage(message, processId, ProgressTypes.Info)));
                 var snapshot = lease.Snapshot; snapshot.ValidateMethod(PredictionMethod);
                 var catalog = JsonSerializer.Deserialize<SelectionListCatalog>(snapshot.CatalogBytes,
                     CESelectionListModel.ModelJson.Options);
@@ -649,11 +649,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
             if (string.IsNullOrWhiteSpace(AfterClassifyScript) || StoredAfterClassifyScript == null)
                 return;
 
-            if (logic == RulePasteLogic.OverwriteSource)
+            if (logic == RulePasteLogic.Overwrite)
                 Scripting.OverwriteDocument(ScriptFolder, AfterClassifyScript, StoredAfterClassifyScript);
             else
                 AfterClassifyScript = Scripting.AddDocument(
-                    ScriptFolder, AfterClassifyScript, StoredAfterClassifyScript, logic == RulePasteLogic.CreateNew, true);
+                    ScriptFolder, AfterClassifyScript, StoredAfterClassifyScript, logic == RulePasteLogic.NewNumberedName, true);
         }
         #endregion
 
@@ -666,8 +666,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
             if (StoredClassifier == null) return;
             // The stored classifier is put into the global collection, and ClassifierLocatorId is
             // then pointed at the stored classifier's Id.
-            if (logic == RulePasteLogic.OverwriteSource) LocatorsCollection.ReplaceItemGlobal(StoredClassifier);
-            else LocatorsCollection.AddItemGlobal(StoredClassifier, logic == RulePasteLogic.CreateNew);
+            if (logic == RulePasteLogic.Overwrite) LocatorsCollection.ReplaceItemGlobal(StoredClassifier);
+            else LocatorsCollection.AddItemGlobal(StoredClassifier, logic == RulePasteLogic.NewNumberedName);
             ClassifierLocatorId = StoredClassifier.Id; StoredClassifier.UpdateFromStored(logic); }
     }
 }

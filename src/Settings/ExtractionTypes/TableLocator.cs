@@ -191,7 +191,7 @@ public class TableLocator : BaseLocator, ITableLocator
         IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false,
         string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
     {
-        progress.Report(new ProgressMessage("Executing table locator: " + Name, processId, ProgressTypes.Locator));
+        progress.Report(new ProgressMessage("Executing table locator: " + Name, processId, ProgressTypes.Info));
 
         // Results are cleared once for all documents. A later document appends to the results of
         // earlier ones.
@@ -522,7 +522,7 @@ public class TableLocator : BaseLocator, ITableLocator
         // A marker that was not stored is not registered, and its empty Id is ignored.
         switch (logic)
         {
-            case RulePasteLogic.RulePasteIntoDuplicate:
+            case RulePasteLogic.NewName:
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, false);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, false);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, false);
@@ -530,7 +530,7 @@ public class TableLocator : BaseLocator, ITableLocator
                 LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
                 LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
-            case RulePasteLogic.RulePasteAsReference:
+            case RulePasteLogic.NewNumberedName:
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, true);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, true);
                 LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, true);
@@ -538,7 +538,7 @@ public class TableLocator : BaseLocator, ITableLocator
                 LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
                 LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
-            case RulePasteLogic.RulePasteOverride:
+            case RulePasteLogic.Overwrite:
                 LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorTableStart);
                 LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorTableEnd);
                 LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorLineItemStart);

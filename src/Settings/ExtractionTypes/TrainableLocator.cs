@@ -78,7 +78,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> files, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage($"Executing trainable locator: {Name}", processId, ProgressTypes.Information));
+            progress.Report(new ProgressMessage($"Executing trainable locator: {Name}", processId, ProgressTypes.Info));
 
             String templateId = null;
 
@@ -228,7 +228,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                 // scaled by 100, and the distance logic is soft.
                                                 anchorList.Add(new LocatorAnchor()
                                                 {
-                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.Left },
+                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.W },
                                                     SearchPattern = freader.GetString(5),
                                                     Weight = 25,
                                                     AnchorDistanceX = freader.GetDouble(10) * 100,
@@ -240,7 +240,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                             {
                                                 anchorList.Add(new LocatorAnchor()
                                                 {
-                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.Top },
+                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.N },
                                                     SearchPattern = freader.GetString(6),
                                                     Weight = 25,
                                                     AnchorDistanceY = freader.GetDouble(11) * 100,
@@ -252,7 +252,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                             {
                                                 anchorList.Add(new LocatorAnchor()
                                                 {
-                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.Right },
+                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.E },
                                                     SearchPattern = freader.GetString(7),
                                                     Weight = 15,
                                                     AnchorDistanceX = freader.GetDouble(12) * 100,
@@ -264,7 +264,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                             {
                                                 anchorList.Add(new LocatorAnchor()
                                                 {
-                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.Bottom },
+                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.S },
                                                     SearchPattern = freader.GetString(8),
                                                     Weight = 15,
                                                     AnchorDistanceY = freader.GetDouble(13) * 100,
@@ -276,7 +276,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                             {
                                                 anchorList.Add(new LocatorAnchor()
                                                 {
-                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.TopLeft },
+                                                    AnchorPositions = new List<AnchorPositions>() { AnchorPositions.NW },
                                                     SearchPattern = freader.GetString(9),
                                                     Weight = 20,
                                                     AnchorDistanceX = freader.GetDouble(14) * 100,
@@ -505,15 +505,15 @@ namespace CEActExtraction.Settings.ExtractionTypes
             // LocatorTemplateId as it is.
             switch (logic)
             {
-                case RulePasteLogic.Default:
+                case RulePasteLogic.NewName:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTemplate, false);
                     LocatorTemplateId = StoredLocatorTemplate?.Id ?? Guid.Empty;
                     break;
-                case RulePasteLogic.DuplicateIdOnToo:
+                case RulePasteLogic.NewNumberedName:
                     LocatorsCollection.AddItemGlobal(StoredLocatorTemplate, true);
                     LocatorTemplateId = StoredLocatorTemplate?.Id ?? Guid.Empty;
                     break;
-                case RulePasteLogic.Replace:
+                case RulePasteLogic.Overwrite:
                     LocatorsCollection.ReplaceItemGlobal(StoredLocatorTemplate);
                     break;
             }

@@ -39,7 +39,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         #region Properties
 
-        public override LocatorTypes LocatorType { get => LocatorTypes.ZONE; }
+        public override LocatorTypes LocatorType { get => LocatorTypes.Zone; }
 
         public string TemplateFile { get; set; }
 
@@ -87,7 +87,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
             // stopOnFirst is only to support IDocumentClassifier 
-            progress.Report(new ProgressMessage($"Executing zone locator: {Name}", processId, ProgressTypes.DEBUG));
+            progress.Report(new ProgressMessage($"Executing zone locator: {Name}", processId, ProgressTypes.Debug));
 
             // When docs is null, nothing runs and results from the previous run stay on the
             // fields.
@@ -217,27 +217,27 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
                 switch (fldType)
                 {
-                    case ZoneLocatorFieldTypes.OMR:
+                    case ZoneLocatorFieldTypes.Omr:
                         var flf = new ZoneLocatorOmrField();
                         Fields.Add(flf.LoadFromXml(xn, optional));
                         break;
 
-                    case ZoneLocatorFieldTypes.TEXT:
+                    case ZoneLocatorFieldTypes.TextField:
                         var flt = new ZoneLocatorTextField();
                         Fields.Add(flt.LoadFromXml(xn, optional));
                         break;
 
-                    case ZoneLocatorFieldTypes.BARCODE:
+                    case ZoneLocatorFieldTypes.Barcode:
                         var flb = new ZoneLocatorBarcodeField();
                         Fields.Add(flb.LoadFromXml(xn, optional));
                         break;
 
-                    case ZoneLocatorFieldTypes.ZONE:
+                    case ZoneLocatorFieldTypes.ZoneField:
                         var flz = new ZoneLocatorZoneField();
                         Fields.Add(flz.LoadFromXml(xn, optional));
                         break;
 
-                    case ZoneLocatorFieldTypes.GROUP:
+                    case ZoneLocatorFieldTypes.Group:
                         var flg = new ZoneLocatorGroupField();
                         Fields.Add(flg.LoadFromXml(xn, optional));
                         break;
@@ -295,7 +295,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
                 // Groups are excluded as well, because they can contain non-zone fields.
                 // Registration fields always need recognition.
-                if (RegistrationFields.Any() || Fields.Any(p => p.Type != ZoneLocatorFieldTypes.ZONE)) // Groups not allowed, as they can contain other fields.
+                if (RegistrationFields.Any() || Fields.Any(p => p.Type != ZoneLocatorFieldTypes.ZoneField)) // Groups not allowed, as they can contain other fields.
                 {
                     res.Add(new ValidateResult("When zone marking only is selected, only fixed zones can be used"));
                 }
@@ -318,8 +318,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
 
             // Check that associated zones are valid
-            var zones = Fields.Where(p => p.Type != ZoneLocatorFieldTypes.GROUP && p.Type != ZoneLocatorFieldTypes.TABLE);
-            foreach (ZoneLocatorGroupField gr in Fields.Where(p => p.Type == ZoneLocatorFieldTypes.GROUP))
+            var zones = Fields.Where(p => p.Type != ZoneLocatorFieldTypes.Group && p.Type != ZoneLocatorFieldTypes.Table);
+            foreach (ZoneLocatorGroupField gr in Fields.Where(p => p.Type == ZoneLocatorFieldTypes.Group))
             {
                 // Runs backwards so that RemoveAt does not shift entries that have not been
                 // checked yet. Validation therefore changes group membership as a side effect.
@@ -388,15 +388,15 @@ namespace CEActExtraction.Settings.ExtractionTypes
             // stored profile the id stays as it is.
             switch (logic)
             {
-                case RulePasteLogic.Keep when StoredProfile != null:
+                case RulePasteLogic.NewName when StoredProfile != null:
                     AddProfileGlobal.Invoke(StoredProfile, false);
                     ImageCleanupAdvancedSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.Create when StoredProfile != null:
+                case RulePasteLogic.NewNumberedName when StoredProfile != null:
                     AddProfileGlobal.Invoke(StoredProfile, true);
                     ImageCleanupAdvancedSettingsId = StoredProfile.Id;
                     break;
-                case RulePasteLogic.Replace:
+                case RulePasteLogic.Overwrite:
                     ReplaceProfileGlobal.Invoke(StoredProfile);
                     break;
             }

@@ -94,7 +94,7 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
                                 // result stays unchanged. If formatting throws, the result is no
                                 // match rather than an error.
                                 newer = ObjectCopier.Clone(er); //Make clone because of format it would otherwise change this one
-                                this.Formatter.Execute(wd, newer, 0, progress, ct, SrcApplications.extraction);
+                                this.Formatter.Execute(wd, newer, 0, progress, ct, SrcApplications.CETypeExtraction);
                             }
                             catch (Exception) { return false; }
                         }
@@ -103,7 +103,7 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
                         // match.
                         if (this.ValidationRule != null)
                         {
-                            return this.ValidationRule.Execute(wd, newer, 0, progress, ct, SrcApplications.extraction, docProcess).IsValidAll;
+                            return this.ValidationRule.Execute(wd, newer, 0, progress, ct, SrcApplications.CETypeExtraction, docProcess).IsValidAll;
                         }
                     }
                     else { return false; } //Extraction field empty so no match
@@ -219,15 +219,15 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
             { 
                 switch(logic)
                 {
-                    case RulePasteLogic.NewItemIdAdd:
+                    case RulePasteLogic.NewName:
                         ValidationRuleAddItemGlobal.Invoke(this.StoredValidationRule, false);
                         this.ValidationRuleId = this.StoredValidationRule.Id;
                         break;
-                    case RulePasteLogic.NewItemIdAddUnique:
+                    case RulePasteLogic.NewNumberedName:
                         ValidationRuleAddItemGlobal.Invoke(this.StoredValidationRule, true);
                         this.ValidationRuleId = this.StoredValidationRule.Id;
                         break;
-                    case RulePasteLogic.SameItemIdReplace:
+                    case RulePasteLogic.Overwrite:
                         ValidationRuleReplaceItemGlobal.Invoke(this.StoredValidationRule);
                         break;
                 }
@@ -237,15 +237,15 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
             { 
                 switch (logic)
                 {
-                    case RulePasteLogic.NewItemIdAdd:
+                    case RulePasteLogic.NewName:
                         FormatterAddItemGlobal.Invoke(this.StoredFieldFormatter, false);
                         this.FormatterId = this.StoredFieldFormatter.Id;
                         break;
-                    case RulePasteLogic.NewItemIdAddUnique:
+                    case RulePasteLogic.NewNumberedName:
                         FormatterAddItemGlobal.Invoke(this.StoredFieldFormatter, true);
                         this.FormatterId = this.StoredFieldFormatter.Id;
                         break;
-                    case RulePasteLogic.SameItemIdReplace:
+                    case RulePasteLogic.Overwrite:
                         FormatterReplaceItemGlobal.Invoke(this.StoredFieldFormatter);
                         break;
                 }

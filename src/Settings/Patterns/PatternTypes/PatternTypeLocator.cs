@@ -178,15 +178,15 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.NewItemIdAdd:
+                    case RulePasteLogic.NewName:
                         LocatorsCollection.AddItemGlobal(this.StoredLocator, false);
                         this.LocatorId = this.StoredLocator.Id;
                         break;
-                    case RulePasteLogic.NewItemIdAddUnique:
+                    case RulePasteLogic.NewNumberedName:
                         LocatorsCollection.AddItemGlobal(this.StoredLocator, true);
                         this.LocatorId = this.StoredLocator.Id;
                         break;
-                    case RulePasteLogic.SameItemIdReplace:
+                    case RulePasteLogic.Overwrite:
                         LocatorsCollection.ReplaceItemGlobal(this.StoredLocator);
                         break;
                 }
@@ -197,14 +197,14 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
         public override List<ValidateResult> Validate(List<Guid> parentIds)
         {
             List<ValidateResult> valres = new List<ValidateResult>();
-            if (this.Locator == null) { valres.Add(new ValidateResult("Locator pattern has no valid locator set", ValidateResult.Weights.ERROR, ValidateResult.ObjectTypes.RULE, parentIds)); }
+            if (this.Locator == null) { valres.Add(new ValidateResult("Locator pattern has no valid locator set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Pattern, parentIds)); }
             try
             {
                 Regex r = new Regex(this.FileCriteria);
             }
             catch (Exception ex)
             {
-                valres.Add(new ValidateResult("Locator pattern does not contain valid file criteria : " + ex.Message, ValidateResult.Weights.ERROR, ValidateResult.ObjectTypes.RULE, parentIds));
+                valres.Add(new ValidateResult("Locator pattern does not contain valid file criteria : " + ex.Message, ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Pattern, parentIds));
             }
             return valres;
         }

@@ -170,17 +170,17 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
         {
             switch (logic)
             {
-                case RulePasteLogic.ReusePattern:
+                case RulePasteLogic.NewName:
                     Scripting.AddDocument(FolderName, ScriptClass, StoredScript);
                     break;
 
                 // A document may be added under a different name. ScriptClass takes the returned
                 // name so the pattern points at the script that was actually added.
-                case RulePasteLogic.AppendNewPatterns:
+                case RulePasteLogic.NewNumberedName:
                     ScriptClass = Scripting.AddDocument(FolderName, ScriptClass, StoredScript, true);
                     break;
 
-                case RulePasteLogic.OverwritePatterns:
+                case RulePasteLogic.Overwrite:
                     Scripting.OverwriteDocument(FolderName, ScriptClass, StoredScript);
                     break;
 
