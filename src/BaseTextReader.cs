@@ -37,14 +37,11 @@ namespace CEActExtraction
         public void ProcessRecords(DatabaseLocator? locator, string? orgText)
         {
             var databaseActive = locator.DatabaseActive;
-            var results = new List<OcrLine>();
 
             if (string.IsNullOrWhiteSpace(orgText))
             {
                 return;
             }
-
-            var document = new WorkflowDocument("", "");
 
             // Holds the positions of the searchable fields, heaviest first, so that a record can
             // be rejected early once the weight still available cannot reach MinConfidence. Equal
@@ -55,8 +52,6 @@ namespace CEActExtraction
                 .OrderByDescending(p => p.Weight)
                 .Select(p => locator.Fields.IndexOf(p))
                 .ToArray();
-
-            string text = orgText;
 
             // textColl[i] is the text normalised for the field at sortedIndices[i].
             // ProcessSingleRecord walks the fields in this same order, so both arrays must stay in
@@ -97,9 +92,9 @@ namespace CEActExtraction
 
                 if (!string.IsNullOrWhiteSpace(fieldInfo.IgnoreChars))
                 {
-                    foreach (char inc in fieldInfo.IgnoreChars)
+                    foreach (char ignoreChar in fieldInfo.IgnoreChars)
                     {
-                        textColl[i] = textColl[i].Replace((fieldInfo.IsIgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                        textColl[i] = textColl[i].Replace((fieldInfo.IsIgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                     }
                 }
 
@@ -226,14 +221,14 @@ namespace CEActExtraction
             // when the threshold can no longer be reached.
             if (currWeight >= locator.MinConfidence)
             {
-                List<LocalDbField> securityFields = new List<LocalDbField>();
+                List<LocalDbField> recordFields = new List<LocalDbField>();
 
                 // Fields are rebuilt from the raw record values. A value without '~' gets a null
                 // SearchValue.
                 for (int i = 2; i < rec.Length; i++)
                 {
                     var pair = rec[i].Split('~');
-                    securityFields.Add(new LocalDbField(pair[0])
+                    recordFields.Add(new LocalDbField(pair[0])
                     {
                         IsFound = isFoundFields[i - 2],
                         SearchValue = pair.Length == 2 ? pair[1] : null
@@ -247,7 +242,7 @@ namespace CEActExtraction
                     locator.Results.Add(new LocalDbData()
                     {
                         Confidence = currWeight,
-                        Fields = securityFields,
+                        Fields = recordFields,
                         Index = Int32.Parse(rec[0]),
                         RecordId = rec[1]
                     });
@@ -319,9 +314,9 @@ namespace CEActExtraction
 
                         if (pattern.IgnoreChars != null)
                         {
-                            foreach (char inc in pattern.IgnoreChars)
+                            foreach (char ignoreChar in pattern.IgnoreChars)
                             {
-                                text = text.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                                text = text.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                             }
                         }
 
@@ -372,9 +367,9 @@ namespace CEActExtraction
 
                         if (pattern.IgnoreChars != null)
                         {
-                            foreach (char inc in pattern.IgnoreChars)
+                            foreach (char ignoreChar in pattern.IgnoreChars)
                             {
-                                text = text.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                                text = text.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                             }
                         }
 
@@ -426,9 +421,9 @@ namespace CEActExtraction
 
                                             if (pattern.IgnoreChars != null)
                                             {
-                                                foreach (char inc in pattern.IgnoreChars)
+                                                foreach (char ignoreChar in pattern.IgnoreChars)
                                                 {
-                                                    txt = txt.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                                                    txt = txt.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                                                 }
                                             }
 
@@ -455,18 +450,18 @@ namespace CEActExtraction
                                             {
                                                 if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Regex)
                                                 {
-                                                    var kk = Regex.Match(txt, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
-                                                    alt.Text = (kk.Index > 0 ? alt.Text.Substring(0, kk.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : kk.Value) + alt.Text.Substring(kk.Index + kk.Length);
+                                                    var keyMatch = Regex.Match(txt, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
+                                                    alt.Text = (keyMatch.Index > 0 ? alt.Text.Substring(0, keyMatch.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : keyMatch.Value) + alt.Text.Substring(keyMatch.Index + keyMatch.Length);
                                                 }
                                                 else
                                                 {
                                                     // Example: txt "ab-123", KeySearch "123" and Key "X"
-                                                    // give kk = 3 and alt.Text "ab-X". A prefix is kept
-                                                    // only when kk > 0.
-                                                    int kk = txt.IndexOf(d.KeySearch);
-                                                    if (kk >= 0)
+                                                    // give keyIndex = 3 and alt.Text "ab-X". A prefix is kept
+                                                    // only when keyIndex > 0.
+                                                    int keyIndex = txt.IndexOf(d.KeySearch);
+                                                    if (keyIndex >= 0)
                                                     {
-                                                        alt.Text = (kk > 0 ? alt.Text.Substring(0, kk) : "") + (dict.IsReplaceValues ? d.ReplaceValue : d.Key) + alt.Text.Substring(kk + d.KeySearch.Length);
+                                                        alt.Text = (keyIndex > 0 ? alt.Text.Substring(0, keyIndex) : "") + (dict.IsReplaceValues ? d.ReplaceValue : d.Key) + alt.Text.Substring(keyIndex + d.KeySearch.Length);
                                                     }
                                                 }
                                             }
@@ -525,9 +520,9 @@ namespace CEActExtraction
 
                                             if (pattern.IgnoreChars != null)
                                             {
-                                                foreach (char inc in pattern.IgnoreChars)
+                                                foreach (char ignoreChar in pattern.IgnoreChars)
                                                 {
-                                                    txt = txt.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                                                    txt = txt.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                                                 }
                                             }
 
@@ -549,16 +544,16 @@ namespace CEActExtraction
                                             {
                                                 if (dict.DictionaryType == CEActExtraction.Settings.ExtractionTypes.Dictionary.DictionaryTypes.Regex)
                                                 {
-                                                    var kk = Regex.Match(txt, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
-                                                    if (kk.Success)
+                                                    var keyMatch = Regex.Match(txt, d.KeySearch, pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
+                                                    if (keyMatch.Success)
                                                     {
-                                                        alt.Text = (kk.Index > 0 ? alt.Text.Substring(0, kk.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : kk.Value) + alt.Text.Substring(kk.Index + kk.Length);
+                                                        alt.Text = (keyMatch.Index > 0 ? alt.Text.Substring(0, keyMatch.Index) : "") + (dict.IsReplaceValues ? d.ReplaceValue : keyMatch.Value) + alt.Text.Substring(keyMatch.Index + keyMatch.Length);
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    int kk = txt.IndexOf(d.KeySearch);
-                                                    alt.Text = (kk > 0 ? alt.Text.Substring(0, kk) : "") + (dict.IsReplaceValues ? d.ReplaceValue : d.Key) + alt.Text.Substring(kk + d.KeySearch.Length);
+                                                    int keyIndex = txt.IndexOf(d.KeySearch);
+                                                    alt.Text = (keyIndex > 0 ? alt.Text.Substring(0, keyIndex) : "") + (dict.IsReplaceValues ? d.ReplaceValue : d.Key) + alt.Text.Substring(keyIndex + d.KeySearch.Length);
                                                 }
                                             }
 
@@ -603,9 +598,9 @@ namespace CEActExtraction
 
                     if (pattern.IgnoreChars != null)
                     {
-                        foreach (char inc in pattern.IgnoreChars)
+                        foreach (char ignoreChar in pattern.IgnoreChars)
                         {
-                            text = text.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                            text = text.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                         }
                     }
 
@@ -614,10 +609,10 @@ namespace CEActExtraction
                     text = StringHelper.SubstituteChars(text, pattern.IsFuzzySearch);
                     if (patternStr.Length <= text.Length && text.Contains(patternStr))
                     {
-                        int add = 0;
-                        while ((add = text.IndexOf(patternStr, add)) != -1)
+                        int foundIndex = 0;
+                        while ((foundIndex = text.IndexOf(patternStr, foundIndex)) != -1)
                         {
-                            OcrLine alt = SelectOcrWordsFromMatch(line, pattern, patternStr, add, patternStr.Length, region, orgText);
+                            OcrLine alt = SelectOcrWordsFromMatch(line, pattern, patternStr, foundIndex, patternStr.Length, region, orgText);
                             if (alt.Words.Any())
                             {
                                 alt.BaseWeight = pattern.Weight;
@@ -630,7 +625,7 @@ namespace CEActExtraction
                             }
                             // Moving past the whole match makes occurrences non-overlapping.
                             // Example: "aa" in "aaaa" is found at 0 and 2, not at 1.
-                            add += patternStr.Length;
+                            foundIndex += patternStr.Length;
                         }
                     }
                 }
@@ -655,16 +650,16 @@ namespace CEActExtraction
 
                     if (pattern.IgnoreChars != null)
                     {
-                        foreach (char inc in pattern.IgnoreChars)
+                        foreach (char ignoreChar in pattern.IgnoreChars)
                         {
                             if (pattern.IgnoreCase)
                             {
-                                text = text.Replace(inc.ToString().ToLower(), "");
-                                text = text.Replace(inc.ToString().ToUpper(), "");
+                                text = text.Replace(ignoreChar.ToString().ToLower(), "");
+                                text = text.Replace(ignoreChar.ToString().ToUpper(), "");
                             }
                             else
                             {
-                                text = text.Replace(inc.ToString(), "");
+                                text = text.Replace(ignoreChar.ToString(), "");
                             }
                         }
                     }
@@ -775,9 +770,9 @@ namespace CEActExtraction
 
                         if (pattern.IgnoreChars != null)
                         {
-                            foreach (char inc in pattern.IgnoreChars)
+                            foreach (char ignoreChar in pattern.IgnoreChars)
                             {
-                                text = text.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                                text = text.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                             }
                         }
 
@@ -841,16 +836,16 @@ namespace CEActExtraction
 
                 if (pattern.IgnoreChars != null)
                 {
-                    foreach (char inc in pattern.IgnoreChars)
+                    foreach (char ignoreChar in pattern.IgnoreChars)
                     {
                         if (pattern.IgnoreCase)
                         {
-                            text = text.Replace(inc.ToString().ToLower(), "");
-                            text = text.Replace(inc.ToString().ToUpper(), "");
+                            text = text.Replace(ignoreChar.ToString().ToLower(), "");
+                            text = text.Replace(ignoreChar.ToString().ToUpper(), "");
                         }
                         else
                         {
-                            text = text.Replace(inc.ToString(), "");
+                            text = text.Replace(ignoreChar.ToString(), "");
                         }
                     }
                 }
@@ -898,9 +893,9 @@ namespace CEActExtraction
 
                     if (pattern.IgnoreChars != null)
                     {
-                        foreach (char inc in pattern.IgnoreChars)
+                        foreach (char ignoreChar in pattern.IgnoreChars)
                         {
-                            wordText = wordText.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                            wordText = wordText.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                         }
                     }
 
@@ -959,9 +954,9 @@ namespace CEActExtraction
 
                     if (pattern.IgnoreChars != null)
                     {
-                        foreach (char inc in pattern.IgnoreChars)
+                        foreach (char ignoreChar in pattern.IgnoreChars)
                         {
-                            allText = allText.Replace((pattern.IgnoreCase ? inc.ToString().ToLower() : inc.ToString()), "");
+                            allText = allText.Replace((pattern.IgnoreCase ? ignoreChar.ToString().ToLower() : ignoreChar.ToString()), "");
                         }
                     }
 
