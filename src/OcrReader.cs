@@ -192,12 +192,12 @@ namespace CEActExtraction
             }
 
             StringBuilder matchedAnchorsString = new StringBuilder();
-            List<ILocatorAnchor> dictionaryAnchors = new List<ILocatorAnchor>();
+            List<ILocatorAnchor> countedAnchors = new List<ILocatorAnchor>();
             foreach (Alternative alt in alternatives)
             {
                 //get all matched anchors
                 matchedAnchorsString.Clear();
-                dictionaryAnchors.Clear();
+                countedAnchors.Clear();
                 // With no enabled anchors every candidate gets a flat 100 bonus, in place of the
                 // anchor weights it would otherwise earn.
                 if (anchors == null || !anchors.Any(p => p.Enabled))
@@ -220,7 +220,7 @@ namespace CEActExtraction
                         double heightSpillover = 0.003;
                         bool locationFits = false;
                         // Each anchor adds its weight at most once per candidate, however many of
-                        // its positions match, because dictionaryAnchors is checked first. Both, the
+                        // its positions match, because countedAnchors is checked first. Both, the
                         // position of a new anchor, is a label left of the candidate or above it.
                         foreach (AnchorPositions location in anchor.Anchor.AnchorPositions.SelectMany(p => p == AnchorPositions.Both ? new[] { AnchorPositions.W, AnchorPositions.N } : new[] { p }))
                         {
@@ -256,9 +256,9 @@ namespace CEActExtraction
                                             }
                                             if (locationFits && alt.Line.Top + .005 >= anchor.Line.Bottom)
                                             {
-                                                if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                                if (!countedAnchors.Contains(anchor.Anchor))
                                                 {
-                                                    dictionaryAnchors.Add(anchor.Anchor);
+                                                    countedAnchors.Add(anchor.Anchor);
                                                     // A "§§" pattern stands for a dictionary anchor, so
                                                     // the dictionary name and the matched text are
                                                     // recorded in place of the pattern.
@@ -283,9 +283,9 @@ namespace CEActExtraction
                                         // the anchor top.
                                         if ((alt.Line.Left < anchor.Line.Right && alt.Line.Right > anchor.Line.Left) && (alt.Line.Top + distanceInchY) > anchor.Line.Top && alt.Line.Bottom <= anchor.Line.Top + .005)
                                         {
-                                            if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                            if (!countedAnchors.Contains(anchor.Anchor))
                                             {
-                                                dictionaryAnchors.Add(anchor.Anchor);
+                                                countedAnchors.Add(anchor.Anchor);
                                                 if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                 {
                                                     matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (S)");
@@ -306,9 +306,9 @@ namespace CEActExtraction
                                         // edge.
                                         if ((alt.Line.Top < anchor.Line.Bottom && alt.Line.Bottom > anchor.Line.Top) && (alt.Line.Left + distanceInchX) > anchor.Line.Left && alt.Line.Right <= anchor.Line.Left)
                                         {
-                                            if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                            if (!countedAnchors.Contains(anchor.Anchor))
                                             {
-                                                dictionaryAnchors.Add(anchor.Anchor);
+                                                countedAnchors.Add(anchor.Anchor);
                                                 if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                 {
                                                     matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (E)");
@@ -357,10 +357,10 @@ namespace CEActExtraction
                                             }
                                             if (locationFits && alt.Line.Left >= anchor.Line.Right)
                                             {
-                                                if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                                if (!countedAnchors.Contains(anchor.Anchor))
                                                 {
 
-                                                    dictionaryAnchors.Add(anchor.Anchor);
+                                                    countedAnchors.Add(anchor.Anchor);
                                                     if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                     {
                                                         matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (W)");
@@ -415,10 +415,10 @@ namespace CEActExtraction
                                                 // count, except with LessThan, which wants it beyond.
                                                 if (logic == AnchorDistanceLogic.LessThan || (((alt.Line.Top - distanceInchY) < anchor.Line.Bottom) && (alt.Line.Left - distanceInchX) < anchor.Line.Right))
                                                 {
-                                                    if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                                    if (!countedAnchors.Contains(anchor.Anchor))
                                                     {
 
-                                                        dictionaryAnchors.Add(anchor.Anchor);
+                                                        countedAnchors.Add(anchor.Anchor);
                                                         if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                         {
                                                             matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (NW)");
@@ -443,10 +443,10 @@ namespace CEActExtraction
                                         {
                                             if ((alt.Line.Top - distanceInchY) < anchor.Line.Bottom && (alt.Line.Right + distanceInchX) > anchor.Line.Left)
                                             {
-                                                if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                                if (!countedAnchors.Contains(anchor.Anchor))
                                                 {
 
-                                                    dictionaryAnchors.Add(anchor.Anchor);
+                                                    countedAnchors.Add(anchor.Anchor);
                                                     if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                     {
                                                         matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (NE)");
@@ -468,10 +468,10 @@ namespace CEActExtraction
                                         {
                                             if ((alt.Line.Bottom + distanceInchY) > anchor.Line.Top && (alt.Line.Left - distanceInchX) < anchor.Line.Right)
                                             {
-                                                if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                                if (!countedAnchors.Contains(anchor.Anchor))
                                                 {
 
-                                                    dictionaryAnchors.Add(anchor.Anchor);
+                                                    countedAnchors.Add(anchor.Anchor);
                                                     if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                     {
                                                         matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (SW)");
@@ -493,10 +493,10 @@ namespace CEActExtraction
                                         {
                                             if ((alt.Line.Bottom + distanceInchY) > anchor.Line.Top && (alt.Line.Right + distanceInchX) > anchor.Line.Left)
                                             {
-                                                if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                                if (!countedAnchors.Contains(anchor.Anchor))
                                                 {
 
-                                                    dictionaryAnchors.Add(anchor.Anchor);
+                                                    countedAnchors.Add(anchor.Anchor);
                                                     if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                     {
                                                         matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (SE)");
@@ -518,9 +518,9 @@ namespace CEActExtraction
                                         // with no tolerance.
                                         if (alt.Line.Top == anchor.Line.Top && alt.Line.Bottom == anchor.Line.Bottom && alt.Line.Left == anchor.Line.Left)
                                         {
-                                            if (!dictionaryAnchors.Contains(anchor.Anchor))
+                                            if (!countedAnchors.Contains(anchor.Anchor))
                                             {
-                                                dictionaryAnchors.Add(anchor.Anchor);
+                                                countedAnchors.Add(anchor.Anchor);
                                                 if (anchor.Anchor.SearchPattern.Equals("§§"))
                                                 {
                                                     matchedAnchorsString.Append((matchedAnchorsString.Length > 0 ? " | " : "") + "§" + anchor.Anchor.Dictionary.Name + "§" + anchor.MatchedAnchorsString + " (C)");
