@@ -316,7 +316,7 @@ namespace CEActExtraction
        public void ExtractZoneFieldsDocuments(IDocumentProcess docProcess, ExtractionSettings settings, IFieldPopulator fieldPop)
         {
             var processedLocators = new List<ILocator>(); 
-            var Docs = docProcess.CurrentExportDocuments;
+            var docs = docProcess.CurrentExportDocuments;
 
             foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.DocField && p.Locator is IZoneLocator))
             {
@@ -324,10 +324,10 @@ namespace CEActExtraction
 
                 // Documents that already carry OCR results for this locator's profile are not
                 // run again.
-                var zoneDocs = Docs.Where(p => p.Media.Any(q => q.OcrResults.Any(x => x.ProfileId == field.Locator.Id))).ToList();
+                var zoneDocs = docs.Where(p => p.Media.Any(q => q.OcrResults.Any(x => x.ProfileId == field.Locator.Id))).ToList();
 
                 //execute all remaining zones
-                var remainingDocs = Docs.Except(zoneDocs).Where(p => !p.ExecutedLocators.Any(q => q.Id == field.Locator.Id)).ToList();
+                var remainingDocs = docs.Except(zoneDocs).Where(p => !p.ExecutedLocators.Any(q => q.Id == field.Locator.Id)).ToList();
 
                 if (!processedLocators.Contains(field.Locator))
                 {
@@ -346,20 +346,20 @@ namespace CEActExtraction
 
                 // Every document needs an existing result for this field. First throws if the
                 // reset in Execute did not create one.
-                for (int i = 0; i < Docs.Count; i++)
+                for (int i = 0; i < docs.Count; i++)
                 {        
-                    docProcess.SelectedDocument = Docs[i];
+                    docProcess.SelectedDocument = docs[i];
 
-                    var res = Docs[i].ExtractionResults.Results.First(p => p.ExtractionField == field) as ExtractionResult;
+                    var res = docs[i].ExtractionResults.Results.First(p => p.ExtractionField == field) as ExtractionResult;
               
                     // Results line up with remainingDocs when the locator ran on them above, else
-                    // with Docs, as a run that put it in ExecutedLocators left them. A document
+                    // with docs, as a run that put it in ExecutedLocators left them. A document
                     // that carries an OCR result of the profile takes its value from that.
-                    var resultIndex = remainingDocs.Any() ? remainingDocs.IndexOf(Docs[i]) : zoneDocs.Contains(Docs[i]) ? -1 : i;
+                    var resultIndex = remainingDocs.Any() ? remainingDocs.IndexOf(docs[i]) : zoneDocs.Contains(docs[i]) ? -1 : i;
 
                     //add alternatives
-                    if(resultIndex >= 0 && ((field.LocatorField as IZoneLocatorItem)).Results.Count > resultIndex) {
-                        res.Alternatives = ((field.LocatorField as IZoneLocatorItem)).Results[resultIndex];
+                    if(resultIndex >= 0 && (field.LocatorField as IZoneLocatorItem).Results.Count > resultIndex) {
+                        res.Alternatives = (field.LocatorField as IZoneLocatorItem).Results[resultIndex];
                     }
                     else
                     {
@@ -367,7 +367,7 @@ namespace CEActExtraction
                         // read back from stored OCR results of this profile. The line whose first
                         // word's Type equals the locator field name is used; without one the field
                         // stays empty.
-                        var ocr = Docs[i].Media[0].OcrResults.FirstOrDefault(q => q.ProfileId == field.LocatorId);
+                        var ocr = docs[i].Media[0].OcrResults.FirstOrDefault(q => q.ProfileId == field.LocatorId);
 
                         if(ocr != null) 
                         {
@@ -424,11 +424,11 @@ namespace CEActExtraction
                 // For literal fields the fixed value wins over the default. Both are used only
                 // when the result is still empty, so a value set earlier, for example by a script,
                 // is kept.
-                string fieldName = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
+                string fixedValue = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
                 string defValue = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
 
                 if (string.IsNullOrWhiteSpace(res.Value)) {
-                  res.Value = !string.IsNullOrWhiteSpace(fieldName) ? fieldName : defValue;
+                  res.Value = !string.IsNullOrWhiteSpace(fixedValue) ? fixedValue : defValue;
                 }
               
                 break;
@@ -436,7 +436,7 @@ namespace CEActExtraction
                  case SearchTypes.ClassificationProperties:
                  case SearchTypes.ImportedField:
 
-                 fieldName = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
+                 fixedValue = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
                  defValue = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
 
                  ImportField impField = null;
@@ -446,12 +446,12 @@ namespace CEActExtraction
                  if (field.FieldType == FieldTypes.DocField) {
                    if(doc.ImportFields != null)
                   {
-                    impField = doc.ImportFields.FirstOrDefault(p => p.Name.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase) );
+                    impField = doc.ImportFields.FirstOrDefault(p => p.Name.Equals(fixedValue, StringComparison.InvariantCultureIgnoreCase) );
                   }
 
                   if(impField == null && docProcess.ImportBatchFields != null)
                   {
-                    impField = docProcess.ImportBatchFields.FirstOrDefault(p => p.Name.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase) );
+                    impField = docProcess.ImportBatchFields.FirstOrDefault(p => p.Name.Equals(fixedValue, StringComparison.InvariantCultureIgnoreCase) );
                   }
 
                  }
@@ -692,8 +692,7 @@ namespace CEActExtraction
             if (field.DistinctValues)
             {
                 //alternatives can contain duplicates. Select only the distinct values
-                alternatives = (from p in alternatives
-                                select p).Distinct(new AlternativeEqualityComparer()).ToList();
+                alternatives = alternatives.Distinct(new AlternativeEqualityComparer()).ToList();
             }
 
 
@@ -766,37 +765,37 @@ namespace CEActExtraction
 
                 var alternatives = new List<IAlternative>();
 
-                foreach(var res2 in locator.Results) {
+                foreach(var locatorResult in locator.Results) {
 
                     switch(fieldIndex) {
                         case 0 :
-                          if(res2.MailAddress != null) {
-                            alternatives.Add(res2.MailAddress);
+                          if(locatorResult.MailAddress != null) {
+                            alternatives.Add(locatorResult.MailAddress);
                           }
                           break;
                         case 1 :
-                          if(res2.NamePart1 != null) {
-                            alternatives.Add(res2.NamePart1);
+                          if(locatorResult.NamePart1 != null) {
+                            alternatives.Add(locatorResult.NamePart1);
                           }
                           break;
                         case 2 :
-                          if(res2.NamePart2 != null) {
-                            alternatives.Add(res2.NamePart2);
+                          if(locatorResult.NamePart2 != null) {
+                            alternatives.Add(locatorResult.NamePart2);
                           }
                           break;
                         case 3 :
-                          if(res2.NamePart3 != null) {
-                            alternatives.Add(res2.NamePart3);
+                          if(locatorResult.NamePart3 != null) {
+                            alternatives.Add(locatorResult.NamePart3);
                           }
                           break;
                         case 4 :
-                          if(res2.NamePart4 != null) {
-                            alternatives.Add(res2.NamePart4);
+                          if(locatorResult.NamePart4 != null) {
+                            alternatives.Add(locatorResult.NamePart4);
                           }
                           break;
                         case 5 :
-                          if(res2.NamePart5 != null) {
-                            alternatives.Add(res2.NamePart5);
+                          if(locatorResult.NamePart5 != null) {
+                            alternatives.Add(locatorResult.NamePart5);
                           }
                           break;
                         default :
@@ -935,13 +934,13 @@ namespace CEActExtraction
 
                 var alternatives = new List<IAlternative>();
 
-                foreach(var res2 in locator.Results) {
+                foreach(var locatorResult in locator.Results) {
 
                     // Confidence is truncated to an int. The line is taken from the column's first
                     // alternative when there is one.
-                    alternatives.Add(new Alternative() {Confidence = (int)res2.Confidence, 
-                                                        Value = res2.Fields[fieldIndex].Key, 
-                                                        Line = res2.Fields[fieldIndex].Alternatives?.FirstOrDefault()?.Line});
+                    alternatives.Add(new Alternative() {Confidence = (int)locatorResult.Confidence, 
+                                                        Value = locatorResult.Fields[fieldIndex].Key, 
+                                                        Line = locatorResult.Fields[fieldIndex].Alternatives?.FirstOrDefault()?.Line});
                 }
 
                 GenerateFieldAlternatives(field, alternatives, res);
@@ -961,7 +960,7 @@ namespace CEActExtraction
 
                 var alternatives = new List<IAlternative>();
 
-                foreach(var res2 in locator.Results) {
+                foreach(var locatorResult in locator.Results) {
 
                     // Function file values are exact lookups, so every alternative gets confidence
                     // 100. Positions 0 to 3 map to type, subtype, condition and action set.
@@ -969,16 +968,16 @@ namespace CEActExtraction
 
                     switch(fieldIndex) {
                         case 0 :
-                          alt.Value = res2.Type;
+                          alt.Value = locatorResult.Type;
                           break;
                         case 1 :
-                          alt.Value = res2.SubType;
+                          alt.Value = locatorResult.SubType;
                           break;
                         case 2 :
-                          alt.Value = res2.ConditionString;
+                          alt.Value = locatorResult.ConditionString;
                           break;
                         case 3 :
-                          alt.Value = res2.ActionSet;
+                          alt.Value = locatorResult.ActionSet;
                           break;
                         default :
                           throw new Exception("Unhandled FunctionFileLocator field index: " + fieldIndex);
@@ -1005,7 +1004,7 @@ namespace CEActExtraction
 
                 var alternatives = new List<IAlternative>();
 
-                foreach(var res2 in locator.Results) {
+                foreach(var locatorResult in locator.Results) {
 
                     var alt = new Alternative() { Confidence = 100};
 
@@ -1013,10 +1012,10 @@ namespace CEActExtraction
                     // Both are reported with confidence 100.
                     switch(fieldIndex) {
                         case 0 :
-                          alt.Value = res2.Type;
+                          alt.Value = locatorResult.Type;
                           break;
                         case 1 :
-                          alt.Value = res2.Confidence.ToString();
+                          alt.Value = locatorResult.Confidence.ToString();
                           break;
                         default :
                           throw new Exception("Unhandled ClassLocator field index: " + fieldIndex);
@@ -1138,14 +1137,14 @@ namespace CEActExtraction
 
               case SearchTypes.FixedValue:
 
-                string fieldName = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
+                string fixedValue = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
                 string defValue = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
 
                 // A non-blank fixed value always wins. Without one, a value already set or found
                 // by another source is kept. The default is used only when nothing is there.
-                if (!string.IsNullOrWhiteSpace(fieldName))
+                if (!string.IsNullOrWhiteSpace(fixedValue))
                 {
-                  res.Value = fieldName;
+                  res.Value = fixedValue;
                 }
                 else if (res.Alternatives.Count > 1 || !string.IsNullOrWhiteSpace(res.Value) || res.Alternatives?.FirstOrDefault()?.Line != null)
                 {
@@ -1161,7 +1160,7 @@ namespace CEActExtraction
                  case SearchTypes.ClassificationProperties:
                  case SearchTypes.ImportedField:
 
-                 fieldName = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
+                 fixedValue = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
                  defValue = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
 
                  ImportField impField = null;
@@ -1170,7 +1169,7 @@ namespace CEActExtraction
                   // fields.
                   if(docProcess.ImportBatchFields != null)
                   {
-                    impField = docProcess.ImportBatchFields.FirstOrDefault(p => p.Name.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase));
+                    impField = docProcess.ImportBatchFields.FirstOrDefault(p => p.Name.Equals(fixedValue, StringComparison.InvariantCultureIgnoreCase));
                   }
 
                 res.Value = impField != null && !string.IsNullOrWhiteSpace(impField.Value) ? impField.Value : defValue;
@@ -1434,10 +1433,10 @@ namespace CEActExtraction
 
               // Batch values belong to no page, so line, page and media positions are cleared
               // before the hook and storage.
-              foreach(var altZ in res.Alternatives) {
-                 altZ.Line = null;
-                 altZ.PageIndex = 0; 
-                 altZ.MediaIndex = 0;
+              foreach(var alternative in res.Alternatives) {
+                 alternative.Line = null;
+                 alternative.PageIndex = 0; 
+                 alternative.MediaIndex = 0;
               }
 
               if(script != null)
