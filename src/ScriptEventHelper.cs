@@ -15,7 +15,7 @@ namespace CEActExtraction;
 /// </summary>
 public class ScriptEventHelper
 {
-  public void Initialize(string Name, IProgress<ProgressMessage> progress, int processId, IDocumentProcess docProcess, Guid projectId)
+  public void Initialize(string scriptName, IProgress<ProgressMessage> progress, int processId, IDocumentProcess docProcess, Guid projectId)
   {
     Type scriptType = null;
     // The script assembly comes from a fresh in-memory build in advanced designer mode, from the
@@ -32,7 +32,7 @@ public class ScriptEventHelper
           var compilationAssembly = Assembly.Load(compilationResult.InMemoryAssembly, compilationResult.InMemorySymbolStore);
           // Class names are compared ignoring case, and the first match wins if several differ
           // only by case.
-          scriptType = compilationAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(Name, StringComparison.InvariantCultureIgnoreCase));
+          scriptType = compilationAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptName, StringComparison.InvariantCultureIgnoreCase));
         }
         else
         {
@@ -46,7 +46,7 @@ public class ScriptEventHelper
         {
           throw new Exception("Scripting assembly was not loaded");
         }
-        scriptType = compilationAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(Name, StringComparison.InvariantCultureIgnoreCase));
+        scriptType = compilationAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptName, StringComparison.InvariantCultureIgnoreCase));
       }
     }
     else
@@ -56,14 +56,14 @@ public class ScriptEventHelper
       {
         throw new Exception("Scripting assembly was not loaded");
       }
-      scriptType = compilationAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(Name, StringComparison.InvariantCultureIgnoreCase));
+      scriptType = compilationAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptName, StringComparison.InvariantCultureIgnoreCase));
     }
 
     if (scriptType == null)
     {
       // A missing class is logged, not thrown, and leaves the script unset so every event method
       // does nothing.
-      progress.Report(new ProgressMessage($"Extraction activity script {Name} has no corresponding class in scripting solution", processId, progressType: ProgressTypes.Debug));
+      progress.Report(new ProgressMessage($"Extraction activity script {scriptName} has no corresponding class in scripting solution", processId, progressType: ProgressTypes.Debug));
       return;
     }
 
