@@ -340,7 +340,7 @@ public static class SelectionListDiagnostics
 
 		// This covers every executed result, not only misses. Results without a golden label are
 		// reported as NoUnambiguousGoldenLabel, and ignored labels as IgnoredGoldenLabel.
-		var missedDocuments = results.Select(actual =>
+		var documents = results.Select(actual =>
 		{
 			var expected = golden?.Find(actual.FileName);
 			var expectedProcess = actual.ProcessDiagnostics.FirstOrDefault(item => string.Equals(item.ProcessKey, expected?.ExpectedProcessKey, StringComparison.OrdinalIgnoreCase));
@@ -368,7 +368,7 @@ public static class SelectionListDiagnostics
 		WriteAtomic(Path.Combine(runDirectory, "evaluation.json"), JsonSerializer.Serialize(new
 		{
 			Summary = summary,
-			Documents = missedDocuments
+			Documents = documents
 		}, new JsonSerializerOptions { WriteIndented = true }));
 		// Uses "\n" line endings, unlike the environment newline used in the results CSV. "R"
 		// formatting keeps doubles round-trippable.

@@ -670,14 +670,14 @@ public sealed class SelectionListMatcher
                     .OrderByDescending(match => Math.Abs(match.Contribution)).ThenBy(match => match.Channel, StringComparer.Ordinal)
                     .Take(_catalog.Scoring.MaxContentChannelsPerSignal));
             var emittedPositive = false;
-            foreach (var (fieldChannel, contribution) in emitted)
+            foreach (var (channelName, contribution) in emitted)
             {
                 emittedPositive = true;
                 raw += contribution;
                 evidence.Add(new SelectionListEvidence
                 {
                     SignalId = signal.SignalId,
-                    Channel = fieldChannel,
+                    Channel = channelName,
                     Group = signal.Group,
                     Negative = negative,
                     Contribution = contribution
@@ -1102,7 +1102,7 @@ public sealed class SelectionListMatcher
         // The weight is the average smoothed IDF of the tokens, 1 + ln((N + 1) / (df + 1)). For
         // example, 9 processes and df 4 give 1 + ln(2) ≈ 1.69. A signal with no tokens gets 1. It
         // is clamped to 1..2 for proximity and 1..4 otherwise, and context regex always uses 2.
-        var weightedTokens = tokens.Length == 0
+        var averageIdf = tokens.Length == 0
             ? 1
             : tokens.Average(token => 1 + Math.Log((processCount + 1d) / (documentFrequency.GetValueOrDefault(token) + 1d)));
         var regex = contextRegex ? CompileContextRegex(signal.Value) : string.Equals(signal.MatchMode, "regex", StringComparison.OrdinalIgnoreCase)
@@ -1120,7 +1120,7 @@ public sealed class SelectionListMatcher
             MaxTokenSpan = signal.MaxTokenSpan,
             Channels = signal.Channels.ToHashSet(StringComparer.OrdinalIgnoreCase),
             Group = signal.Group,
-            Idf = contextRegex ? 2d : Math.Clamp(weightedTokens, 1, proximity ? 2 : 4),
+            Idf = contextRegex ? 2d : Math.Clamp(averageIdf, 1, proximity ? 2 : 4),
             SharedProcessCount = signalProcessFrequency.GetValueOrDefault(SignalIdentity(signal), 1),
             Regex = regex,
             ContextExclusions = contextRegex ? signal.ContextExcludePatterns.Select(CompileContextRegex).ToArray() : Array.Empty<Regex>()
