@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace CEActExtraction.Settings.ExtractionTypes.SelectionList;
 
 /*
- * SelectionListPreselectionSources.cs
+ * SelectionListPreselectionSource.cs
  *
  * Purpose:
  *   Records external evidence used to justify keywords, dates, statutes or rates.
