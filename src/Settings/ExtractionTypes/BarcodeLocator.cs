@@ -216,9 +216,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
             switch (logic)
             {
                 case RulePasteLogic.NewName when this.StoredProfile != null:
-                    // The flag is false for Add and true for AddPasteToNew. After an add, the
-                    // locator points at the stored profile's id. Replace keeps the current id, as
-                    // does a paste with no stored profile.
+                    // The flag is false for NewName and true for NewNumberedName. After an add,
+                    // the locator points at the stored profile's id. Overwrite keeps the current
+                    // id, as does a paste with no stored profile.
                     AddProfileGlobal.Invoke(this.StoredProfile, false);
                     this.BarcodeSettingsId = this.StoredProfile.Id;
                     break;

@@ -314,7 +314,7 @@ public class OnnxClassifierLocator : FormatLocator, IClassificationLocator
         else
             LocatorsCollection.AddItemGlobal(pageIgnore, logic == RulePasteLogic.NewNumberedName);
         // After pasting, the exclusion id is pointed at the pasted locator, whose id may have
-        // changed under CreateNew.
+        // changed under NewNumberedName.
         LocatorPageIgnoreId = pageIgnore.Id;
         pageIgnore.UpdateFromStored(logic);
     }

@@ -517,8 +517,8 @@ public class TableLocator : BaseLocator, ITableLocator
             ((TableLocatorField)field).UpdateFromStored(logic);
         }
 
-        // Duplicate and reference pastes register the stored markers with different flags and
-        // point the Ids at them. Override replaces the registered items and keeps the current Ids.
+        // NewName and NewNumberedName pastes register the stored markers with different flags and
+        // point the Ids at them. Overwrite replaces the registered items and keeps the current Ids.
         // A marker that was not stored is not registered, and its empty Id is ignored.
         switch (logic)
         {

@@ -499,8 +499,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
 
 
-            // Default and DuplicateIdOnToo add the stored template and repoint this locator to its
-            // Id, which the collection may have changed; Replace swaps the global item and keeps
+            // NewName and NewNumberedName add the stored template and repoint this locator to its
+            // Id, which the collection may have changed; Overwrite swaps the global item and keeps
             // the current id. With no stored template nothing is added and the empty id leaves
             // LocatorTemplateId as it is.
             switch (logic)

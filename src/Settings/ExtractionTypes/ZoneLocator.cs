@@ -212,7 +212,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
 
                 // The type is read before the field is built so the right subclass is created. An
-                // unknown value aborts the whole load, including TABLE, which has no case here.
+                // unknown value aborts the whole load, including Table, which has no case here.
                 var fldType = (ZoneLocatorFieldTypes)SettingsLoader.LoadInteger(xn, "Type", optional);
 
                 switch (fldType)
@@ -260,7 +260,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 }
             }
 
-            // Fields
+            // Registration fields
             var xnlRegFields = xnMain.SelectNodes("RegistrationFields/Field");
 
             RegistrationFields.Clear();
@@ -382,10 +382,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 (f as ZoneLocatorItem).UpdateFromStored(logic);
             }
 
-            // Keep and Create register the stored profile globally and repoint this locator to its
-            // id. The bool passed to AddProfileGlobal separates the two cases. Replace leaves the
-            // id as it is, so the existing reference now points at the replaced profile. With no
-            // stored profile the id stays as it is.
+            // NewName and NewNumberedName register the stored profile globally and repoint this
+            // locator to its id. The bool passed to AddProfileGlobal separates the two cases.
+            // Overwrite leaves the id as it is, so the existing reference now points at the
+            // replaced profile. With no stored profile the id stays as it is.
             switch (logic)
             {
                 case RulePasteLogic.NewName when StoredProfile != null:
