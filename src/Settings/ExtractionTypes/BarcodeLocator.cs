@@ -123,7 +123,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     else
                                     {
                                         List<OcrResult> rs = new Recognizer(progress, processId, ct).PerformBarcode(wfDoc.Media[i].FileName, BarcodeSettings as BarcodeSettings, null, docProcess, wfDoc);
-                                        ((List<OcrResult>)wfDoc.Media[i].OcrResults).AddRange(rs);
+                                        wfDoc.Media[i].OcrResults.AddRange(rs);
                                         wfDoc.Media[i].OcrResults = wfDoc.Media[i].OcrResults.Distinct().ToList();
                                         List<IAlternative> newAlternativesDoc = new BarcodeReader().SearchRegex(rs.FirstOrDefault(p => p.ProfileId.Equals(this.BarcodeSettingsId)), this.Patterns, this.Region, this.ExcludePatterns, this.IgnoreEmptyAlternatives, i, stopOnFirst);
                                         if (newAlternativesDoc != null)

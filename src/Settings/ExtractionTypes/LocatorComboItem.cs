@@ -27,7 +27,6 @@ public class LocatorComboItem
   {
     get
     {
-      var _ = LocatorId;
       // An empty Guid means no locator is set, so the lookup is skipped.
       if (LocatorId == new Guid())
         return null;

@@ -72,7 +72,7 @@ public class OnnxClassifierLocator : FormatLocator, IClassificationLocator
             UseFirstAvailableOcrResult = UseFirstAvailableOcrResult,
             Region = new Region { SearchablePages = "1-N" }
         };
-        var pages = (IReadOnlyDictionary<int, string>?)reader.ReadModelPages(document, targetText, processId, progress, ct, docProcess, true);
+        var pages = reader.ReadModelPages(document, targetText, processId, progress, ct, docProcess, true);
         var pageIgnoreLocator = StoredPageIgnore ?? (docProcess?.StoredLocators?.FirstOrDefault(l => l.Id == LocatorPageIgnoreId)) ?? LocatorPageIgnore;
         // A set exclusion id that doesn't resolve, points back to this locator, or names another
         // classifier is an error. Carrying on would classify pages that should be excluded, or
@@ -193,8 +193,7 @@ public class OnnxClassifierLocator : FormatLocator, IClassificationLocator
                 }
                 var result = OnnxClassifierResult.FromPredictions(document, predictions[index]);
                 if (result is not null) Results.Add(result);
-                var medium = document.Media[0];
-                medium.ClassifierResults ??= [];
+                document.Media[0].ClassifierResults ??= [];
                 document.Media[0].ClassifierResults!.RemoveAll(r => r.LocatorId == Id);
                 if (result is not null)
                     document.Media[0].ClassifierResults!.Add(new ClassifierResult

@@ -175,9 +175,7 @@ public class TableLocator : BaseLocator, ITableLocator
 
     private List<IAlternative> PerformSearch(BaseTextReader reader, string sFileName, int alreadyFound)
     {
-        var results = reader.SearchRegex(sFileName, Patterns, Region, IgnoreEmptyAlternatives, false).Item1;
-
-        return results;
+        return reader.SearchRegex(sFileName, Patterns, Region, IgnoreEmptyAlternatives, false).Item1;
     }
     #endregion
 
@@ -523,25 +521,25 @@ public class TableLocator : BaseLocator, ITableLocator
         switch (logic)
         {
             case RulePasteLogic.NewName:
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, false);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, false);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, false);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, false);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, false);
+                LocatorsCollection.AddItemGlobal(StoredLocatorLineItemStart, false);
                 LocatorTableStartId = StoredLocatorTableStart?.Id ?? Guid.Empty;
                 LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
                 LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
             case RulePasteLogic.NewNumberedName:
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, true);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, true);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, true);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, true);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, true);
+                LocatorsCollection.AddItemGlobal(StoredLocatorLineItemStart, true);
                 LocatorTableStartId = StoredLocatorTableStart?.Id ?? Guid.Empty;
                 LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
                 LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
             case RulePasteLogic.Overwrite:
-                LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorTableStart);
-                LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorTableEnd);
-                LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorLineItemStart);
+                LocatorsCollection.ReplaceItemGlobal(StoredLocatorTableStart);
+                LocatorsCollection.ReplaceItemGlobal(StoredLocatorTableEnd);
+                LocatorsCollection.ReplaceItemGlobal(StoredLocatorLineItemStart);
                 break;
         }
 

@@ -467,7 +467,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         {
             if (LocatorTemplate != null)
             {
-                ((IItemsCopyPaste)LocatorTemplate).StoreItems();
+                LocatorTemplate.StoreItems();
                 StoredLocatorTemplate = LocatorTemplate as BaseLocator;
             }
             foreach (var pattern in Fields)
@@ -480,7 +480,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         {
             if (LocatorTemplate != null)
             {
-                ((IItemsCopyPaste)LocatorTemplate).UnStoreItems();
+                LocatorTemplate.UnStoreItems();
             }
 
             foreach (var pattern in Fields)

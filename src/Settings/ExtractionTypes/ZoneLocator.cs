@@ -218,28 +218,23 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 switch (fldType)
                 {
                     case ZoneLocatorFieldTypes.Omr:
-                        var flf = new ZoneLocatorOmrField();
-                        Fields.Add(flf.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorOmrField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.TextField:
-                        var flt = new ZoneLocatorTextField();
-                        Fields.Add(flt.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorTextField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.Barcode:
-                        var flb = new ZoneLocatorBarcodeField();
-                        Fields.Add(flb.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorBarcodeField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.ZoneField:
-                        var flz = new ZoneLocatorZoneField();
-                        Fields.Add(flz.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorZoneField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.Group:
-                        var flg = new ZoneLocatorGroupField();
-                        Fields.Add(flg.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorGroupField().LoadFromXml(xn, optional));
                         break;
 
                     default:
