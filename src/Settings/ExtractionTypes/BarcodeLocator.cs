@@ -122,10 +122,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     }
                                     else
                                     {
-                                        List<OcrResult> rs = new Recognizer(progress, processId, ct).PerformBarcode(wfDoc.Media[i].FileName, BarcodeSettings as BarcodeSettings, null, docProcess, wfDoc);
-                                        wfDoc.Media[i].OcrResults.AddRange(rs);
+                                        List<OcrResult> barcodeResults = new Recognizer(progress, processId, ct).PerformBarcode(wfDoc.Media[i].FileName, BarcodeSettings as BarcodeSettings, null, docProcess, wfDoc);
+                                        wfDoc.Media[i].OcrResults.AddRange(barcodeResults);
                                         wfDoc.Media[i].OcrResults = wfDoc.Media[i].OcrResults.Distinct().ToList();
-                                        List<IAlternative> newAlternativesDoc = new BarcodeReader().SearchRegex(rs.FirstOrDefault(p => p.ProfileId.Equals(this.BarcodeSettingsId)), this.Patterns, this.Region, this.ExcludePatterns, this.IgnoreEmptyAlternatives, i, stopOnFirst);
+                                        List<IAlternative> newAlternativesDoc = new BarcodeReader().SearchRegex(barcodeResults.FirstOrDefault(p => p.ProfileId.Equals(this.BarcodeSettingsId)), this.Patterns, this.Region, this.ExcludePatterns, this.IgnoreEmptyAlternatives, i, stopOnFirst);
                                         if (newAlternativesDoc != null)
                                         {
                                             newAlternativesFile.AddRange(newAlternativesDoc);

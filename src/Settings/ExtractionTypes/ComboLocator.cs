@@ -255,12 +255,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
 				{
 					// Only the first media item of each document is read. An OCR result whose
 					// ProfileId equals the zone locator's Id wins over the stored results.
-					var profile = docs[i].Media[0].OcrResults.FirstOrDefault(q => q.ProfileId == locator.Id);
-					if (profile != null)
+					var ocrResult = docs[i].Media[0].OcrResults.FirstOrDefault(q => q.ProfileId == locator.Id);
+					if (ocrResult != null)
 					{
 						// The line is matched when the Type of its first word equals the field
 						// name; with no such line the value is empty and dropped below.
-						var resultLine = profile.Lines.FirstOrDefault(p => p.Words[0].Type.Equals(locatorField.Name));
+						var resultLine = ocrResult.Lines.FirstOrDefault(p => p.Words[0].Type.Equals(locatorField.Name));
 						alternatives.Add(new Alternative() { Value = resultLine?.Text, Line = resultLine });
 					}
 					else
@@ -313,8 +313,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
 		public override List<ValidateResult> Validate()
 		{
 			var result = base.Validate();
-			foreach (var option in ComboItems)
-				result.AddRange(option.Validate());
+			foreach (var item in ComboItems)
+				result.AddRange(item.Validate());
 
 			// At most one ITrainable locator may appear across all combo items. The message names
 			// invoice and trainable locators, and the check counts every ITrainable.

@@ -200,8 +200,8 @@ public class TableLocator : BaseLocator, ITableLocator
 
         foreach (var workflowDocument in files)
         {
-            var files2 = new List<WorkflowDocument> { workflowDocument };
-            IAlternative altTableStart = LocatorTableStart.Execute(targetText, files2, processId, progress,
+            var documentFiles = new List<WorkflowDocument> { workflowDocument };
+            IAlternative altTableStart = LocatorTableStart.Execute(targetText, documentFiles, processId, progress,
                     ct, ignorePageRestrictions, fileCriteria, docProcess)
 
                 .FirstOrDefault();
@@ -213,7 +213,7 @@ public class TableLocator : BaseLocator, ITableLocator
             }
 
             //Table end
-            IAlternative altTableEnd = LocatorTableEnd.Execute(targetText, files2, processId,
+            IAlternative altTableEnd = LocatorTableEnd.Execute(targetText, documentFiles, processId,
                     progress, ct, ignorePageRestrictions, fileCriteria, docProcess)
 
                 .FirstOrDefault(p =>
@@ -252,7 +252,7 @@ public class TableLocator : BaseLocator, ITableLocator
                 //Find line item start alternative                
                 try
                 {
-                alternativesLineItemStart.AddRange(LocatorLineItemStart.Execute(targetText, files2, processId,
+                alternativesLineItemStart.AddRange(LocatorLineItemStart.Execute(targetText, documentFiles, processId,
                         progress, ct, false, fileCriteria, docProcess)
 
                     .ToList());
@@ -302,7 +302,7 @@ public class TableLocator : BaseLocator, ITableLocator
                         // band.
                         try
                         {
-                        alternativesField.AddRange(field.Locator.Execute(null, files2, processId,
+                        alternativesField.AddRange(field.Locator.Execute(null, documentFiles, processId,
                             progress, ct, false, fileCriteria, docProcess));
                         }
                         finally
@@ -586,9 +586,9 @@ public class TableLocator : BaseLocator, ITableLocator
             return true;
         }
 
-        foreach (var tlt in TableLocatorFields)
+        foreach (var field in TableLocatorFields)
         {
-            if (tlt.LocatorId.Equals(id))
+            if (field.LocatorId.Equals(id))
             {
                 return true;
             }
@@ -620,11 +620,11 @@ public class TableLocator : BaseLocator, ITableLocator
             LocatorLineItemStartId = newId;
         }
 
-        foreach (var tlt in TableLocatorFields)
+        foreach (var field in TableLocatorFields)
         {
-            if (tlt.LocatorId.Equals(oldId))
+            if (field.LocatorId.Equals(oldId))
             {
-                tlt.LocatorId = newId;
+                field.LocatorId = newId;
             }
         }
     }

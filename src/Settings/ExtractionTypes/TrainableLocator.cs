@@ -112,7 +112,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             if (!String.IsNullOrWhiteSpace(templateId))
             {
-                string r = CEActRouting.Settings.ProjectsCollection.ParseRelativePath(Path.Combine("Training", Id.ToString()), ProjectId);
+                string trainingDatabasePath = CEActRouting.Settings.ProjectsCollection.ParseRelativePath(Path.Combine("Training", Id.ToString()), ProjectId);
 
                 //Connection strings
                 string connectionStringAccess = null;
@@ -121,23 +121,23 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 // Training/<locator Id> path with ".mdb" appended.
                 if (IntPtr.Size == 4)
                 {
-                    connectionStringAccess = @"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + r + ".mdb;Persist Security Info=True";
+                    connectionStringAccess = @"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + trainingDatabasePath + ".mdb;Persist Security Info=True";
                 }
                 else
                 {
-                    connectionStringAccess = @"Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + r + ".mdb;Persist Security Info=True";
+                    connectionStringAccess = @"Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + trainingDatabasePath + ".mdb;Persist Security Info=True";
                 }
 
 
                 String sqlTemplates = "SELECT Id FROM Templates WHERE TemplateString = ?";
 
-                using (OleDbConnection contrain = new OleDbConnection(connectionStringAccess))
+                using (OleDbConnection connection = new OleDbConnection(connectionStringAccess))
                 {
-                    contrain.Open();
+                    connection.Open();
 
                     int templateTableId = 0;
 
-                    using (OleDbCommand tcmd = new OleDbCommand(sqlTemplates, contrain))
+                    using (OleDbCommand tcmd = new OleDbCommand(sqlTemplates, connection))
                     {
                         tcmd.Parameters.AddWithValue("@TemplateString", templateId);
                         // ExecuteScalar returns null when no template row matches, and
@@ -180,7 +180,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
                                 //Get field data
                                 var sqlField = $"SELECT Left, Top, Width, Height, Page, AnchorLeft, AnchorTop, AnchorRight, AnchorBottom, AnchorTopLeft, AnchorLeftDistance, AnchorTopDistance, AnchorRightDistance, AnchorBottomDistance, AnchorTopLeftDistanceX, AnchorTopLeftDistanceY FROM Fields WHERE TemplateId = {templateTableId} AND FieldId = '{field.Id.ToString()}'";
-                                using (OleDbCommand fcmd = new OleDbCommand(sqlField, contrain))
+                                using (OleDbCommand fcmd = new OleDbCommand(sqlField, connection))
                                 using (OleDbDataReader freader = fcmd.ExecuteReader())
                                 {
                                     if (freader.Read())
@@ -411,9 +411,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
             XmlNode xnFields = xml.CreateElement("Fields");
             xnNewLocator.AppendChild(xnFields);
 
-            foreach (var pattern in Fields)
+            foreach (var field in Fields)
             {
-                xnFields.AppendChild(pattern.SaveToXml(xml));
+                xnFields.AppendChild(field.SaveToXml(xml));
             }
 
             return xnNewLocator;
@@ -446,9 +446,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
         public override List<ValidateResult> Validate()
         {
             List<ValidateResult> result = new List<ValidateResult>();
-            foreach (var pattern in Fields)
+            foreach (var field in Fields)
             {
-                result.AddRange(pattern.Validate(null));
+                result.AddRange(field.Validate(null));
             }
 
             if (string.IsNullOrWhiteSpace(FieldTemplateId))
@@ -470,9 +470,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 LocatorTemplate.StoreItems();
                 StoredLocatorTemplate = LocatorTemplate as BaseLocator;
             }
-            foreach (var pattern in Fields)
+            foreach (var field in Fields)
             {
-                ((TrainableLocatorField)pattern).StoreItems();
+                ((TrainableLocatorField)field).StoreItems();
             }
         }
 
@@ -483,9 +483,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 LocatorTemplate.UnStoreItems();
             }
 
-            foreach (var pattern in Fields)
+            foreach (var field in Fields)
             {
-                ((TrainableLocatorField)pattern).UnStoreItems();
+                ((TrainableLocatorField)field).UnStoreItems();
             }
             StoredLocatorTemplate = null;
         }
@@ -493,9 +493,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
         public override void UpdateFromStored(RulePasteLogic logic)
         {
-            foreach (var pattern in Fields)
+            foreach (var field in Fields)
             {
-                ((TrainableLocatorField)pattern).UpdateFromStored(logic);
+                ((TrainableLocatorField)field).UpdateFromStored(logic);
             }
 
 
@@ -534,9 +534,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 return true;
             if (LocatorTemplateId.Equals(id))
                 return true;
-            foreach (ITrainableLocatorField locator in Fields)
+            foreach (ITrainableLocatorField field in Fields)
             {
-                if (locator.LocatorId.Equals(id))
+                if (field.LocatorId.Equals(id))
                     return true;
             }
             return false;
@@ -550,11 +550,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 // An empty newId is ignored by the setter, so the old template id stays.
                 LocatorTemplateId = newId;
             }
-            foreach (ITrainableLocatorField locator in Fields)
+            foreach (ITrainableLocatorField field in Fields)
             {
-                if (locator.LocatorId.Equals(oldId))
+                if (field.LocatorId.Equals(oldId))
                 {
-                    locator.LocatorId = newId;
+                    field.LocatorId = newId;
                 }
             }
         }

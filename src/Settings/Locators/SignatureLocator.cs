@@ -203,12 +203,12 @@ public class SignatureLocator : BaseLocator
             countdown.Wait(ct);
 
             // Flattens Document → Page → Prediction, keeping the page index with each prediction.
-            var list = results.SelectMany(
+            var pagePredictions = results.SelectMany(
                 document => document.Pages.SelectMany(
                     page => page.Predictions.Select(
                         prediction => new { page.Index, Prediction = prediction })));
 
-            foreach (var prediction in list)
+            foreach (var prediction in pagePredictions)
             {
                 // Coordinates are read as [x1, y1, x2, y2]. For example, [10, 20, 110, 70] gives
                 // left 10, top 20, width 100 and height 50.
