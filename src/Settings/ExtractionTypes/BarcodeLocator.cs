@@ -122,10 +122,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     }
                                     else
                                     {
-                                        List<OcrResult> rs = new Recognizer(progress, processId, ct).PerformBarcode(wfDoc.Media[i].FileName, BarcodeSettings as BarcodeSettings, null, docProcess, wfDoc);
-                                        ((List<OcrResult>)wfDoc.Media[i].OcrResults).AddRange(rs);
+                                        List<OcrResult> barcodeResults = new Recognizer(progress, processId, ct).PerformBarcode(wfDoc.Media[i].FileName, BarcodeSettings as BarcodeSettings, null, docProcess, wfDoc);
+                                        wfDoc.Media[i].OcrResults.AddRange(barcodeResults);
                                         wfDoc.Media[i].OcrResults = wfDoc.Media[i].OcrResults.Distinct().ToList();
-                                        List<IAlternative> newAlternativesDoc = new BarcodeReader().SearchRegex(rs.FirstOrDefault(p => p.ProfileId.Equals(this.BarcodeSettingsId)), this.Patterns, this.Region, this.ExcludePatterns, this.IgnoreEmptyAlternatives, i, stopOnFirst);
+                                        List<IAlternative> newAlternativesDoc = new BarcodeReader().SearchRegex(barcodeResults.FirstOrDefault(p => p.ProfileId.Equals(this.BarcodeSettingsId)), this.Patterns, this.Region, this.ExcludePatterns, this.IgnoreEmptyAlternatives, i, stopOnFirst);
                                         if (newAlternativesDoc != null)
                                         {
                                             newAlternativesFile.AddRange(newAlternativesDoc);
@@ -216,9 +216,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
             switch (logic)
             {
                 case RulePasteLogic.NewName when this.StoredProfile != null:
-                    // The flag is false for Add and true for AddPasteToNew. After an add, the
-                    // locator points at the stored profile's id. Replace keeps the current id, as
-                    // does a paste with no stored profile.
+                    // The flag is false for NewName and true for NewNumberedName. After an add,
+                    // the locator points at the stored profile's id. Overwrite keeps the current
+                    // id, as does a paste with no stored profile.
                     AddProfileGlobal.Invoke(this.StoredProfile, false);
                     this.BarcodeSettingsId = this.StoredProfile.Id;
                     break;

@@ -175,9 +175,7 @@ public class TableLocator : BaseLocator, ITableLocator
 
     private List<IAlternative> PerformSearch(BaseTextReader reader, string sFileName, int alreadyFound)
     {
-        var results = reader.SearchRegex(sFileName, Patterns, Region, IgnoreEmptyAlternatives, false).Item1;
-
-        return results;
+        return reader.SearchRegex(sFileName, Patterns, Region, IgnoreEmptyAlternatives, false).Item1;
     }
     #endregion
 
@@ -202,8 +200,8 @@ public class TableLocator : BaseLocator, ITableLocator
 
         foreach (var workflowDocument in files)
         {
-            var files2 = new List<WorkflowDocument> { workflowDocument };
-            IAlternative altTableStart = LocatorTableStart.Execute(targetText, files2, processId, progress,
+            var documentFiles = new List<WorkflowDocument> { workflowDocument };
+            IAlternative altTableStart = LocatorTableStart.Execute(targetText, documentFiles, processId, progress,
                     ct, ignorePageRestrictions, fileCriteria, docProcess)
 
                 .FirstOrDefault();
@@ -215,7 +213,7 @@ public class TableLocator : BaseLocator, ITableLocator
             }
 
             //Table end
-            IAlternative altTableEnd = LocatorTableEnd.Execute(targetText, files2, processId,
+            IAlternative altTableEnd = LocatorTableEnd.Execute(targetText, documentFiles, processId,
                     progress, ct, ignorePageRestrictions, fileCriteria, docProcess)
 
                 .FirstOrDefault(p =>
@@ -254,7 +252,7 @@ public class TableLocator : BaseLocator, ITableLocator
                 //Find line item start alternative                
                 try
                 {
-                alternativesLineItemStart.AddRange(LocatorLineItemStart.Execute(targetText, files2, processId,
+                alternativesLineItemStart.AddRange(LocatorLineItemStart.Execute(targetText, documentFiles, processId,
                         progress, ct, false, fileCriteria, docProcess)
 
                     .ToList());
@@ -304,7 +302,7 @@ public class TableLocator : BaseLocator, ITableLocator
                         // band.
                         try
                         {
-                        alternativesField.AddRange(field.Locator.Execute(null, files2, processId,
+                        alternativesField.AddRange(field.Locator.Execute(null, documentFiles, processId,
                             progress, ct, false, fileCriteria, docProcess));
                         }
                         finally
@@ -517,31 +515,31 @@ public class TableLocator : BaseLocator, ITableLocator
             ((TableLocatorField)field).UpdateFromStored(logic);
         }
 
-        // Duplicate and reference pastes register the stored markers with different flags and
-        // point the Ids at them. Override replaces the registered items and keeps the current Ids.
+        // NewName and NewNumberedName pastes register the stored markers with different flags and
+        // point the Ids at them. Overwrite replaces the registered items and keeps the current Ids.
         // A marker that was not stored is not registered, and its empty Id is ignored.
         switch (logic)
         {
             case RulePasteLogic.NewName:
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, false);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, false);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, false);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, false);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, false);
+                LocatorsCollection.AddItemGlobal(StoredLocatorLineItemStart, false);
                 LocatorTableStartId = StoredLocatorTableStart?.Id ?? Guid.Empty;
                 LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
                 LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
             case RulePasteLogic.NewNumberedName:
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableStart, true);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorTableEnd, true);
-                LocatorsCollection.AddItemGlobal((BaseLocator)StoredLocatorLineItemStart, true);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableStart, true);
+                LocatorsCollection.AddItemGlobal(StoredLocatorTableEnd, true);
+                LocatorsCollection.AddItemGlobal(StoredLocatorLineItemStart, true);
                 LocatorTableStartId = StoredLocatorTableStart?.Id ?? Guid.Empty;
                 LocatorTableEndId = StoredLocatorTableEnd?.Id ?? Guid.Empty;
                 LocatorLineItemStartId = StoredLocatorLineItemStart?.Id ?? Guid.Empty;
                 break;
             case RulePasteLogic.Overwrite:
-                LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorTableStart);
-                LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorTableEnd);
-                LocatorsCollection.ReplaceItemGlobal((BaseLocator)StoredLocatorLineItemStart);
+                LocatorsCollection.ReplaceItemGlobal(StoredLocatorTableStart);
+                LocatorsCollection.ReplaceItemGlobal(StoredLocatorTableEnd);
+                LocatorsCollection.ReplaceItemGlobal(StoredLocatorLineItemStart);
                 break;
         }
 
@@ -588,9 +586,9 @@ public class TableLocator : BaseLocator, ITableLocator
             return true;
         }
 
-        foreach (var tlt in TableLocatorFields)
+        foreach (var field in TableLocatorFields)
         {
-            if (tlt.LocatorId.Equals(id))
+            if (field.LocatorId.Equals(id))
             {
                 return true;
             }
@@ -622,11 +620,11 @@ public class TableLocator : BaseLocator, ITableLocator
             LocatorLineItemStartId = newId;
         }
 
-        foreach (var tlt in TableLocatorFields)
+        foreach (var field in TableLocatorFields)
         {
-            if (tlt.LocatorId.Equals(oldId))
+            if (field.LocatorId.Equals(oldId))
             {
-                tlt.LocatorId = newId;
+                field.LocatorId = newId;
             }
         }
     }

@@ -212,34 +212,29 @@ namespace CEActExtraction.Settings.ExtractionTypes
             {
 
                 // The type is read before the field is built so the right subclass is created. An
-                // unknown value aborts the whole load, including TABLE, which has no case here.
+                // unknown value aborts the whole load, including Table, which has no case here.
                 var fldType = (ZoneLocatorFieldTypes)SettingsLoader.LoadInteger(xn, "Type", optional);
 
                 switch (fldType)
                 {
                     case ZoneLocatorFieldTypes.Omr:
-                        var flf = new ZoneLocatorOmrField();
-                        Fields.Add(flf.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorOmrField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.TextField:
-                        var flt = new ZoneLocatorTextField();
-                        Fields.Add(flt.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorTextField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.Barcode:
-                        var flb = new ZoneLocatorBarcodeField();
-                        Fields.Add(flb.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorBarcodeField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.ZoneField:
-                        var flz = new ZoneLocatorZoneField();
-                        Fields.Add(flz.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorZoneField().LoadFromXml(xn, optional));
                         break;
 
                     case ZoneLocatorFieldTypes.Group:
-                        var flg = new ZoneLocatorGroupField();
-                        Fields.Add(flg.LoadFromXml(xn, optional));
+                        Fields.Add(new ZoneLocatorGroupField().LoadFromXml(xn, optional));
                         break;
 
                     default:
@@ -260,7 +255,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 }
             }
 
-            // Fields
+            // Registration fields
             var xnlRegFields = xnMain.SelectNodes("RegistrationFields/Field");
 
             RegistrationFields.Clear();
@@ -382,10 +377,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 (f as ZoneLocatorItem).UpdateFromStored(logic);
             }
 
-            // Keep and Create register the stored profile globally and repoint this locator to its
-            // id. The bool passed to AddProfileGlobal separates the two cases. Replace leaves the
-            // id as it is, so the existing reference now points at the replaced profile. With no
-            // stored profile the id stays as it is.
+            // NewName and NewNumberedName register the stored profile globally and repoint this
+            // locator to its id. The bool passed to AddProfileGlobal separates the two cases.
+            // Overwrite leaves the id as it is, so the existing reference now points at the
+            // replaced profile. With no stored profile the id stays as it is.
             switch (logic)
             {
                 case RulePasteLogic.NewName when StoredProfile != null:
