@@ -99,19 +99,19 @@ namespace CEActExtraction.Settings.ExtractionTypes
             // added as it stands.
             if (DataListPreviewCaptions != null)
             {
-                List<string> tsList = new List<string>();
-                foreach (string s in DataListPreviewCaptions)
+                List<string> columns = new List<string>();
+                foreach (string caption in DataListPreviewCaptions)
                 {
                     // A case-insensitive lookup, so a selected "name" stays "name" even when the
                     // caption reads "Name".
-                    string t = SelectedColumns.FirstOrDefault(p => p.Equals(s, StringComparison.InvariantCultureIgnoreCase));
-                    if (t != null)
-                        tsList.Add(t);
+                    string selected = SelectedColumns.FirstOrDefault(p => p.Equals(caption, StringComparison.InvariantCultureIgnoreCase));
+                    if (selected != null)
+                        columns.Add(selected);
                     else
-                        tsList.Add(s);
+                        columns.Add(caption);
                 }
 
-                SelectedColumns = tsList;
+                SelectedColumns = columns;
             }
             else
             {

@@ -69,8 +69,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
         {
             get
             {
-                Guid id = databaseId;
-                if (id.Equals(new Guid()))
+                if (databaseId.Equals(new Guid()))
                     return null;
                 // If a handler is attached, it takes the place of the global DatabasesCollection
                 // lookup.
@@ -309,32 +308,32 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             // for each group, check that at least X fields are found
             // NB if last key is found we may construct larger sets of fields for insertion into last row, currently this whole record is disregarded until last key is found
-            var groups = Fields.Select(p => p.GroupIndex).Distinct();
+            var groupIndexes = Fields.Select(p => p.GroupIndex).Distinct();
             if (documents != null)
             {
                 // In this first pass, groups with MinFieldsFound of 0 or 1 are skipped. Every
                 // group is checked again in the combination pass below.
-                foreach (var gr in Groups.Where(p => groups.Contains(p.Index) && p.MinFieldsFound > 1))
+                foreach (var gr in Groups.Where(p => groupIndexes.Contains(p.Index) && p.MinFieldsFound > 1))
                 {
                     var groupFields = Fields.Where(p => p.GroupIndex == gr.Index);
                     var indexes = groupFields.Select(p => Fields.IndexOf(p)).ToArray();
-                    foreach (var kv in Results)
+                    foreach (var record in Results)
                     {
-                        int num = 0;
+                        int foundCount = 0;
                         for (int i = 0; i < indexes.Count(); i++)
-                            num += kv.Fields[indexes[i]].IsFound ? 1 : 0;
+                            foundCount += record.Fields[indexes[i]].IsFound ? 1 : 0;
 
                         // If a group has too few found fields, all of its found fields are
                         // discarded together and their weights are taken off the confidence. For
                         // example, with a minimum of 3, a group where only 2 fields were found
                         // loses both of them.
-                        if (num < gr.MinFieldsFound)
+                        if (foundCount < gr.MinFieldsFound)
                         {
                             for (int i = 0; i < indexes.Count(); i++)
                             {
-                                if (kv.Fields[indexes[i]].IsFound)
-                                    kv.Confidence -= Fields[indexes[i]].Weight;
-                                kv.Fields[indexes[i]].IsFound = false;
+                                if (record.Fields[indexes[i]].IsFound)
+                                    record.Confidence -= Fields[indexes[i]].Weight;
+                                record.Fields[indexes[i]].IsFound = false;
                             }
                         }
                     }
@@ -433,24 +432,24 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
                 #region Group filtering for combos
 
-                var groups2 = Fields.Select(p => p.GroupIndex).Distinct();
-                foreach (var gr in Groups.Where(p => groups2.Contains(p.Index)))
+                var comboGroupIndexes = Fields.Select(p => p.GroupIndex).Distinct();
+                foreach (var gr in Groups.Where(p => comboGroupIndexes.Contains(p.Index)))
                 {
                     var groupFields = Fields.Where(p => p.GroupIndex == gr.Index);
                     var indexes = groupFields.Select(p => Fields.IndexOf(p)).ToArray();
-                    foreach (var kv in Results)
+                    foreach (var record in Results)
                     {
-                        int num = 0;
+                        int foundCount = 0;
                         for (int i = 0; i < indexes.Count(); i++)
-                            num += kv.Fields[indexes[i]].IsFound ? 1 : 0;
+                            foundCount += record.Fields[indexes[i]].IsFound ? 1 : 0;
 
-                        if (num < gr.MinFieldsFound)
+                        if (foundCount < gr.MinFieldsFound)
                         {
                             for (int i = 0; i < indexes.Count(); i++)
                             {
-                                if (kv.Fields[indexes[i]].IsFound)
-                                    kv.Confidence -= Fields[indexes[i]].Weight;
-                                kv.Fields[indexes[i]].IsFound = false;
+                                if (record.Fields[indexes[i]].IsFound)
+                                    record.Confidence -= Fields[indexes[i]].Weight;
+                                record.Fields[indexes[i]].IsFound = false;
                             }
                         }
                         else
@@ -458,8 +457,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             var altsAll = new List<List<IAlternative>>();
                             for (int i = 0; i < indexes.Count(); i++)
                             {
-                                if (kv.Fields[indexes[i]].IsFound)
-                                    altsAll.Add(kv.Fields[indexes[i]].Alternatives);
+                                if (record.Fields[indexes[i]].IsFound)
+                                    altsAll.Add(record.Fields[indexes[i]].Alternatives);
                             }
                             if (altsAll.Any())
                             {
@@ -468,7 +467,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                 // and 2 alternatives give 24 combinations.
                                 var combos = GetCombos(altsAll, 0);
                                 bool ok = false;
-                                foreach (var item in combos)
+                                foreach (var combo in combos)
                                 {
                                     // The box starts inverted (left and top at 100, right and
                                     // bottom at 0), so the first alternative sets it. This assumes
@@ -477,12 +476,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     double top = 100;
                                     double right = 0;
                                     double bottom = 0;
-                                    foreach (var item2 in item)
+                                    foreach (var alternative in combo)
                                     {
-                                        left = Math.Min(item2.Line.Left, left);
-                                        top = Math.Min(item2.Line.Top, top);
-                                        right = Math.Max(item2.Line.Right, right);
-                                        bottom = Math.Max(item2.Line.Bottom, bottom);
+                                        left = Math.Min(alternative.Line.Left, left);
+                                        top = Math.Min(alternative.Line.Top, top);
+                                        right = Math.Max(alternative.Line.Right, right);
+                                        bottom = Math.Max(alternative.Line.Bottom, bottom);
                                     }
                                     // DistanceX and DistanceY are percentages of the page, e.g.
                                     // DistanceX 20 allows a spread of 0.2. A combination passes
@@ -498,19 +497,19 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     // The value -1 means no field is spared. It is only set when
                                     // MinFieldsFound is 1, so that one found field can survive a
                                     // failed distance check.
-                                    int leastWeightOk = -1;
+                                    int keptIndex = -1;
                                     if (gr.MinFieldsFound == 1)  // if only one field, statistics, paging offsets etc dictate that they can't be trimmed away
                                     {
                                         for (int i = 0; i < indexes.Count(); i++)
                                         {
-                                            if (kv.Fields[indexes[i]].IsFound)
+                                            if (record.Fields[indexes[i]].IsFound)
                                             {
-                                                // The comparison looks up leastWeightOk through
+                                                // The comparison looks up keptIndex through
                                                 // indexes, so it stays a position within this group,
-                                                // not an index into Fields. Despite the name, the
-                                                // field with the highest weight is the one kept.
-                                                if (leastWeightOk == -1 || Fields[indexes[i]].Weight > Fields[indexes[leastWeightOk]].Weight)
-                                                    leastWeightOk = i;
+                                                // not an index into Fields. The field with the
+                                                // highest weight is the one kept.
+                                                if (keptIndex == -1 || Fields[indexes[i]].Weight > Fields[indexes[keptIndex]].Weight)
+                                                    keptIndex = i;
                                             }
                                         }
                                     }
@@ -519,12 +518,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     // falls below MinConfidence.
                                     for (int i = 0; i < indexes.Count(); i++)
                                     {
-                                        if (kv.Fields[indexes[i]].IsFound && i != leastWeightOk)
+                                        if (record.Fields[indexes[i]].IsFound && i != keptIndex)
                                         {
-                                            kv.Fields[indexes[i]].Alternatives.Clear();
-                                            kv.Fields[indexes[i]].Alternatives = null;
-                                            kv.Fields[indexes[i]].IsFound = false;
-                                            kv.Confidence -= Fields[indexes[i]].Weight;
+                                            record.Fields[indexes[i]].Alternatives.Clear();
+                                            record.Fields[indexes[i]].Alternatives = null;
+                                            record.Fields[indexes[i]].IsFound = false;
+                                            record.Confidence -= Fields[indexes[i]].Weight;
                                         }
                                     }
                                 }

@@ -41,8 +41,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
         public override void LoadDataList()
         {
             // A relative ConnectionString is resolved against the project before any file access.
-            string broot = CEActRouting.Settings.ProjectsCollection.ParseRelativePath(ConnectionString, this.ProjectId);
-            FileInfo file = new FileInfo(broot);
+            string path = CEActRouting.Settings.ProjectsCollection.ParseRelativePath(ConnectionString, this.ProjectId);
+            FileInfo file = new FileInfo(path);
             // Skips reloading when data is already loaded, the file was last written over a minute
             // ago and before the last load, and the connection string is unchanged. Recent writes
             // always force a reload in case the file is still being written.
@@ -58,7 +58,6 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             DictionaryDataList = new List<DictionaryData>();
 
-            string path = broot;
             string[] alldata = null;
             int retryCount = 5;
 

@@ -69,7 +69,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     selectCommand.CommandText = "SELECT TOP 1 * FROM " + this.Prefix + this.Table;
                                 }
                                 adapter.SelectCommand = selectCommand;
-                                DataSet sr = new DataSet();
+                                DataSet preview = new DataSet();
 
                                 if (ct == null)
                                 {
@@ -82,15 +82,15 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     // apart from other errors.
                                     connection.OpenAsync((CancellationToken)ct).Wait();
                                 }
-                                adapter.Fill(sr);
+                                adapter.Fill(preview);
                                 connection.Close();
                                 // Column names come from the result schema, so the captions exist
                                 // even when the table has no rows.
-                                foreach (DataColumn col in sr.Tables[0].Columns)
+                                foreach (DataColumn col in preview.Tables[0].Columns)
                                 {
                                     this.DataListPreviewCaptions.Add(col.ToString());
                                 }
-                                return sr.Tables[0];
+                                return preview.Tables[0];
                             }
                         }
                     }
@@ -114,7 +114,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     selectCommand.CommandText = $"SELECT * FROM {this.Prefix}\"{this.Table}\" WHERE ROWNUM = 1";
                                 }
                                 adapter.SelectCommand = selectCommand;
-                                DataSet sr = new DataSet();
+                                DataSet preview = new DataSet();
 
                                 if (ct == null)
                                 {
@@ -124,13 +124,13 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                 {
                                     connection.OpenAsync((CancellationToken)ct).Wait();
                                 }
-                                adapter.Fill(sr);
+                                adapter.Fill(preview);
                                 connection.Close();
-                                foreach (DataColumn col in sr.Tables[0].Columns)
+                                foreach (DataColumn col in preview.Tables[0].Columns)
                                 {
                                     this.DataListPreviewCaptions.Add(col.ToString());
                                 }
-                                return sr.Tables[0];
+                                return preview.Tables[0];
                             }
                         }
                     }
