@@ -134,7 +134,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
           batch.SelectedDocument = result.Document;
           // When this same locator is already the innermost frame, no second frame is pushed;
           // recursion through other locators is still caught by Enter.
-          using var classificationSession = Active.Value?.ProjectId == projectId && Active.Value?.LocatorId == locatorId ? null : Enter(projectId, locatorId);
+          using var classificationScope = Active.Value?.ProjectId == projectId && Active.Value?.LocatorId == locatorId ? null : Enter(projectId, locatorId);
           script.Document_AfterClassify(new SCDocument(result.Document), scriptCatalog);
           // Cancellation observed during the script discards its output instead of publishing a
           // partial result.

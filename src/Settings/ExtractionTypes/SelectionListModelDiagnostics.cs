@@ -61,7 +61,7 @@ public sealed class SelectionListModelDiagnostics
 
     public void Add(string localPath, SelectionListModelTestResult result)
     {
-        var p = result.Actual.OutputPrediction;
+        var prediction = result.Actual.OutputPrediction;
         // When fusion ran, the pre-fusion prediction is the one checked against the captured
         // model; otherwise the plain prediction is used.
         var original = result.Actual.Fusion?.Original ?? result.Actual.Prediction;
@@ -81,8 +81,8 @@ public sealed class SelectionListModelDiagnostics
         // The full path is stored here only for hashing in WriteZip. It is never written to the
         // archive.
         rows.Add(new Row(Path.GetFullPath(localPath), result.Expected, result.IsLabelled,
-            p.ProcessKey, [.. p.TopThree], p.Score, p.Margin,
-            p.DecisionStatus, result.Actual.ScriptAudit == null ? p.Reason : "SCRIPT_RESULT",
+            prediction.ProcessKey, [.. prediction.TopThree], prediction.Score, prediction.Margin,
+            prediction.DecisionStatus, result.Actual.ScriptAudit == null ? prediction.Reason : "SCRIPT_RESULT",
             original.Diagnostics)
         { Fusion = result.Actual.Fusion,
           ExpectedWorkProcessKey = result.Golden?.ExpectedWorkProcessKey,
@@ -393,8 +393,8 @@ public sealed class SelectionListModelDiagnostics
                         ct.ThrowIfCancellationRequested();
                         foreach (var hit in rows[i].Trace.AdditionalSignals?.Hits
                                      ?? Array.Empty<AdditionalSignalHit>())
-                            foreach (var key2 in hit.ProcessKeys)
-                                Line(writer, ids[i], Label(key2), HashReference(hit.RuleRef),
+                            foreach (var processKey in hit.ProcessKeys)
+                                Line(writer, ids[i], Label(processKey), HashReference(hit.RuleRef),
                                     HashReference(hit.CategoryRef), hit.Page,
                                     hit.Effect is "support" or "oppose" ? hit.Effect : "other",
                                     hit.Weight);

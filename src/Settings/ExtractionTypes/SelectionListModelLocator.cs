@@ -266,7 +266,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             // executionLock is not serialized, so it is null after deserialization;
             // CompareExchange installs a lock object only if none is set yet, so concurrent first
             // callers all end up locking the same object.
-            var ownedLock = new object(); Interlocked.CompareExchange(ref executionLock, ownedLock, null);
+            Interlocked.CompareExchange(ref executionLock, new object(), null);
             lock (executionLock)
             {
                 // Results is cleared before the empty check, so a call with no documents still
@@ -330,17 +330,17 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     var pages = precomputed == null
                         ? ReadPages(document, progress, ct, processId, docProcess, targetText, ignorePageRestrictions)
                         : precomputed.Pages;
-                    var model = precomputed?.Prediction ?? snapshot.Predict(CESelectionListModel.ModelCatalogMatcher.Text(pages),
+                    var prediction = precomputed?.Prediction ?? snapshot.Predict(CESelectionListModel.ModelCatalogMatcher.Text(pages),
                         EnableAutomaticAcceptance, TextProfile(ignorePageRestrictions), PredictionMethod, pages);
-                    var fused = votes == null ? null : ApplyClassifier(snapshot, model, document, votes,
+                    var fused = votes == null ? null : ApplyClassifier(snapshot, prediction, document, votes,
                         precomputed?.TextProfile, precomputed?.Fingerprint);
                     var result = new SelectionListModelLocatorResult
                     {
                         Document = document,
                         FileNameFull = document.OriginalFileName ?? document.StoredFullName,
-                        Prediction = fused?.Combined ?? model,
+                        Prediction = fused?.Combined ?? prediction,
                         Fusion = fused,
-                        ClassLabels = fused?.Combined.ScoreLabels ?? model.ScoreLabels ?? snapshot.Features.Classes,
+                        ClassLabels = fused?.Combined.ScoreLabels ?? prediction.ScoreLabels ?? snapshot.Features.Classes,
                         CatalogId = catalog.CatalogId,
                         CatalogVersion = catalog.CatalogVersion
                     };

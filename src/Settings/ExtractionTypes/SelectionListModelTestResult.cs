@@ -119,9 +119,9 @@ public sealed record SelectionListModelTestResult(SelectionListModelLocatorResul
         var advisory = results.Where(row => row.AdditionalSignalsMode != "disabled").ToArray();
         if (advisory.Length != 0)
             scoreNote += $" Additional signals ({advisory[0].AdditionalSignalsMode}): {advisory.Count(row => row.AdditionalSignalHits > 0)}/{advisory.Length} documents have rule hits.";
-        var scriptChanged = results.Count(r => r.Actual.ScriptAudit is not null);
-        if (scriptChanged > 0)
-            scoreNote += $" After classify script: {scriptChanged} documents, {results.Count(r => r.Actual.ScriptAudit?.ChangedFields.Length > 0)} changed; {results.Count(r => r.Actual.ScriptAudit?.ScriptAcceptance is true)} script AutoMatch decisions (not model certification).";
+        var scriptRuns = results.Count(r => r.Actual.ScriptAudit is not null);
+        if (scriptRuns > 0)
+            scoreNote += $" After classify script: {scriptRuns} documents, {results.Count(r => r.Actual.ScriptAudit?.ChangedFields.Length > 0)} changed; {results.Count(r => r.Actual.ScriptAudit?.ScriptAcceptance is true)} script AutoMatch decisions (not model certification).";
         // Work-process scoring uses rows that carry a work-process label and were not disabled;
         // the second ratio narrows to rows whose main process was correct.
         var withWorkProcess = rows.Where(r => r.HasWorkProcessLabel && r.WorkProcessStatus != "Disabled").ToArray();
