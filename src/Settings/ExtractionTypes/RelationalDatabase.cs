@@ -500,11 +500,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             throw new Exception("Invalid connection string: Password not set");
                         }
                     }
-                    if (true)
+                    using (SqlConnection connection = new SqlConnection(builder.ConnectionString))
                     {
-                        using (SqlConnection connection = new SqlConnection(builder.ConnectionString))
-                        {
-                        }
                     }
                 }
                 if (this.DbType == RelationalDbTypes.Oracle)
@@ -526,11 +523,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             throw new Exception("Invalid connection string: Password not set");
                         }
                     }
-                    if (true)
+                    using (OracleConnection connection = new OracleConnection(builder.ConnectionString + ";CONNECTION TIMEOUT=15"))
                     {
-                        using (OracleConnection connection = new OracleConnection(builder.ConnectionString + ";CONNECTION TIMEOUT=15"))
-                        {
-                        }
                     }
                 }
             }
