@@ -421,7 +421,7 @@ namespace CEActExtraction.Settings
         {
           case RulePasteLogic.NewName:
             DatabasesCollection.AddItemGlobal(StoredDictionary, false);
-            // Add and Create repoint to the stored dictionary's id; Replace keeps the current one.
+            // NewName and NewNumberedName repoint to the stored dictionary's id; Overwrite keeps the current one.
             DictionaryId = StoredDictionary.Id;
             break;
           case RulePasteLogic.NewNumberedName:

@@ -221,8 +221,8 @@ namespace CEActExtraction.Settings
         }
 
         /// <summary>
-        /// Ignore and AddNew register the stored item globally and relink to its Id, which may
-        /// differ from before; Replace overwrites the global item and keeps the current Id. The
+        /// NewName and NewNumberedName register the stored item globally and relink to its Id, which may
+        /// differ from before; Overwrite replaces the global item and keeps the current Id. The
         /// stored item then processes its own children with the same logic.
         /// </summary>
         public virtual void UpdateFromStored(RulePasteLogic logic)

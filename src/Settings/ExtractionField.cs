@@ -221,7 +221,7 @@ namespace CEActExtraction.Settings
         /// Enums are written as their integer values, so renumbering an enum changes the meaning of
         /// saved files. Booleans are written as True or False, and null strings produce empty
         /// elements. TargetType is written through its getter, so a table field is always saved as
-        /// Value.
+        /// Media.
         /// </summary>
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {

@@ -133,8 +133,8 @@ namespace CEActExtraction.Settings
         }
 
         /// <summary>
-        /// Ignore and AddNew add the stored locator globally and relink to its Id; Replace
-        /// overwrites the global locator and keeps the current Id. Nested items are then updated
+        /// NewName and NewNumberedName add the stored locator globally and relink to its Id; Overwrite
+        /// replaces the global locator and keeps the current Id. Nested items are then updated
         /// with the same logic.
         /// </summary>
         public void UpdateFromStored(RulePasteLogic logic)

@@ -99,8 +99,8 @@ namespace CEActExtraction.Settings
       {
         case RulePasteLogic.NewName:
           AddProfileGlobal(StoredProfile, false);
-          // Add and Create repoint this set at the stored profile's id; Replace keeps the current
-          // id.
+          // NewName and NewNumberedName repoint this set at the stored profile's id; Overwrite keeps
+          // the current id.
           SettingsId = StoredProfile.Id;
           break;
         case RulePasteLogic.NewNumberedName:

@@ -248,8 +248,8 @@ namespace CEActExtraction.Settings
         {
             if (StoredLocator != null)
             {
-                // Complete and UpdateReferences add the locator and re-point this field at its
-                // identifier; UpdateData replaces the global entry in place and keeps the current
+                // NewName and NewNumberedName add the locator and re-point this field at its
+                // identifier; Overwrite replaces the global entry in place and keeps the current
                 // identifier.
                 switch (logic)
                 {

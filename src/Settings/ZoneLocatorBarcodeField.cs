@@ -166,8 +166,8 @@ namespace CEActExtraction.Settings
         /// <since>5.1.5</since>
         public override void UpdateFromStored(RulePasteLogic logic)
         {
-            // Complete and UpdateReferences add the profile and re-point this field at it;
-            // UpdateData replaces the global profile and keeps the identifier. Without a stored
+            // NewName and NewNumberedName add the profile and re-point this field at it;
+            // Overwrite replaces the global profile and keeps the identifier. Without a stored
             // profile the field keeps its identifier.
             if (StoredProfile == null) { return; }
             switch (logic)

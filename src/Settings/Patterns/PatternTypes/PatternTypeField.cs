@@ -209,8 +209,8 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
             }
         }
         /// <summary>
-        /// Paste step. With the two Add options the global item is added first, and the id is then
-        /// taken from the stored item, which the add may have given a new id. Replace keeps the
+        /// Paste step. With NewName and NewNumberedName the global item is added first, and the id
+        /// is then taken from the stored item, which the add may have given a new id. Overwrite keeps the
         /// current id. The nested UpdateFromStored call always comes last.
         /// </summary>
         public override void UpdateFromStored(RulePasteLogic logic)

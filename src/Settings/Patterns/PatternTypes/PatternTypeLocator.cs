@@ -169,8 +169,8 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
         }
 
         /// <summary>
-        /// Paste step for the locator. With the two Add options the id is taken from the stored
-        /// locator after it has been added globally, and Replace keeps the current id.
+        /// Paste step for the locator. With NewName and NewNumberedName the id is taken from the
+        /// stored locator after it has been added globally, and Overwrite keeps the current id.
         /// </summary>
         public virtual void UpdateLocatorFromStored(RulePasteLogic logic)
         {
