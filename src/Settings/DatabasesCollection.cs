@@ -76,7 +76,7 @@ namespace CEActExtraction.Settings
 
         private static BaseDataset GetDatabaseSettingsByName(string dbName)
         {
-            return AllItems.FirstOrDefault(p => p.Name.Equals(dbName, StringComparison.InvariantCultureIgnoreCase)) as BaseDataset;
+            return AllItems.FirstOrDefault(p => p.Name.Equals(dbName, StringComparison.InvariantCultureIgnoreCase));
         }
 
         private static BaseDataset GetDatabaseSettings(Guid arg)
@@ -125,11 +125,11 @@ namespace CEActExtraction.Settings
             // Only the three per-kind list properties are walked; AllItems is skipped by its "All"
             // prefix because it is a fresh merged copy, and clearing or filling it would not touch
             // the stored lists.
-            foreach (var listItems in properties.Where(p => !p.Name.StartsWith("All")))
+            foreach (var listProperty in properties.Where(p => !p.Name.StartsWith("All")))
             {
                 var bItemsAdded = false;
 
-                var items = listItems.GetValue(null) as List<BaseDataset>;
+                var items = listProperty.GetValue(null) as List<BaseDataset>;
 
                 // For an external (linked) project the lists are kept so its entries are added
                 // next to the main project's; only the main project starts from empty lists.
@@ -139,7 +139,7 @@ namespace CEActExtraction.Settings
                 }
 
                 Type dbType;
-                var itemsNode = xnMain.SelectSingleNode(string.Format("{0}/{1}", strMainNode, listItems.Name));
+                var itemsNode = xnMain.SelectSingleNode(string.Format("{0}/{1}", strMainNode, listProperty.Name));
                 if (itemsNode != null)
                 {
                     if (itemsNode.ChildNodes.Count > 0)
@@ -162,12 +162,12 @@ namespace CEActExtraction.Settings
                         {
                             bItemsAdded = true;
                             // Find items in Xml
-                            var nodes = xnMain.SelectNodes(string.Format("{0}/{1}/{2}", strMainNode, listItems.Name, dbType.FullName));
+                            var nodes = xnMain.SelectNodes(string.Format("{0}/{1}/{2}", strMainNode, listProperty.Name, dbType.FullName));
                             foreach (XmlNode xnNode in nodes)
                             {
-                                var project = (BaseDataset)Activator.CreateInstance(dbType);
-                                project.ProjectId = projectId;
-                                var item = (BaseDataset)project.LoadFromXml(xnNode, optional);
+                                var dataset = (BaseDataset)Activator.CreateInstance(dbType);
+                                dataset.ProjectId = projectId;
+                                var item = (BaseDataset)dataset.LoadFromXml(xnNode, optional);
 
                                 // First try to delete old settings forced from main project
                                 items.RemoveAll(p => p.Id == item.Id && p.ProjectId == item.ProjectId);
@@ -175,7 +175,7 @@ namespace CEActExtraction.Settings
                                 if (items.Any(p => p.Id.Equals(item.Id)))
                                 {
                                     //Verify if any of the items in collection matches the new id and the new ProjectId
-                                    throw new Exception(string.Format("Conflicting database ids between projects {0}. Please make sure each linked project has unique ids for all their components", project.Name));
+                                    throw new Exception(string.Format("Conflicting database ids between projects {0}. Please make sure each linked project has unique ids for all their components", dataset.Name));
                                 }
 
                                 // An entry from the same project with the same id has just been
@@ -351,11 +351,10 @@ namespace CEActExtraction.Settings
             {
                 if (ct.IsCancellationRequested)
                     break;
-                var items = item.Validate(ct);
-                foreach (var result in items)
+                foreach (var result in item.Validate(ct))
                 {
                     result.ObjectId = item.Id;
-                    result.ObjectTypeString = item.GetType().Name.ToString();
+                    result.ObjectTypeString = item.GetType().Name;
                     result.ObjectName = item.Name;
                     result.ObjectType = CECommon.Interfaces.ValidateResult.ObjectTypes.Database;
                     results.Add(result);
@@ -370,9 +369,9 @@ namespace CEActExtraction.Settings
         {
             // Uses the same "All" prefix rule as loading, so the merged view is never cleared
             // directly.
-            foreach (var listItems in typeof(DatabasesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.StartsWith("All")))
+            foreach (var listProperty in typeof(DatabasesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.StartsWith("All")))
             {
-                var list = listItems.GetValue(null) as List<BaseDataset>;
+                var list = listProperty.GetValue(null) as List<BaseDataset>;
                 list.Clear();
             }
         }

@@ -251,17 +251,17 @@ namespace CEActExtraction.Settings
             // Every public static property except the "All" ones must be a List<BaseLocator>. The
             // element name under "Locators" equals the property name, so renaming a property
             // changes the XML layout and old files stop loading into it.
-            foreach (var item in props.Where(p => !p.Name.StartsWith("All")))
+            foreach (var listProperty in props.Where(p => !p.Name.StartsWith("All")))
             {
-                bool b = false;
-                System.Collections.Generic.List<ExtractionTypes.BaseLocator> l = item.GetValue(null) as System.Collections.Generic.List<ExtractionTypes.BaseLocator>;
+                bool typeResolved = false;
+                System.Collections.Generic.List<ExtractionTypes.BaseLocator> locators = listProperty.GetValue(null) as System.Collections.Generic.List<ExtractionTypes.BaseLocator>;
                 // For the main project each list is emptied first. External (linked) projects add
                 // to what is already loaded, so the main project must be loaded before its linked
                 // projects.
                 if (!isExternalProject)
-                    l.Clear();
-                Type t;
-                var node = xnMain.SelectSingleNode($"{mainNodeName}/{item.Name}");
+                    locators.Clear();
+                Type locatorType;
+                var node = xnMain.SelectSingleNode($"{mainNodeName}/{listProperty.Name}");
                 if (node != null)
                 {
                     if (node.ChildNodes.Count > 0)
@@ -272,40 +272,40 @@ namespace CEActExtraction.Settings
                         // differently are not selected and are silently skipped.
                         if (node.FirstChild.Attributes.Count > 0)
                         {
-                            t = Type.GetType(node.FirstChild.Attributes["AssemblyQualifiedName"].Value);
+                            locatorType = Type.GetType(node.FirstChild.Attributes["AssemblyQualifiedName"].Value);
                         }
                         else
                         {
-                            t = Type.GetType(node.FirstChild.Name);
+                            locatorType = Type.GetType(node.FirstChild.Name);
                         }
 
 
                         // If the type cannot be resolved, the whole list is skipped without error
                         // and stays empty, or keeps what earlier projects loaded.
-                        if (t != null)
+                        if (locatorType != null)
                         {
-                            b = true;
-                            foreach (System.Xml.XmlNode child in xnMain.SelectNodes($"{mainNodeName}/{item.Name}/{t.FullName}"))
+                            typeResolved = true;
+                            foreach (System.Xml.XmlNode child in xnMain.SelectNodes($"{mainNodeName}/{listProperty.Name}/{locatorType.FullName}"))
                             {
-                                ExtractionTypes.BaseLocator temp = (ExtractionTypes.BaseLocator)Activator.CreateInstance(t);
-                                temp.ProjectId = projectId;
-                                var locator = (ExtractionTypes.BaseLocator)temp.LoadFromXml(child, optional);
+                                ExtractionTypes.BaseLocator instance = (ExtractionTypes.BaseLocator)Activator.CreateInstance(locatorType);
+                                instance.ProjectId = projectId;
+                                var locator = (ExtractionTypes.BaseLocator)instance.LoadFromXml(child, optional);
                                 // A locator with the same id from the same project replaces the
                                 // earlier copy, so reloading a project does not duplicate entries.
                                 // A matching id from a different project is a conflict and throws
                                 // below.
-                                l.RemoveAll(p => p.Id == locator.Id && p.ProjectId == locator.ProjectId);
-                                if (l.Any(p => p.Id.Equals(locator.Id)))
+                                locators.RemoveAll(p => p.Id == locator.Id && p.ProjectId == locator.ProjectId);
+                                if (locators.Any(p => p.Id.Equals(locator.Id)))
                                 {
-                                    throw new Exception($"Conflicting locator ids between projects {temp.Name}. Please make sure each linked project has unique ids for all their components");
+                                    throw new Exception($"Conflicting locator ids between projects {instance.Name}. Please make sure each linked project has unique ids for all their components");
                                 }
-                                l.Add(locator);
+                                locators.Add(locator);
                             }
                         }
                     }
                     // Throws only when a type was resolved but the list ended up empty. The
                     // non-short-circuit & evaluates both sides, with no effect beyond that.
-                    if (!l.Any() & b)
+                    if (!locators.Any() & typeResolved)
                     {
                         throw new Exception(mainNodeName + " list was not filled correctly");
                     }
@@ -342,60 +342,60 @@ namespace CEActExtraction.Settings
         {
             // Lists are searched in a fixed order and the first match wins. Ids are kept unique
             // across projects by the check in LoadFromXml.
-            ExtractionTypes.BaseLocator temp = FormatLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            ExtractionTypes.BaseLocator locator = FormatLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = BarcodeLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = BarcodeLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = TableLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = TableLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = MailHeaderLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = MailHeaderLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = ZoneLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = ZoneLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = DatabaseLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = DatabaseLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = ScriptLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = ScriptLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = ComboLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = ComboLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = TrainableLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = TrainableLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = InvoiceLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = InvoiceLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = FunctionFileLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = FunctionFileLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = ClassLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = ClassLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = NlpLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = NlpLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = PersonLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = PersonLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if(temp == null)
-                temp = SignatureLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if(locator == null)
+                locator = SignatureLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = SelectionListLocators.FirstOrDefault(p => p.Id.Equals(locId));
+            if (locator == null)
+                locator = SelectionListLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-			if (temp == null)
-				temp = SelectionListModelLocators.FirstOrDefault(p => p.Id.Equals(locId));
+			if (locator == null)
+				locator = SelectionListModelLocators.FirstOrDefault(p => p.Id.Equals(locId));
 
-            if (temp == null)
-                temp = OnnxClassifierLocators.FirstOrDefault(p => p.Id == locId);
+            if (locator == null)
+                locator = OnnxClassifierLocators.FirstOrDefault(p => p.Id == locId);
 
-			return temp;
+			return locator;
         }
 
         /// <summary>
@@ -494,12 +494,12 @@ namespace CEActExtraction.Settings
                     // "Total1"; if that is also taken, it becomes "Total2". The counter keeps
                     // rising across tries, and the suffix is always added to the original name.
                     int i = 1;
-                    string temp = item.Name;
-                    while (itemCollection.Any(p => p.Name.Equals(temp, StringComparison.OrdinalIgnoreCase)))
+                    string newName = item.Name;
+                    while (itemCollection.Any(p => p.Name.Equals(newName, StringComparison.OrdinalIgnoreCase)))
                     {
-                        temp = item.Name + (i++).ToString();
+                        newName = item.Name + (i++).ToString();
                     }
-                    item.Name = temp;
+                    item.Name = newName;
                     itemCollection.Add(item);
                     CECommon.Global.UpdatedStoredIds.Add(oldId, item.Id);
 
@@ -647,7 +647,7 @@ namespace CEActExtraction.Settings
                 foreach (var vr in item.Validate())
                 {
                     vr.ObjectId = item.Id;
-                    vr.ObjectTypeString = item.GetType().Name.ToString();
+                    vr.ObjectTypeString = item.GetType().Name;
                     vr.ObjectName = item.Name;
                     vr.ObjectType = ValidateResult.ObjectTypes.Locator;
                     result.Add(vr);
@@ -693,13 +693,13 @@ namespace CEActExtraction.Settings
 
         private static ILocator RecognitionSettings_GetClassLocator(Guid arg)
         {
-            var t= GetItem(arg);
+            var locator= GetItem(arg);
 
             // Only locators that implement IClassificationLocator are returned. For any other kind
             // this gives null, even when the id exists.
-            if(t is IClassificationLocator)
+            if(locator is IClassificationLocator)
             {
-                return (IClassificationLocator)t;
+                return locator;
             }
             return null;
         }
@@ -727,19 +727,19 @@ namespace CEActExtraction.Settings
         {
             // Here names are compared across all kinds with invariant culture, unlike the ordinal
             // per-kind check on import. The first match in AllItems order wins.
-            var temp = AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
-            return (temp == null ? null : CECommon.ObjectCopier.Clone(temp));
+            var locator = AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
+            return (locator == null ? null : CECommon.ObjectCopier.Clone(locator));
         }
 
         public static void ClearCollections()
         {
             // Empties every per-kind list through the same property convention LoadFromXml uses.
             // Ids already recorded in UpdatedStoredIds are kept.
-            foreach (var item in typeof(LocatorsCollection)
+            foreach (var listProperty in typeof(LocatorsCollection)
                     .GetProperties(BindingFlags.Public | BindingFlags.Static)
                     .Where(p => !p.Name.StartsWith("All")))
             {
-                (item.GetValue(null) as System.Collections.Generic.List<ExtractionTypes.BaseLocator>).Clear();
+                (listProperty.GetValue(null) as System.Collections.Generic.List<ExtractionTypes.BaseLocator>).Clear();
             }
         }
     }

@@ -36,17 +36,17 @@ namespace CEActExtraction.Settings
             // Each public static property of LocatorsCollection is taken as one locator list; the
             // XML element under "Locators" must carry the same name as the property.
             PropertyInfo[] lstProperties = typeof(LocatorsCollection).GetProperties(BindingFlags.Static | BindingFlags.Public);
-            string locatorName = "Locators";
+            string mainNodeName = "Locators";
             // Properties starting with "All" are skipped, so aggregate views are never cleared or
             // loaded here.
             foreach (PropertyInfo piLocatorList in lstProperties.Where(p => !p.Name.StartsWith("All")))
             {
                 bool bIsLocatorInSettings = false;
-                List<BaseLocator> locatorNew = piLocatorList.GetValue(null, null) as List<BaseLocator>;
+                List<BaseLocator> locators = piLocatorList.GetValue(null, null) as List<BaseLocator>;
                 // The static list is emptied even when the XML has no element for it, so a load
                 // always replaces previous contents.
-                locatorNew.Clear();
-                XmlNode xnLocatorList = xnMain.SelectSingleNode(string.Format("{0}/{1}", locatorName, piLocatorList.Name));
+                locators.Clear();
+                XmlNode xnLocatorList = xnMain.SelectSingleNode(string.Format("{0}/{1}", mainNodeName, piLocatorList.Name));
                 if (xnLocatorList != null)
                 {
                     if (xnLocatorList.ChildNodes.Count > 0)
@@ -59,23 +59,23 @@ namespace CEActExtraction.Settings
                         if (type != null)
                         {
                             bIsLocatorInSettings = true;
-                            foreach (XmlNode xnProfile in xnMain.SelectNodes(string.Format("{0}/{1}/{2}", locatorName, piLocatorList.Name, type.FullName)))
+                            foreach (XmlNode xnLocator in xnMain.SelectNodes(string.Format("{0}/{1}/{2}", mainNodeName, piLocatorList.Name, type.FullName)))
                             {
-                                BaseLocator Settings = (BaseLocator)Activator.CreateInstance(type);
-                                // A profile whose Id is already in the list is dropped, so
+                                BaseLocator locator = (BaseLocator)Activator.CreateInstance(type);
+                                // A locator whose Id is already in the list is dropped, so
                                 // duplicate Ids keep the first occurrence.
-                                if (!locatorNew.Any(p => p.Id.Equals(Settings.LoadFromXml(xnProfile, false).Id)))
+                                if (!locators.Any(p => p.Id.Equals(locator.LoadFromXml(xnLocator, false).Id)))
                                 {
-                                    locatorNew.Add((BaseLocator)Settings.LoadFromXml(xnProfile, false));
+                                    locators.Add((BaseLocator)locator.LoadFromXml(xnLocator, false));
                                 }
                             }
                         }
                     }
                     // Non-short-circuit "&" evaluates both sides; the result equals "&&" here.
                     // Throws only when a type was resolved yet no entry was added.
-                    if (!locatorNew.Any() & bIsLocatorInSettings)
+                    if (!locators.Any() & bIsLocatorInSettings)
                     {
-                        throw new Exception(locatorName + " list was not filled correctly");
+                        throw new Exception(mainNodeName + " list was not filled correctly");
                     }
                 }
             }
