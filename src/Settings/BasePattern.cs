@@ -187,9 +187,9 @@ namespace CEActExtraction.Settings
 
         foreach (var x in Patterns)
         {
-          String ss = x.IsValidRecursiveString;
-          if (ss.Equals("Valid") == false)
-            return ss;
+          String childResult = x.IsValidRecursiveString;
+          if (childResult.Equals("Valid") == false)
+            return childResult;
         }
 
         return "Valid";
@@ -249,8 +249,7 @@ namespace CEActExtraction.Settings
 
         case MatchLogic.MATCH:
           //check the regex
-          bool val = PatternTypeObject.IsMatch(info, bReturn, PatternTypeString, MatchObjectType, MatchComparator, MatchObject, Dictionary, progress, ct, projectId, docProcess, ignorePageRestrictions);
-          return val;
+          return PatternTypeObject.IsMatch(info, bReturn, PatternTypeString, MatchObjectType, MatchComparator, MatchObject, Dictionary, progress, ct, projectId, docProcess, ignorePageRestrictions);
 
         default:
           throw new Exception("Unknown MatchLogic: " + MatchLogic.ToString());

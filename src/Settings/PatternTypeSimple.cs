@@ -128,26 +128,26 @@ namespace CEActExtraction.Settings
         /// </summary>
         protected string HandleMatchComparatorRegex(string line, MatchComparators matchComparator)
         {
-            string newline = "";
+            string pattern = "";
             switch (matchComparator)
             {
                 case MatchComparators.Contains:
-                    newline = line;
+                    pattern = line;
                     break;
                 case MatchComparators.EndsWith:
                     // $ also matches just before a trailing newline, unlike \z.
-                    newline = "(?:" + line + ")$";
+                    pattern = "(?:" + line + ")$";
                     break;
                 case MatchComparators.Equals:
-                    newline = @"\A(?:" + line + @")\z";
+                    pattern = @"\A(?:" + line + @")\z";
                     break;
                 case MatchComparators.StartsWith:
-                    newline = @"\A(?:" + line + ")";
+                    pattern = @"\A(?:" + line + ")";
                     break;
                 default:
                     throw new Exception("Unknown MatchComparator : " + matchComparator.ToString());
             }
-            return newline;
+            return pattern;
         }
 
         public virtual XmlElement SaveToXml(XmlDocument xml)

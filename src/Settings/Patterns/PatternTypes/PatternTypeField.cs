@@ -79,12 +79,12 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
             if (wd.ExtractionResults != null)
             {
                 // Field names are compared case-insensitively.
-                CECommon.Interfaces.IExtractionResult er = wd.ExtractionResults.Results.FirstOrDefault(p => p.ExtractionField.Name.ToLower().Equals(ExtractionFieldName.ToLower()));
-                CECommon.Interfaces.IExtractionResult newer = er;
+                CECommon.Interfaces.IExtractionResult extractionResult = wd.ExtractionResults.Results.FirstOrDefault(p => p.ExtractionField.Name.ToLower().Equals(ExtractionFieldName.ToLower()));
+                CECommon.Interfaces.IExtractionResult formattedResult = extractionResult;
 
-                if (er != null)
+                if (extractionResult != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(er.Value))
+                    if (!string.IsNullOrWhiteSpace(extractionResult.Value))
                     {
                         if (this.Formatter != null)
                         {
@@ -93,8 +93,8 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
                                 // The formatter works on a clone so that the stored extraction
                                 // result stays unchanged. If formatting throws, the result is no
                                 // match rather than an error.
-                                newer = ObjectCopier.Clone(er); //Make clone because of format it would otherwise change this one
-                                this.Formatter.Execute(wd, newer, 0, progress, ct, SrcApplications.CETypeExtraction);
+                                formattedResult = ObjectCopier.Clone(extractionResult); //Make clone because of format it would otherwise change this one
+                                this.Formatter.Execute(wd, formattedResult, 0, progress, ct, SrcApplications.CETypeExtraction);
                             }
                             catch (Exception) { return false; }
                         }
@@ -103,7 +103,7 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
                         // match.
                         if (this.ValidationRule != null)
                         {
-                            return this.ValidationRule.Execute(wd, newer, 0, progress, ct, SrcApplications.CETypeExtraction, docProcess).IsValidAll;
+                            return this.ValidationRule.Execute(wd, formattedResult, 0, progress, ct, SrcApplications.CETypeExtraction, docProcess).IsValidAll;
                         }
                     }
                     else { return false; } //Extraction field empty so no match

@@ -48,18 +48,18 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
         /// An empty criteria means that every file is included.
         /// </summary>
         public string FileCriteria { get { if (string.IsNullOrEmpty(fileCriteria)) { return ".*"; } return fileCriteria; } set { fileCriteria = value; } }
-        public BaseLocator Locator { get { Guid g = this.locatorId; if (g.Equals(default)) { return null; } return LocatorsCollection.GetItem(this.locatorId); } set { if (value is null) { this.locatorId = default; return; } this.locatorId = value.Id; } }
+        public BaseLocator Locator { get { if (this.locatorId.Equals(default)) { return null; } return LocatorsCollection.GetItem(this.locatorId); } set { if (value is null) { this.locatorId = default; return; } this.locatorId = value.Id; } }
 
         public override bool IsMatch(IImportInfo info, bool bReturn, string patternTypeString, MatchObjectTypes matchObjectType, MatchComparators matchComparator, string matchObject, Dictionary dict, IProgress<ProgressMessage> progress, CancellationToken ct, Guid projectId, IDocumentProcess docProcess, bool ignorePageRestrictions = false)
         {
             // The locator stops at its first hit only when the match object is the catch-all ".*",
             // because any hit then satisfies it; otherwise all hits are collected and tested.
             bool bStopOnFirst = matchObject.Equals(".*"); //Because of performance we search for all matches by default, only when the default (first match) is used we quit on the first match.
-            var ali = IsLocatorMatch(info, progress, ct, ignorePageRestrictions, docProcess, bStopOnFirst);
-            var alternative = ali != null ? ali.FirstOrDefault(alt => MatchString(alt.Value, matchObjectType, matchComparator, matchObject, dict)) : null;
+            var alternatives = RunLocator(info, progress, ct, ignorePageRestrictions, docProcess, bStopOnFirst);
+            var alternative = alternatives != null ? alternatives.FirstOrDefault(alt => MatchString(alt.Value, matchObjectType, matchComparator, matchObject, dict)) : null;
             // The matching value is recorded, or the first hit when nothing matched, so the record
             // can show a locator hit even when the condition itself failed.
-            StoreRuleLocatorPatternMatch(info, alternative?.Value ?? ali?.FirstOrDefault()?.Value);
+            StoreRuleLocatorPatternMatch(info, alternative?.Value ?? alternatives?.FirstOrDefault()?.Value);
             return alternative != null;
         }
 
@@ -69,7 +69,7 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
         /// trimmed non-empty body lines, then either the files or the bare file names. When the
         /// target is FileNames, the full original paths are passed.
         /// </summary>
-        private List<IAlternative> IsLocatorMatch(IImportInfo iinfo, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions, IDocumentProcess docProcess, bool isStopOnFirst)
+        private List<IAlternative> RunLocator(IImportInfo iinfo, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions, IDocumentProcess docProcess, bool isStopOnFirst)
         {
             List<IAlternative> alternatives = null;
             switch (this.TargetType)
@@ -90,15 +90,15 @@ namespace CEActExtraction.Settings.Patterns.PatternTypes
                     alternatives = this.Locator.Execute(null, iinfo.Children, 0, progress, ct, ignorePageRestrictions, FileCriteria, docProcess, isStopOnFirst);
                     break;
                 case TargetTypes.BodySubjectFiles:
-                    List<string> data1 = new List<string>() { iinfo.Subject };
-                    data1.AddRange(iinfo.Body.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-                    alternatives = this.Locator.Execute(data1, iinfo.Children, 0, progress, ct, ignorePageRestrictions, FileCriteria, docProcess, isStopOnFirst);
+                    List<string> subjectAndBody = new List<string>() { iinfo.Subject };
+                    subjectAndBody.AddRange(iinfo.Body.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                    alternatives = this.Locator.Execute(subjectAndBody, iinfo.Children, 0, progress, ct, ignorePageRestrictions, FileCriteria, docProcess, isStopOnFirst);
                     break;
                 case TargetTypes.BodySubjectFileNames:
-                    List<string> data2 = new List<string>() { iinfo.Subject };
-                    data2.AddRange(iinfo.Body.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-                    data2.AddRange(iinfo.Children.Select(p => System.IO.Path.GetFileName(p.OriginalFileName)).ToList());
-                    alternatives = this.Locator.Execute(data2, null, 0, progress, ct, ignorePageRestrictions, FileCriteria, docProcess, isStopOnFirst);
+                    List<string> subjectBodyAndFileNames = new List<string>() { iinfo.Subject };
+                    subjectBodyAndFileNames.AddRange(iinfo.Body.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                    subjectBodyAndFileNames.AddRange(iinfo.Children.Select(p => System.IO.Path.GetFileName(p.OriginalFileName)).ToList());
+                    alternatives = this.Locator.Execute(subjectBodyAndFileNames, null, 0, progress, ct, ignorePageRestrictions, FileCriteria, docProcess, isStopOnFirst);
                     break;
                 default:
                     throw new Exception("Unknown locator target type: " + this.TargetType.ToString());
