@@ -44,18 +44,18 @@ namespace CEActExtraction.Settings
             {
                 // Setting a value collapses the result to a single alternative, keeping the first
                 // one's other state when it exists.
-                var firstorDefault = Alternatives.FirstOrDefault();
+                var alternative = Alternatives.FirstOrDefault();
                 Alternatives.Clear();
-                if (firstorDefault != null)
+                if (alternative != null)
                 {
-                    firstorDefault.Value = value;
+                    alternative.Value = value;
                 }
                 else
                 {
-                    firstorDefault = new Alternative { Value = value };
+                    alternative = new Alternative { Value = value };
                 }
 
-                Alternatives.Add(firstorDefault);
+                Alternatives.Add(alternative);
             }
         }
 

@@ -167,7 +167,7 @@ namespace CEActExtraction.Settings
         /// </summary>
         public List<IExtractionField> LoadAllExtractionFields()
         {
-            var fieldsDict = new List<IExtractionField>();
+            var allFields = new List<IExtractionField>();
 
             var currParent = ParentProfile;
             // Stops only when ParentProfile returns null, so a cycle in the parent chain would
@@ -178,9 +178,9 @@ namespace CEActExtraction.Settings
                 // repeated name, and the nearer parent is visited before farther ones.
                 for (var i = currParent.ExtractionFields.Count - 1; i >= 0; i--)
                 {
-                    if (!fieldsDict.Any(p => p.Name.Equals(currParent.ExtractionFields[i].Name, StringComparison.InvariantCultureIgnoreCase)))
+                    if (!allFields.Any(p => p.Name.Equals(currParent.ExtractionFields[i].Name, StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        fieldsDict.Add(currParent.ExtractionFields[i]);
+                        allFields.Add(currParent.ExtractionFields[i]);
                     }
                 }
 
@@ -190,10 +190,10 @@ namespace CEActExtraction.Settings
             var removeExtractionFields = new List<IExtractionField>();
             foreach (var field in ExtractionFields)
             {
-                var orDefault = fieldsDict.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
+                var inheritedField = allFields.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
                 // Own fields identical to the inherited field are removed from ExtractionFields
                 // permanently, not only from the result.
-                if (orDefault != null && orDefault.CompareField(field))
+                if (inheritedField != null && inheritedField.CompareField(field))
                 {
                     removeExtractionFields.Add(field);
                 }
@@ -203,21 +203,21 @@ namespace CEActExtraction.Settings
 
             foreach (var field in ExtractionFields)
             {
-                var orDefault = fieldsDict.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
-                if (orDefault != null)
+                var inheritedField = allFields.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
+                if (inheritedField != null)
                 {
                     // Swapping removes the inherited entry and appends the own field, so
                     // overridden fields move to the end of the list.
-                    fieldsDict.Remove(orDefault);
-                    fieldsDict.Add(field);
+                    allFields.Remove(inheritedField);
+                    allFields.Add(field);
                 }
                 else
                 {
-                    fieldsDict.Add(field);
+                    allFields.Add(field);
                 }
             }
 
-            return fieldsDict;
+            return allFields;
         }
         public string StoredScript { get; set; }
 
@@ -320,15 +320,15 @@ namespace CEActExtraction.Settings
 
         public override void ReplaceLocatorId(Guid oldId, Guid newId)
         {
-            foreach (IExtractionField t in ExtractionFields)
+            foreach (IExtractionField field in ExtractionFields)
             {
-                if (t.LocatorId == oldId)
+                if (field.LocatorId == oldId)
                 {
                     // The locator field id is saved and restored around the LocatorId change so
                     // the field keeps the same locator field.
-                    var locFieldId = ((ExtractionField)t).LocatorFieldId;
-                    t.LocatorId = newId;
-                    ((ExtractionField)t).LocatorFieldId = locFieldId;
+                    var locFieldId = ((ExtractionField)field).LocatorFieldId;
+                    field.LocatorId = newId;
+                    ((ExtractionField)field).LocatorFieldId = locFieldId;
                 }
             }
         }

@@ -43,30 +43,30 @@ namespace CEActExtraction.Settings.Databases
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
             XmlElement xn = xml.CreateElement("LocalDatabaseField");
-            XmlElement xnName = xml.CreateElement("Name");
-            xnName.InnerText = Name;
-            xn.AppendChild(xnName);
-            xnName = xml.CreateElement("IsFuzzySearch");
-            xnName.InnerText = IsFuzzySearch.ToString();
-            xn.AppendChild(xnName);
-            xnName = xml.CreateElement("IsIgnoreCase");
-            xnName.InnerText = IsIgnoreCase.ToString();
-            xn.AppendChild(xnName);
-            xnName = xml.CreateElement("IsIgnoreSpaces");
-            xnName.InnerText = IsIgnoreSpaces.ToString();
-            xn.AppendChild(xnName);
+            XmlElement xnNode = xml.CreateElement("Name");
+            xnNode.InnerText = Name;
+            xn.AppendChild(xnNode);
+            xnNode = xml.CreateElement("IsFuzzySearch");
+            xnNode.InnerText = IsFuzzySearch.ToString();
+            xn.AppendChild(xnNode);
+            xnNode = xml.CreateElement("IsIgnoreCase");
+            xnNode.InnerText = IsIgnoreCase.ToString();
+            xn.AppendChild(xnNode);
+            xnNode = xml.CreateElement("IsIgnoreSpaces");
+            xnNode.InnerText = IsIgnoreSpaces.ToString();
+            xn.AppendChild(xnNode);
 
-            xnName = xml.CreateElement("IgnoreChars");
-            xnName.InnerText = IgnoreChars;
-            xn.AppendChild(xnName);
+            xnNode = xml.CreateElement("IgnoreChars");
+            xnNode.InnerText = IgnoreChars;
+            xn.AppendChild(xnNode);
 
             // Each pair is stored as key|value, and pairs are joined by ||. For example,
             // {("O","0"), ("l","1")} is saved as "O|0||l|1". Keys and values must not contain '|',
             // because loading splits on it.
-            xnName = xml.CreateElement("Substitutions");
-            xnName.InnerText = string.Join("||",
+            xnNode = xml.CreateElement("Substitutions");
+            xnNode.InnerText = string.Join("||",
                 Substitutions.Select(p => p.Key + "|" + p.Value));
-            xn.AppendChild(xnName);
+            xn.AppendChild(xnNode);
 
 
             return xn;
