@@ -803,8 +803,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         if (StoredDatabases[0] != null)
                         {
                             // The second argument differs between paste modes: false here, true
-                            // for KeepExisting. In both cases the stored dictionary's Id is linked
-                            // afterwards.
+                            // for NewNumberedName. In both cases the stored dictionary's Id is
+                            // linked afterwards.
                             DatabasesCollection.AddItemGlobal(StoredDatabases[0], false);
                             ExclusionsDictionaryId = StoredDatabases[0].Id;
                         }

@@ -529,9 +529,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
             }
         }
         /// <summary>
-        /// New and Copy add each stored dataset globally and then repoint every pattern and anchor
-        /// whose DictionaryId matched the dataset's Id before the add; Replace overwrites existing
-        /// items and keeps Ids.
+        /// NewName and NewNumberedName add each stored dataset globally and then repoint every
+        /// pattern and anchor whose DictionaryId matched the dataset's Id before the add; Overwrite
+        /// overwrites existing items and keeps Ids.
         /// </summary>
         public virtual void UpdateFromStored(RulePasteLogic logic)
         {
@@ -589,7 +589,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     case RulePasteLogic.NewName:
                         ValidationRuleAddItemGlobal(StoredValidationRule, false);
                         // The Id is set after adding because the add may give the rule a new Id;
-                        // in Replace it stays unchanged.
+                        // in Overwrite it stays unchanged.
                         ValidationRuleId = StoredValidationRule.Id;
                         break;
                     case RulePasteLogic.NewNumberedName:

@@ -421,7 +421,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
 			switch (logic)
 			{
-				// For both "use existing" and "always new", the id is repointed to
+				// For both NewName and NewNumberedName, the id is repointed to
 				// StoredProfile.Id after the handler runs. The flag passed tells the handler
 				// whether to force a new profile.
 				case RulePasteLogic.NewName:

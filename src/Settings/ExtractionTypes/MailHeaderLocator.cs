@@ -862,9 +862,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 field.UpdateFromStored(logic);
             }
 
-            // New and CopyNew add the stored rules to the global collection and relink to their
-            // ids; a rule that was unset stays unset. Overwrite replaces the existing entries in
-            // place and keeps the ids.
+            // NewName and NewNumberedName add the stored rules to the global collection and
+            // relink to their ids; a rule that was unset stays unset. Overwrite replaces the
+            // existing entries in place and keeps the ids.
             switch (logic)
             {
                 case RulePasteLogic.NewName:
