@@ -202,8 +202,8 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             {
                                 continue;
                             }
-                            bool alreadyHtml = false;
-                            if (LocatorOcrType != LocatorOcrTypes.OcrExisting && !alreadyHtml)
+                            bool handled = false;
+                            if (LocatorOcrType != LocatorOcrTypes.OcrExisting && !handled)
                             {
                                 // OCR is started only when the first medium has no result for this
                                 // profile. Inside, each medium is filled separately, so media that
@@ -259,7 +259,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                 {
                                     throw;
                                 }
-                                alreadyHtml = true;
+                                handled = true;
                             }
                         }
                     }
@@ -320,7 +320,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 // other places in the document.
                 foreach (var item in result.Where(p=>p.Confidence > 50))
                 {
-                    List<string> prefixes = new List<string>();
+                    List<string> searchPatterns = new List<string>();
                     var values = item.Value.Replace(".", "").Replace(",", "").Split(new string[] { "," },StringSplitOptions.RemoveEmptyEntries);
                     foreach (var name in values)
                     {
@@ -339,7 +339,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         }
                         if (!string.IsNullOrEmpty(surname))
                         {
-                            prefixes.Add(surname);
+                            searchPatterns.Add(surname);
                         }
                         if (!string.IsNullOrEmpty(firstname))
                         {
@@ -349,27 +349,27 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             // add only the lone names that qualify.
                             if (surname.Length + firstname.Length >= 5)
                             {
-                                prefixes.Add(surname + " " + firstname);
-                                prefixes.Add(firstname + " " + surname);
-                                prefixes.Add(surname[0] + " " + firstname);
-                                prefixes.Add(surname[0].ToString().ToLower() + " " + firstname.ToLower() + " @");
-                                prefixes.Add(surname.ToLower() + firstname.ToLower() + " (?=@)");
+                                searchPatterns.Add(surname + " " + firstname);
+                                searchPatterns.Add(firstname + " " + surname);
+                                searchPatterns.Add(surname[0] + " " + firstname);
+                                searchPatterns.Add(surname[0].ToString().ToLower() + " " + firstname.ToLower() + " @");
+                                searchPatterns.Add(surname.ToLower() + firstname.ToLower() + " (?=@)");
                             }
                             if (surname.Length >= 4)
                             {
-                                prefixes.Add(surname);
+                                searchPatterns.Add(surname);
                             }
                             if (firstname.Length >= 4)
                             {
-                                prefixes.Add(firstname);
+                                searchPatterns.Add(firstname);
                             }
                         }
                     }
-                    if (prefixes.Any())
+                    if (searchPatterns.Any())
                     {
                         // A single locator is reused for every item, so every pattern option is
                         // set again before each run.
-                        nameLocator.Patterns[0].SearchPattern = string.Join("|", prefixes);
+                        nameLocator.Patterns[0].SearchPattern = string.Join("|", searchPatterns);
                         nameLocator.Patterns[0].IgnoreCase = false;
                         nameLocator.Patterns[0].IgnoreChars = ",.";
                         nameLocator.Patterns[0].IgnoreSpaces = false;
@@ -425,7 +425,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             var line = new OcrLine() { PageIndex = page.PageIndex };
             int position = 0;
-            double previousLeft = 0;
+            double previousRight = 0;
             foreach (var word in page.Words)
             {
                 if (position >= entity.Start - 1)
@@ -435,17 +435,17 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         // A word further left than the previous word's right edge means the text
                         // wrapped to a new line. The current line is then closed as its own
                         // alternative, and a new one starts with that word.
-                        if (word.Left >= previousLeft)
+                        if (word.Left >= previousRight)
                         {
                             // In enhance mode, words ending in "." are kept only when they look
                             // like initials: two characters such as "J.", or four characters with
                             // "." at index 1, such as "J.K.". Other dotted words, such as sentence
                             // ends, are left out.
                             if (!IsEnhanceModelResult || (word.Text.Length == 2 && word.Text.EndsWith('.')) || !word.Text.EndsWith('.') ||
-                                (word.Text.Length == 4 && word.Text.EndsWith('.') && word.Text[1].ToString() == "."))
+                                (word.Text.Length == 4 && word.Text.EndsWith('.') && word.Text[1] == '.'))
                             {
                                 line.Words.Add(word);
-                                previousLeft = word.Right;
+                                previousRight = word.Right;
                             }
                         }
                         else
@@ -457,10 +457,10 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             alt = new CECommon.Structures.Alternative() { PageIndex = page.PageIndex };
                             line = new OcrLine() { PageIndex = page.PageIndex };
                             if (!IsEnhanceModelResult || (word.Text.Length == 2 && word.Text.EndsWith('.')) || !word.Text.EndsWith('.') ||
-                                (word.Text.Length == 4 && word.Text.EndsWith('.') && word.Text[1].ToString() == "."))
+                                (word.Text.Length == 4 && word.Text.EndsWith('.') && word.Text[1] == '.'))
                             {
                                 line.Words.Add(word);
-                                previousLeft = word.Right;
+                                previousRight = word.Right;
                             }
                         }
                     }
@@ -651,32 +651,32 @@ namespace CEActExtraction.Settings.ExtractionTypes
             var sortedAlternatives = alts.OrderBy(p => p.MediaIndex).ThenBy(p => p.PageIndex).ThenBy(p => p.Line.Top).ThenBy(p => p.Line.Left).ToList();
             if (sortedAlternatives.Any())
             {
-                var tempalts = new List<IAlternative>();
+                var zoneAlternatives = new List<IAlternative>();
 
-                tempalts.Add(sortedAlternatives[0]);
+                zoneAlternatives.Add(sortedAlternatives[0]);
                 var right = sortedAlternatives[0].Line.Right;
                 for (int i = 1; i < sortedAlternatives.Count(); i++)
                 {
-                    var last = tempalts.Last();
+                    var last = zoneAlternatives.Last();
                     if (last.MediaIndex == sortedAlternatives[i].MediaIndex &&
                         last.PageIndex == sortedAlternatives[i].PageIndex &&
                         last.Line.Top == sortedAlternatives[i].Line.Top &&
                         right >= sortedAlternatives[i].Line.Left)
                     {
-                        tempalts.Add(sortedAlternatives[i]);
+                        zoneAlternatives.Add(sortedAlternatives[i]);
                         right = Math.Max(right, sortedAlternatives[i].Line.Right);
                     }
                     else
                     {
-                        result.Add(docProcess.MergeAlternatives(tempalts, new List<string>()));
-                        tempalts.Clear();
-                        tempalts.Add(sortedAlternatives[i]);
+                        result.Add(docProcess.MergeAlternatives(zoneAlternatives, new List<string>()));
+                        zoneAlternatives.Clear();
+                        zoneAlternatives.Add(sortedAlternatives[i]);
                         right = sortedAlternatives[i].Line.Right;
                     }
                 }
-                if (tempalts.Any())
+                if (zoneAlternatives.Any())
                 {
-                    result.Add(docProcess.MergeAlternatives(tempalts, new List<string>()));
+                    result.Add(docProcess.MergeAlternatives(zoneAlternatives, new List<string>()));
                 }
             }
             return result;

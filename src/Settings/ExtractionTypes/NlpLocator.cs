@@ -104,7 +104,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 	{
 		progress.Report(new ProgressMessage("Executing Nlp locator: " + Name, processId, ProgressTypes.Info));
 		string regionBefore = Region.SearchablePages;
-		string regionBefore2 = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages;
+		string ocrRegionBefore = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages;
 		if (ignorePageRestrictions)
 		{
 			// "1-N" widens the search to every page for this run.
@@ -133,7 +133,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 							{
 								// A result with an empty profile id marks text taken from the PDF
 								// itself, not from OCR.
-								OcrResult ocrResult = doc.Media[0].OcrResults.FirstOrDefault((OcrResult p) => p.ProfileId.Equals(default(Guid)));
+								OcrResult ocrResult = doc.Media[0].OcrResults.FirstOrDefault(p => p.ProfileId.Equals(default(Guid)));
 								if (Global.ExecutingAssembly != ExecutingAssembly.DocumentWorker && ocrResult == null && new PdfReader().IsPdfImageAndText(doc.StoredFullName))
 								{
 									ocrResult = new PdfReader().ExtractWords(doc.StoredFullName, !doc.Media[0].IsGenerated);
@@ -162,11 +162,11 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 						{
 							// OCR runs only when no result exists yet for this OCR profile, so
 							// earlier results are reused.
-							if (!doc.Media[0].OcrResults.Any((OcrResult p) => p.ProfileId.Equals(OcrSettingsId)))
+							if (!doc.Media[0].OcrResults.Any(p => p.ProfileId.Equals(OcrSettingsId)))
 							{
 								foreach (Medium medium in doc.Media)
 								{
-									if (medium.OcrResults.FirstOrDefault((OcrResult p) => p.ProfileId.Equals(OcrSettingsId)) == null)
+									if (medium.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(OcrSettingsId)) == null)
 									{
 										List<OcrResult> ocrResults = new Recognizer(progress, processId, ct).PerformOcr(doc.StoredFullName, OcrSettings as OcrSettings, null, docProcess, doc, true);
 										medium.OcrResults.AddRange(ocrResults);
@@ -190,7 +190,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 							// runs from starting it again.
 							if (!Global.IsSpacyInitialized)
 							{
-								Task.Run(async delegate
+								Task.Run(async () =>
 								{
 									await Spacy.Initialize();
 								}).Wait();
@@ -198,29 +198,28 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 							}
 							try
 							{
-								string pipelineName = ModelFolder;
-								Spacy.Pipeline pipeline = Spacy.For(pipelineName);
+								Spacy.Pipeline pipeline = Spacy.For(ModelFolder);
 								foreach (Medium medium in doc.Media)
 								{
-									foreach (OcrPage page in medium.OcrResults.FirstOrDefault((OcrResult p) => p.ProfileId.Equals(ocrSucceeded ? default(Guid) : OcrSettingsId)).Pages)
+									foreach (OcrPage page in medium.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(ocrSucceeded ? default(Guid) : OcrSettingsId)).Pages)
 									{
 										// Words are joined with single spaces.
 										// AddAlternativesFromSpacyResult relies on this to turn
 										// entity character offsets back into words.
-										string pageText = string.Join(" ", page.Words.Select((OcrWord p) => p.Text));
+										string pageText = string.Join(" ", page.Words.Select(p => p.Text));
 										SpacyDoc sDoc = new SpacyDoc
 										{
 											Value = pageText
 										};
 										pipeline.ProcessSingle(sDoc);
-										foreach (INlpLocatorField field2 in Fields)
+										foreach (INlpLocatorField field in Fields)
 										{
 											IEnumerable<Entity> ents = from p in sDoc.Entities
-																	   where p.Label.Equals(field2.Name, StringComparison.OrdinalIgnoreCase)
+																	   where p.Label.Equals(field.Name, StringComparison.OrdinalIgnoreCase)
 																	   select p;
 											foreach (Entity entity in ents)
 											{
-												AddAlternativesFromSpacyResult(entity, page, field2.Results);
+												AddAlternativesFromSpacyResult(entity, page, field.Results);
 											}
 										}
 									}
@@ -241,7 +240,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 		{
 			// Puts back the page ranges widened above, also when the run is cancelled or fails.
 			Region.SearchablePages = regionBefore;
-			(OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages = regionBefore2;
+			(OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages = ocrRegionBefore;
 		}
 		return null;
 	}
@@ -252,7 +251,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 	/// </summary>
 	private void AddAlternativesFromSpacyResult(Entity entity, OcrPage page, List<IAlternative> alternatives)
 	{
-		Alternative a = new Alternative
+		Alternative alternative = new Alternative
 		{
 			PageIndex = page.PageIndex
 		};
@@ -261,7 +260,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 			PageIndex = page.PageIndex
 		};
 		int pos = 0;
-		double lastright = 0.0;
+		double lastRight = 0.0;
 		foreach (OcrWord word in page.Words)
 		{
 			// pos is the word's start offset in the joined page text. For "John Smith", Smith
@@ -270,17 +269,17 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 			{
 				// A word starting left of the previous word's right edge begins a new line, so the
 				// current line is closed as its own alternative.
-				if (word.Left >= lastright)
+				if (word.Left >= lastRight)
 				{
 					line.Words.Add(word);
-					lastright = word.Right;
+					lastRight = word.Right;
 				}
 				else
 				{
-					a.line = line;
-					a.Value = line.Text;
-					alternatives.Add(a);
-					a = new Alternative
+					alternative.line = line;
+					alternative.Value = line.Text;
+					alternatives.Add(alternative);
+					alternative = new Alternative
 					{
 						PageIndex = page.PageIndex
 					};
@@ -289,7 +288,7 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 						PageIndex = page.PageIndex
 					};
 					line.Words.Add(word);
-					lastright = word.Right;
+					lastRight = word.Right;
 				}
 			}
 			// The +1 accounts for the joining space.
@@ -301,24 +300,24 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 				break;
 			}
 		}
-		a.line = line;
-		a.Value = line.Text;
-		alternatives.Add(a);
+		alternative.line = line;
+		alternative.Value = line.Text;
+		alternatives.Add(alternative);
 	}
 
 	public override XmlElement SaveToXml(XmlDocument xml)
 	{
-		XmlElement xml2 = base.SaveToXml(xml);
+		XmlElement xnMain = base.SaveToXml(xml);
 		XmlElement xmlElement = xml.CreateElement("ModelFolder");
 		xmlElement.InnerText = ModelFolder;
-		xml2.AppendChild(xmlElement);
-		XmlNode node = xml.CreateElement("Fields");
-		xml2.AppendChild(node);
+		xnMain.AppendChild(xmlElement);
+		XmlNode fieldsNode = xml.CreateElement("Fields");
+		xnMain.AppendChild(fieldsNode);
 		foreach (INlpLocatorField field in Fields)
 		{
-			node.AppendChild(field.SaveToXml(xml));
+			fieldsNode.AppendChild(field.SaveToXml(xml));
 		}
-		return xml2;
+		return xnMain;
 	}
 
 	public override ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)
@@ -329,10 +328,10 @@ public class NlpLocator : FormatLocator, INlpLocator, ILocator, IGuidIdentified,
 		// Clears the defaults so that only the saved fields remain. A missing or empty Fields
 		// element leaves no fields.
 		Fields.Clear();
-		foreach (XmlNode xm in nodes)
+		foreach (XmlNode fieldNode in nodes)
 		{
-			NlpLocatorField ef = new NlpLocatorField();
-			Fields.Add(ef.LoadFromXml(xm, optional) as NlpLocatorField);
+			NlpLocatorField field = new NlpLocatorField();
+			Fields.Add(field.LoadFromXml(fieldNode, optional) as NlpLocatorField);
 		}
 		return this;
 	}

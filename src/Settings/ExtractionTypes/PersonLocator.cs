@@ -123,7 +123,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
             string pageSearchProfile = this.Region.SearchablePages;
             // The OCR profile's page range is saved so it can be restored after a run that ignores
             // page restrictions; "1-N" is the fallback when there is no profile region.
-            string pageSearchOcr = (this.OcrSettings as CEActRecognition.Settings.BaseRecognitionSettings)?.Region?.SearchablePages ?? "1-N"; ;
+            string pageSearchOcr = (this.OcrSettings as CEActRecognition.Settings.BaseRecognitionSettings)?.Region?.SearchablePages ?? "1-N";
             if (ignorePageRestrictions)
             {
                 this.Region.SearchablePages = "1-N";
@@ -154,16 +154,16 @@ namespace CEActExtraction.Settings.ExtractionTypes
                             if (!doc.Media[0].OcrResults.Any(p => p.ProfileId.Equals(this.OcrSettingsId)))
                             {
                                 // Perform OCR for each medium within the doc 
-                                foreach (Medium dmg in doc.Media)
+                                foreach (Medium medium in doc.Media)
                                 {
-                                    if (dmg.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(this.OcrSettingsId)) == null)
+                                    if (medium.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(this.OcrSettingsId)) == null)
                                     {
                                         CEActRecognition.Recognizer recognizer = new CEActRecognition.Recognizer(progress, processId, ct);
-                                        List<OcrResult> _t = recognizer.PerformOcr(doc.StoredFullName, this.OcrSettings as CEActRecognition.Settings.OcrSettings, null, docProcess, doc, true);
-                                        dmg.OcrResults.AddRange(_t);
+                                        List<OcrResult> ocrResults = recognizer.PerformOcr(doc.StoredFullName, this.OcrSettings as CEActRecognition.Settings.OcrSettings, null, docProcess, doc, true);
+                                        medium.OcrResults.AddRange(ocrResults);
                                         // Distinct removes duplicate result objects when a medium
                                         // already held some of the returned results.
-                                        dmg.OcrResults = dmg.OcrResults.Distinct().ToList();
+                                        medium.OcrResults = medium.OcrResults.Distinct().ToList();
                                     }
                                 }
 
@@ -180,19 +180,19 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                 var cleanupEnd = new char[] { '(', '<', '#', '{', '[', '“', '‘' };
                                 var pipeline = Spacy.For(ModelFolder);
 
-                                foreach (Medium dmg in doc.Media)
+                                foreach (Medium medium in doc.Media)
                                 {
 
-                                    OcrResult dll = dmg.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(this.OcrSettingsId));
+                                    OcrResult ocrResult = medium.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(this.OcrSettingsId));
 
-                                    foreach (OcrPage dpg in dll.Pages)
+                                    foreach (OcrPage page in ocrResult.Pages)
                                     {
-                                        foreach (OcrBlock dbl in dpg.Blocks)
+                                        foreach (OcrBlock block in page.Blocks)
                                         {
                                             // Short blocks are skipped because the language model
                                             // needs some context. A block under 100 characters
                                             // produces no model result at all.
-                                            if (dbl.Text.Length < 100)
+                                            if (block.Text.Length < 100)
                                             {
                                                 continue;
                                             }
@@ -200,23 +200,23 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                             // Adaptions to image text
                                             // removes all " signs from the string, but stores position of the signs to check for spacy result and adjust the string position
                                             List<(int, int)> removedCharacterPositions = new List<(int, int)>();
-                                            string blockText = dbl.Text;
-                                            var checkBlockForOcrHeader = CheckIfBlockHasHeader(dbl);
-                                            if (checkBlockForOcrHeader > 0)
+                                            string blockText = block.Text;
+                                            var headerLength = CheckIfBlockHasHeader(block);
+                                            if (headerLength > 0)
                                             {
                                                 // Drops the leading text reported by
                                                 // CheckIfBlockHasHeader; the (0, length) entry lets
                                                 // AdjustSpacyResult shift entity positions back onto
                                                 // the original block text.
-                                                blockText = blockText.Substring(checkBlockForOcrHeader, blockText.Length - checkBlockForOcrHeader);
-                                                removedCharacterPositions.Add((0, checkBlockForOcrHeader));
+                                                blockText = blockText.Substring(headerLength, blockText.Length - headerLength);
+                                                removedCharacterPositions.Add((0, headerLength));
                                             }
                                             // Split() with no arguments splits on every whitespace
                                             // character, so runs of spaces or tabs give empty
                                             // entries; those are skipped below without moving
                                             // currentTextPosition.
                                             var words = blockText.Split();
-                                            List<string> removedStrings = new List<string>();
+                                            List<string> cleanedWords = new List<string>();
                                             int currentTextPosition = 0;
                                             bool isEvenAppearance = true;
                                             for (int i = 0; i < words.Length; i++)
@@ -233,11 +233,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                     // "Mustermann,". A sign with no kept word before it,
                                                     // as after blanks at the start, stays a word of its
                                                     // own.
-                                                    if (cleanupStart.Contains(words[i][0]) && removedStrings.Count > 0)
+                                                    if (cleanupStart.Contains(words[i][0]) && cleanedWords.Count > 0)
                                                     {
-                                                        string lastString = removedStrings.Last();
-                                                        removedStrings.RemoveAt(removedStrings.Count - 1);
-                                                        removedStrings.Add(lastString + words[i]);
+                                                        string lastString = cleanedWords.Last();
+                                                        cleanedWords.RemoveAt(cleanedWords.Count - 1);
+                                                        cleanedWords.Add(lastString + words[i]);
                                                         // Each (position, count) pair records one removed
                                                         // separator space, so entities found after this
                                                         // point are shifted right by one when mapped back.
@@ -249,9 +249,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                     // double signs counter uneven search to use full sentece -> "Herr Heinz Mustermann" => Herr "Heinz Mustermann"
                                                     if ((words[i][0] == '"' || words[i][0] == '\'') && isEvenAppearance == false && i > 0)
                                                     {
-                                                        string lastString = removedStrings.Last();
-                                                        removedStrings.RemoveAt(removedStrings.Count - 1);
-                                                        removedStrings.Add(lastString + words[i]);
+                                                        string lastString = cleanedWords.Last();
+                                                        cleanedWords.RemoveAt(cleanedWords.Count - 1);
+                                                        cleanedWords.Add(lastString + words[i]);
                                                         removedCharacterPositions.Add((currentTextPosition, 1));
                                                         currentTextPosition += words[i].Length;
                                                         isEvenAppearance = !isEvenAppearance;
@@ -282,12 +282,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                     // token, for example "j _ doe" to "j_doe". The next
                                                     // word is emptied so the loop skips it, and the two
                                                     // removed spaces are both recorded.
-                                                    if (new char[] { '@', '_', '/', '\\', '&' }.Contains<char>(words[i][0]) == true && removedStrings.Count > 0 && i<words.Length-1)
+                                                    if (new char[] { '@', '_', '/', '\\', '&' }.Contains(words[i][0]) == true && cleanedWords.Count > 0 && i<words.Length-1)
                                                     {
                                                         //and subtract the signs on both sidew
-                                                        string lastString = removedStrings.Last();
-                                                        removedStrings.RemoveAt(removedStrings.Count - 1);
-                                                        removedStrings.Add(lastString + words[i] + words[i + 1]);
+                                                        string lastString = cleanedWords.Last();
+                                                        cleanedWords.RemoveAt(cleanedWords.Count - 1);
+                                                        cleanedWords.Add(lastString + words[i] + words[i + 1]);
                                                         var addition = words[i + 1].Length;
                                                         words[i + 1] = "";
                                                         removedCharacterPositions.Add((currentTextPosition + 1, 1));
@@ -299,11 +299,11 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                                         continue;
                                                     }
                                                 }
-                                                removedStrings.Add(words[i]);
+                                                cleanedWords.Add(words[i]);
                                                 currentTextPosition += words[i].Length + 1;
                                             }
 
-                                            string transferString = string.Join(" ", removedStrings);
+                                            string transferString = string.Join(" ", cleanedWords);
                                             // Typographic quotes are normalised to ASCII one for
                                             // one, so the string length and all recorded positions
                                             // stay valid.
@@ -324,7 +324,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                             pipelineResults.RemoveAll(e => e.End - e.Start == 1);
                                             foreach (var entity in pipelineResults.Where(e => e.Label.Equals("PERSON", StringComparison.OrdinalIgnoreCase)))
                                             {
-                                                AddAlternativesFromSpacyResult(entity, dpg.PageIndex, dbl, alternatives);
+                                                AddAlternativesFromSpacyResult(entity, page.PageIndex, block, alternatives);
                                             }
                                         }
 
@@ -498,13 +498,13 @@ namespace CEActExtraction.Settings.ExtractionTypes
             string sepChars = ",;.:!?)(}{\"\'[]§#@&_*%/+";
             if (block.Words.Count > 0)
             {
-                double nextLine = block.Words[0].Top;
+                double firstLineTop = block.Words[0].Top;
                 int currentTextPosition = 0;
                 for (int i = 0; i < block.Words.Count; i++)
                 {
                     // A word whose Top exceeds the first word's Top starts the second line.
                     // Because i is at least 1 here, indexing i − 1 is valid.
-                    if (block.Words[i].Top > nextLine)
+                    if (block.Words[i].Top > firstLineTop)
                     {
                         if (i >= 5 || sepChars.Contains(block.Words[i - 1].Text[block.Words[i - 1].Text.Length - 1]))
                             break;
@@ -582,12 +582,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
         /// </summary>
         private void AddAlternativesFromSpacyResult(SmallEntity entity, int pageIndex, OcrBlock block, List<IAlternative> alternatives)
         {
-            var a = new Alternative()
+            var alternative = new Alternative()
             {
                 PageIndex = pageIndex
             };
 
-            var l = new OcrLine()
+            var line = new OcrLine()
             {
                 PageIndex = pageIndex
             };
@@ -602,16 +602,16 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     if (word.Left < lastRight)
                     {
                         // the word is left of the previous one, so the name continues on another line
-                        a.line = l;
-                        a.Value = l.Text;
-                        alternatives.Add(a);
+                        alternative.line = line;
+                        alternative.Value = line.Text;
+                        alternatives.Add(alternative);
 
-                        a = new Alternative()
+                        alternative = new Alternative()
                         {
                             PageIndex = pageIndex
                         };
 
-                        l = new OcrLine()
+                        line = new OcrLine()
                         {
                             PageIndex = pageIndex
                         };
@@ -621,7 +621,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     // are dropped.
                     if (!IsEnhanceModelResult || (word.Text.Length == 2 && word.Text.EndsWith('.')) || !word.Text.EndsWith('.') || (word.Text.Length == 4 && word.Text.EndsWith('.') && word.Text[1] == '.'))
                     {
-                        l.Words.Add(word);
+                        line.Words.Add(word);
                         lastRight = word.Right;
                     }
                 }
@@ -635,9 +635,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             // The final alternative is always added, even if no word matched, in which case its
             // value is empty.
-            a.line = l;
-            a.Value = l.Text;
-            alternatives.Add(a);
+            alternative.line = line;
+            alternative.Value = line.Text;
+            alternatives.Add(alternative);
         }
 
         private void CheckLowConfidencePrefixes(List<WorkflowDocument> docs, List<IAlternative> alts, int processId, IDocumentProcess docProcess, CancellationToken ct)
