@@ -225,16 +225,16 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         // "verzonden", or a time such as "9:45". Every word whose vertical span
                         // crosses that word's middle is then dropped, so its text cannot be read
                         // as a sender or recipient.
-                        OcrWord col = blockWords.FirstOrDefault(p => p.Top > headerBlock.Top && p.Bottom < headerBlock.Bottom && (p.Text.ToLower().Contains("sent") || p.Text.ToLower().Contains("verzonden") || Regex.Match(p.Text, @"\d{1,2}[:]\d{2}.*").Success));
+                        OcrWord sentLineWord = blockWords.FirstOrDefault(p => p.Top > headerBlock.Top && p.Bottom < headerBlock.Bottom && (p.Text.ToLower().Contains("sent") || p.Text.ToLower().Contains("verzonden") || Regex.Match(p.Text, @"\d{1,2}[:]\d{2}.*").Success));
 
-                        if (col != null)
+                        if (sentLineWord != null)
                         {
-                            double middleCol = (col.Top + col.Bottom) / 2;
+                            double sentLineMiddle = (sentLineWord.Top + sentLineWord.Bottom) / 2;
                             // The loop runs backwards so RemoveAt does not shift the indexes still
                             // to be visited.
                             for (int j = blockWords.Count - 1; j >= 0; j--)
                             {
-                                if (blockWords[j].Top < middleCol && blockWords[j].Bottom > middleCol)
+                                if (blockWords[j].Top < sentLineMiddle && blockWords[j].Bottom > sentLineMiddle)
                                 {
                                     blockWords.RemoveAt(j);
                                 }
@@ -243,10 +243,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
                         List<OcrWord> markers = new List<OcrWord>();
                         // markers
-                        int wordsNumber = blockWords.Count;
                         // Any word containing ':' counts as a field label such as "To:". Ordered
                         // by Left, the leftmost label on a line is found first.
-                        for (int i = 0; i < wordsNumber; i++)
+                        for (int i = 0; i < blockWords.Count; i++)
                         {
                             if (blockWords[i].Text.Contains(":"))
                                 markers.Add(blockWords[i]);
@@ -258,7 +257,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                         if (!string.IsNullOrWhiteSpace(string.Join(" ", blockWords.Select(p => p.Text))))
                         {
                             List<MailPart> mailParts = new List<MailPart>();
-                            MailPart acualPart = new MailPart();
+                            MailPart currentPart = new MailPart();
 
                             foreach (OcrWord word in blockWords)
                             {
@@ -266,12 +265,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                 // so a word like "x.nl>" loses its text.
                                 if (word.Text.Contains(';') || word.Text.Contains(">"))
                                 {
-                                    if (acualPart.Words.Any())
+                                    if (currentPart.Words.Any())
                                     {
-                                        mailParts.Add(acualPart);
+                                        mailParts.Add(currentPart);
                                     }
 
-                                    acualPart = new MailPart();
+                                    currentPart = new MailPart();
                                     continue;
                                 }
 
@@ -287,12 +286,12 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                     // met later they act as separators.
                                     if (marker.Left < word.Left)
                                     {
-                                        if (acualPart.Words.Any())
+                                        if (currentPart.Words.Any())
                                         {
-                                            mailParts.Add(acualPart);
+                                            mailParts.Add(currentPart);
                                         }
 
-                                        acualPart = new MailPart();
+                                        currentPart = new MailPart();
 
                                         markers.Remove(marker);
                                         markers.Where(p => (p.Bottom + p.Top) / 2 > marker.Top && (p.Bottom + p.Top) / 2 < marker.Bottom).ToList().ForEach(p => p.Text = p.Text.Replace(":", ";"));
@@ -301,30 +300,30 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                         // A leading "," at the very start of an entry is dropped
                                         // as a leftover list separator. Quotes are stripped from a
                                         // cloned word, leaving the OCR word unchanged.
-                                        if (acualPart.Words.Any() || !word.Text.StartsWith(","))
+                                        if (currentPart.Words.Any() || !word.Text.StartsWith(","))
                                         {
                                             OcrWord oWord = ObjectCopier.Clone(word);
                                             oWord.Text = word.Text.Replace("\"", "").Replace("'", "");
                                             if (!string.IsNullOrWhiteSpace(oWord.Text))
-                                                acualPart.Words.Add(oWord);
+                                                currentPart.Words.Add(oWord);
                                         }
                                     }
                                 }
                                 else if (!word.Text.Contains(':'))
                                 {
-                                    if (acualPart.Words.Any() || !word.Text.StartsWith(","))
+                                    if (currentPart.Words.Any() || !word.Text.StartsWith(","))
                                     {
                                         OcrWord oWord = ObjectCopier.Clone(word);
                                         oWord.Text = word.Text.Replace("\"", "").Replace("'", "");
                                         if (!string.IsNullOrWhiteSpace(oWord.Text))
-                                            acualPart.Words.Add(oWord);
+                                            currentPart.Words.Add(oWord);
                                     }
                                 }
                             }
 
-                            if (acualPart.Words.Any())
+                            if (currentPart.Words.Any())
                             {
-                                mailParts.Add(acualPart);
+                                mailParts.Add(currentPart);
                             }
 
                             foreach (MailPart part in mailParts)
@@ -530,68 +529,68 @@ namespace CEActExtraction.Settings.ExtractionTypes
                                 // the main one.
                                 if (!string.IsNullOrWhiteSpace(part.MailAddress))
                                 {
-                                    (IAlternative item1, IAlternative item2) = GenerateResultAlternative(part.MailAddress, part.Words, line, true);
-                                    newResult.MailAddress = item1;
-                                    if (item2 != null)
+                                    (IAlternative alternative, IAlternative overflow) = GenerateResultAlternative(part.MailAddress, part.Words, line, true);
+                                    newResult.MailAddress = alternative;
+                                    if (overflow != null)
                                     {
                                         if (newResultOverflow == null)
                                             newResultOverflow = new MailHeaderLocatorResult();
-                                        newResultOverflow.MailAddress = item2;
+                                        newResultOverflow.MailAddress = overflow;
                                     }
                                 }
                                 if (!string.IsNullOrWhiteSpace(part.NamePart1))
                                 {
-                                    (IAlternative item1, IAlternative item2) = GenerateResultAlternative(part.NamePart1, part.Words, line);
-                                    newResult.NamePart1 = item1;
-                                    if (item2 != null)
+                                    (IAlternative alternative, IAlternative overflow) = GenerateResultAlternative(part.NamePart1, part.Words, line);
+                                    newResult.NamePart1 = alternative;
+                                    if (overflow != null)
                                     {
                                         if (newResultOverflow == null)
                                             newResultOverflow = new MailHeaderLocatorResult();
-                                        newResultOverflow.NamePart1 = item2;
+                                        newResultOverflow.NamePart1 = overflow;
                                     }
                                 }
                                 if (!string.IsNullOrWhiteSpace(part.NamePart2))
                                 {
-                                    (IAlternative item1, IAlternative item2) = GenerateResultAlternative(part.NamePart2, part.Words, line);
-                                    newResult.NamePart2 = item1;
-                                    if (item2 != null)
+                                    (IAlternative alternative, IAlternative overflow) = GenerateResultAlternative(part.NamePart2, part.Words, line);
+                                    newResult.NamePart2 = alternative;
+                                    if (overflow != null)
                                     {
                                         if (newResultOverflow == null)
                                             newResultOverflow = new MailHeaderLocatorResult();
-                                        newResultOverflow.NamePart2 = item2;
+                                        newResultOverflow.NamePart2 = overflow;
                                     }
                                 }
                                 if (!string.IsNullOrWhiteSpace(part.NamePart3))
                                 {
-                                    (IAlternative item1, IAlternative item2) = GenerateResultAlternative(part.NamePart3, part.Words, line);
-                                    newResult.NamePart3 = item1;
-                                    if (item2 != null)
+                                    (IAlternative alternative, IAlternative overflow) = GenerateResultAlternative(part.NamePart3, part.Words, line);
+                                    newResult.NamePart3 = alternative;
+                                    if (overflow != null)
                                     {
                                         if (newResultOverflow == null)
                                             newResultOverflow = new MailHeaderLocatorResult();
-                                        newResultOverflow.NamePart3 = item2;
+                                        newResultOverflow.NamePart3 = overflow;
                                     }
                                 }
                                 if (!string.IsNullOrWhiteSpace(part.NamePart4))
                                 {
-                                    (IAlternative item1, IAlternative item2) = GenerateResultAlternative(part.NamePart4, part.Words, line);
-                                    newResult.NamePart4 = item1;
-                                    if (item2 != null)
+                                    (IAlternative alternative, IAlternative overflow) = GenerateResultAlternative(part.NamePart4, part.Words, line);
+                                    newResult.NamePart4 = alternative;
+                                    if (overflow != null)
                                     {
                                         if (newResultOverflow == null)
                                             newResultOverflow = new MailHeaderLocatorResult();
-                                        newResultOverflow.NamePart4 = item2;
+                                        newResultOverflow.NamePart4 = overflow;
                                     }
                                 }
                                 if (!string.IsNullOrWhiteSpace(part.NamePart5))
                                 {
-                                    (IAlternative item1, IAlternative item2) = GenerateResultAlternative(part.NamePart5, part.Words, line);
-                                    newResult.NamePart5 = item1;
-                                    if (item2 != null)
+                                    (IAlternative alternative, IAlternative overflow) = GenerateResultAlternative(part.NamePart5, part.Words, line);
+                                    newResult.NamePart5 = alternative;
+                                    if (overflow != null)
                                     {
                                         if (newResultOverflow == null)
                                             newResultOverflow = new MailHeaderLocatorResult();
-                                        newResultOverflow.NamePart5 = item2;
+                                        newResultOverflow.NamePart5 = overflow;
                                     }
                                 }
 
@@ -619,17 +618,17 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             OcrLine ocrLine = new OcrLine() { Words = new List<OcrWord>() };
             value = value.Replace(" ", "");
-            int indexInseration = 0;
+            int wordOffset = 0;
             foreach (OcrWord word in words)
             {
-                // indexInseration counts the characters of the words already passed, so words are
+                // wordOffset counts the characters of the words already passed, so words are
                 // collected only from the word whose start reaches the match index. It never
                 // shrinks, so once collection starts, every later word is taken until a break.
-                if (matchIndex <= indexInseration)
+                if (matchIndex <= wordOffset)
                 {
                     // A lone ">" word is stepped over, but its length is still added so the
                     // offsets stay in step with sLine.
-                    if (word.Text.Equals(">")) { indexInseration += word.Text.Length; continue; }
+                    if (word.Text.Equals(">")) { wordOffset += word.Text.Length; continue; }
 
                     // Words are grouped by identical Top. A word with a different Top closes the
                     // current line into result and starts a new line, so a value spanning two
@@ -665,7 +664,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                 }
 
 
-                indexInseration += word.Text.Length;
+                wordOffset += word.Text.Length;
             }
 
             // With no line change, the single line is the result. After a line change, the last
@@ -736,37 +735,37 @@ namespace CEActExtraction.Settings.ExtractionTypes
         {
             XmlElement xn = base.SaveToXml(xml);
 
-            XmlElement xnLocatorTableStart = xml.CreateElement("LocatorTableStartId");
-            xnLocatorTableStart.InnerText = LocatorTableStartId.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            XmlElement element = xml.CreateElement("LocatorTableStartId");
+            element.InnerText = LocatorTableStartId.ToString();
+            xn.AppendChild(element);
 
-            xnLocatorTableStart = xml.CreateElement("LocatorTableEndId");
-            xnLocatorTableStart.InnerText = LocatorTableEndId.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            element = xml.CreateElement("LocatorTableEndId");
+            element.InnerText = LocatorTableEndId.ToString();
+            xn.AppendChild(element);
 
-            xnLocatorTableStart = xml.CreateElement("IgnoreAddressNoDot");
-            xnLocatorTableStart.InnerText = IgnoreAddressNoDot.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            element = xml.CreateElement("IgnoreAddressNoDot");
+            element.InnerText = IgnoreAddressNoDot.ToString();
+            xn.AppendChild(element);
 
-            xnLocatorTableStart = xml.CreateElement("IgnoreNameAllCaps");
-            xnLocatorTableStart.InnerText = IgnoreNameAllCaps.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            element = xml.CreateElement("IgnoreNameAllCaps");
+            element.InnerText = IgnoreNameAllCaps.ToString();
+            xn.AppendChild(element);
 
-            xnLocatorTableStart = xml.CreateElement("IgnoreMidPartSlash");
-            xnLocatorTableStart.InnerText = IgnoreMidPartSlash.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            element = xml.CreateElement("IgnoreMidPartSlash");
+            element.InnerText = IgnoreMidPartSlash.ToString();
+            xn.AppendChild(element);
 
-            xnLocatorTableStart = xml.CreateElement("MergeNameParts");
-            xnLocatorTableStart.InnerText = MergeNameParts.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            element = xml.CreateElement("MergeNameParts");
+            element.InnerText = MergeNameParts.ToString();
+            xn.AppendChild(element);
 
-            xnLocatorTableStart = xml.CreateElement("MergeMidParts");
-            xnLocatorTableStart.InnerText = MergeMidParts.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            element = xml.CreateElement("MergeMidParts");
+            element.InnerText = MergeMidParts.ToString();
+            xn.AppendChild(element);
 
-            xnLocatorTableStart = xml.CreateElement("PartialAddressOnly");
-            xnLocatorTableStart.InnerText = PartialAddressOnly.ToString();
-            xn.AppendChild(xnLocatorTableStart);
+            element = xml.CreateElement("PartialAddressOnly");
+            element.InnerText = PartialAddressOnly.ToString();
+            xn.AppendChild(element);
 
             return xn;
         }
