@@ -298,20 +298,20 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
             result.AppendChild(Region.SaveToXml(xml));
 
-            XmlNode eMatches = xml.CreateElement("Patterns");
-            result.AppendChild(eMatches);
+            XmlNode ePatterns = xml.CreateElement("Patterns");
+            result.AppendChild(ePatterns);
             foreach (IExtractionPattern rule in Patterns)
-                eMatches.AppendChild(rule.SaveToXml(xml));
+                ePatterns.AppendChild(rule.SaveToXml(xml));
 
             XmlNode eAnchors = xml.CreateElement("Anchors");
             result.AppendChild(eAnchors);
             foreach (LocatorAnchor anchor in Anchors)
                 eAnchors.AppendChild(anchor.SaveToXml(xml));
 
-            XmlNode eBadRules = xml.CreateElement("ExcludePatterns");
-            result.AppendChild(eBadRules);
+            XmlNode eExcludePatterns = xml.CreateElement("ExcludePatterns");
+            result.AppendChild(eExcludePatterns);
             foreach (IExtractionPattern rule in ExcludePatterns)
-                eBadRules.AppendChild(rule.SaveToXml(xml));
+                eExcludePatterns.AppendChild(rule.SaveToXml(xml));
 
             return result;
         }
@@ -485,13 +485,13 @@ namespace CEActExtraction.Settings.ExtractionTypes
             StoredDatabases = new List<BaseDataset>();
             foreach (Pattern match in Patterns)
                 if (match.Dictionary != null)
-                    StoredDatabases.Add((BaseDataset)match.Dictionary);
+                    StoredDatabases.Add(match.Dictionary);
             foreach (LocatorAnchor anchor in Anchors)
                 if (anchor.Dictionary != null)
                     StoredDatabases.Add(anchor.Dictionary as BaseDataset);
             foreach (Pattern match in ExcludePatterns)
                 if (match.Dictionary != null)
-                    StoredDatabases.Add((BaseDataset)match.Dictionary);
+                    StoredDatabases.Add(match.Dictionary);
 
             if (ValidationRule != null)
             {

@@ -70,14 +70,14 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
       // so the "1-N" override of ignorePageRestrictions does not stay on Region and on the OCR
       // region. A profile that is not found, or has no region, has no page range to widen.
       string oldSearchablePages = Region.SearchablePages;
-      string oldOcrSearchablePages = ((OcrSettings as BaseRecognitionSettings)?.Region)?.SearchablePages;
+      string oldOcrSearchablePages = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages;
       try
       {
       if (ignorePageRestrictions)
       {
          Region.SearchablePages = "1-N";
          if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
-            ((OcrSettings as BaseRecognitionSettings).Region).SearchablePages = "1-N";
+            (OcrSettings as BaseRecognitionSettings).Region.SearchablePages = "1-N";
       }
 
       Results.Clear();
@@ -101,7 +101,7 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
 
             bool containsOcrResult = false;
             // Results gathered before this document belong to earlier documents.
-            int documentResults = Results.Count;
+            int earlierResults = Results.Count;
 
             string fileExtension = Path.GetExtension(doc.StoredFullName).ToUpper().Replace(".", "");
             try
@@ -196,12 +196,12 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
                   OcrSettingsId = OcrSettingsId,
                   Region = Region
                };
-               foreach (IFunctionFileLocatorResult functionFileResult in Results.Skip(documentResults))
+               foreach (IFunctionFileLocatorResult functionFileResult in Results.Skip(earlierResults))
                {
                   functionFileResult.MatchedWords = new List<IAlternative>();
-                  foreach (string conditionParts in (functionFileResult as FunctionFileLocatorResult).GetConditionStringParts())
+                  foreach (string conditionPart in (functionFileResult as FunctionFileLocatorResult).GetConditionStringParts())
                   {
-                     locator.Patterns[0].SearchPattern = StringHelper.SubstituteChars(conditionParts.Trim(), IsCharSubstitution);
+                     locator.Patterns[0].SearchPattern = StringHelper.SubstituteChars(conditionPart.Trim(), IsCharSubstitution);
                      locator.Patterns[0].IsFixedText = true;
                      locator.Patterns[0].IgnoreCase = true;
                      locator.Patterns[0].IgnoreChars = IgnoreChars;
@@ -227,7 +227,7 @@ public class FunctionFileLocator : FormatLocator, IFunctionFileLocator
       {
       Region.SearchablePages = oldSearchablePages;
       if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
-         ((OcrSettings as BaseRecognitionSettings).Region).SearchablePages = oldOcrSearchablePages;
+         (OcrSettings as BaseRecognitionSettings).Region.SearchablePages = oldOcrSearchablePages;
       }
 
       // Matches are returned through Results; the return value is always null.

@@ -150,9 +150,9 @@ namespace CEActExtraction.Settings.ExtractionTypes
             AnchorPositions.Clear();
             // Empty entries are dropped, so an empty element yields an empty list. int.Parse
             // throws on a non-numeric entry.
-            foreach (string ids in SettingsLoader.LoadString(xnMain, "AnchorPositions", optional).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string position in SettingsLoader.LoadString(xnMain, "AnchorPositions", optional).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                AnchorPositions.Add((AnchorPositions)int.Parse(ids));
+                AnchorPositions.Add((AnchorPositions)int.Parse(position));
             }
 
             return this;

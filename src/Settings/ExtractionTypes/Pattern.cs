@@ -73,55 +73,55 @@ public class Pattern : IExtractionPattern, IValidate, IMigrate, IItemsFindReplac
     {
         XmlElement xn = xml.CreateElement("Pattern");
 
-        XmlElement xeDescription = xml.CreateElement("Description");
-        xeDescription.InnerText = Description;
-        xn.AppendChild(xeDescription);
+        XmlElement element = xml.CreateElement("Description");
+        element.InnerText = Description;
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("Enabled");
-        xeDescription.InnerText = Enabled.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("Enabled");
+        element.InnerText = Enabled.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("IgnoreCase");
-        xeDescription.InnerText = IgnoreCase.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("IgnoreCase");
+        element.InnerText = IgnoreCase.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("IgnoreSpaces");
-        xeDescription.InnerText = IgnoreSpaces.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("IgnoreSpaces");
+        element.InnerText = IgnoreSpaces.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("IsFixedText");
-        xeDescription.InnerText = IsFixedText.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("IsFixedText");
+        element.InnerText = IsFixedText.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("WholeWord");
-        xeDescription.InnerText = WholeWord.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("WholeWord");
+        element.InnerText = WholeWord.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("IgnoreChars");
-        xeDescription.InnerText = IgnoreChars;
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("IgnoreChars");
+        element.InnerText = IgnoreChars;
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("SearchPattern");
-        xeDescription.InnerText = SearchPattern;
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("SearchPattern");
+        element.InnerText = SearchPattern;
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("IsFuzzySearch");
-        xeDescription.InnerText = IsFuzzySearch.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("IsFuzzySearch");
+        element.InnerText = IsFuzzySearch.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("DictionaryId");
-        xeDescription.InnerText = DictionaryId.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("DictionaryId");
+        element.InnerText = DictionaryId.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("Weight");
-        xeDescription.InnerText = Weight.ToString();
-        xn.AppendChild(xeDescription);
+        element = xml.CreateElement("Weight");
+        element.InnerText = Weight.ToString();
+        xn.AppendChild(element);
 
-        xeDescription = xml.CreateElement("Substitutions");
+        element = xml.CreateElement("Substitutions");
         // Pairs are written as key|value joined by ||, e.g. a→b and c→d become "a|b||c|d"; keys or
         // values containing '|' do not round-trip.
-        xeDescription.InnerText = string.Join("||", Substitutions.Select(p => p.Key + "|" + p.Value));
-        xn.AppendChild(xeDescription);
+        element.InnerText = string.Join("||", Substitutions.Select(p => p.Key + "|" + p.Value));
+        xn.AppendChild(element);
 
         return xn;
     }
@@ -177,7 +177,7 @@ public class Pattern : IExtractionPattern, IValidate, IMigrate, IItemsFindReplac
             {
                 // The §§ placeholder is replaced with plain text so the rest of the pattern can be
                 // checked as a regex; an invalid pattern throws ArgumentException.
-                var t = Regex.Match("", SearchPattern.Replace("§§", "TT"));
+                Regex.Match("", SearchPattern.Replace("§§", "TT"));
             }
             catch (ArgumentException ex)
             {

@@ -81,7 +81,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
     {
       progress.Report(new ProgressMessage("Executing script locator: " + Name, processId, ProgressTypes.Debug));
 
-      var type = (Type)null;
+      Type type = null;
 
       // Advanced mode compiles the scripting solution in memory on every execution, so unsaved
       // script edits take effect; otherwise an already loaded assembly whose full name contains
