@@ -780,7 +780,7 @@ namespace CEActExtraction.Settings.ExtractionTypes
                     // Without a stored profile the locator keeps its profile id.
                     if (StoredProfile != null) this.OcrSettingsId = StoredProfile.Id;
                     // The flag passed to AddItemGlobal tells whether references are copied.
-                    // ReplaceDatabase keeps the current DatabaseId.
+                    // Overwrite keeps the current DatabaseId.
                     DatabasesCollection.AddItemGlobal(StoredDatabase, false);
                     this.DatabaseId = StoredDatabase.Id;
                     break;
